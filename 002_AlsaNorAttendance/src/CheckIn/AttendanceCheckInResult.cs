@@ -1,0 +1,9 @@
+namespace AlsaNor.Attendance.CheckIn;
+
+/// <summary>
+/// The outcome the clock-in page renders.
+/// </summary>
+public sealed record AttendanceCheckInResult(
+    AttendanceCheckInOutcome Kind,
+    string? EmployeeFullName,
+    AttendanceDirection? Direction);

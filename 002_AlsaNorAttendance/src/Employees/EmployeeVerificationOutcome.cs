@@ -1,0 +1,13 @@
+namespace AlsaNor.Attendance.Employees;
+
+/// <summary>
+/// NotFound and Inactive are separate from WrongPin and Locked.
+/// </summary>
+public enum EmployeeVerificationOutcome
+{
+    Valid,
+    WrongPin,
+    Locked,
+    NotFound,
+    Inactive
+}

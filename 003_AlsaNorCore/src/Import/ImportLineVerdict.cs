@@ -1,0 +1,14 @@
+namespace AlsaNor.Core.Import;
+
+/// <summary>What an imported line means for the catalogue.</summary>
+public enum ImportLineVerdict
+{
+    /// <summary>
+    /// The explicit numbers are the integer values; renumbering changes the meaning of stored or
+    /// transmitted integers.
+    /// </summary>
+    PriceChange = 0,
+    Unchanged = 1,
+    New = 2,
+    Unknown = 3,
+}
