@@ -1,4 +1,5 @@
 using System.Globalization;
+using AlsaNor.Core.Pricing;
 
 namespace AlsaNor.Core;
 
@@ -8,6 +9,18 @@ namespace AlsaNor.Core;
 /// </summary>
 public sealed class CreditLimitExceededException : Exception
 {
+    public CreditLimitExceededException(
+        CreditRefusalReason reason, long currentBalanceMinor, long creditAmountMinor, long? creditLimitMinor)
+        : base(reason == CreditRefusalReason.CreditNotAllowed
+            ? "The customer may not buy on credit."
+            : "The sale would pass the customer's credit limit.")
+    {
+        Reason = reason;
+        CurrentBalanceMinor = currentBalanceMinor;
+        CreditAmountMinor = creditAmountMinor;
+        CreditLimitMinor = creditLimitMinor;
+    }
+
     /// <summary>Why the on-account sale was refused.</summary>
     public CreditRefusalReason Reason { get; }
 
@@ -21,7 +34,7 @@ public sealed class CreditLimitExceededException : Exception
     public long? CreditLimitMinor { get; }
 
     /// <summary>Arabic message for the cashier UI layer.</summary>
-    public string ArabicMessage => Reason == CreditRefusalReason.NotCreditEnabled
+    public string ArabicMessage => Reason == CreditRefusalReason.CreditNotAllowed
         ? "البيع بالأجل غير مسموح لهذا الزبون."
         : string.Format(
             CultureInfo.InvariantCulture,

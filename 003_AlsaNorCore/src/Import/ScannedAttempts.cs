@@ -25,7 +25,7 @@ public static class ScannedAttempts
 
         // A route with no closing line is never chosen even with no problem, so Best returns null
         // when nothing closes.
-        return attempts.Where(a => a.Reading.Problem == ScanReadProblem.Ok
+        return attempts.Where(a => a.Reading.Problem == ScannedReadingProblem.None
                                    && a.LinesThatClose > 0)
             .OrderByDescending(a => a.LinesThatClose)
             .ThenBy(a => a.LeftTheBuilding)

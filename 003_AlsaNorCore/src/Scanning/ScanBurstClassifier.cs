@@ -146,7 +146,7 @@ public sealed class ScanBurstClassifier
         // Even a proven scan may yield a plain code when the text is not valid GS1.
         return new BurstDecision(
             IsScan: true,
-            Confidence: prefixed ? ScanConfidence.Proven : ScanConfidence.Heuristic,
+            Confidence: prefixed ? ScanConfidence.Certain : ScanConfidence.Heuristic,
             Code: Gs1Parser.Parse(raw),
             CharactersToSwallow: prefixed ? raw.Length : 0);
     }
