@@ -30,7 +30,7 @@ public static class SampleReceipts
         var panadol10 = 10L;
         var panadolPrice = LinePricer.Price(new PriceInput(
             Quantity: panadol10, Pack: panadol, PriceOfPack: panadolPackPrice, PriceOfBottomUnit: panadolUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            Mode: SaleMode.Pack, DiscountMilli: 0));
 
         var vitaminC = PackModel.Create(bottomUnitName: "tablet", unitsPerPack: 20);
         var vitaminCUnitPrice = Money.FromMajor(800);
@@ -38,7 +38,7 @@ public static class SampleReceipts
         var vitaminC20 = 20L;
         var vitaminCPrice = LinePricer.Price(new PriceInput(
             Quantity: vitaminC20, Pack: vitaminC, PriceOfPack: vitaminCPackPrice, PriceOfBottomUnit: vitaminCUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            Mode: SaleMode.Pack, DiscountMilli: 0));
 
         var ampoules = PackModel.Create(bottomUnitName: "ampoule", unitsPerPack: 10);
         var ampoulesUnitPrice = Money.FromMajor(1500);
@@ -46,7 +46,7 @@ public static class SampleReceipts
         var ampoules3 = 3L;
         var ampoules3Price = LinePricer.Price(new PriceInput(
             Quantity: ampoules3, Pack: ampoules, PriceOfPack: ampoulesPackPrice, PriceOfBottomUnit: ampoulesUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            Mode: SaleMode.Pack, DiscountMilli: 0));
 
         var gel = PackModel.Create(bottomUnitName: "tube", unitsPerPack: 1);
         var gelUnitPrice = Money.FromMajor(7000);
@@ -54,7 +54,7 @@ public static class SampleReceipts
         var gel2 = 2L;
         var gel2Price = LinePricer.Price(new PriceInput(
             Quantity: gel2, Pack: gel, PriceOfPack: gelPackPrice, PriceOfBottomUnit: gelUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            Mode: SaleMode.Pack, DiscountMilli: 0));
 
         var lines = new List<ReceiptLineItem>
         {
@@ -62,25 +62,25 @@ public static class SampleReceipts
                 "أقراص بانادول إكسترا 500 مغ",
                 "قرص", "شريط", "علبة",
                 panadol, panadol10, panadolUnitPrice, panadolPackPrice, panadolPrice,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "فيتامين سي فوار (علبة 20 قرص)",
                 "قرص", null, "علبة",
                 vitaminC, vitaminC20, vitaminCUnitPrice, vitaminCPackPrice, vitaminCPrice,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "أمبولات فيتامين ب المركب",
                 "أمبولة", null, "علبة",
                 ampoules, ampoules3, ampoulesUnitPrice, ampoulesPackPrice, ampoules3Price,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "جل ديكلوفيناك موضعي 30غم",
                 "أنبوب", null, "أنبوب",
                 gel, gel2, gelUnitPrice, gelPackPrice, gel2Price,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
         };
 
         // The subtotal is summed from the gross line prices before any discount; the printed total

@@ -11,4 +11,10 @@ public enum ImportLineVerdict
     Unchanged = 1,
     New = 2,
     Unknown = 3,
+
+    /// <summary>Held at its current price: there is nothing to compute the new one from.</summary>
+    Hold = 4,
+
+    /// <summary>Left out: an earlier line of the same sheet already names this item.</summary>
+    Skip = 5,
 }

@@ -10,6 +10,9 @@ public sealed record ScannedLineCount(int? HighestPrintedNumber, int LinesRead)
         ? printed - LinesRead
         : null;
 
+    /// <summary>The sheet numbers its lines, so the count read was checked against it.</summary>
+    public bool WasChecked => HighestPrintedNumber is not null;
+
     /// <summary>No printed line is known to be missing.</summary>
     public bool Complete => Missing is null or 0;
 

@@ -39,6 +39,16 @@ public static class ShortageReasonCodes
 
 public sealed class StockShortageException : Exception
 {
+    public StockShortageException(Guid itemId, long requestedQtyBase, long availableQtyBase, ShortageReason reason)
+        : base(string.Format(CultureInfo.InvariantCulture,
+            "Item {0}: {1} base units requested, {2} available ({3}).", itemId, requestedQtyBase, availableQtyBase, reason))
+    {
+        ItemId = itemId;
+        RequestedQtyBase = requestedQtyBase;
+        AvailableQtyBase = availableQtyBase;
+        Reason = reason;
+    }
+
     public Guid ItemId { get; }
 
     public long RequestedQtyBase { get; }

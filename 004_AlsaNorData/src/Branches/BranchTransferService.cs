@@ -373,7 +373,7 @@ public sealed class BranchTransferService
                 connection, outboxContext,
                 new OutboxRow(
                     RowId: transferId, TableName: "BranchTransfer", RowGuid: transferId,
-                    Op: OutboxOperation.Upsert, Priority: "money",
+                    Op: OutboxOperation.Insert, Priority: "money",
                     EntityType: "BranchTransfer", EntityId: transferId,
                     PayloadJson: new CanonicalJsonBuilder()
                         .AddId("transfer_id", transferId)
@@ -628,7 +628,7 @@ public sealed class BranchTransferService
                 new OutboxRow(
                     RowId: SaleContextReader.DerivedId(transferId, nowUtcMs, "transfer-settle"),
                     TableName: "BranchTransfer", RowGuid: transferId,
-                    Op: OutboxOperation.Upsert, Priority: "money",
+                    Op: OutboxOperation.Insert, Priority: "money",
                     EntityType: "BranchTransfer", EntityId: transferId,
                     PayloadJson: new CanonicalJsonBuilder()
                         .AddId("transfer_id", transferId)

@@ -263,7 +263,7 @@ public sealed class DrugCatalogueStore
             // makes it searchable.
             await SearchTermStore.InsertTermAsync(
                 connection, termIds[i], itemId, name.Trim(), normalized, typeCode,
-                SearchTermSource.Auto, 0, nowUtcMs, ct).ConfigureAwait(false);
+                SearchTermSource.Catalogue, 0, nowUtcMs, ct).ConfigureAwait(false);
         }
     }
 

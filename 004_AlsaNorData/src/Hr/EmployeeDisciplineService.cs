@@ -227,7 +227,7 @@ public sealed class EmployeeDisciplineService
             txnId, nowUtcMs, actingAppUserId);
         await OutboxWriter.AppendAsync(
             connection, outboxContext,
-            new OutboxRow(messageId, "DisciplineEvent", eventId, OutboxOperation.UpsertChanged,
+            new OutboxRow(messageId, "DisciplineEvent", eventId, OutboxOperation.Insert,
                 penaltyMinor > 0 ? "money" : "master",
                 "Employee", employeeId, payload, Array.Empty<Guid>(), 100), ct)
             .ConfigureAwait(false);

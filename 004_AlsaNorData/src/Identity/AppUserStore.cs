@@ -557,7 +557,7 @@ public sealed class AppUserStore : IPinAuthenticator
     /// <summary>
     /// Settings screen unlock (POS18): clears the failed-attempt counter and the lockout as a
     /// ledger-accounted local write — the screen's "unlock" path. Authorised
-    /// (<see cref="PosPermission.UserUnlock"/>); Warning audit entry.
+    /// (<see cref="PosPermission.ResetLockout"/>); Warning audit entry.
     /// </summary>
     public Task ResetLockoutAsync(
         Guid appUserId, Guid actingAppUserId, CancellationToken cancellationToken = default)
@@ -578,7 +578,7 @@ public sealed class AppUserStore : IPinAuthenticator
                 // reads, unlike the other mutations; the reads have no side effects, so a refused
                 // actor still leaves nothing written.
                 await ActorAuthority.RequireAsync(
-                        connection, actingAppUserId, PosPermission.UserUnlock, ct)
+                        connection, actingAppUserId, PosPermission.ResetLockout, ct)
                     .ConfigureAwait(false);
 
                 await using var update = WriteGate.CreateCommand(connection);

@@ -115,7 +115,7 @@ public sealed class MarginPlanReader
             // مطابق لا يعاد كتابته.
             return new ImportPlanLine(
                 lineNumber, nameAr, string.Empty, itemId, nameAr,
-                ImportLineVerdict.Current, currentPackPriceMilli, suggestedMilli, 0, false,
+                ImportLineVerdict.Unchanged, currentPackPriceMilli, suggestedMilli, 0, false,
                 "السعر مطابق للهامش أصلًا.");
         }
 
@@ -128,7 +128,7 @@ public sealed class MarginPlanReader
 
         return new ImportPlanLine(
             lineNumber, nameAr, string.Empty, itemId, nameAr,
-            ImportLineVerdict.Apply, currentPackPriceMilli, suggestedMilli, changeBp, false,
+            ImportLineVerdict.PriceChange, currentPackPriceMilli, suggestedMilli, changeBp, false,
             string.Create(CultureInfo.InvariantCulture,
                 $"الهامش اقترح، والتقريب حكم — الفعلي {effective / 100}٪"));
     }

@@ -92,7 +92,7 @@ public sealed class PriceListImportService
         long nowUtcMs = _clock.UnixMillisecondsUtc();
 
         // One key set per plan line, indexed the same as plan.Lines, so keys[i] always belongs to
-        // line i. Message is set only for Update lines; Item, Barcode and Audit only for New
+        // line i. Message is set only for PriceChange lines; Item, Barcode and Audit only for New
         // lines; every other slot stays Guid.Empty and is never read for that verdict.
         var keys = new LineKeys[plan.Lines.Count];
         for (int i = 0; i < plan.Lines.Count; i++)
@@ -100,7 +100,7 @@ public sealed class PriceListImportService
             var verdict = plan.Lines[i].Verdict;
             keys[i] = new LineKeys(
                 Row: Ids.NewId(),
-                Message: verdict == ImportLineVerdict.Update ? Ids.NewId() : Guid.Empty,
+                Message: verdict == ImportLineVerdict.PriceChange ? Ids.NewId() : Guid.Empty,
                 Item: verdict == ImportLineVerdict.New ? Ids.NewId() : Guid.Empty,
                 Barcode: verdict == ImportLineVerdict.New ? Ids.NewId() : Guid.Empty,
                 Audit: verdict == ImportLineVerdict.New ? Ids.NewId() : Guid.Empty);
@@ -145,7 +145,7 @@ public sealed class PriceListImportService
                     // their line row.
                     switch (line.Verdict)
                     {
-                        case ImportLineVerdict.Update:
+                        case ImportLineVerdict.PriceChange:
                             if (itemId.HasValue)
                             {
                                 await ApplyPriceAsync(connection, context, itemId.Value, line.NewPriceMilli,
@@ -153,7 +153,7 @@ public sealed class PriceListImportService
                                     .ConfigureAwait(false);
                                 applied++;
                             }
-                            // An Update without an item id changes nothing; its line is still recorded.
+                            // A PriceChange without an item id changes nothing; its line is still recorded.
                             break;
 
                         case ImportLineVerdict.New:
@@ -259,7 +259,7 @@ public sealed class PriceListImportService
             Id: messageId,
             TableName: "Item",
             PrimaryKey: itemId,
-            Operation: OutboxOperation.Edit,
+            Operation: OutboxOperation.Update,
             RuleClass: "master",
             EntityType: "Item",
             EntityId: itemId,

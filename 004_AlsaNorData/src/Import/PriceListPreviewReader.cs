@@ -103,7 +103,7 @@ public sealed class PriceListPreviewReader
             // passes through untouched, even when its name repeats.
             if (line.ItemId is not { } itemId)
             {
-                if (line.Verdict != ImportLineVerdict.Unmatched) { result.Add(line); continue; }
+                if (line.Verdict != ImportLineVerdict.New) { result.Add(line); continue; }
                 var key = ArabicTextNormalizer.Normalize(line.SourceName);
                 // A name that normalizes to nothing has no usable key, so the line is kept rather
                 // than letting every blank row collapse into the first.

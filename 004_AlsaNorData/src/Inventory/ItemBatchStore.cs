@@ -420,7 +420,7 @@ public sealed class ItemBatchStore
                         EventId: batchId,
                         AggregateType: "ItemBatch",
                         AggregateId: batchId,
-                        Operation: OutboxOperation.Upsert,
+                        Operation: OutboxOperation.Insert,
                         StreamKind: "master",
                         EntityKind: "ItemBatch",
                         EntityId: batchId,

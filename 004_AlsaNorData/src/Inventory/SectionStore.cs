@@ -175,7 +175,7 @@ public sealed class SectionStore
                         sectionId,
                         "Section",
                         sectionId,
-                        OutboxOperation.Upsert,
+                        OutboxOperation.Insert,
                         "master",
                         "Section",
                         sectionId,

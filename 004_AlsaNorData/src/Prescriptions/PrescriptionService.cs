@@ -186,7 +186,7 @@ public sealed class PrescriptionService
                     context,
                     new OutboxRow(
                         prescriptionId, "Prescription", prescriptionId,
-                        OutboxOperation.Create, "master", "Prescription", prescriptionId,
+                        OutboxOperation.Insert, "master", "Prescription", prescriptionId,
                         new CanonicalJsonBuilder()
                             .AddId("prescription_id", prescriptionId)
                             .AddId("branch_id", context.BranchId)

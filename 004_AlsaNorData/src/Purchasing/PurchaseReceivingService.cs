@@ -368,7 +368,7 @@ public sealed class PurchaseReceivingService
             Guid: purchaseInvoiceId,
             TableName: "PurchaseInvoice",
             RecordId: purchaseInvoiceId,
-            Operation: OutboxOperation.CreatePrintClose,
+            Operation: OutboxOperation.Insert,
             Category: "money",
             ContextType: "PurchaseInvoice",
             ContextId: purchaseInvoiceId,
@@ -394,7 +394,7 @@ public sealed class PurchaseReceivingService
                 Guid: line.LineId,
                 TableName: "PurchaseInvoiceLine",
                 RecordId: line.LineId,
-                Operation: OutboxOperation.CreatePrintClose,
+                Operation: OutboxOperation.Insert,
                 Category: "money",
                 ContextType: "PurchaseInvoice",
                 ContextId: purchaseInvoiceId,
@@ -417,7 +417,7 @@ public sealed class PurchaseReceivingService
                 Guid: line.BatchId,
                 TableName: "ItemBatch",
                 RecordId: line.BatchId,
-                Operation: OutboxOperation.Create,
+                Operation: OutboxOperation.Insert,
                 Category: "master",
                 ContextType: "PurchaseInvoice",
                 ContextId: purchaseInvoiceId,
@@ -445,7 +445,7 @@ public sealed class PurchaseReceivingService
                 Guid: movement.MovementId,
                 TableName: "StockMovement",
                 RecordId: movement.MovementId,
-                Operation: OutboxOperation.CreatePrintClose,
+                Operation: OutboxOperation.Insert,
                 Category: "money",
                 ContextType: "PurchaseInvoice",
                 ContextId: purchaseInvoiceId,
@@ -493,12 +493,12 @@ public sealed class PurchaseReceivingService
     private static void RequireWholeDisplayUnits(ReceivingRequest request, int currencyDecimals)
     {
         HandEnteredMoney.RequireWholeDisplayUnits(
-            SaleMoneyInput.HeaderFlatDiscountMinor, request.InvoiceDiscountMinor, currencyDecimals);
+            SaleMoneyInput.InvoiceDiscount, request.InvoiceDiscountMinor, currencyDecimals);
 
         foreach (var line in request.Lines)
         {
             HandEnteredMoney.RequireWholeDisplayUnits(
-                SaleMoneyInput.LineFlatDiscountMinor, line.LineDiscountMinor, currencyDecimals);
+                SaleMoneyInput.LineDiscount, line.LineDiscountMinor, currencyDecimals);
         }
     }
 

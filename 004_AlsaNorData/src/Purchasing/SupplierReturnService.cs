@@ -206,7 +206,7 @@ public sealed class SupplierReturnService
         // The header goes out first so every line and movement can refer to it.
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
             RowId: supplierReturnId, TableName: "SupplierReturn", RecordKey: supplierReturnId,
-            Operation: OutboxOperation.Upsert, SyncPolicy: "money", AggregateType: "SupplierReturn",
+            Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
             AggregateId: supplierReturnId,
             Payload: new CanonicalJsonBuilder()
                 .AddId("supplier_return_id", supplierReturnId).AddId("branch_id", branchId)
@@ -223,7 +223,7 @@ public sealed class SupplierReturnService
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
                 RowId: row.LineId, TableName: "SupplierReturnLine", RecordKey: row.LineId,
-                Operation: OutboxOperation.Upsert, SyncPolicy: "money", AggregateType: "SupplierReturn",
+                Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
                 AggregateId: supplierReturnId,
                 Payload: new CanonicalJsonBuilder()
                     .AddId("supplier_return_line_id", row.LineId).AddId("supplier_return_id", supplierReturnId)
@@ -235,7 +235,7 @@ public sealed class SupplierReturnService
 
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
                 RowId: row.MovementId, TableName: "StockMovement", RecordKey: row.MovementId,
-                Operation: OutboxOperation.Upsert, SyncPolicy: "money", AggregateType: "SupplierReturn",
+                Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
                 AggregateId: supplierReturnId,
                 Payload: new CanonicalJsonBuilder()
                     .AddId("movement_id", row.MovementId).AddId("branch_id", branchId)

@@ -108,7 +108,7 @@ public sealed class CustomerDebtCollectionService
         TenantSettings settings = await SaleContextReader.ReadTenantAsync(connection, ct).ConfigureAwait(false);
         // Amounts must be whole in display units for the tenant's currency decimals. This is
         // checked inside the gate, because the settings are read there.
-        HandEnteredMoney.RequireWholeDisplayUnits(SaleMoneyInput.AmountReceived, request.AmountMinor, settings.CurrencyDecimals);
+        HandEnteredMoney.RequireWholeDisplayUnits(SaleMoneyInput.DebtPayment, request.AmountMinor, settings.CurrencyDecimals);
 
         (Guid deviceId, Guid branchId, string deviceCode, Guid dbInstanceId, string deviceWireId) =
             await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
@@ -422,7 +422,7 @@ public sealed class CustomerDebtCollectionService
         // Both the entity id and the reference id are the payment itself. The aggregate is the
         // customer, so records for one customer share a key.
         OutboxRow row = new(
-            paymentId, ReferenceDocType, paymentId, OutboxOperation.Create, "money", "Customer", customerId,
+            paymentId, ReferenceDocType, paymentId, OutboxOperation.Insert, "money", "Customer", customerId,
             payloadCbor, [], 10);
         return OutboxWriter.AppendAsync(connection, outbox, row, ct);
     }
@@ -445,7 +445,7 @@ public sealed class CustomerDebtCollectionService
         // The cash movement envelope lists the payment id as a dependency, and it is appended
         // after the payment envelope.
         OutboxRow row = new(
-            cashMovementId, "CashMovement", cashMovementId, OutboxOperation.Create, "money", "Customer", customerId,
+            cashMovementId, "CashMovement", cashMovementId, OutboxOperation.Insert, "money", "Customer", customerId,
             payloadCbor, [customerPaymentId], 10);
         return OutboxWriter.AppendAsync(connection, outbox, row, ct);
     }

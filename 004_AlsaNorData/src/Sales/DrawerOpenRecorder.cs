@@ -93,7 +93,7 @@ public sealed class DrawerOpenRecorder : IDrawerOpenRecorder
                         movementId,
                         nameof(CashMovement),
                         movementId,
-                        OutboxOperation.Append,
+                        OutboxOperation.Insert,
                         "money",
                         "CashSession",
                         request.CashSessionId.Value,

@@ -152,7 +152,7 @@ public sealed class ExpenseCategoryStore
             categoryId,
             nameof(ExpenseCategory),
             categoryId,
-            OutboxOperation.Create,
+            OutboxOperation.Insert,
             "master",
             "ExpenseCategory",
             categoryId,

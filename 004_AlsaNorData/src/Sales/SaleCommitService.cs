@@ -424,7 +424,7 @@ public sealed class SaleCommitService
                     draftLine.ItemId,
                     draftLine.QtyBase,
                     allocation.AllocatedQtyBase,
-                    allocation.BlockedByExpiryOnly ? ShortageReason.ExpiredOnly : ShortageReason.Insufficient);
+                    allocation.BlockedByExpiryOnly ? ShortageReason.AllBatchesExpired : ShortageReason.InsufficientQuantity);
             }
 
             LineAmounts whole = LineRounding.ForLine(
@@ -721,7 +721,7 @@ public sealed class SaleCommitService
 
         foreach (SaleDraftPayment payment in draft.Payments)
         {
-            HandEnteredMoney.RequireWholeDisplayUnits(SaleMoneyInput.PaymentAmount, payment.AmountMinor, currencyDecimals);
+            HandEnteredMoney.RequireWholeDisplayUnits(SaleMoneyInput.TenderAmount, payment.AmountMinor, currencyDecimals);
             HandEnteredMoney.RequireWholeDisplayUnits(SaleMoneyInput.AmountTendered, payment.AmountTenderedMinor, currencyDecimals);
         }
     }

@@ -198,7 +198,7 @@ public sealed class PharmacySettingsStore
                 // Permission is checked inside the gate on the write connection, so a refusal
                 // happens before any row is touched.
                 await ActorAuthority.RequireAsync(
-                    connection, actingAppUserId, PosPermission.SystemSettingsWrite, ct)
+                    connection, actingAppUserId, PosPermission.ChangeSettings, ct)
                     .ConfigureAwait(false);
 
                 // The business date comes from this connection's tenant zone and cutoff, not from
@@ -329,7 +329,7 @@ public sealed class PharmacySettingsStore
             async (connection, ct) =>
             {
                 await ActorAuthority.RequireAsync(
-                    connection, actingAppUserId, PosPermission.SystemSettingsWrite, ct)
+                    connection, actingAppUserId, PosPermission.ChangeSettings, ct)
                     .ConfigureAwait(false);
 
                 var businessDate = await BusinessDateAsync(connection, nowUtcMs, ct).ConfigureAwait(false);

@@ -179,7 +179,7 @@ public sealed class EmergencyBypass
                 EventId: eventId,
                 MessageType: "SyncRecovery",
                 AggregateId: eventId,
-                Operation: OutboxOperation.Create,
+                Operation: OutboxOperation.Insert,
                 TableName: "audit",
                 IdempotencyScope: "SyncRecovery",
                 CloudTargetDeviceId: null,

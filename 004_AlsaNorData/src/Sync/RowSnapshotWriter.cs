@@ -138,7 +138,7 @@ public static class RowSnapshotWriter
                             clientEventId: Ids.NewId(),
                             aggregateType: table,
                             aggregateId: id,
-                            operation: OutboxOperation.UpsertSnapshot,
+                            operation: OutboxOperation.Insert,
                             kind: "master",
                             entityType: table,
                             entityId: id,

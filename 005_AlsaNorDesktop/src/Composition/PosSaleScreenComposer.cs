@@ -389,7 +389,7 @@ public sealed class PosSaleScreenComposer(
 
         // Approval is asked after the amount is known, so a cancelled box never prompts for a PIN.
         PermissionGrant grant = await _permissions.RequireAsync(
-            actingUser, PosPermission.ApproveLineDiscount,
+            actingUser, PosPermission.ApplyLineDiscount,
             () => _prompter.PromptAsync("خصم السطر يحتاج موافقة صيدلاني."),
             CancellationToken.None).ConfigureAwait(true);
         if (!grant.Granted)
@@ -532,7 +532,7 @@ public sealed class PosSaleScreenComposer(
         }
 
         PermissionGrant grant = await _permissions.RequireAsync(
-            actingUser, PosPermission.ApproveInvoiceDiscount,
+            actingUser, PosPermission.ApplyInvoiceDiscount,
             () => _prompter.PromptAsync("خصم الفاتورة يحتاج موافقة صيدلاني."),
             CancellationToken.None).ConfigureAwait(true);
 

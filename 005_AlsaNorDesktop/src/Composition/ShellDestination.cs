@@ -10,4 +10,4 @@ public sealed record ShellDestination(
     string LabelAr,
     bool Available,
     bool Primary = false,
-    PosRole MinimumRole = PosRole.Unknown);
+    PosRole MinimumRole = PosRole.Cashier);

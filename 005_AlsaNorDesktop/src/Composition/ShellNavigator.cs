@@ -605,7 +605,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
             // below the permission is refused instead of prompted.
             var grant = await _permissions.RequireAsync(
                 actingUser,
-                PosPermission.ReportsView,
+                PosPermission.ViewBusinessReports,
                 _reportsViewModel.ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
             // A refused grant returns without EnterScreen, so the current screen, its sensitive
             // scope and the export message stay as they were.
@@ -653,7 +653,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
             // offered, so only a role that already holds the permission gets in.
             var grant = await _permissions.RequireAsync(
                 actingUser,
-                PosPermission.SettingsManage,
+                PosPermission.ChangeSettings,
                 CancelledPrompt).ConfigureAwait(true);
             if (!grant.Granted)
             {
@@ -717,7 +717,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
         {
             var grant = await _permissions.RequireAsync(
                 actingUser,
-                PosPermission.StaffManage,
+                PosPermission.ManageStaff,
                 CancelledPrompt).ConfigureAwait(true);
             if (!grant.Granted)
             {
@@ -1224,7 +1224,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
         // involved in showing it.
         CanChangeTheme = PosPermissionMatrix.IsGrantedTo(
             user.Role,
-            PosPermission.SettingsManage);
+            PosPermission.ChangeSettings);
         try
         {
             var settings = await _settings.ReadSettingsAsync().ConfigureAwait(true);

@@ -63,7 +63,7 @@ public sealed class CashDrawerService
         var result = alreadyAuthorised
             ?? await _permissions.RequireAsync(
                 actingUser,
-                PosPermission.OpenCashDrawer,
+                PosPermission.OpenDrawerWithoutSale,
                 promptForApproval,
                 cancellationToken).ConfigureAwait(false);
 

@@ -441,7 +441,7 @@ public sealed partial class CashboxViewModel : ObservableObject, IExportableGrid
 
         var grant = await _permissions.RequireAsync(
             user,
-            PosPermission.CaptureExpenses,
+            PosPermission.RecordCashExpense,
             requireApprovalPin: requireApprovalPin,
             approvalPin: ApprovalPrompt ?? CancelledPrompt);
 

@@ -28,7 +28,7 @@ namespace AlsaNor.Desktop.ViewModels;
 /// </para>
 /// <para>
 /// — Writing the debt OFF: a collection recorded with the method "Adjustment" is a write-off,
-/// so it needs the owner's permission (<see cref="PosPermission.CorrectDebtOwnerOrAbove"/>) and
+/// so it needs the owner's permission (<see cref="PosPermission.WriteOffCustomerDebt"/>) and
 /// the approver is attributed on the recorded payment.
 /// </para>
 /// <para>
@@ -256,7 +256,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
             PermissionGrant grant = await _permissions
                 .RequireAsync(
                     user,
-                    PosPermission.CorrectDebtOwnerOrAbove,
+                    PosPermission.WriteOffCustomerDebt,
                     ApprovalPrompt ?? CancelledPrompt)
                 .ConfigureAwait(true);
 
@@ -346,7 +346,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
 
     /// <summary>
     /// Reverses the voucher just collected: the customer owes the debt again. Needs the
-    /// <see cref="PosPermission.CancelSale"/> permission and a written reason.
+    /// <see cref="PosPermission.ReverseCustomerPayment"/> permission and a written reason.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanReverse))]
     private async Task ReverseAsync()
@@ -365,7 +365,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
         PermissionGrant grant = await _permissions
             .RequireAsync(
                 user,
-                PosPermission.CancelSale,
+                PosPermission.ReverseCustomerPayment,
                 ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
 

@@ -97,9 +97,9 @@ public sealed class ImportPreviewRow
     /// </summary>
     public string VerdictAr => Line.Verdict switch
     {
-        ImportLineVerdict.PriceChanges => "تغيّر سعر",
-        ImportLineVerdict.SameAsBranch => "بلا تغيير",
-        ImportLineVerdict.NewMedicine => "جديدة",
+        ImportLineVerdict.PriceChange => "تغيّر سعر",
+        ImportLineVerdict.Unchanged => "بلا تغيير",
+        ImportLineVerdict.New => "جديدة",
         _ => "مجهولة",
     };
 
@@ -108,9 +108,9 @@ public sealed class ImportPreviewRow
     /// </summary>
     public BadgeTone VerdictTone => Line.Verdict switch
     {
-        ImportLineVerdict.PriceChanges => BadgeTone.Warn,
-        ImportLineVerdict.SameAsBranch => BadgeTone.Neutral,
-        ImportLineVerdict.NewMedicine => BadgeTone.Info,
+        ImportLineVerdict.PriceChange => BadgeTone.Warn,
+        ImportLineVerdict.Unchanged => BadgeTone.Neutral,
+        ImportLineVerdict.New => BadgeTone.Info,
         _ => BadgeTone.Warn,
     };
 

@@ -515,7 +515,7 @@ public sealed partial class PriceImportViewModel : ObservableObject
     {
         ImportFileKind kind = ImportFileKinds.Classify(path);
         // Images and PDFs are rejected before the file is opened.
-        if (kind == ImportFileKind.ImageOrPdf)
+        if (kind == ImportFileKind.Refused)
         {
             throw new NotSupportedException(
                 "قراءة الصور وملفات PDF غير مبنية في هذا الإصدار: الاستخراج الضوئي يحتاج نموذجًا ورخصةً ونسبة دقّة موثوقة، "
@@ -523,7 +523,7 @@ public sealed partial class PriceImportViewModel : ObservableObject
         }
         using Stream stream = _files.Open(path);
         // Every kind that is neither xlsx nor image/PDF is read as delimited text.
-        return kind == ImportFileKind.Xlsx
+        return kind == ImportFileKind.Workbook
             ? XlsxSheetReader.Read(stream)
             : DelimitedSheetReader.Read(stream);
     }

@@ -368,7 +368,7 @@ public sealed partial class ReceivingViewModel : ObservableObject
             parts.Add("عدد الأسطر غير مُتحقَّق منه — القائمة لا ترقّم أسطرها");
         }
 
-        if (reading.QuantitySettledBy == QuantitySettledBy.Row)
+        if (reading.QuantitySettledBy == QuantitySettledBy.Unsettled)
         {
             parts.Add("⚠ الكمّيّة والسعر قد يكونا معكوسين — القائمة لا تسمّي عموديهما");
         }
@@ -534,7 +534,7 @@ public sealed partial class ReceivingViewModel : ObservableObject
         // The delivery is recorded under the acting user.
         var recordedBy = _session.RequireActingAppUserId();
         var permission = await _permissions.RequireAsync(
-            user, PosPermission.ReceiveStock, ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
+            user, PosPermission.ReceiveGoods, ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
         if (!permission.Granted)
         {
             ErrorMessageAr = string.IsNullOrEmpty(permission.MessageAr)

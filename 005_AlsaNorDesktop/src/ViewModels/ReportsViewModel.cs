@@ -348,7 +348,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IExportableGrid
         // A missing ApprovalPrompt falls back to CancelledPrompt, so the read is refused rather
         // than let through without approval.
         PermissionGrant grant = await _permissions
-            .RequireAsync(owner, PosPermission.ManageSettings, ApprovalPrompt ?? CancelledPrompt)
+            .RequireAsync(owner, PosPermission.ChangeSettings, ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (!grant.Granted)
         {
@@ -435,7 +435,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IExportableGrid
         }
 
         PermissionGrant grant = await _permissions
-            .RequireAsync(owner, PosPermission.ManageSettings, ApprovalPrompt ?? CancelledPrompt)
+            .RequireAsync(owner, PosPermission.ChangeSettings, ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (!grant.Granted)
         {
@@ -502,7 +502,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IExportableGrid
         }
 
         PermissionGrant grant = await _permissions
-            .RequireAsync(owner, PosPermission.ManageSettings, ApprovalPrompt ?? CancelledPrompt)
+            .RequireAsync(owner, PosPermission.ChangeSettings, ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (!grant.Granted)
         {

@@ -39,7 +39,7 @@ public sealed class SearchSynonymsGateway : ISearchSynonymsGateway
     /// the source.
     /// </summary>
     public Task AddTermAsync(Guid itemId, string term, string kind, CancellationToken cancellationToken = default)
-        => _terms.AddTermAsync(itemId, term, kind, SearchTermSource.EmployeeAdded, cancellationToken);
+        => _terms.AddTermAsync(itemId, term, kind, SearchTermSource.Manual, cancellationToken);
 
     /// <summary>
     /// Terms are retired rather than deleted; the bool reports whether the store retired one.

@@ -171,7 +171,7 @@ public sealed partial class SearchSynonymsViewModel : ObservableObject
             else
             {
                 // The rows the program learned by itself are counted apart.
-                var learned = Terms.Count(term => term.Term.Source == SearchTermSource.DerivedFromData);
+                var learned = Terms.Count(term => term.Term.Source == SearchTermSource.Learned);
                 // With 5 rows, 2 of them DerivedFromData, this reads "مرادفات: 5 · منها 2 تعلّمها
                 // البرنامج"; with none learned, only the total shows.
                 StatusAr = learned != 0

@@ -43,8 +43,8 @@ public sealed class SearchSynonymLine
     /// </summary>
     public string SourceAr => Term.Source switch
     {
-        SearchTermSource.Shipped => "من الفهرس",
-        SearchTermSource.EmployeeAdded => "أضافه موظّف",
+        SearchTermSource.Catalogue => "من الفهرس",
+        SearchTermSource.Manual => "أضافه موظّف",
         SearchTermSource.Learned => "تعلّمه البرنامج",
         _ => Term.Source.ToString(),
     };
@@ -54,8 +54,8 @@ public sealed class SearchSynonymLine
     /// </summary>
     public string SourceTone => Term.Source switch
     {
-        SearchTermSource.Shipped => "Ok",
-        SearchTermSource.EmployeeAdded => "Neutral",
+        SearchTermSource.Catalogue => "Ok",
+        SearchTermSource.Manual => "Neutral",
         SearchTermSource.Learned => "Info",
         _ => "Ok",
     };

@@ -831,7 +831,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // changes user between opening the screen and saving is judged as the current user.
         PermissionCheck decision = await _permissions.RequireAsync(
             actingUser,
-            PosPermission.ManageSettings,
+            PosPermission.ChangeSettings,
             CancelledPrompt).ConfigureAwait(true);
         if (!decision.Granted)
         {

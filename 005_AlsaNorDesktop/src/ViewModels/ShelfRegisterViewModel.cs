@@ -91,7 +91,7 @@ public sealed partial class ShelfRegisterViewModel : ObservableObject
             // without rebuilding the view model.
             var user = _session.User;
             return user is not null
-                && PosPermissionMatrix.IsGrantedTo(user.Role, PosPermission.BatchCorrect);
+                && PosPermissionMatrix.IsGrantedTo(user.Role, PosPermission.CorrectStockOnHand);
         }
     }
 
@@ -193,7 +193,7 @@ public sealed partial class ShelfRegisterViewModel : ObservableObject
         ErrorMessageAr = string.Empty;
 
         // The button is disabled without the permission; this is the same check at the call.
-        if (!PosPermissionMatrix.IsGrantedTo(user.Role, PosPermission.BatchCorrect))
+        if (!PosPermissionMatrix.IsGrantedTo(user.Role, PosPermission.CorrectStockOnHand))
         {
             // This refusal matches CanCorrect, so calling the command directly does the same check
             // as the disabled button.

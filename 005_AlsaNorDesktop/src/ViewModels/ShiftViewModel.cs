@@ -429,7 +429,7 @@ public sealed partial class ShiftViewModel : ObservableObject
             "No user is signed in; a discarded drawer count attributed to nobody is not permitted.");
 
         var grant = await _permissions
-            .RequireAsync(actingUser, PosPermission.ApproveCashVariance, ApprovalPrompt ?? CancelledPrompt)
+            .RequireAsync(actingUser, PosPermission.RecountDrawer, ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (!grant.Granted)
         {
@@ -575,7 +575,7 @@ public sealed partial class ShiftViewModel : ObservableObject
         }
 
         var grant = await _permissions
-            .RequireAsync(actingUser, PosPermission.CorrectCashSession, ApprovalPrompt ?? CancelledPrompt)
+            .RequireAsync(actingUser, PosPermission.CloseAnotherUsersShift, ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
 
         // A grant without an approver id is treated as refused, so a close of another cashier's

@@ -151,8 +151,8 @@ public sealed partial class StaffViewModel : ObservableObject
     public IReadOnlyList<CodeChoice<AlsaNor.Core.Hr.DisciplineLevel>> DisciplineLevels { get; } =
         CodeChoice.From<AlsaNor.Core.Hr.DisciplineLevel>(
             [
-                AlsaNor.Core.Hr.DisciplineLevel.VerbalWarning,
-                AlsaNor.Core.Hr.DisciplineLevel.WrittenWarning,
+                AlsaNor.Core.Hr.DisciplineLevel.Grace,
+                AlsaNor.Core.Hr.DisciplineLevel.Warning,
                 AlsaNor.Core.Hr.DisciplineLevel.Penalty,
             ],
             AlsaNor.Core.Hr.DisciplineLadder.LabelAr);

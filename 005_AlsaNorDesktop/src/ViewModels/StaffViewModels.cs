@@ -70,7 +70,7 @@ public sealed record DisciplineRow(DisciplineRecord Record)
     /// The charged state only applies to deduction-level records; a zero penalty is reported as
     /// having no amount before the charged flag is consulted.
     /// </summary>
-    public string ChargedAr => Record.Level is DisciplineLevel.Deduction
+    public string ChargedAr => Record.Level is DisciplineLevel.Penalty
         ? Record.PenaltyMinor == 0 ? "بلا مبلغ" : Record.IsCharged ? "خُصمت" : "لم تُخصم بعد"
         : "—";
 

@@ -278,7 +278,7 @@ public sealed partial class StockCorrectionViewModel : ObservableObject
         PermissionGrant gate = await _permissions
             .RequireAsync(
                 owner,
-                AlsaNor.Core.Security.PosPermission.StockCorrection,
+                AlsaNor.Core.Security.PosPermission.CorrectStockOnHand,
                 ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (!gate.Granted)

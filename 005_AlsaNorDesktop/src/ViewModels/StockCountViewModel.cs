@@ -471,7 +471,7 @@ public sealed partial class StockCountViewModel : ObservableObject
             // Not the acting user's session: the owner approves through the permission checker,
             // and the cancellation is attempted once more under that approval.
             var grant = await _permissions.RequireAsync(actingUser,
-                PosPermission.PostStocktake, requiresApprover: true,
+                PosPermission.PostStockCount, requiresApprover: true,
                 approvalPrompt: ApprovalPrompt ?? CancelledPrompt)
                 .ConfigureAwait(true);
             // With no approval, or a grant that names no approver, the original not-yours
@@ -524,7 +524,7 @@ public sealed partial class StockCountViewModel : ObservableObject
         // The acting user's permission is checked before the session is. Without it the post stops
         // with the grant's message, or with a default one if that message is empty.
         var grant = await _permissions.RequireAsync(actingUser,
-            PosPermission.PostStocktake,
+            PosPermission.PostStockCount,
             approvalPrompt: ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
         if (!grant.Granted)
         {
@@ -615,7 +615,7 @@ public sealed partial class StockCountViewModel : ObservableObject
         catch (StockCountApprovalRequiredException)
         {
             var grant = await _permissions.RequireAsync(actingUser,
-                PosPermission.PostStocktake, requiresApprover: true,
+                PosPermission.PostStockCount, requiresApprover: true,
                 approvalPrompt: ApprovalPrompt ?? CancelledPrompt)
                 .ConfigureAwait(true);
             // The same rule as cancelling applies here. A post that needs approval is attempted

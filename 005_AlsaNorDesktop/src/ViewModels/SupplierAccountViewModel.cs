@@ -261,7 +261,7 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
 
         var grant = await _permissions.RequireAsync(
             signedIn,
-            PosPermission.SupplierSettlementDiscount,
+            PosPermission.WriteOffSupplierDebt,
             isDestructive: true,
             approvalPrompt: ApprovalPrompt ?? (() => Task.FromResult<(Guid, string)?>(null))).ConfigureAwait(true);
         if (!grant.Granted)

@@ -34,7 +34,7 @@ public sealed partial class UsersViewModel : ObservableObject
     public ObservableCollection<UserRow> Users { get; } = new();
 
     /// <summary>Every role, for the add-account form and the role editor — typed, never parsed.</summary>
-    public IReadOnlyList<CodeChoice<PosRole>> Roles { get; } = CodeChoice.From<PosRole>([PosRole.Owner, PosRole.Admin, PosRole.Cashier], PosRoleLabels.LabelAr);
+    public IReadOnlyList<CodeChoice<PosRole>> Roles { get; } = CodeChoice.From<PosRole>([PosRole.Owner, PosRole.Pharmacist, PosRole.Cashier], PosRoleLabels.LabelAr);
 
     [ObservableProperty] public partial UserRow? Selected { get; set; }
 

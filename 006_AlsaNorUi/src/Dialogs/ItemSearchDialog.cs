@@ -367,11 +367,11 @@ public class ItemSearchDialog : ComponentBase
         /// </summary>
         public string WhyAr => ranked.Layer switch
         {
-            SearchLayer.ExactName => "الاسم بالضبط",
-            SearchLayer.Prefix => "بداية الاسم",
-            SearchLayer.Substring => "يحتوي الاسم",
-            SearchLayer.EditDistance => "خطأ إملائيّ قريب",
-            SearchLayer.PhoneticCode => "بالنطق لا بالحروف",
+            SearchLayer.Exact => "الاسم بالضبط",
+            SearchLayer.StartsWith => "بداية الاسم",
+            SearchLayer.Contains => "يحتوي الاسم",
+            SearchLayer.Fuzzy => "خطأ إملائيّ قريب",
+            SearchLayer.Phonetic => "بالنطق لا بالحروف",
             _ => string.Empty
         };
     }
