@@ -5,5 +5,5 @@ namespace AlsaNor.Attendance.CheckIn;
 /// </summary>
 public sealed record AttendanceCheckInResult(
     AttendanceCheckInOutcome Kind,
-    string? EmployeeFullName,
-    AttendanceDirection? Direction);
+    string? EmployeeFullName = null,
+    AttendanceDirection? Direction = null);

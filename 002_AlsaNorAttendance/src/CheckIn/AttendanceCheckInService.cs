@@ -103,7 +103,7 @@ public sealed class AttendanceCheckInService
         if (pinOutcome == EmployeeVerificationOutcome.Locked)
             return new AttendanceCheckInResult(AttendanceCheckInOutcome.Locked);
 
-        if (pinOutcome != EmployeeVerificationOutcome.Success)
+        if (pinOutcome != EmployeeVerificationOutcome.Valid)
             return new AttendanceCheckInResult(AttendanceCheckInOutcome.WrongPin);
 
         // A missing employee after a successful PIN check is reported as a wrong PIN, giving the
@@ -216,7 +216,7 @@ public sealed class AttendanceCheckInService
         if (pinOutcome == EmployeeVerificationOutcome.Locked)
             return new AttendanceEnrolResult(AttendanceEnrolOutcome.Locked, null);
 
-        if (pinOutcome != EmployeeVerificationOutcome.Success)
+        if (pinOutcome != EmployeeVerificationOutcome.Valid)
             return new AttendanceEnrolResult(AttendanceEnrolOutcome.WrongPin, null);
 
         // Possession, not just the PIN. The signature is made on the

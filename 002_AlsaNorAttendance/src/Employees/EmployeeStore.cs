@@ -378,12 +378,12 @@ public sealed class EmployeeStore
 		}
 
 		// The limiter is asked again right after the failure is recorded. That way the attempt
-		// that crosses the threshold is reported as Locked, not InvalidPin, and the keypad can say
+		// that crosses the threshold is reported as Locked, not WrongPin, and the keypad can say
 		// so immediately.
 		_limiter.RecordFailure(employeeId, nowUnixMs);
 		return LogFailure(employeeId, _limiter.IsLocked(employeeId, nowUnixMs)
 			? EmployeeVerificationOutcome.Locked
-			: EmployeeVerificationOutcome.InvalidPin);
+			: EmployeeVerificationOutcome.WrongPin);
 	}
 
 	private EmployeeVerificationOutcome LogFailure(Guid employeeId, EmployeeVerificationOutcome outcome)

@@ -209,9 +209,9 @@ public sealed class AttendanceLanHostedService : IHostedService, IAsyncDisposabl
             builder.WebHost.ConfigureKestrel(serverOptions =>
             {
                 serverOptions.AddServerHeader = false;
-                // Every LAN interface, not just loopback - a phone on the same
-                // Wi-Fi must be able to reach this server.
-                serverOptions.Listen(System.Net.IPAddress.Any, portAttempt);
+                // Every LAN interface by default, not just loopback - a phone on the
+                // same Wi-Fi must be able to reach this server.
+                serverOptions.Listen(_options.ListenAddress, portAttempt);
             });
 
             WebApplication app = builder.Build();

@@ -39,6 +39,12 @@ public sealed class AttendanceLanOptions
     /// <summary>The signed QR token identity used by this workstation.</summary>
     public AttendanceIdentity Identity { get; init; } = AttendanceIdentity.Default;
 
+    /// <summary>
+    /// The address the attendance server listens on: every interface by default, so a phone on the
+    /// same Wi-Fi reaches it; <see cref="System.Net.IPAddress.Loopback"/> keeps it on this machine.
+    /// </summary>
+    public System.Net.IPAddress ListenAddress { get; init; } = System.Net.IPAddress.Any;
+
     /// <summary>Seed the demo employees at startup when the employee store is empty.</summary>
     public bool SeedDemoEmployees { get; init; } = true;
 }

@@ -37,7 +37,7 @@ public sealed record AttendanceSheetRow(AttendancePunch Punch)
 
     public string TimeAr => Punch.LocalTime.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
-    public string DirectionAr => Punch.Direction is AttendanceDirection.CheckIn ? "دخول" : "خروج";
+    public string DirectionAr => Punch.Direction is AttendanceDirection.In ? "دخول" : "خروج";
 
     /// <summary>
     /// Check-in punctuality takes precedence over the departure label; only when both are null does
