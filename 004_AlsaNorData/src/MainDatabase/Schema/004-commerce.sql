@@ -83,7 +83,7 @@ CREATE INDEX ix_prescriptions_branch_status ON prescriptions (branch_id, status)
 CREATE TABLE sales (
     id                           BLOB    NOT NULL PRIMARY KEY,
     branch_id                    BLOB    NOT NULL REFERENCES branches (id),
-    invoice_number               TEXT    NOT NULL UNIQUE,
+    invoice_number               TEXT    NOT NULL,
     device_sequence              INTEGER,
     sale_datetime_utc            INTEGER NOT NULL,
     business_date                TEXT    NOT NULL,
@@ -120,8 +120,12 @@ CREATE TABLE sales (
     created_at_utc               INTEGER NOT NULL,
     updated_at_utc               INTEGER NOT NULL,
     -- Every sale that is not Parked belongs to a cash session.
-    CONSTRAINT CK_sales_session_unless_parked CHECK (status = 'Parked' OR cash_session_id IS NOT NULL)
+    CONSTRAINT CK_sales_session_unless_parked CHECK (status = 'Parked' OR cash_session_id IS NOT NULL),
+    -- The invoice discount comes off what the lines leave after their own discounts.
+    CONSTRAINT CK_sales_invoice_discount_within_pretax_subtotal
+        CHECK (subtotal_amount - line_discount_amount - invoice_discount_amount >= 0)
 );
+CREATE UNIQUE INDEX ux_sales_invoice_number ON sales (invoice_number);
 CREATE INDEX ix_sales_branch_date ON sales (branch_id, business_date);
 CREATE INDEX ix_sales_session ON sales (cash_session_id);
 CREATE INDEX ix_sales_customer ON sales (customer_id);
@@ -139,10 +143,10 @@ CREATE TABLE sale_lines (
     item_name_snapshot      TEXT    NOT NULL,
     batch_no_snapshot       TEXT    NOT NULL DEFAULT '',
     expiry_date_snapshot    TEXT    NOT NULL DEFAULT '',
-    qty_base                INTEGER NOT NULL CHECK (qty_base > 0),
+    qty_base                INTEGER NOT NULL,
     qty_packs_display       INTEGER NOT NULL DEFAULT 0,
     units_per_pack_snapshot INTEGER NOT NULL CHECK (units_per_pack_snapshot >= 1),
-    unit_price              INTEGER NOT NULL CHECK (unit_price >= 0),
+    unit_price              INTEGER NOT NULL,
     pack_price_applied      INTEGER NOT NULL DEFAULT 0,
     unit_cost_snapshot      INTEGER NOT NULL DEFAULT 0,
     gross_amount            INTEGER NOT NULL,
@@ -153,10 +157,12 @@ CREATE TABLE sale_lines (
     is_prescription_item    INTEGER NOT NULL DEFAULT 0 CHECK (is_prescription_item IN (0, 1)),
     dosage_note             TEXT    NOT NULL DEFAULT '',
     created_at_utc          INTEGER NOT NULL,
+    CONSTRAINT CK_sale_lines_quantity_price_nonnegative
+        CHECK (qty_base > 0 AND unit_price >= 0 AND gross_amount >= 0),
     CONSTRAINT CK_sale_lines_line_discount_within_gross
         CHECK (line_discount_amount >= 0 AND line_discount_amount <= gross_amount)
 );
-CREATE UNIQUE INDEX ux_sale_lines_sale_line_no ON sale_lines (sale_id, line_no);
+CREATE UNIQUE INDEX ux_sale_lines_line ON sale_lines (sale_id, line_no);
 CREATE INDEX ix_sale_lines_item ON sale_lines (item_id);
 CREATE INDEX ix_sale_lines_batch ON sale_lines (item_batch_id);
 
@@ -166,7 +172,7 @@ CREATE TABLE sale_payments (
     sale_id         BLOB    NOT NULL REFERENCES sales (id),
     method          TEXT    NOT NULL CHECK (method IN ('Cash', 'Card', 'Credit', 'Insurance', 'Transfer')),
     amount          INTEGER NOT NULL,
-    amount_tendered INTEGER NOT NULL DEFAULT 0,
+    amount_tendered INTEGER NOT NULL DEFAULT 0 CHECK (amount_tendered >= 0),
     change_amount   INTEGER NOT NULL DEFAULT 0 CHECK (change_amount >= 0),
     reference       TEXT    NOT NULL DEFAULT '',
     card_last4      TEXT    NOT NULL DEFAULT '',
@@ -174,7 +180,13 @@ CREATE TABLE sale_payments (
     app_user_id     BLOB    REFERENCES app_users (id),
     cash_session_id BLOB    REFERENCES cash_sessions (id),
     created_at_utc  INTEGER NOT NULL,
-    CONSTRAINT CK_sale_payments_amount CHECK (amount > 0)
+    CONSTRAINT CK_sale_payments_amount CHECK (amount > 0),
+    -- Cash: what was handed over less the change is what the sale is credited.
+    CONSTRAINT CK_sale_payments_cash_balanced
+        CHECK (method <> 'Cash' OR amount_tendered - change_amount = amount),
+    -- Every other method is tendered as-is: no tendered amount, no change.
+    CONSTRAINT CK_sale_payments_tender_charge
+        CHECK (method = 'Cash' OR (amount_tendered = 0 AND change_amount = 0))
 );
 CREATE INDEX ix_sale_payments_sale ON sale_payments (sale_id);
 CREATE INDEX ix_sale_payments_session ON sale_payments (cash_session_id);
@@ -199,6 +211,8 @@ CREATE TABLE customer_payments (
     notes               TEXT    NOT NULL DEFAULT '',
     created_at_utc      INTEGER NOT NULL
 );
+-- A payment is reversed at most once.
+CREATE UNIQUE INDEX ux_cp_reverses ON customer_payments (reverses_payment_id) WHERE reverses_payment_id IS NOT NULL;
 CREATE INDEX ix_customer_payments_customer ON customer_payments (customer_id);
 CREATE INDEX ix_customer_payments_session ON customer_payments (cash_session_id);
 CREATE INDEX ix_customer_payments_branch_date ON customer_payments (branch_id, business_date);

@@ -6,7 +6,7 @@ ALTER TABLE audit_log ADD COLUMN chain_seq INTEGER NOT NULL DEFAULT 0;
 ALTER TABLE audit_log ADD COLUMN prev_hash TEXT NOT NULL DEFAULT '';
 ALTER TABLE audit_log ADD COLUMN row_hash TEXT NOT NULL DEFAULT '';
 
-CREATE UNIQUE INDEX ux_audit_log_chain_seq ON audit_log (chain_seq) WHERE chain_seq > 0;
+CREATE UNIQUE INDEX ux_audit_chain_seq ON audit_log (chain_seq) WHERE chain_seq > 0;
 
 CREATE TABLE audit_chain (
     id            INTEGER NOT NULL PRIMARY KEY CHECK (id = 1),
