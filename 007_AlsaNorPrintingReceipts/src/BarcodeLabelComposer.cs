@@ -1,4 +1,5 @@
 using System.Globalization;
+using AlsaNor.Printing.Barcodes;
 
 namespace AlsaNor.Printing.Receipts;
 
@@ -36,6 +37,13 @@ public static class BarcodeLabelComposer
 	/// Barcode height in dots, passed to every barcode block.
 	/// </summary>
 	public const float BarHeightDots = 96f;
+
+	/// <summary>
+	/// Whether <paramref name="code"/> prints as a Code 128 bar that scans on a head <paramref name="dotsPerLine"/> dots wide.
+	/// </summary>
+	/// <exception cref="System.ArgumentException"><paramref name="code"/> is empty or cannot be encoded in Code 128.</exception>
+	public static bool Fits(string code, int dotsPerLine) =>
+		Code128Sizing.TryFit(Code128.Encode(code), dotsPerLine) is not null;
 
 	/// <summary>
 	/// Composes a run of identical barcode labels: divider between copies (never before the first).

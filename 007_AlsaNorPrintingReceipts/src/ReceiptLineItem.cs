@@ -71,7 +71,7 @@ public sealed record ReceiptLineItem
         Money unitPrice,
         Money packPrice,
         PriceResult priceResult,
-        SaleMode saleMode = SaleMode.AutoBreakdown,
+        SaleMode saleMode = SaleMode.Pack,
         long cashRoundingStepMilli = 0)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(drugNameArabic);
@@ -113,7 +113,7 @@ public sealed record ReceiptLineItem
 
         // Sub-pack mode relabels whole subpacks - the buyer asked for parts, not for units; the
         // subpack price rounds to the given cash step, so the receipt still prints the charged total.
-        if (saleMode == SaleMode.SubpackQuantity
+        if (saleMode == SaleMode.Subpack
             && pack.UnitsPerSubpack is { } unitsPerSubpack)
         {
             if (subpackUnitLabelArabic is not null

@@ -22,39 +22,39 @@ public static class SampleReceipts
     /// </summary>
     public static ReceiptDocument PharmacyDemo()
     {
-        // Panadol: 20 tablets to a pack, with 10 given as the sell-by-each unit index, priced from
+        // Panadol: 20 tablets to a pack in strips of 10, priced from
         // a pack of 5500 and a unit of 300.
-        var panadol = PackModel.Create(bottomUnitName: "tablet", unitsPerPack: 20, sellByEachFromUnitIndex: 10);
+        var panadol = PackModel.Create(baseUnitCode: "tablet", unitsPerPack: 20, unitsPerSubpack: 10);
         var panadolUnitPrice = Money.FromMajor(300);
         var panadolPackPrice = Money.FromMajor(5500);
         var panadol10 = 10L;
         var panadolPrice = LinePricer.Price(new PriceInput(
-            Quantity: panadol10, Pack: panadol, PriceOfPack: panadolPackPrice, PriceOfBottomUnit: panadolUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            QtyBase: panadol10, Pack: panadol, PackPrice: panadolPackPrice, UnitPrice: panadolUnitPrice,
+            SaleMode: SaleMode.Pack));
 
-        var vitaminC = PackModel.Create(bottomUnitName: "tablet", unitsPerPack: 20);
+        var vitaminC = PackModel.Create(baseUnitCode: "tablet", unitsPerPack: 20, unitsPerSubpack: null);
         var vitaminCUnitPrice = Money.FromMajor(800);
         var vitaminCPackPrice = Money.FromMajor(15000);
         var vitaminC20 = 20L;
         var vitaminCPrice = LinePricer.Price(new PriceInput(
-            Quantity: vitaminC20, Pack: vitaminC, PriceOfPack: vitaminCPackPrice, PriceOfBottomUnit: vitaminCUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            QtyBase: vitaminC20, Pack: vitaminC, PackPrice: vitaminCPackPrice, UnitPrice: vitaminCUnitPrice,
+            SaleMode: SaleMode.Pack));
 
-        var ampoules = PackModel.Create(bottomUnitName: "ampoule", unitsPerPack: 10);
+        var ampoules = PackModel.Create(baseUnitCode: "ampoule", unitsPerPack: 10, unitsPerSubpack: null);
         var ampoulesUnitPrice = Money.FromMajor(1500);
         var ampoulesPackPrice = Money.FromMajor(12000);
         var ampoules3 = 3L;
         var ampoules3Price = LinePricer.Price(new PriceInput(
-            Quantity: ampoules3, Pack: ampoules, PriceOfPack: ampoulesPackPrice, PriceOfBottomUnit: ampoulesUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            QtyBase: ampoules3, Pack: ampoules, PackPrice: ampoulesPackPrice, UnitPrice: ampoulesUnitPrice,
+            SaleMode: SaleMode.Pack));
 
-        var gel = PackModel.Create(bottomUnitName: "tube", unitsPerPack: 1);
+        var gel = PackModel.Create(baseUnitCode: "tube", unitsPerPack: 1, unitsPerSubpack: null);
         var gelUnitPrice = Money.FromMajor(7000);
         var gelPackPrice = Money.FromMajor(7000);
         var gel2 = 2L;
         var gel2Price = LinePricer.Price(new PriceInput(
-            Quantity: gel2, Pack: gel, PriceOfPack: gelPackPrice, PriceOfBottomUnit: gelUnitPrice,
-            Mode: SaleMode.Box, DiscountMilli: 0));
+            QtyBase: gel2, Pack: gel, PackPrice: gelPackPrice, UnitPrice: gelUnitPrice,
+            SaleMode: SaleMode.Pack));
 
         var lines = new List<ReceiptLineItem>
         {
@@ -62,25 +62,25 @@ public static class SampleReceipts
                 "أقراص بانادول إكسترا 500 مغ",
                 "قرص", "شريط", "علبة",
                 panadol, panadol10, panadolUnitPrice, panadolPackPrice, panadolPrice,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "فيتامين سي فوار (علبة 20 قرص)",
                 "قرص", null, "علبة",
                 vitaminC, vitaminC20, vitaminCUnitPrice, vitaminCPackPrice, vitaminCPrice,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "أمبولات فيتامين ب المركب",
                 "أمبولة", null, "علبة",
                 ampoules, ampoules3, ampoulesUnitPrice, ampoulesPackPrice, ampoules3Price,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
 
             ReceiptLineItem.ForSale(
                 "جل ديكلوفيناك موضعي 30غم",
                 "أنبوب", null, "أنبوب",
                 gel, gel2, gelUnitPrice, gelPackPrice, gel2Price,
-                SaleMode.Box, 0),
+                SaleMode.Pack, 0),
         };
 
         // The subtotal is summed from the gross line prices before any discount; the printed total

@@ -148,33 +148,33 @@ public sealed class SaleReceiptComposer
                 ArabicUnitLabels.Pack(first.BaseUnitCode),
                 first.ToPackModel(),
                 qtyBase: group.Sum(l => l.QtyBase),
-                qtyPack: group.Max(l => l.QtyPacksDisplay),
-                unitPrice: Money.FromMilli(first.UnitPriceMilli),
-                packPrice: Money.FromMilli(group.Max(l => l.PackPriceAppliedMilli)),
-                gross: Money.FromMilli(group.Sum(l => l.GrossAmountMilli))));
+                qtyPacksDisplay: group.Max(l => l.QtyPacksDisplay),
+                storedUnitPrice: Money.FromMilli(first.UnitPriceMilli),
+                storedPackPriceApplied: Money.FromMilli(group.Max(l => l.PackPriceAppliedMilli)),
+                storedLineTotal: Money.FromMilli(group.Sum(l => l.GrossAmountMilli))));
         }
 
         ReceiptDocument document = new(
-            pharmacyNameAr: branding.PharmacyNameArabic,
-            addressAr: branding.AddressArabic,
-            phone: branding.PhoneArabic,
-            invoiceNumber: sale.InvoiceNumber,
-            saleDateTimeLocalText: LocalDateText(sale.SaleDateTimeUtc, branding.TimeZoneId),
-            lines: lines,
-            subtotal: Money.FromMilli(sale.SubtotalMinor),
-            discounts: Money.FromMilli(sale.LineDiscountMinor + sale.InvoiceDiscountMinor),
-            roundingAdjustment: Money.FromMilli(sale.RoundingAdjustmentMinor),
-            total: Money.FromMilli(sale.TotalMinor),
-            paid: Money.FromMilli(sale.PaidMinor),
-            change: Money.FromMilli(sale.ChangeMinor),
-            paymentMethod: sale.PaymentMethod,
+            PharmacyNameArabic: branding.PharmacyNameArabic,
+            PharmacyAddressArabic: branding.AddressArabic,
+            PharmacyPhoneArabic: branding.PhoneArabic,
+            InvoiceNumber: sale.InvoiceNumber,
+            DateText: LocalDateText(sale.SaleDateTimeUtc, branding.TimeZoneId),
+            Items: lines,
+            Subtotal: Money.FromMilli(sale.SubtotalMinor),
+            Discount: Money.FromMilli(sale.LineDiscountMinor + sale.InvoiceDiscountMinor),
+            RoundingAdjustment: Money.FromMilli(sale.RoundingAdjustmentMinor),
+            Total: Money.FromMilli(sale.TotalMinor),
+            AmountPaid: Money.FromMilli(sale.PaidMinor),
+            ChangeGiven: Money.FromMilli(sale.ChangeMinor),
+            PaymentMethod: sale.PaymentMethod,
             // Only a sale that actually left a balance carries the customer's balance.
-            creditCustomerBalance: sale.CreditMinor > 0 && sale.CustomerBalanceMinor is { } balance
+            CustomerBalance: sale.CreditMinor > 0 && sale.CustomerBalanceMinor is { } balance
                 ? Money.FromMilli(balance)
                 : null,
-            footerThanksArabic: branding.FooterThanksArabic,
-            footerBrand: branding.FooterBrand,
-            isReprint: isReprint);
+            FooterThanksArabic: branding.FooterThanksArabic,
+            FooterBrand: branding.FooterBrand,
+            IsReprint: isReprint);
 
         // A receipt whose own figures disagree must not leave the building — a customer and the till's
         // daily reconciliation would be working from different numbers (THREAT.md T10).

@@ -67,11 +67,11 @@ public sealed class BrowserReceiptPrinter : IReceiptPrinter, IAsyncDisposable, I
         => Task.CompletedTask;
 
     public Task OpenCashDrawerAsync(
-        DrawerPin pin = DrawerPin.One, CancellationToken cancellationToken = default)
+        DrawerPin pin = DrawerPin.Pin2, CancellationToken cancellationToken = default)
         => Task.CompletedTask;
 
     public Task OpenCashDrawerRealtimeAsync(
-        DrawerPin pin = DrawerPin.One, CancellationToken cancellationToken = default)
+        DrawerPin pin = DrawerPin.Pin2, CancellationToken cancellationToken = default)
         => Task.CompletedTask;
 
     public Task CutAsync(CutMode mode = CutMode.Partial, CancellationToken cancellationToken = default)
