@@ -20,13 +20,20 @@ public sealed class Code128Symbol
 }
 
 /// <summary>
-/// Encodes text as Code 128: code set C for an even run of digits only, code set B (printable ASCII) otherwise.
+/// Encodes text as Code 128: runs of digits in code set C, two to a character, everything else in code set B (printable
+/// ASCII).
 /// </summary>
 public static class Code128
 {
     private const int StartB = 104;
     private const int StartC = 105;
     private const int Stop = 106;
+
+    /// <summary>The switch to code set C, in code set B.</summary>
+    private const int CodeC = 99;
+
+    /// <summary>The switch to code set B, in code set C.</summary>
+    private const int CodeB = 100;
 
     /// <summary>Bar and space widths of the symbol characters 0..106; each sums to 11 modules, the stop to 13.</summary>
     private static readonly string[] Patterns =
@@ -50,35 +57,53 @@ public static class Code128
         ArgumentException.ThrowIfNullOrEmpty(data);
 
         var values = new List<int>(data.Length + 3);
-        if (data.Length % 2 == 0 && data.All(char.IsAsciiDigit))
+        int? codeSet = null;
+        var i = 0;
+        while (i < data.Length)
         {
-            values.Add(StartC);
-            for (var i = 0; i < data.Length; i += 2)
+            // Digits go two to a symbol character in code set C when there are at least four of them in a row, or
+            // when the whole code is an even run of digits.
+            var run = DigitRunAt(data, i);
+            var pairs = run >= 4 || (i == 0 && run == data.Length && run % 2 == 0) ? run / 2 : 0;
+            if (pairs > 0)
             {
-                values.Add(((data[i] - '0') * 10) + (data[i + 1] - '0'));
-            }
-        }
-        else
-        {
-            values.Add(StartB);
-            foreach (var c in data)
-            {
-                if (c < ' ' || c > '~')
+                if (codeSet != StartC)
                 {
-                    throw new ArgumentException(
-                        $"Code 128 code set B holds printable ASCII only; '{c}' (U+{(int)c:X4}) cannot be encoded.",
-                        nameof(data));
+                    values.Add(codeSet is null ? StartC : CodeC);
+                    codeSet = StartC;
                 }
 
-                values.Add(c - ' ');
+                for (var pair = 0; pair < pairs; pair++, i += 2)
+                {
+                    values.Add(((data[i] - '0') * 10) + (data[i + 1] - '0'));
+                }
+
+                continue;
             }
+
+            var c = data[i];
+            if (c < ' ' || c > '~')
+            {
+                throw new ArgumentException(
+                    $"Code 128 code set B holds printable ASCII only; '{c}' (U+{(int)c:X4}) cannot be encoded.",
+                    nameof(data));
+            }
+
+            if (codeSet != StartB)
+            {
+                values.Add(codeSet is null ? StartB : CodeB);
+                codeSet = StartB;
+            }
+
+            values.Add(c - ' ');
+            i++;
         }
 
         // The check character: the start value plus each data value times its position, modulo 103.
         var sum = values[0];
-        for (var i = 1; i < values.Count; i++)
+        for (var position = 1; position < values.Count; position++)
         {
-            sum += values[i] * i;
+            sum += values[position] * position;
         }
 
         values.Add(sum % 103);
@@ -94,6 +119,17 @@ public static class Code128
         }
 
         return new Code128Symbol([.. widths]);
+    }
+
+    private static int DigitRunAt(string data, int start)
+    {
+        var end = start;
+        while (end < data.Length && char.IsAsciiDigit(data[end]))
+        {
+            end++;
+        }
+
+        return end - start;
     }
 }
 
