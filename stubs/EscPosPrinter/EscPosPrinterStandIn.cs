@@ -38,8 +38,17 @@ public sealed class EscPosPrinterStandIn : IAsyncDisposable
     }
 
     /// <summary>Everything received so far, connection by connection, in order.</summary>
-    public byte[] ReceivedBytes() =>
-        [.. Directory.GetFiles(_folder, "connection-*.bin").Order(StringComparer.Ordinal).SelectMany(File.ReadAllBytes)];
+    public byte[] ReceivedBytes()
+    {
+        var received = new MemoryStream();
+        foreach (var file in Directory.GetFiles(_folder, "connection-*.bin").Order(StringComparer.Ordinal))
+        {
+            using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            input.CopyTo(received);
+        }
+
+        return received.ToArray();
+    }
 
     public async ValueTask DisposeAsync()
     {
