@@ -223,7 +223,7 @@ public sealed class EmployeeAdvanceService
                         BusinessDate: businessDate,
                         AppUserId: actingAppUserId,
                         DeviceId: deviceId,
-                        ActionType: PosActionType.EmergencyModeUsed,
+                        ActionType: AuditAction.EmergencyModeUsed,
                         Severity: AuditSeverity.Warning,
                         EntityType: EntityType,
                         EntityId: advanceId,

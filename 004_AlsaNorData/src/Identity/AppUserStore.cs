@@ -264,10 +264,10 @@ public sealed class AppUserStore : IPinAuthenticator
             // per verification, so the id is used once.
             await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                 auditId, nowUtcMs, businessDate,
-                ActingUserId: appUserId, DeviceId: deviceId,
-                EventType: "Login", Severity: "Info",
-                EntityTable: "app_users", EntityId: appUserId,
-                Note: purpose == PinPurpose.SignIn ? "" : "approval"), ct).ConfigureAwait(false);
+                AppUserId: appUserId, DeviceId: deviceId,
+                Action: "Login", Severity: "Info",
+                EntityType: "app_users", EntityId: appUserId,
+                BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: purpose == PinPurpose.SignIn ? "" : "approval"), ct).ConfigureAwait(false);
             // The returned attempt count is 0 to match the counter just cleared.
             result = new PinVerifyResult(PinVerifyOutcome.Ok,
                 new SignedInUser(appUserId, username, displayName, ParseRole(role)), null, 0);
@@ -344,10 +344,10 @@ public sealed class AppUserStore : IPinAuthenticator
                     connection, "app_users", appUserId, actingAppUserId, nowUtcMs, ct).ConfigureAwait(false);
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     auditId, nowUtcMs, businessDate,
-                    ActingUserId: actingAppUserId, DeviceId: deviceId,
-                    EventType: "UserCreated", Severity: "Warning",
-                    EntityTable: "app_users", EntityId: appUserId,
-                    Note: $"{trimmed} as {role}"), ct).ConfigureAwait(false);
+                    AppUserId: actingAppUserId, DeviceId: deviceId,
+                    Action: "UserCreated", Severity: "Warning",
+                    EntityType: "app_users", EntityId: appUserId,
+                    BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: $"{trimmed} as {role}"), ct).ConfigureAwait(false);
                 return appUserId;
             },
             cancellationToken);
@@ -412,10 +412,10 @@ public sealed class AppUserStore : IPinAuthenticator
                     connection, "app_users", appUserId, actingAppUserId, nowUtcMs, ct).ConfigureAwait(false);
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     auditId, nowUtcMs, businessDate,
-                    ActingUserId: actingAppUserId, DeviceId: deviceId,
-                    EventType: "RoleChanged", Severity: "Warning",
-                    EntityTable: "app_users", EntityId: appUserId,
-                    Note: isActive ? $"role {role}" : $"deactivated, role {role}"), ct).ConfigureAwait(false);
+                    AppUserId: actingAppUserId, DeviceId: deviceId,
+                    Action: "RoleChanged", Severity: "Warning",
+                    EntityType: "app_users", EntityId: appUserId,
+                    BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: isActive ? $"role {role}" : $"deactivated, role {role}"), ct).ConfigureAwait(false);
                 // The gate takes a result-returning delegate; 0 is a placeholder value for a
                 // method with no result.
                 return 0;
@@ -545,10 +545,10 @@ public sealed class AppUserStore : IPinAuthenticator
                     connection, "app_users", appUserId, actingAppUserId, nowUtcMs, ct).ConfigureAwait(false);
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     auditId, nowUtcMs, businessDate,
-                    ActingUserId: actingAppUserId, DeviceId: deviceId,
-                    EventType: "RoleChanged", Severity: "Warning",
-                    EntityTable: "app_users", EntityId: appUserId,
-                    Note: "pin set"), ct).ConfigureAwait(false);
+                    AppUserId: actingAppUserId, DeviceId: deviceId,
+                    Action: "RoleChanged", Severity: "Warning",
+                    EntityType: "app_users", EntityId: appUserId,
+                    BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: "pin set"), ct).ConfigureAwait(false);
                 return 0;
             },
             cancellationToken);
@@ -601,9 +601,9 @@ public sealed class AppUserStore : IPinAuthenticator
                 // are declared in the intent; only the audit entry records it.
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     auditId, nowUtcMs, businessDate,
-                    ActingUserId: actingAppUserId, DeviceId: deviceId,
-                    EventType: "LockoutReset", Severity: "Warning",
-                    EntityTable: "app_users", EntityId: appUserId, Note: ""), ct).ConfigureAwait(false);
+                    AppUserId: actingAppUserId, DeviceId: deviceId,
+                    Action: "LockoutReset", Severity: "Warning",
+                    EntityType: "app_users", EntityId: appUserId, BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: ""), ct).ConfigureAwait(false);
                 return 0;
             },
             cancellationToken);
@@ -617,9 +617,9 @@ public sealed class AppUserStore : IPinAuthenticator
         Guid deviceId, Guid attemptedUserId, string note, CancellationToken ct) =>
         AuditLogWriter.AppendAsync(connection, new AuditEntry(
             auditId, nowUtcMs, businessDate,
-            ActingUserId: null, DeviceId: deviceId,
-            EventType: "LoginFailed", Severity: "Warning",
-            EntityTable: "app_users", EntityId: attemptedUserId, Note: note), ct);
+            AppUserId: null, DeviceId: deviceId,
+            Action: "LoginFailed", Severity: "Warning",
+            EntityType: "app_users", EntityId: attemptedUserId, BeforeJson: "", AfterJson: "", AmountImpactMinor: null, Note: note), ct);
 
     private static async Task<string> BusinessDateAsync(
         Microsoft.Data.Sqlite.SqliteConnection connection, long nowUtcMs, CancellationToken ct)

@@ -249,18 +249,17 @@ public sealed class PharmacySettingsStore
                 connection,
                 new AuditEntry(
                     Id: auditId,
-                    UtcMs: nowUtcMs,
+                    OccurredAtUnixMs: nowUtcMs,
                     BusinessDate: businessDate,
-                    ActingAppUserId: actingAppUserId,
+                    AppUserId: actingAppUserId,
                     DeviceId: deviceId,
-                    EventType: "SettingChanged",
+                    Action: "SettingChanged",
                     Severity: "Warning",
-                    EntityTable: "tenant",
+                    EntityType: "tenant",
                     EntityId: tenantId,
-                    OldSummaryJson: "",
-                    NewSummaryJson: "",
-                    ManagerApprovalId: null,
-                    Reason: "settings: pharmacy identity and receipt thank-you line"),
+                    BeforeJson: "",
+                    AfterJson: "",
+                    AmountImpactMinor: null, Note: "settings: pharmacy identity and receipt thank-you line"),
                 ct)
                 .ConfigureAwait(false);
 
@@ -386,18 +385,17 @@ public sealed class PharmacySettingsStore
                     connection,
                     new AuditEntry(
                         Id: auditId,
-                        UtcMs: nowUtcMs,
+                        OccurredAtUnixMs: nowUtcMs,
                         BusinessDate: businessDate,
-                        ActingAppUserId: actingAppUserId,
+                        AppUserId: actingAppUserId,
                         DeviceId: deviceId,
-                        EventType: "SettingChanged",
+                        Action: "SettingChanged",
                         Severity: "Info",
-                        EntityTable: "app_settings",
+                        EntityType: "app_settings",
                         EntityId: null,
-                        OldSummaryJson: SettingsJson(before),
-                        NewSummaryJson: SettingsJson(values),
-                        ManagerApprovalId: null,
-                        Reason: $"settings: {keyList}"),
+                        BeforeJson: SettingsJson(before),
+                        AfterJson: SettingsJson(values),
+                        AmountImpactMinor: null, Note: $"settings: {keyList}"),
                     ct)
                     .ConfigureAwait(false);
 

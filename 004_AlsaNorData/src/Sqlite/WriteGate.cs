@@ -16,6 +16,10 @@ namespace AlsaNor.Data;
 /// still written, so the gate can be lifted.
 /// </para>
 /// <para>
+/// Row snapshots queued by the work (<see cref="RowSnapshotWriter"/>) are appended to the outbox before the
+/// commit, and dropped when the work throws.
+/// </para>
+/// <para>
 /// With a <see cref="ISyncWake"/>, a committed write that named <c>outbox_messages</c> signals it, so the
 /// sync worker pushes without waiting for its next turn.
 /// </para>
@@ -69,7 +73,18 @@ public sealed class WriteGate : ISqliteWriteGate, IDisposable
             T result;
             using (SqliteTransaction transaction = connection.BeginTransaction(deferred: false))
             {
-                result = work(connection);
+                try
+                {
+                    result = work(connection);
+                    // The synchronous path cannot append snapshots; it drops what the work queued.
+                    RowSnapshotWriter.Flush(connection);
+                }
+                catch
+                {
+                    RowSnapshotWriter.Discard(connection);
+                    throw;
+                }
+
                 transaction.Commit();
             }
 
@@ -99,7 +114,18 @@ public sealed class WriteGate : ISqliteWriteGate, IDisposable
             T result;
             await using (SqliteTransaction transaction = connection.BeginTransaction(deferred: false))
             {
-                result = await work(connection, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    result = await work(connection, cancellationToken).ConfigureAwait(false);
+                    // The row snapshots the work queued go into the outbox inside the same transaction.
+                    await RowSnapshotWriter.FlushAsync(connection, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    RowSnapshotWriter.Discard(connection);
+                    throw;
+                }
+
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
 

@@ -93,7 +93,7 @@ public sealed class EmergencyBypass
             await _pins.VerifyApprovalPinAsync(ownerUserId, pin ?? string.Empty, cancellationToken)
                 .ConfigureAwait(false);
 
-        if (verification.Outcome != PinVerifyOutcome.Accepted)
+        if (verification.Outcome != PinVerifyOutcome.Ok)
         {
             return new EmergencyBypassResult(EmergencyBypassOutcome.PinRejected, verification.MessageAr);
         }

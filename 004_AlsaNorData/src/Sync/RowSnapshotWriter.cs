@@ -84,14 +84,14 @@ public static class RowSnapshotWriter
 
         try
         {
-            (Guid tenantId, Guid deviceId, _, Guid branchId, string deviceWireId) =
+            (Guid deviceId, Guid branchId, _, Guid dbInstanceId, string deviceWireId) =
                 await SaleContextReader.ReadDeviceIdentityAsync(connection, cancellationToken).ConfigureAwait(false);
 
             Queue(
                 connection,
                 table,
                 id,
-                new OutboxContext(tenantId, deviceWireId, deviceId, branchId, Ids.NewId(), nowUtcMs, actorUserId));
+                new OutboxContext(deviceId, deviceWireId, branchId, dbInstanceId, Ids.NewId(), nowUtcMs, actorUserId));
         }
         catch (InvalidOperationException)
         {
@@ -135,16 +135,16 @@ public static class RowSnapshotWriter
                         connection,
                         context,
                         new OutboxRow(
-                            clientEventId: Ids.NewId(),
-                            aggregateType: table,
-                            aggregateId: id,
-                            operation: OutboxOperation.Insert,
-                            kind: "master",
-                            entityType: table,
-                            entityId: id,
-                            payloadJson: payload,
-                            supersedesClientEventIds: [],
-                            priority: 100),
+                            Id: Ids.NewId(),
+                            EntityType: table,
+                            EntityId: id,
+                            Operation: OutboxOperation.Insert,
+                            LedgerClass: "master",
+                            ParentType: table,
+                            ParentId: id,
+                            PayloadJson: payload,
+                            DependsOn: [],
+                            Priority: 100),
                         cancellationToken).ConfigureAwait(false);
                 }
                 catch (SqliteException)
