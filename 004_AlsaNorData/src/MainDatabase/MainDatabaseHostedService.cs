@@ -169,7 +169,7 @@ public sealed class MainDatabaseHostedService : IHostedService
         // steps.
         try
         {
-            ItemSearchDocResult result = await _searchDocs.RunAsync(cancellationToken).ConfigureAwait(false);
+            ItemSearchDocRebuildReport result = await _searchDocs.RunAsync(cancellationToken).ConfigureAwait(false);
             return ItemSearchDocRebuild.Describe(result);
         }
         catch (Exception error)
