@@ -1,0 +1,106 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using AlsaNor.Core.Time;
+using AlsaNor.Data;
+using AlsaNor.Data.Audit;
+using AlsaNor.Data.Identity;
+using AlsaNor.Data.Integrity;
+using AlsaNor.Data.Inventory;
+using AlsaNor.Data.MainDatabase;
+using AlsaNor.Data.Search;
+using AlsaNor.Data.Settings;
+using AlsaNor.Data.Sync;
+
+namespace AlsaNor.Tests.Data;
+
+/// <summary>
+/// A main database in a temp data root, composed the way <c>AddMainDatabase</c> registers the parts the
+/// tests use (that extension also registers services that do not build yet), and started through
+/// <see cref="MainDatabaseHostedService"/>.
+/// </summary>
+internal sealed class MainDatabaseHost : IAsyncDisposable
+{
+    private MainDatabaseHost(string dataRoot, ServiceProvider services)
+    {
+        DataRoot = dataRoot;
+        Services = services;
+    }
+
+    public string DataRoot { get; }
+
+    public ServiceProvider Services { get; }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public static async Task<MainDatabaseHost> StartAsync(string? dataRoot = null)
+    {
+        dataRoot ??= Path.Combine(Path.GetTempPath(), "alsanor-data-" + Guid.NewGuid().ToString("N"));
+        var options = new MainDatabaseOptions
+        {
+            DataRoot = dataRoot, RunBackupScheduler = false, RunIntegrityAuditScheduler = false,
+        };
+        Directory.CreateDirectory(MainDatabasePaths.DirectoryFor(options.DataRoot));
+
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IClock, SystemClock>();
+        services.AddSingleton(options);
+        services.AddSingleton<WriteGuard>();
+        services.AddSingleton<IWriteGuard>(static provider => provider.GetRequiredService<WriteGuard>());
+        services.AddSingleton<IMainDbWriteGate>(provider => new MainDbWriteGate(
+            MainDatabasePaths.ConnectionStringFor(options.DataRoot),
+            provider.GetRequiredService<IWriteGuard>(),
+            provider.GetService<ISyncWake>()));
+        services.AddSingleton<SyncGateWriter>();
+        services.AddSingleton<ISyncGateWriter>(static provider => provider.GetRequiredService<SyncGateWriter>());
+        services.AddSingleton<SchemaMigrator>();
+        services.AddSingleton<MainDatabaseSeeder>();
+        services.AddSingleton<IMainDbConnectionSource, MainDbConnectionSource>();
+        services.AddSingleton<ItemStore>();
+        services.AddSingleton<IntegrityAuditService>();
+        services.AddSingleton<AuditChainVerifier>();
+        services.AddSingleton<SoundKeyRebuild>();
+        services.AddSingleton<ItemSearchDocRebuild>();
+        services.AddSingleton<AppUserStore>();
+        services.AddSingleton<IPinAuthenticator>(provider => provider.GetRequiredService<AppUserStore>());
+        services.AddSingleton<FirstRunProvisioner>();
+        services.AddSingleton<PharmacySettingsStore>();
+        services.AddHostedService<MainDatabaseHostedService>();
+
+        ServiceProvider provider = services.BuildServiceProvider();
+        foreach (IHostedService hosted in provider.GetServices<IHostedService>())
+        {
+            await hosted.StartAsync(CancellationToken.None);
+        }
+
+        return new MainDatabaseHost(dataRoot, provider);
+    }
+
+    private bool _disposed;
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_disposed)
+        {
+            return;
+        }
+
+        _disposed = true;
+        foreach (IHostedService hosted in Services.GetServices<IHostedService>())
+        {
+            await hosted.StopAsync(CancellationToken.None);
+        }
+
+        await Services.DisposeAsync();
+        MainDatabasePaths.ClearPooledHandlesFor(DataRoot);
+    }
+
+    /// <summary>Deletes a data root made by <see cref="StartAsync"/>, once every host on it is disposed.</summary>
+    public static void Delete(string dataRoot)
+    {
+        if (Directory.Exists(dataRoot))
+        {
+            Directory.Delete(dataRoot, recursive: true);
+        }
+    }
+}
