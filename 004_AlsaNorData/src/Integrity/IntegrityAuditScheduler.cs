@@ -143,7 +143,7 @@ internal sealed class IntegrityAuditScheduler : BackgroundService
     internal async Task<IntegrityAuditTurn> RunDueAsync(CancellationToken cancellationToken)
     {
         // Both checks are taken at the moment of the pass, not carried over from an earlier turn.
-        if (_guard.Mode != DbWriteMode.Full) return new IntegrityAuditTurn(true, false, false, 0, 0);
+        if (_guard.Mode != WriteMode.Normal) return new IntegrityAuditTurn(true, false, false, 0, 0);
 
         // The restore flag is read from the database after the in-memory write mode, so a turn
         // costs no query while writes are restricted.
@@ -158,9 +158,9 @@ internal sealed class IntegrityAuditScheduler : BackgroundService
 
         if (IntegrityAuditSchedule.IsDue(now, facts.LastBatchPassAtUtc, facts.DrawerIsOpen))
         {
-            // correctDrift: a balance that disagrees with the ledger is re-derived, not only reported.
+            // autoCorrect: a balance that disagrees with the ledger is re-derived, not only reported.
             var pass = await _audit.AuditAsync(
-                IntegrityAuditSchedule.TriggerReason, correctDrift: true, cancellationToken)
+                IntegrityAuditSchedule.TriggerReason, autoCorrect: true, cancellationToken)
                 .ConfigureAwait(false);
 
             batchRan = true;
@@ -171,7 +171,7 @@ internal sealed class IntegrityAuditScheduler : BackgroundService
         }
 
         // Again, because the write mode may have changed while the balance pass ran.
-        if (_guard.Mode != DbWriteMode.Full)
+        if (_guard.Mode != WriteMode.Normal)
             return new IntegrityAuditTurn(true, batchRan, false, batchDrift, 0);
 
         // The customer pass uses the drawer state and last-run time read before the balance pass
@@ -180,7 +180,7 @@ internal sealed class IntegrityAuditScheduler : BackgroundService
         {
             // The customer balances, re-derived from sales less payments where they have drifted.
             var drifted = await _audit.AuditCustomerBalancesAsync(
-                IntegrityAuditSchedule.TriggerReason, correctDrift: true, cancellationToken)
+                IntegrityAuditSchedule.TriggerReason, autoCorrect: true, cancellationToken)
                 .ConfigureAwait(false);
 
             customerRan = true;
