@@ -33,13 +33,15 @@ internal sealed class AttendanceRig : IAsyncDisposable
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "alsanor-att-" + Guid.NewGuid().ToString("N"));
 
-    public AttendanceRig(int basePort = AttendanceLanOptions.DefaultPort)
+    /// <param name="host">The host's own registrations, made before <c>AddAttendanceLan</c> as the desktop host makes them.</param>
+    public AttendanceRig(int basePort = AttendanceLanOptions.DefaultPort, Action<IServiceCollection>? host = null)
     {
         Clock.Now = Start;
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton<IClock>(Clock);
         services.AddSingleton(new BusinessCalendar(Clock));
+        host?.Invoke(services);
         services.AddAttendanceLan(new AttendanceLanOptions
         {
             DataDirectory = Path.Combine(_root, "data"),
