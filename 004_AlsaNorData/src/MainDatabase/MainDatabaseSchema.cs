@@ -17,7 +17,7 @@ public static class MainDatabaseSchema
     /// <summary>
     /// The schema version the last migration below brings the main database to.
     /// </summary>
-    public const int CurrentVersion = 43;
+    public const int CurrentVersion = 42;
 
     /// <summary>
     /// Migrations run in list order, so each version number must be one higher than the entry
@@ -70,6 +70,5 @@ public static class MainDatabaseSchema
         new(40, "OutboxActor", SchemaSql.Read("040-outbox-actor.sql")),
         new(41, "OneCursorOneRow", SchemaSql.Read("041-one-cursor-one-row.sql")),
         new(42, "DebtWriteOffApprover", SchemaSql.Read("042-debt-write-off-approver.sql")),
-        new(43, "RotaWeekday", SchemaSql.Read("043-rota-weekday.sql")),
     ];
 }

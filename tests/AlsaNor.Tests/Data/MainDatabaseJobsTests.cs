@@ -25,7 +25,7 @@ public sealed class MainDatabaseJobsTests
             root = host.DataRoot;
             Assert.True(File.Exists(MainDatabasePaths.For(root)));
             before = await SnapshotAsync(host);
-            Assert.Contains("user_version=43", before, StringComparison.Ordinal);
+            Assert.Contains("user_version=42", before, StringComparison.Ordinal);
             Assert.Contains("devices=1", before, StringComparison.Ordinal);
         }
 

@@ -42,6 +42,8 @@ CREATE TABLE employee_shift_assignments (
     id                 BLOB    NOT NULL PRIMARY KEY,
     employee_id        BLOB    NOT NULL REFERENCES employees (id),
     work_shift_id      BLOB    NOT NULL REFERENCES work_shifts (id),
+    -- The rota names one shift per weekday: 0 = Sunday ... 6 = Saturday (System.DayOfWeek).
+    weekday            INTEGER CHECK (weekday IS NULL OR weekday BETWEEN 0 AND 6),
     effective_from     TEXT    NOT NULL,
     effective_to       TEXT,
     branch_id          BLOB    REFERENCES branches (id),
