@@ -59,6 +59,7 @@ internal sealed class MainDatabaseHost : IAsyncDisposable
         services.AddSingleton<ItemStore>();
         services.AddSingleton<IntegrityAuditService>();
         services.AddSingleton<AuditChainVerifier>();
+        services.AddSingleton<OutboxChainVerifier>();
         services.AddSingleton<SoundKeyRebuild>();
         services.AddSingleton<ItemSearchDocRebuild>();
         services.AddSingleton<AppUserStore>();

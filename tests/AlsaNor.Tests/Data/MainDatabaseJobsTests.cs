@@ -8,6 +8,7 @@ using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Sales;
 using AlsaNor.Data.Sequences;
 using AlsaNor.Data.Settings;
+using AlsaNor.Data.Sync;
 
 namespace AlsaNor.Tests.Data;
 
@@ -187,6 +188,41 @@ public sealed class MainDatabaseJobsTests
             AuditChainVerification broken = await verifier.VerifyAsync();
             Assert.False(broken.IsIntact);
             Assert.Equal(2, broken.FirstBrokenChainSeq);
+        }
+        finally
+        {
+            await host.DisposeAsync();
+            MainDatabaseHost.Delete(host.DataRoot);
+        }
+    }
+
+    [Fact]
+    public async Task Outbox_rows_written_by_a_user_edit_verify_and_a_tampered_row_is_detected()
+    {
+        await using var host = await MainDatabaseHost.StartAsync();
+        try
+        {
+            SignedInUser owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);
+            var users = host.Get<AppUserStore>();
+            Guid cashier = await users.CreateAsync("cashier", "أمين الصندوق", PosRole.Cashier, "5678", owner.AppUserId);
+            await users.SetPinAsync(cashier, "8765", owner.AppUserId);
+            var verifier = host.Get<OutboxChainVerifier>();
+
+            OutboxChainVerification intact = await verifier.VerifyAsync();
+            Assert.True(intact.IsIntact);
+            Assert.Equal(2, intact.RowsVerified);
+
+            await using (var connection = new SqliteConnection(MainDatabasePaths.ConnectionStringFor(host.DataRoot)))
+            {
+                await connection.OpenAsync();
+                await using var tamper = connection.CreateCommand();
+                tamper.CommandText = "UPDATE outbox_messages SET payload = '{}' WHERE device_seq = 1;";
+                await tamper.ExecuteNonQueryAsync();
+            }
+
+            OutboxChainVerification broken = await verifier.VerifyAsync();
+            Assert.False(broken.IsIntact);
+            Assert.Equal(1, broken.FirstBrokenDeviceSeq);
         }
         finally
         {
