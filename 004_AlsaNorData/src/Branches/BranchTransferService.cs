@@ -372,9 +372,9 @@ public sealed class BranchTransferService
         await OutboxWriter.AppendAsync(
                 connection, outboxContext,
                 new OutboxRow(
-                    RowId: transferId, TableName: "BranchTransfer", RowGuid: transferId,
-                    Op: OutboxOperation.Insert, Priority: "money",
-                    EntityType: "BranchTransfer", EntityId: transferId,
+                    Id: transferId, EntityType: "BranchTransfer", EntityId: transferId,
+                    Operation: OutboxOperation.Insert, LedgerClass: "money",
+                    ParentType: "BranchTransfer", ParentId: transferId,
                     PayloadJson: new CanonicalJsonBuilder()
                         .AddId("transfer_id", transferId)
                         .Add("transfer_number", transferNumber)
@@ -384,7 +384,7 @@ public sealed class BranchTransferService
                         .Add("line_count", (long)lines.Count)
                         .Add("total_cost", totalCost)
                         .Build(),
-                    ChangedColumns: Array.Empty<Guid>(),
+                    DependsOn: Array.Empty<Guid>(),
                     100),
                 ct)
             .ConfigureAwait(false);
@@ -626,17 +626,17 @@ public sealed class BranchTransferService
         await OutboxWriter.AppendAsync(
                 connection, outboxContext,
                 new OutboxRow(
-                    RowId: SaleContextReader.DerivedId(transferId, nowUtcMs, "transfer-settle"),
-                    TableName: "BranchTransfer", RowGuid: transferId,
-                    Op: OutboxOperation.Insert, Priority: "money",
+                    Id: SaleContextReader.DerivedId(transferId, nowUtcMs, "transfer-settle"),
                     EntityType: "BranchTransfer", EntityId: transferId,
+                    Operation: OutboxOperation.Insert, LedgerClass: "money",
+                    ParentType: "BranchTransfer", ParentId: transferId,
                     PayloadJson: new CanonicalJsonBuilder()
                         .AddId("transfer_id", transferId)
                         .Add("transfer_number", head.TransferNumber)
                         .Add("status", status)
                         .AddId("settled_by_user_id", actingAppUserId)
                         .Build(),
-                    ChangedColumns: Array.Empty<Guid>(),
+                    DependsOn: Array.Empty<Guid>(),
                     100),
                 ct)
             .ConfigureAwait(false);

@@ -205,32 +205,34 @@ public sealed class EmployeeAdvanceService
                     connection,
                     context,
                     new OutboxRow(
-                        messageId: messageId,
-                        aggregateType: "CashMovement",
-                        aggregateId: movementId,
-                        operation: OutboxOperation.Insert,
-                        changeClass: "money",
-                        routingGroup: "CashSession",
-                        routingOwnerId: cashSessionId,
-                        payloadJson: payload),
+                        Id: messageId,
+                        EntityType: "CashMovement",
+                        EntityId: movementId,
+                        Operation: OutboxOperation.Insert,
+                        LedgerClass: "money",
+                        ParentType: "CashSession",
+                        ParentId: cashSessionId,
+                        PayloadJson: payload,
+                        DependsOn: Array.Empty<Guid>(),
+                        Priority: 100),
                     ct).ConfigureAwait(false);
 
                 await AuditLogWriter.AppendAsync(
                     connection,
                     new Core.Audit.AuditEntry(
                         Id: SaleContextReader.DerivedId(advanceId, nowUtcMs, "advance-audit"),
-                        OccurredAtUtcMs: nowUtcMs,
+                        OccurredAtUnixMs: nowUtcMs,
                         BusinessDate: businessDate,
                         AppUserId: actingAppUserId,
                         DeviceId: deviceId,
-                        ActionType: AuditAction.EmergencyModeUsed,
+                        Action: AuditAction.EmergencyModeUsed,
                         Severity: AuditSeverity.Warning,
                         EntityType: EntityType,
                         EntityId: advanceId,
-                        EntityReference: string.Empty,
-                        MetadataJson: payload,
-                        CashImpactMinor: -amountMinor,
-                        SummaryAr: FormattableString.Invariant($"Employee advance granted: {amountMinor} milli to {employeeId:D}.")),
+                        BeforeJson: string.Empty,
+                        AfterJson: payload,
+                        AmountImpactMinor: -amountMinor,
+                        Note: FormattableString.Invariant($"Employee advance granted: {amountMinor} milli to {employeeId:D}.")),
                     ct).ConfigureAwait(false);
 
                 return new GrantedAdvance(advanceId, movementId, amountMinor);

@@ -236,18 +236,18 @@ public sealed class EmployeeDisciplineService
             connection,
             new AuditEntry(
                 Id: SaleContextReader.DerivedId(eventId, nowUtcMs, "discipline-audit"),
-                CreatedAtUtcMs: nowUtcMs,
+                OccurredAtUnixMs: nowUtcMs,
                 BusinessDate: businessDate,
-                ActorAppUserId: actingAppUserId,
-                ActorDeviceId: deviceId,
+                AppUserId: actingAppUserId,
+                DeviceId: deviceId,
                 Action: "EmergencyModeUsed",
                 Severity: penaltyMinor > 0 ? "Warning" : "Info",
                 EntityType: EntityType,
                 EntityId: eventId,
-                EntityBranchId: string.Empty,
+                BeforeJson: string.Empty,
                 AfterJson: payload,
-                DeltaMilli: -penaltyMinor,
-                Message: FormattableString.Invariant($"Discipline {level} recorded, penalty {penaltyMinor} milli: {reasonAr}")),
+                AmountImpactMinor: -penaltyMinor,
+                Note: FormattableString.Invariant($"Discipline {level} recorded, penalty {penaltyMinor} milli: {reasonAr}")),
             ct).ConfigureAwait(false);
         return eventId;
     }

@@ -174,15 +174,15 @@ public sealed class PriceListImportService
                 // CreateCoreAsync using keys[i].Audit.
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     Id: auditId,
-                    DeviceTimeMs: nowUtcMs,
+                    OccurredAtUnixMs: nowUtcMs,
                     BusinessDate: businessDate,
                     AppUserId: actingAppUserId,
                     DeviceId: deviceId,
-                    ActionCode: "PriceChanged",
+                    Action: "PriceChanged",
                     Severity: "Warning",
-                    ObjectType: "price_list",
-                    ObjectId: priceListId,
-                    BeforeSummary: string.Empty,
+                    EntityType: "price_list",
+                    EntityId: priceListId,
+                    BeforeJson: string.Empty,
                     string.Empty,
                     null,
                     string.Create(CultureInfo.InvariantCulture,
@@ -257,15 +257,15 @@ public sealed class PriceListImportService
         // written.
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
             Id: messageId,
-            TableName: "Item",
-            PrimaryKey: itemId,
-            Operation: OutboxOperation.Update,
-            RuleClass: "master",
             EntityType: "Item",
             EntityId: itemId,
-            Payload: payload,
-            Dependencies: Array.Empty<Guid>(),
-            MinPeerVersion: 100), ct).ConfigureAwait(false);
+            Operation: OutboxOperation.Update,
+            LedgerClass: "master",
+            ParentType: "Item",
+            ParentId: itemId,
+            PayloadJson: payload,
+            DependsOn: Array.Empty<Guid>(),
+            Priority: 100), ct).ConfigureAwait(false);
     }
 
     /// <summary>

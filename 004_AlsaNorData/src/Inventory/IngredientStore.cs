@@ -146,14 +146,14 @@ public sealed class IngredientStore
                         new OutboxRow(
                             ingredientId,
                             EntityType: "ActiveIngredient",
-                            BusinessId: ingredientId,
+                            EntityId: ingredientId,
                             SyncOutboxOperation.Insert,
                             "master",
-                            TableName: "ActiveIngredient",
-                            StoreId: ingredientId,
+                            ParentType: "ActiveIngredient",
+                            ParentId: ingredientId,
                             payload,
-                            ParentBusinessIds: Array.Empty<Guid>(),
-                            ApplyOrder: 100),
+                            DependsOn: Array.Empty<Guid>(),
+                            Priority: 100),
                         ct)
                     .ConfigureAwait(false);
 

@@ -241,19 +241,19 @@ public sealed class ItemBatchStore
                 // row.
                 var device = await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
                 await AuditLogWriter.AppendAsync(connection, new AlsaNor.Core.Audit.AuditEntry(
-                    AuditId: auditId,
-                    OccurredAtUtc: now,
+                    Id: auditId,
+                    OccurredAtUnixMs: now,
                     BusinessDate: await BusinessDateAsync(connection, now, ct).ConfigureAwait(false),
                     AppUserId: actingAppUserId,
-                    BranchId: device.Item1,
-                    ActionCode: "StockAdjusted",
+                    DeviceId: device.Item1,
+                    Action: "StockAdjusted",
                     Severity: "Info",
-                    EntityTable: "item_batches",
+                    EntityType: "item_batches",
                     EntityId: itemBatchId,
                     BeforeJson: "{\"location_code\":\"" + old + "\"}",
                     AfterJson: "{\"location_code\":\"" + trimmed + "\"}",
-                    RelatedPeerReinstallEventId: null,
-                    Reason: "batch location corrected"), ct).ConfigureAwait(false);
+                    AmountImpactMinor: null,
+                    Note: "batch location corrected"), ct).ConfigureAwait(false);
                 return true;
             },
             cancellationToken);
@@ -417,16 +417,16 @@ public sealed class ItemBatchStore
                     connection,
                     context,
                     new OutboxRow(
-                        EventId: batchId,
-                        AggregateType: "ItemBatch",
-                        AggregateId: batchId,
-                        Operation: OutboxOperation.Insert,
-                        StreamKind: "master",
-                        EntityKind: "ItemBatch",
+                        Id: batchId,
+                        EntityType: "ItemBatch",
                         EntityId: batchId,
+                        Operation: OutboxOperation.Insert,
+                        LedgerClass: "master",
+                        ParentType: "ItemBatch",
+                        ParentId: batchId,
                         PayloadJson: payload,
-                        DependsOnEventIds: Array.Empty<Guid>(),
-                        ApplyOrder: 100),
+                        DependsOn: Array.Empty<Guid>(),
+                        Priority: 100),
                     ct).ConfigureAwait(false);
 
                 return batchId;

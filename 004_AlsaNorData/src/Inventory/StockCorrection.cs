@@ -200,14 +200,14 @@ public sealed class StockCorrectionService
         // The outbox row carries the txnId fixed before the gate, tying it to this one write.
         var outbox = new OutboxContext(deviceId, deviceWireId, branchId, dbInstanceId, txnId, nowUtcMs, request.AppUserId);
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-            RecordId: movementId,
-            TableName: "StockMovement",
-            PkValue: movementId,
+            Id: movementId,
+            EntityType: "StockMovement",
+            EntityId: movementId,
             Operation: OutboxOperation.Insert,
-            Sensitivity: "money",
-            AggregateType: "StockMovement",
-            AggregateId: movementId,
-            CanonicalJson: new CanonicalJsonBuilder()
+            LedgerClass: "money",
+            ParentType: "StockMovement",
+            ParentId: movementId,
+            PayloadJson: new CanonicalJsonBuilder()
                 .AddId("movement_id", movementId)
                 .AddId("branch_id", branchId)
                 .AddId("item_batch_id", request.ItemBatchId)
@@ -222,25 +222,25 @@ public sealed class StockCorrectionService
                 .Add("business_date", businessDate)
                 .AddId("approved_by_user_id", request.ApprovedByUserId)
                 .Build(),
-            AffectedPackIds: [request.ItemBatchId],
-            OpPriority: 100), ct).ConfigureAwait(false);
+            DependsOn: [request.ItemBatchId],
+            Priority: 100), ct).ConfigureAwait(false);
 
         // The audit id is derived from the movement id and instant, so the same movement and time
         // always yield the same audit id.
         await AuditLogWriter.AppendAsync(connection, new AuditEntry(
             Id: SaleContextReader.DerivedId(movementId, nowUtcMs, "audit"),
-            OccurredAt: nowUtcMs,
+            OccurredAtUnixMs: nowUtcMs,
             BusinessDate: businessDate,
             AppUserId: request.AppUserId,
             DeviceId: deviceId,
-            ActionType: "StockAdjusted",
+            Action: "StockAdjusted",
             Severity: "Warning",
             EntityType: "item_batch",
             EntityId: request.ItemBatchId,
             BeforeJson: string.Empty,
             AfterJson: string.Empty,
-            ValueImpactMilli: checked(request.QtyDelta * unitCostMilli),
-            ReasonText: FormattableString.Invariant($"Corrected batch {request.ItemBatchId} by {request.QtyDelta} base unit(s), reason {request.ReasonCode}.")), ct).ConfigureAwait(false);
+            AmountImpactMinor: checked(request.QtyDelta * unitCostMilli),
+            Note: FormattableString.Invariant($"Corrected batch {request.ItemBatchId} by {request.QtyDelta} base unit(s), reason {request.ReasonCode}.")), ct).ConfigureAwait(false);
 
         return movementId;
     }

@@ -457,18 +457,18 @@ public sealed class PrescriptionService
                 // review always maps to the same audit id.
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     Id: SaleContextReader.DerivedId(eventId, nowUtcMs, "rx-review"),
-                    OccurredAtUtcMs: nowUtcMs,
+                    OccurredAtUnixMs: nowUtcMs,
                     BusinessDate: DateTimeOffset.FromUnixTimeMilliseconds(nowUtcMs).UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                    ActorAppUserId: pharmacistUserId,
-                    ActorDeviceId: context.DeviceId,
-                    EventType: "SettingChanged",
+                    AppUserId: pharmacistUserId,
+                    DeviceId: context.DeviceId,
+                    Action: "SettingChanged",
                     Severity: "Warning",
                     EntityType: EntityType,
                     EntityId: prescriptionId,
-                    EntityDisplay: string.Empty,
-                    Reason: string.Empty,
-                    NumericValue: total,
-                    DetailJson: FormattableString.Invariant(
+                    BeforeJson: string.Empty,
+                    AfterJson: string.Empty,
+                    AmountImpactMinor: total,
+                    Note: FormattableString.Invariant(
                         $"Prescription {prescriptionId:D} reviewed and priced at {total} milli by {pharmacistUserId:D}.")), ct).ConfigureAwait(false);
 
                 return total;

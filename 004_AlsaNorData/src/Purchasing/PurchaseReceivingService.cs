@@ -365,13 +365,13 @@ public sealed class PurchaseReceivingService
         // Outbox rows are queued as head first, then each line and its batch, then movements.
         // Every later row lists the invoice, and movements also list their batch, as dependencies.
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-            Guid: purchaseInvoiceId,
-            TableName: "PurchaseInvoice",
-            RecordId: purchaseInvoiceId,
+            Id: purchaseInvoiceId,
+            EntityType: "PurchaseInvoice",
+            EntityId: purchaseInvoiceId,
             Operation: OutboxOperation.Insert,
-            Category: "money",
-            ContextType: "PurchaseInvoice",
-            ContextId: purchaseInvoiceId,
+            LedgerClass: "money",
+            ParentType: "PurchaseInvoice",
+            ParentId: purchaseInvoiceId,
             PayloadJson: new CanonicalJsonBuilder()
                 .AddId("purchase_invoice_id", purchaseInvoiceId)
                 .AddId("branch_id", branchId)
@@ -385,19 +385,19 @@ public sealed class PurchaseReceivingService
                 .Add("other_charges_amount", request.OtherChargesMinor)
                 .Add("total_amount", total)
                 .Build(),
-            Dependencies: [],
-            GateCost: 100), ct).ConfigureAwait(false);
+            DependsOn: [],
+            Priority: 100), ct).ConfigureAwait(false);
 
         foreach (var line in resolved)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                Guid: line.LineId,
-                TableName: "PurchaseInvoiceLine",
-                RecordId: line.LineId,
+                Id: line.LineId,
+                EntityType: "PurchaseInvoiceLine",
+                EntityId: line.LineId,
                 Operation: OutboxOperation.Insert,
-                Category: "money",
-                ContextType: "PurchaseInvoice",
-                ContextId: purchaseInvoiceId,
+                LedgerClass: "money",
+                ParentType: "PurchaseInvoice",
+                ParentId: purchaseInvoiceId,
                 PayloadJson: new CanonicalJsonBuilder()
                     .AddId("purchase_invoice_line_id", line.LineId)
                     .AddId("purchase_invoice_id", purchaseInvoiceId)
@@ -410,17 +410,17 @@ public sealed class PurchaseReceivingService
                     .Add("line_discount_amount", line.Source.LineDiscountMinor)
                     .Add("line_total_amount", line.LineTotalMilli)
                     .Build(),
-                Dependencies: [purchaseInvoiceId],
-                GateCost: 100), ct).ConfigureAwait(false);
+                DependsOn: [purchaseInvoiceId],
+                Priority: 100), ct).ConfigureAwait(false);
 
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                Guid: line.BatchId,
-                TableName: "ItemBatch",
-                RecordId: line.BatchId,
+                Id: line.BatchId,
+                EntityType: "ItemBatch",
+                EntityId: line.BatchId,
                 Operation: OutboxOperation.Insert,
-                Category: "master",
-                ContextType: "PurchaseInvoice",
-                ContextId: purchaseInvoiceId,
+                LedgerClass: "master",
+                ParentType: "PurchaseInvoice",
+                ParentId: purchaseInvoiceId,
                 PayloadJson: new CanonicalJsonBuilder()
                     .AddId("batch_id", line.BatchId)
                     .AddId("branch_id", branchId)
@@ -433,8 +433,8 @@ public sealed class PurchaseReceivingService
                     .Add("location_code", line.LocationCode)
                     .Add("qty_received_base", checked(line.Source.QtyBase + line.Source.BonusQtyBase))
                     .Build(),
-                Dependencies: [purchaseInvoiceId],
-                GateCost: 100), ct).ConfigureAwait(false);
+                DependsOn: [purchaseInvoiceId],
+                Priority: 100), ct).ConfigureAwait(false);
         }
 
         // Each movement depends on both the invoice and its batch, because its payload names the
@@ -442,13 +442,13 @@ public sealed class PurchaseReceivingService
         foreach (var movement in movements)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                Guid: movement.MovementId,
-                TableName: "StockMovement",
-                RecordId: movement.MovementId,
+                Id: movement.MovementId,
+                EntityType: "StockMovement",
+                EntityId: movement.MovementId,
                 Operation: OutboxOperation.Insert,
-                Category: "money",
-                ContextType: "PurchaseInvoice",
-                ContextId: purchaseInvoiceId,
+                LedgerClass: "money",
+                ParentType: "PurchaseInvoice",
+                ParentId: purchaseInvoiceId,
                 PayloadJson: new CanonicalJsonBuilder()
                     .AddId("movement_id", movement.MovementId)
                     .AddId("branch_id", branchId)
@@ -463,25 +463,25 @@ public sealed class PurchaseReceivingService
                     .Add("business_date", businessDate)
                     .AddId("ref_line_id", movement.Line.LineId)
                     .Build(),
-                Dependencies: [purchaseInvoiceId, movement.Line.BatchId],
-                GateCost: 100), ct).ConfigureAwait(false);
+                DependsOn: [purchaseInvoiceId, movement.Line.BatchId],
+                Priority: 100), ct).ConfigureAwait(false);
         }
 
         // The audit id comes from the same derivation, so it is tied to this invoice and instant.
         await AuditLogWriter.AppendAsync(connection, new AuditEntry(
             Id: SaleContextReader.DerivedId(purchaseInvoiceId, nowUtcMs, "audit"),
-            OccurredAtUtcMs: nowUtcMs,
+            OccurredAtUnixMs: nowUtcMs,
             BusinessDate: businessDate,
-            UserId: request.AppUserId,
+            AppUserId: request.AppUserId,
             DeviceId: deviceId,
-            Category: "StockAdjusted",
+            Action: "StockAdjusted",
             Severity: "Info",
             EntityType: "purchase_invoice",
             EntityId: purchaseInvoiceId,
             BeforeJson: string.Empty,
             AfterJson: string.Empty,
-            AmountMinor: total,
-            ReasonText: FormattableString.Invariant($"Received {resolved.Count} line(s) on purchase invoice {invoiceNumber}.")), ct).ConfigureAwait(false);
+            AmountImpactMinor: total,
+            Note: FormattableString.Invariant($"Received {resolved.Count} line(s) on purchase invoice {invoiceNumber}.")), ct).ConfigureAwait(false);
 
         return new ReceivingResult(purchaseInvoiceId, invoiceNumber, total, batchIds);
     }

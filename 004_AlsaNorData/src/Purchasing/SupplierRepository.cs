@@ -176,31 +176,31 @@ public sealed class SupplierStore
         // The supplier id doubles as the message id, so one supplier yields exactly one insert
         // message; it depends on no earlier message.
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-            MessageId: supplierId,
+            Id: supplierId,
             EntityType: "Supplier",
             EntityId: supplierId,
             Operation: OutboxOperation.Insert,
-            StreamKind: "master",
-            Table: "Supplier",
-            Pk0: supplierId,
+            LedgerClass: "master",
+            ParentType: "Supplier",
+            ParentId: supplierId,
             PayloadJson: payload,
-            DependsOnMessageIds: Array.Empty<Guid>(),
+            DependsOn: Array.Empty<Guid>(),
             Priority: 100), ct).ConfigureAwait(false);
 
         await AuditLogWriter.AppendAsync(connection, new AuditEntry(
             Id: SaleContextReader.DerivedId(supplierId, nowUtcMs, "supplier-audit"),
-            OccurredAtUtcMs: nowUtcMs,
+            OccurredAtUnixMs: nowUtcMs,
             BusinessDate: businessDate,
-            UserId: appUserId,
+            AppUserId: appUserId,
             DeviceId: deviceId,
-            EventType: "StockAdjusted",
+            Action: "StockAdjusted",
             Severity: "Info",
             EntityType: "supplier",
             EntityId: supplierId,
-            ReasonText: string.Empty,
+            BeforeJson: string.Empty,
             AfterJson: payload,
-            AmountValue: supplier.OpeningBalanceMilli != 0 ? supplier.OpeningBalanceMilli : null,
-            SummaryText: FormattableString.Invariant($"Supplier created: {code}.")),
+            AmountImpactMinor: supplier.OpeningBalanceMilli != 0 ? supplier.OpeningBalanceMilli : null,
+            Note: FormattableString.Invariant($"Supplier created: {code}.")),
             ct).ConfigureAwait(false);
 
         return new SupplierListing(supplierId, code, supplier.NameAr.Trim());

@@ -205,39 +205,39 @@ public sealed class SupplierReturnService
 
         // The header goes out first so every line and movement can refer to it.
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-            RowId: supplierReturnId, TableName: "SupplierReturn", RecordKey: supplierReturnId,
-            Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
-            AggregateId: supplierReturnId,
-            Payload: new CanonicalJsonBuilder()
+            Id: supplierReturnId, EntityType: "SupplierReturn", EntityId: supplierReturnId,
+            Operation: OutboxOperation.Insert, LedgerClass: "money", ParentType: "SupplierReturn",
+            ParentId: supplierReturnId,
+            PayloadJson: new CanonicalJsonBuilder()
                 .AddId("supplier_return_id", supplierReturnId).AddId("branch_id", branchId)
                 .AddId("supplier_id", request.SupplierId).Add("return_number", returnNumber)
                 .Add("return_date", businessDate).Add("business_date", businessDate)
                 .Add("reason", request.Reason).Add("settlement_type", request.SettlementType)
                 .Add("credit_note_no", request.CreditNoteNo).Add("total_amount", total)
                 .Build(),
-            Refs: [], 100), cancellationToken).ConfigureAwait(false);
+            DependsOn: [], 100), cancellationToken).ConfigureAwait(false);
 
         // Each line's outbox row refers back to the header. Its movement row refers to both the
         // header and the batch it draws from.
         foreach (ResolvedLine row in resolved)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                RowId: row.LineId, TableName: "SupplierReturnLine", RecordKey: row.LineId,
-                Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
-                AggregateId: supplierReturnId,
-                Payload: new CanonicalJsonBuilder()
+                Id: row.LineId, EntityType: "SupplierReturnLine", EntityId: row.LineId,
+                Operation: OutboxOperation.Insert, LedgerClass: "money", ParentType: "SupplierReturn",
+                ParentId: supplierReturnId,
+                PayloadJson: new CanonicalJsonBuilder()
                     .AddId("supplier_return_line_id", row.LineId).AddId("supplier_return_id", supplierReturnId)
                     .AddId("item_id", row.ItemId).AddId("item_batch_id", row.ItemBatchId)
                     .Add("qty_base", row.QtyBase).Add("unit_cost", row.UnitCostMilli)
                     .Add("line_total_amount", row.LineTotalMilli)
                     .Build(),
-                Refs: [supplierReturnId], 100), cancellationToken).ConfigureAwait(false);
+                DependsOn: [supplierReturnId], 100), cancellationToken).ConfigureAwait(false);
 
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                RowId: row.MovementId, TableName: "StockMovement", RecordKey: row.MovementId,
-                Operation: OutboxOperation.Insert, SyncPolicy: "money", AggregateType: "SupplierReturn",
-                AggregateId: supplierReturnId,
-                Payload: new CanonicalJsonBuilder()
+                Id: row.MovementId, EntityType: "StockMovement", EntityId: row.MovementId,
+                Operation: OutboxOperation.Insert, LedgerClass: "money", ParentType: "SupplierReturn",
+                ParentId: supplierReturnId,
+                PayloadJson: new CanonicalJsonBuilder()
                     .AddId("movement_id", row.MovementId).AddId("branch_id", branchId)
                     .AddId("item_batch_id", row.ItemBatchId).AddId("item_id", row.ItemId)
                     .Add("qty_delta", checked(0L - row.QtyBase)).Add("unit_cost", row.UnitCostMilli)
@@ -245,15 +245,15 @@ public sealed class SupplierReturnService
                     .Add("ref_type", "SupplierReturn").AddId("ref_id", supplierReturnId)
                     .Add("business_date", businessDate).AddId("ref_line_id", row.LineId)
                     .Build(),
-                Refs: [supplierReturnId, row.ItemBatchId], 100), cancellationToken).ConfigureAwait(false);
+                DependsOn: [supplierReturnId, row.ItemBatchId], 100), cancellationToken).ConfigureAwait(false);
         }
 
         // The audit amount is the negated return total, so stock value leaving through a return
         // shows as an outflow.
         await AuditLogWriter.AppendAsync(connection, new AuditEntry(
-            Id: SaleContextReader.DerivedId(supplierReturnId, nowUtcMs, "audit"), AtUtcMs: nowUtcMs, BusinessDate: businessDate,
-            AppUserId: request.AppUserId, DeviceId: deviceId, EventType: "StockAdjusted",
-            Severity: "Warning", ObjectType: "supplier_return", ObjectId: supplierReturnId,
+            Id: SaleContextReader.DerivedId(supplierReturnId, nowUtcMs, "audit"), OccurredAtUnixMs: nowUtcMs, BusinessDate: businessDate,
+            AppUserId: request.AppUserId, DeviceId: deviceId, Action: "StockAdjusted",
+            Severity: "Warning", EntityType: "supplier_return", EntityId: supplierReturnId,
             string.Empty, string.Empty, checked(0L - total),
             FormattableString.Invariant($"Returned {resolved.Count} lot(s) to the supplier on {returnNumber}, reason {request.Reason}.")),
             cancellationToken).ConfigureAwait(false);

@@ -52,19 +52,19 @@ public sealed class BatchOverrideRecorder(IMainDbWriteGate gate, IClock clock)
                 new FixedInstantOverrideClock(nowUtcMs), settings.TimeZoneId, settings.DayCutoffMinutes).BusinessDate();
 
             await AuditLogWriter.AppendAsync(connection, new AuditEntry(
-                AuditEventId: auditId,
-                OccurredUtcMs: nowUtcMs,
+                Id: auditId,
+                OccurredAtUnixMs: nowUtcMs,
                 BusinessDate: businessDate,
                 AppUserId: actingAppUserId,
                 DeviceId: deviceId,
-                EventType: "BatchOverridden",
+                Action: "BatchOverridden",
                 Severity: "Warning",
                 EntityType: EntityType,
                 EntityId: itemBatchId,
-                TraceId: string.Empty,
-                PayloadJson: payload,
-                PayloadHasNuls: null,
-                Message: $"تجاوز FEFO: {reason}"), ct).ConfigureAwait(false);
+                BeforeJson: string.Empty,
+                AfterJson: payload,
+                AmountImpactMinor: null,
+                Note: $"تجاوز FEFO: {reason}"), ct).ConfigureAwait(false);
             return true;
         }, cancellationToken).ConfigureAwait(false);
     }

@@ -403,7 +403,7 @@ public sealed class CustomerDebtCollectionService
         Guid? reversesPaymentId, Guid? approvedByUserId, string notes, CancellationToken ct)
     {
         // Field names here form the sync payload. Renaming one changes what receivers read.
-        byte[] payloadCbor = new CanonicalJsonBuilder()
+        string payloadCbor = new CanonicalJsonBuilder()
             .AddId("customer_payment_id", paymentId)
             .AddId("branch_id", branchId)
             .AddId("customer_id", customerId)
@@ -431,7 +431,7 @@ public sealed class CustomerDebtCollectionService
         SqliteConnection connection, OutboxContext outbox, Guid cashMovementId, Guid branchId, Guid cashSessionId,
         Guid customerPaymentId, Guid customerId, long amountMinor, string reason, CancellationToken ct)
     {
-        byte[] payloadCbor = new CanonicalJsonBuilder()
+        string payloadCbor = new CanonicalJsonBuilder()
             .AddId("cash_movement_id", cashMovementId)
             .AddId("branch_id", branchId)
             .AddId("cash_session_id", cashSessionId)

@@ -113,7 +113,7 @@ public sealed class DrawerOpenRecorder : IDrawerOpenRecorder
                 // movement row was written.
                 await AuditLogWriter.AppendAsync(connection, new AuditEntry(
                     Id: id,
-                    CreatedAtUtc: nowUtcMs,
+                    OccurredAtUnixMs: nowUtcMs,
                     BusinessDate: businessDate,
                     AppUserId: request.ActingAppUserId,
                     DeviceId: deviceId,
@@ -123,7 +123,8 @@ public sealed class DrawerOpenRecorder : IDrawerOpenRecorder
                     EntityId: request.DocumentId,
                     BeforeJson: string.Empty,
                     AfterJson: string.Empty,
-                    Reason: $"{request.NoteAr} (reason={request.Reason}, " +
+                    AmountImpactMinor: null,
+                    Note: $"{request.NoteAr} (reason={request.Reason}, " +
                         $"approved_by={request.ApprovedByAppUserId:D}, " +
                         $"drawer={(recordedInTheDrawer ? nameof(CashMovementType.DrawerOpenNoSale) : "no open session")})"),
                     ct).ConfigureAwait(false);

@@ -150,7 +150,7 @@ public sealed class ExpenseCategoryStore
         var context = new OutboxContext(deviceId, deviceWireId, branchId, dbInstanceId, txnId, nowUtcMs, appUserId);
         await OutboxWriter.AppendAsync(connection, context, new OutboxRow(
             categoryId,
-            nameof(ExpenseCategory),
+            "ExpenseCategory",
             categoryId,
             OutboxOperation.Insert,
             "master",
@@ -162,7 +162,7 @@ public sealed class ExpenseCategoryStore
 
         await AuditLogWriter.AppendAsync(connection, new AuditEntry(
             Id: SaleContextReader.DerivedId(categoryId, nowUtcMs, "expense-category-audit"),
-            CreatedAtUtc: nowUtcMs,
+            OccurredAtUnixMs: nowUtcMs,
             BusinessDate: businessDate,
             AppUserId: appUserId,
             DeviceId: deviceId,
@@ -172,7 +172,8 @@ public sealed class ExpenseCategoryStore
             EntityId: categoryId,
             BeforeJson: string.Empty,
             AfterJson: payload,
-            Reason: FormattableString.Invariant($"Expense category created: {nameAr}.")), ct).ConfigureAwait(false);
+            AmountImpactMinor: null,
+            Note: FormattableString.Invariant($"Expense category created: {nameAr}.")), ct).ConfigureAwait(false);
 
         return categoryId;
     }

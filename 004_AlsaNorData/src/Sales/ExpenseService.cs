@@ -214,17 +214,17 @@ public sealed class ExpenseService
             connection,
             new AuditEntry(
                 Id: SaleContextReader.DerivedId(expenseId, nowUtcMs, "expense-audit"),
-                CreatedAtUtc: nowUtcMs,
+                OccurredAtUnixMs: nowUtcMs,
                 BusinessDate: businessDate,
                 AppUserId: request.AppUserId,
                 DeviceId: deviceId,
-                EventType: "EmergencyModeUsed",
+                Action: "EmergencyModeUsed",
                 Severity: "Warning",
                 EntityType: EntityType,
                 EntityId: expenseId,
-                OldValue: string.Empty,
-                NewValue: payload,
-                MoneyAmountMinor: signedAmount,
+                BeforeJson: string.Empty,
+                AfterJson: payload,
+                AmountImpactMinor: signedAmount,
                 Note: string.Create(CultureInfo.InvariantCulture, $"{(isReversal ? "Expense reversed" : "Expense recorded")}: {signedAmount} milli, category {request.ExpenseCategoryId}, approved_by={request.ApprovedByUserId:D}.")),
             ct).ConfigureAwait(false);
 

@@ -364,14 +364,14 @@ public sealed class SaleCommitService
                     Tag: "Main"),
                 ct).ConfigureAwait(false);
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    RecordId: adjustmentId,
-                    TableName: "StockMovement",
-                    RowId: adjustmentId,
+                    Id: adjustmentId,
+                    EntityType: "StockMovement",
+                    EntityId: adjustmentId,
                     Operation: OutboxOperation.Insert,
-                    PriorityLane: "money",
-                    SourceType: "Sale",
-                    SourceId: saleId,
-                    Payload: new CanonicalJsonBuilder()
+                    LedgerClass: "money",
+                    ParentType: "Sale",
+                    ParentId: saleId,
+                    PayloadJson: new CanonicalJsonBuilder()
                         .AddId("movement_id", adjustmentId)
                         .AddId("branch_id", branchId)
                         .AddId("item_batch_id", adjustment.ItemBatchId)
@@ -387,7 +387,7 @@ public sealed class SaleCommitService
                         .AddId("approved_by_user_id", adjustment.ApprovedByUserId)
                         .Build(),
                     DependsOn: [saleId],
-                    AttemptCount: 10),
+                    Priority: 10),
                 ct).ConfigureAwait(false);
         }
 
@@ -596,34 +596,34 @@ public sealed class SaleCommitService
         }
 
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                RecordId: saleId,
-                TableName: "Sale",
-                RowId: saleId,
+                Id: saleId,
+                EntityType: "Sale",
+                EntityId: saleId,
                 Operation: OutboxOperation.Insert,
-                PriorityLane: "money",
-                SourceType: "Sale",
-                SourceId: saleId,
-                Payload: SalePayload(
+                LedgerClass: "money",
+                ParentType: "Sale",
+                ParentId: saleId,
+                PayloadJson: SalePayload(
                     saleId, branchId, invoiceNumber, businessDate, totals, creditAmount, costOfGoods,
                     headerMethod, draft.CashSessionId, draft.CustomerId, draft.PrescriptionId,
                     draft.DiscountApprovedByUserId, paidAmount, changeAmount, draft.Notes),
                 DependsOn: [],
-                AttemptCount: 10),
+                Priority: 10),
             ct).ConfigureAwait(false);
 
         foreach (CommittedSaleLine line in lines)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    RecordId: line.SaleLineId,
-                    TableName: "SaleLine",
-                    RowId: line.SaleLineId,
+                    Id: line.SaleLineId,
+                    EntityType: "SaleLine",
+                    EntityId: line.SaleLineId,
                     Operation: OutboxOperation.Insert,
-                    PriorityLane: "money",
-                    SourceType: "Sale",
-                    SourceId: saleId,
-                    Payload: LinePayload(saleId, branchId, line),
+                    LedgerClass: "money",
+                    ParentType: "Sale",
+                    ParentId: saleId,
+                    PayloadJson: LinePayload(saleId, branchId, line),
                     DependsOn: [saleId],
-                    AttemptCount: 10),
+                    Priority: 10),
                 ct).ConfigureAwait(false);
         }
 
@@ -633,30 +633,30 @@ public sealed class SaleCommitService
         for (int i = 0; i < movementIds.Count; i++)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    RecordId: movementIds[i],
-                    TableName: "StockMovement",
-                    RowId: movementIds[i],
+                    Id: movementIds[i],
+                    EntityType: "StockMovement",
+                    EntityId: movementIds[i],
                     Operation: OutboxOperation.Insert,
-                    PriorityLane: "money",
-                    SourceType: "Sale",
-                    SourceId: saleId,
-                    Payload: MovementPayload(saleId, branchId, movementIds[i], lines[i], businessDate),
+                    LedgerClass: "money",
+                    ParentType: "Sale",
+                    ParentId: saleId,
+                    PayloadJson: MovementPayload(saleId, branchId, movementIds[i], lines[i], businessDate),
                     DependsOn: [saleId, lines[i].ItemBatchId],
-                    AttemptCount: 10),
+                    Priority: 10),
                 ct).ConfigureAwait(false);
         }
 
         foreach (CommittedTender stored in storedTenders)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    RecordId: stored.SalePaymentId,
-                    TableName: "Payment",
-                    RowId: stored.SalePaymentId,
+                    Id: stored.SalePaymentId,
+                    EntityType: "Payment",
+                    EntityId: stored.SalePaymentId,
                     Operation: OutboxOperation.Insert,
-                    PriorityLane: "money",
-                    SourceType: "Sale",
-                    SourceId: saleId,
-                    Payload: new CanonicalJsonBuilder()
+                    LedgerClass: "money",
+                    ParentType: "Sale",
+                    ParentId: saleId,
+                    PayloadJson: new CanonicalJsonBuilder()
                         .AddId("payment_id", stored.SalePaymentId)
                         .AddId("sale_id", saleId)
                         .AddId("branch_id", branchId)
@@ -667,21 +667,21 @@ public sealed class SaleCommitService
                         .Add("change_amount", stored.ChangeMinor)
                         .Build(),
                     DependsOn: [saleId],
-                    AttemptCount: 10),
+                    Priority: 10),
                 ct).ConfigureAwait(false);
         }
 
         if (cashMovementId is { } movementId)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    RecordId: movementId,
-                    TableName: "CashMovement",
-                    RowId: movementId,
+                    Id: movementId,
+                    EntityType: "CashMovement",
+                    EntityId: movementId,
                     Operation: OutboxOperation.Insert,
-                    PriorityLane: "money",
-                    SourceType: "Sale",
-                    SourceId: saleId,
-                    Payload: new CanonicalJsonBuilder()
+                    LedgerClass: "money",
+                    ParentType: "Sale",
+                    ParentId: saleId,
+                    PayloadJson: new CanonicalJsonBuilder()
                         .AddId("cash_movement_id", movementId)
                         .AddId("branch_id", branchId)
                         .AddId("cash_session_id", draft.CashSessionId)
@@ -691,7 +691,7 @@ public sealed class SaleCommitService
                         .AddId("ref_id", saleId)
                         .Build(),
                     DependsOn: [saleId],
-                    AttemptCount: 10),
+                    Priority: 10),
                 ct).ConfigureAwait(false);
         }
 

@@ -173,36 +173,36 @@ public sealed class EmergencyBypass
             OutboxContext context = await ReadContextAsync(
                 connection, ownerUserId, now, ct).ConfigureAwait(false);
 
-            // AggregateId reuses the event id, because the bypass has no other aggregate to point
+            // EntityId reuses the event id, because the bypass has no other aggregate to point
             // at.
             await OutboxWriter.AppendAsync(connection, context, new OutboxRow(
-                EventId: eventId,
-                MessageType: "SyncRecovery",
-                AggregateId: eventId,
+                Id: eventId,
+                EntityType: "SyncRecovery",
+                EntityId: eventId,
                 Operation: OutboxOperation.Insert,
-                TableName: "audit",
-                IdempotencyScope: "SyncRecovery",
-                CloudTargetDeviceId: null,
+                LedgerClass: "audit",
+                ParentType: "SyncRecovery",
+                ParentId: eventId,
                 PayloadJson: payloadJson,
-                ParentEventIds: [],
-                DomainOrder: 100), ct).ConfigureAwait(false);
+                DependsOn: [],
+                Priority: 100), ct).ConfigureAwait(false);
 
             // The audit row carries the same payload JSON as the outbox event, so both records
             // describe the bypass identically.
             await AuditLogWriter.AppendAsync(connection, new AuditEntry(
-                AuditId: auditId,
-                OccurredAtUtc: now,
+                Id: auditId,
+                OccurredAtUnixMs: now,
                 BusinessDate: new BusinessCalendar(_clock, "Asia/Baghdad", 120).BusinessDate(),
-                ActorUserId: ownerUserId,
-                ActorDeviceId: context.DeviceId,
+                AppUserId: ownerUserId,
+                DeviceId: context.DeviceId,
                 Action: "EmergencyModeUsed",
                 Severity: "Critical",
-                AggregateTable: "sync_gate",
-                AggregateId: null,
-                TargetId: string.Empty,
-                PayloadJson: payloadJson,
-                ParentLocalAuditId: null,
-                Reason: "sync.recovery_bypassed: selling resumed before the cloud restore."), ct)
+                EntityType: "sync_gate",
+                EntityId: null,
+                BeforeJson: string.Empty,
+                AfterJson: payloadJson,
+                AmountImpactMinor: null,
+                Note: "sync.recovery_bypassed: selling resumed before the cloud restore."), ct)
                 .ConfigureAwait(false);
 
             return true;
