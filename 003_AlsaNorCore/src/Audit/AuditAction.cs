@@ -16,12 +16,16 @@ public static class AuditAction
     public const string StockAdjusted = "StockAdjusted";
     public const string BatchOverridden = "BatchOverridden";
     public const string EmergencyModeUsed = "EmergencyModeUsed";
+    public const string DiscountOverride = "DiscountOverride";
+    public const string CustomerPaymentReversed = "CustomerPaymentReversed";
+    public const string AttendanceManual = "AttendanceManual";
 
     /// <summary>Every action, in the order above.</summary>
     public static IReadOnlyList<string> All { get; } =
     [
         Login, LoginFailed, UserCreated, RoleChanged, LockoutReset, SettingChanged,
-        PriceChanged, StockAdjusted, BatchOverridden, EmergencyModeUsed,
+        PriceChanged, StockAdjusted, BatchOverridden, EmergencyModeUsed, DiscountOverride,
+        CustomerPaymentReversed, AttendanceManual,
     ];
 }
 
@@ -40,6 +44,9 @@ public static class AuditActionLabels
         AuditAction.StockAdjusted => "تعديل مخزون",
         AuditAction.BatchOverridden => "تجاوز ترتيب الدفعات",
         AuditAction.EmergencyModeUsed => "وضع الطوارئ",
+        AuditAction.DiscountOverride => "تجاوز سقف الخصم",
+        AuditAction.CustomerPaymentReversed => "عكس دفعة زبون",
+        AuditAction.AttendanceManual => "تسجيل حضور يدوي",
         _ => action,
     };
 }
