@@ -9,9 +9,6 @@ namespace AlsaNor.Data;
 /// </summary>
 public static class SqliteConnectionConfigurator
 {
-    /// <summary>How long a connection waits on a locked database, in milliseconds.</summary>
-    public const int BusyTimeoutMs = 5000;
-
     private const string PragmasSql = "PRAGMA foreign_keys = ON; PRAGMA busy_timeout = 5000;";
 
     /// <summary>Opens <paramref name="connectionString"/> and configures it. The caller owns the connection.</summary>

@@ -63,12 +63,13 @@ public sealed class WriteGate : ISqliteWriteGate, IDisposable
     public T Execute<T>(in WriteIntent intent, Func<SqliteConnection, T> work)
     {
         ArgumentNullException.ThrowIfNull(work);
-        ThrowIfBlocked(intent);
 
         _turn.Wait();
         try
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
+            // Checked on the turn, so a write queued before the mode changed does not run after it.
+            ThrowIfBlocked(intent);
             SqliteConnection connection = _connection ??= SqliteConnectionConfigurator.OpenConfigured(_connectionString);
             T result;
             using (SqliteTransaction transaction = connection.BeginTransaction(deferred: false))
@@ -103,12 +104,12 @@ public sealed class WriteGate : ISqliteWriteGate, IDisposable
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(work);
-        ThrowIfBlocked(intent);
 
         await _turn.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
+            ThrowIfBlocked(intent);
             SqliteConnection connection = _connection ??= await SqliteConnectionConfigurator
                 .OpenConfiguredAsync(_connectionString, cancellationToken).ConfigureAwait(false);
             T result;

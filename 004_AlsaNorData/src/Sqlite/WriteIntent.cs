@@ -16,18 +16,8 @@ public readonly struct WriteIntent
     /// <summary>A write that names no table (e.g. <c>PRAGMA optimize</c>).</summary>
     public static WriteIntent NoTables => default;
 
-    /// <summary>The tables the write touches.</summary>
-    public IReadOnlyList<string> Tables => _tables ?? [];
-
     /// <summary>A write touching <paramref name="tables"/>.</summary>
     public static WriteIntent On(params string[] tables)
-    {
-        ArgumentNullException.ThrowIfNull(tables);
-        return new WriteIntent([.. tables]);
-    }
-
-    /// <summary>A write touching <paramref name="tables"/>.</summary>
-    public static WriteIntent On(IEnumerable<string> tables)
     {
         ArgumentNullException.ThrowIfNull(tables);
         return new WriteIntent([.. tables]);

@@ -19,10 +19,6 @@ public sealed class CanonicalJsonBuilder
 
     public CanonicalJsonBuilder Add(string name, long? value) => Set(name, value);
 
-    public CanonicalJsonBuilder Add(string name, int value) => Set(name, (long)value);
-
-    public CanonicalJsonBuilder Add(string name, int? value) => Set(name, (long?)value);
-
     public CanonicalJsonBuilder Add(string name, bool value) => Set(name, value);
 
     public CanonicalJsonBuilder Add(string name, bool? value) => Set(name, value);
