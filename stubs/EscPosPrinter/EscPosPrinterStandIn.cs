@@ -1,6 +1,6 @@
 // Stand-in for a network ESC/POS receipt printer (the raw TCP print port, 9100 on most devices).
-// It keeps every byte it receives, one file per connection in a folder, and answers the real-time status request
-// DLE EOT n (n = 1..4) with the byte a ready printer with paper sends. It prints nothing.
+// It keeps every byte it receives, one file per connection in a folder, and answers the paper sensor status request
+// DLE EOT 4 (the one GenericEscPosPrinter sends) with the byte a ready printer with paper sends. It prints nothing.
 using System.Net;
 using System.Net.Sockets;
 
@@ -10,6 +10,12 @@ public sealed class EscPosPrinterStandIn : IAsyncDisposable
 {
     private const byte Dle = 0x10;
     private const byte Eot = 0x04;
+
+    /// <summary>n = 4 of DLE EOT n: the paper roll sensor.</summary>
+    private const byte PaperSensor = 0x04;
+
+    /// <summary>Paper present and not near its end; bits 1 and 4 are always set.</summary>
+    private const byte PaperPresent = 0x12;
 
     private readonly TcpListener _listener;
     private readonly string _folder;
@@ -105,9 +111,9 @@ public sealed class EscPosPrinterStandIn : IAsyncDisposable
                     var seen = tail.Concat(buffer.Take(read)).ToArray();
                     for (var i = 0; i + 2 < seen.Length; i++)
                     {
-                        if (seen[i] == Dle && seen[i + 1] == Eot && StatusFor(seen[i + 2]) is { } status)
+                        if (seen[i] == Dle && seen[i + 1] == Eot && seen[i + 2] == PaperSensor)
                         {
-                            await stream.WriteAsync(new[] { status }, _stop.Token);
+                            await stream.WriteAsync(new[] { PaperPresent }, _stop.Token);
                         }
                     }
 
@@ -124,15 +130,4 @@ public sealed class EscPosPrinterStandIn : IAsyncDisposable
             }
         }
     }
-
-    /// <summary>
-    /// The answer of a ready printer: n = 1 printer (online, drawer pin low), 2 offline cause (none), 3 error cause
-    /// (none), 4 paper roll sensor (paper present, not near its end). Bits 1 and 4 are always set.
-    /// </summary>
-    private static byte? StatusFor(byte n) => n switch
-    {
-        1 => 0x16,
-        2 or 3 or 4 => 0x12,
-        _ => null,
-    };
 }
