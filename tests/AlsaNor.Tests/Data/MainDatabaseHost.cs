@@ -32,7 +32,7 @@ internal sealed class MainDatabaseHost : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public static async Task<MainDatabaseHost> StartAsync(string? dataRoot = null)
+    public static async Task<MainDatabaseHost> StartAsync(string? dataRoot = null, Action<IServiceCollection>? configure = null)
     {
         dataRoot ??= Path.Combine(Path.GetTempPath(), "alsanor-data-" + Guid.NewGuid().ToString("N"));
         var options = new MainDatabaseOptions
@@ -67,6 +67,7 @@ internal sealed class MainDatabaseHost : IAsyncDisposable
         services.AddSingleton<FirstRunProvisioner>();
         services.AddSingleton<PharmacySettingsStore>();
         services.AddHostedService<MainDatabaseHostedService>();
+        configure?.Invoke(services);
 
         ServiceProvider provider = services.BuildServiceProvider();
         foreach (IHostedService hosted in provider.GetServices<IHostedService>())
