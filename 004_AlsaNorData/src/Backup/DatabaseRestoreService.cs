@@ -234,10 +234,10 @@ public sealed class DatabaseRestoreService
         entry.DirectoryPath,
         entry.TakenAtUtcMs,
         SchemaVersion: 0,
-        IntegrityCheck: string.Empty,
-        Invoices: 0,
+        IntegrityVerdict: string.Empty,
+        Sales: 0,
         Items: 0,
-        Movements: 0,
+        StockMovements: 0,
         Customers: 0,
         entry.HasAttendanceDatabase,
         RefusalAr: reasonAr);

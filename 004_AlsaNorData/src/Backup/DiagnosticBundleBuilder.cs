@@ -126,9 +126,10 @@ public sealed class DiagnosticBundleBuilder
         await using (var connection = _connections.OpenRead())
         {
             text.AppendLine("== SCHEMA ==");
+            string userVersion = await ScalarTextAsync(connection, "PRAGMA user_version;", cancellationToken).ConfigureAwait(false);
             text.AppendLine(string.Create(
                 CultureInfo.InvariantCulture,
-                $"user_version   : {await ScalarTextAsync(connection, "PRAGMA user_version;", cancellationToken).ConfigureAwait(false)}"));
+                $"user_version   : {userVersion}"));
             text.AppendLine(string.Create(
                 CultureInfo.InvariantCulture,
                 $"build expects  : {42}"));
@@ -143,12 +144,14 @@ public sealed class DiagnosticBundleBuilder
 
             text.AppendLine();
             text.AppendLine("== INTEGRITY ==");
+            string integrity = await ScalarTextAsync(connection, "PRAGMA integrity_check;", cancellationToken).ConfigureAwait(false);
             text.AppendLine(string.Create(
                 CultureInfo.InvariantCulture,
-                $"integrity_check   : {await ScalarTextAsync(connection, "PRAGMA integrity_check;", cancellationToken).ConfigureAwait(false)}"));
+                $"integrity_check   : {integrity}"));
+            string foreignKeys = await ForeignKeyVerdictAsync(connection, cancellationToken).ConfigureAwait(false);
             text.AppendLine(string.Create(
                 CultureInfo.InvariantCulture,
-                $"foreign_key_check : {await ForeignKeyVerdictAsync(connection, cancellationToken).ConfigureAwait(false)}"));
+                $"foreign_key_check : {foreignKeys}"));
             text.AppendLine();
 
             // In SQLite, || with a NULL operand makes the whole string NULL, which prints as an

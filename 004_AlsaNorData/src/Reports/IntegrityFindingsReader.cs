@@ -102,7 +102,7 @@ public sealed class IntegrityFindingsReader
         // Findings are paged while recent checks are returned whole, capped at RecentCheckCount
         // (20) by the query itself.
         return new IntegrityFindingsReport(
-            ReportPaging.PageOf(findings, offset: 0, findingLimit), recent);
+            ReportPaging.PageOf(findings, pageIndex: 0, findingLimit), recent);
     }
 
     private static async Task<List<IntegrityCheckRow>> QueryAsync(
