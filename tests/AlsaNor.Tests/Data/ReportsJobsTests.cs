@@ -30,6 +30,7 @@ public sealed class ReportsJobsTests
         services.AddSingleton<ItemLedgerReader>();
         services.AddSingleton<ControlledRegisterReader>();
         services.AddSingleton<StockCountVarianceReader>();
+        services.AddSingleton<StockDiscrepancyReader>();
         services.AddSingleton<TheftSignalReader>();
         services.AddSingleton<AuditLogReader>();
         services.AddSingleton<AlertInboxReader>();
@@ -87,6 +88,10 @@ public sealed class ReportsJobsTests
             Assert.Equal((seed.BatchB, 4L, 3L, -1L), variance.Lines.Select(r => (r.ItemBatchId, r.SystemQtyBase, r.CountedQtyBase, r.VarianceQtyBase)).Single());
             Assert.Equal(-500, variance.TotalVarianceValueMinor);
             Assert.Equal(("S-1", -500L), variance.ByShift.Select(g => (g.LabelAr, g.VarianceValueMinor)).Single());
+
+            StockDiscrepancyReport discrepancies = await host.Get<StockDiscrepancyReader>().ReadAsync(day, day);
+            Assert.Equal((seed.BatchB, 1L, "StockCount", seed.Owner.AppUserId), discrepancies.Approved.Select(r => (r.ItemBatchId, r.QtyDelta, r.ReasonCode, r.ApprovedByUserId)).Single());
+            Assert.Equal((seed.BatchB, 1L, ""), discrepancies.Unapproved.Select(r => (r.ItemBatchId, r.QtyDelta, r.ReasonCode)).Single());
 
             TheftWatchReport theft = await host.Get<TheftSignalReader>().ReadAsync(day, day);
             StaffSuspicionRow owner = theft.Staff.Single(r => r.UserId == seed.Owner.AppUserId);
@@ -223,8 +228,9 @@ internal sealed record SeededPharmacy(
 /// <summary>
 /// A pharmacy with sales in it, written with plain SQL into the schema's tables (the sale services belong
 /// to another part): item A (controlled, reorder level 50, packs of 10) received 12 forty days ago and sold
-/// 6 + 4 today on the open shift; item B (reorder level 0) received 6, sold 2 today, counted 4 → 3 in a
-/// posted stocktake, its batch expired five days ago. Sale 1 is cash 12,000 on a collected controlled
+/// 6 + 4 today on the open shift; item B (reorder level 0) received 4, took two shortage adjustments of +1
+/// at sale 2 (one approved), sold 2 today, counted 4 → 3 in a posted stocktake, its batch expired five days
+/// ago. Sale 1 is cash 12,000 on a collected controlled
 /// prescription; sale 2 is card 9,000 after a 2,000 invoice discount on 11,000. A closed earlier shift is
 /// 2,000,000 short, and one price change is audited.
 /// </summary>
@@ -257,7 +263,7 @@ internal static class ReportsSeed
 
         const string Batch = "INSERT INTO item_batches (id, branch_id, item_id, batch_no, expiry_date, purchase_price, qty_received_base, qty_on_hand_base, received_at_utc, created_at_utc, updated_at_utc) VALUES (@id, @branch, @item, @no, @expiry, @cost, @received, @onHand, @at, @at, @at);";
         await Exec(c, Batch, ("@id", batchA), ("@branch", branch), ("@item", itemA), ("@no", "A-1"), ("@expiry", Date(20)), ("@cost", 1000), ("@received", 12), ("@onHand", 2), ("@at", created));
-        await Exec(c, Batch, ("@id", batchB), ("@branch", branch), ("@item", itemB), ("@no", "B-1"), ("@expiry", Date(-5)), ("@cost", 500), ("@received", 6), ("@onHand", 3), ("@at", created));
+        await Exec(c, Batch, ("@id", batchB), ("@branch", branch), ("@item", itemB), ("@no", "B-1"), ("@expiry", Date(-5)), ("@cost", 500), ("@received", 4), ("@onHand", 3), ("@at", created));
 
         const string Shift = "INSERT INTO cash_sessions (id, branch_id, session_number, device_id, opened_by_user_id, opened_at_utc, business_date, opening_float_amount, status, closed_at_utc, variance_amount, created_at_utc, updated_at_utc) VALUES (@id, @branch, @no, @device, @user, @opened, @day, 10000, @status, @closed, @variance, @opened, @opened);";
         await Exec(c, Shift, ("@id", Guid.NewGuid()), ("@branch", branch), ("@no", "S-0"), ("@device", device), ("@user", owner.AppUserId), ("@opened", now - 7_200_000), ("@day", day), ("@status", "Closed"), ("@closed", now - 3_600_001), ("@variance", -2_000_000L));
@@ -291,9 +297,12 @@ internal static class ReportsSeed
             await Exec(c, Move, ("@id", Guid.NewGuid()), ("@branch", branch), ("@type", type), ("@item", item), ("@batch", batch), ("@qty", qty), ("@cost", cost), ("@at", at), ("@day", onDay),
                 ("@docType", docType), ("@doc", doc), ("@line", line), ("@user", owner.AppUserId), ("@device", device));
         await Movement("PurchaseIn", itemA, batchA, 12, 1000, created, receivedDay, "Purchase", Guid.NewGuid(), DBNull.Value);
-        await Movement("PurchaseIn", itemB, batchB, 6, 500, created, receivedDay, "Purchase", Guid.NewGuid(), DBNull.Value);
+        await Movement("PurchaseIn", itemB, batchB, 4, 500, created, receivedDay, "Purchase", Guid.NewGuid(), DBNull.Value);
         await Movement("SaleOut", itemA, batchA, -6, 1000, now, day, "Sale", sale1, DBNull.Value);
         await Movement("SaleOut", itemA, batchA, -4, 1000, now + 1, day, "Sale", sale2, DBNull.Value);
+        await Movement("AdjustmentIn", itemB, batchB, 1, 0, now, day, "Adjustment", sale2, DBNull.Value);
+        await Movement("AdjustmentIn", itemB, batchB, 1, 0, now, day, "Adjustment", sale2, DBNull.Value);
+        await Exec(c, "UPDATE stock_movements SET reason_code = 'StockCount', approved_by_user_id = @user WHERE id = (SELECT MIN(id) FROM stock_movements WHERE source_doc_type = 'Adjustment');", ("@user", owner.AppUserId));
         await Movement("SaleOut", itemB, batchB, -2, 500, now + 1, day, "Sale", sale2, DBNull.Value);
         await Movement("StockCountAdjust", itemB, batchB, -1, 500, now + 2, day, "StockCount", count, countLine);
 
