@@ -62,9 +62,9 @@ public sealed record DemandEvidence(
 /// <param name="DaysOfCover">Whole days the shelf lasts at the recent rate; 0 for a card quantity.</param>
 /// <param name="SuggestedBase">The suggested order in base units.</param>
 /// <param name="SuggestedPacks">The suggested order in packs.</param>
-/// <param name="Grounded">True when the quantity is the item card's own, there being no rate to project.</param>
+/// <param name="IsFromCard">True when the quantity is the item card's own, there being no rate to project.</param>
 public sealed record ReorderSuggestion(
     int DaysOfCover,
     long SuggestedBase,
     long SuggestedPacks,
-    bool Grounded);
+    bool IsFromCard);

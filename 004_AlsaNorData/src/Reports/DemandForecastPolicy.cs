@@ -198,7 +198,7 @@ public static class DemandForecastPolicy
             // The card quantity is rounded up to whole packs too. A card quantity of 25 with packs
             // of 12 orders 3 packs, or 36 units. Days of cover is recorded as 0 here.
             var packs = CeilingDiv(reorderQtyBaseFromCard, pack);
-            return new ReorderSuggestion(0, packs * pack, packs, Grounded: true);
+            return new ReorderSuggestion(0, packs * pack, packs, IsFromCard: true);
         }
 
         // soldBase × 30 is multiplied checked, so an overflow throws rather
@@ -220,7 +220,7 @@ public static class DemandForecastPolicy
             DaysOfCover(onHandBase, soldBase, availableDays)!.Value,
             up * pack,
             up,
-            Grounded: false);
+            IsFromCard: false);
     }
 
     /// <summary>

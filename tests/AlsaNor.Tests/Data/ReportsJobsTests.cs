@@ -68,7 +68,7 @@ public sealed class ReportsJobsTests
             ForecastItemRow a = forecast.Rows.Single(r => r.ItemId == seed.ItemA);
             ForecastItemRow b = forecast.Rows.Single(r => r.ItemId == seed.ItemB);
             Assert.Equal((DemandClass.Star, 10L, 40, 2), (a.Class, a.Evidence.SoldBase, a.AvailableDays, a.Evidence.RecentSaleEvents));
-            Assert.Equal(new ReorderSuggestion(8, 10, 1, Grounded: false), a.Reorder);
+            Assert.Equal(new ReorderSuggestion(8, 10, 1, IsFromCard: false), a.Reorder);
             Assert.Equal((DemandClass.New, DemandMomentum.Unknown, 40, 60), (b.Class, b.Momentum, b.ClassFloorElapsed, b.ClassFloorRequired));
             Assert.Null(b.Reorder);
 
