@@ -556,7 +556,7 @@ public sealed class BranchService
                 if (current is { IsActive: true, ApprovalState: "Approved" })
                 {
                     // Nothing to repair: a no-op rather than an error.
-                    return new BranchRepairOutcome(WasMoved: false, From: active, To: active);
+                    return new BranchRepairOutcome(Repaired: false, PreviousBranchId: active, CurrentBranchId: active);
                 }
 
                 // The till check runs after the no-op test, so a usable branch is reported
@@ -599,11 +599,10 @@ public sealed class BranchService
                     nowUtcMs,
                     actingAppUserId,
                     FormattableString.Invariant(
-                        $"Branch repair: this device was scoped to {active:D}, which is hidden or unapproved. " +
-                        $"Moved to the default branch {fallback.BranchCode} ({fallback.Id:D})."),
+                        $"Branch repair: this device was scoped to {active:D}, which is hidden or unapproved. Moved to the default branch {fallback.BranchCode} ({fallback.Id:D})."),
                     ct).ConfigureAwait(false);
 
-                return new BranchRepairOutcome(WasMoved: true, From: active, To: fallback.Id);
+                return new BranchRepairOutcome(Repaired: true, PreviousBranchId: active, CurrentBranchId: fallback.Id);
             },
             cancellationToken);
     }

@@ -108,9 +108,9 @@ public sealed class BranchTransferService
                 Id: GuidBigEndian.FromBytes((byte[])reader[0]),
                 TransferNumber: reader.GetString(1),
                 FromBranchId: GuidBigEndian.FromBytes((byte[])reader[2]),
-                FromBranchName: reader.GetString(3),
+                FromBranchNameAr: reader.GetString(3),
                 ToBranchId: GuidBigEndian.FromBytes((byte[])reader[4]),
-                ToBranchName: reader.GetString(5),
+                ToBranchNameAr: reader.GetString(5),
                 Status: reader.GetString(6),
                 SentAtUtcMs: reader.GetInt64(7),
                 BusinessDate: reader.GetString(8),
@@ -248,7 +248,7 @@ public sealed class BranchTransferService
         // One number for the whole document (§3.1: BR-<code>-…).
         var transferNumber = await NumberSequenceAllocator.NextFormattedAsync(
                 connection, NumberSequences.BranchTransfer, deviceCode,
-                businessDate: string.Empty, nowUtcMs, ct)
+                string.Empty, nowUtcMs, ct)
             .ConfigureAwait(false);
 
         await using (var head = WriteGate.CreateCommand(connection))
@@ -274,9 +274,9 @@ public sealed class BranchTransferService
         }
 
         var outboxContext = new OutboxContext(
-            DeviceId: deviceId, DeviceCode: wireId,
+            DeviceId: deviceId, DeviceWireId: wireId,
             BranchId: fromBranchId, DbInstanceId: dbInstanceId,
-            TxnId: txnId, NowUtcMs: nowUtcMs, ActingAppUserId: actingAppUserId);
+            TxnId: txnId, NowUtcMs: nowUtcMs, ActorUserId: actingAppUserId);
 
         var totalCost = 0L;
         var lineNo = 0;
@@ -334,31 +334,31 @@ public sealed class BranchTransferService
             // increasing without gaps inside this write.
             var seq = await NumberSequenceAllocator.NextValueAsync(
                     connection, NumberSequences.DeviceSeqStockMovements,
-                    businessDate: string.Empty, nowUtcMs, ct)
+                    string.Empty, nowUtcMs, ct)
                 .ConfigureAwait(false);
             await StockMovementWriter.ApplyAsync(
                     connection,
                     new MovementRequest(
-                        Id: movementId,
+                        MovementId: movementId,
                         BranchId: fromBranchId,
                         MovementType: "TransferOut",
                         ItemId: batch.ItemId,
                         ItemBatchId: request.ItemBatchId,
-                        DeltaBase: -request.QtyBase,
-                        UnitCostBasisMilli: batch.PurchasePriceMilli,
-                        UnitSalePriceSnapshotMilli: 0,
-                        SourceType: "Transfer",
-                        SourceId: transferId,
-                        SourceLineId: lineId,
-                        Notes: string.Empty,
-                        ReferenceNo: transferNumber,
-                        ActingUserId: actingAppUserId,
-                        ShiftId: null,
+                        QtyDelta: -request.QtyBase,
+                        UnitCostMilli: batch.PurchasePriceMilli,
+                        UnitPriceMilli: 0,
+                        SourceDocType: "Transfer",
+                        SourceDocId: transferId,
+                        SourceDocLineId: lineId,
+                        ReasonCode: string.Empty,
+                        Notes: transferNumber,
+                        AppUserId: actingAppUserId,
+                        ApprovedByUserId: null,
                         DeviceId: deviceId,
-                        DeviceSeq: seq,
-                        ClientTsUtc: nowUtcMs,
+                        DeviceSequence: seq,
+                        OccurredAtUtc: nowUtcMs,
                         BusinessDate: businessDate,
-                        StockSemantic: "Main"),
+                        MovementRole: "Main"),
                     ct)
                 .ConfigureAwait(false);
 
@@ -514,9 +514,9 @@ public sealed class BranchTransferService
         var lines = await ReadLinesAsync(connection, transferId, ct).ConfigureAwait(false);
 
         var outboxContext = new OutboxContext(
-            DeviceId: deviceId, DeviceCode: wireId,
+            DeviceId: deviceId, DeviceWireId: wireId,
             BranchId: activeBranchId, DbInstanceId: dbInstanceId,
-            TxnId: txnId, NowUtcMs: nowUtcMs, ActingAppUserId: actingAppUserId);
+            TxnId: txnId, NowUtcMs: nowUtcMs, ActorUserId: actingAppUserId);
 
         foreach (var line in lines)
         {
@@ -554,7 +554,7 @@ public sealed class BranchTransferService
 
             var seq = await NumberSequenceAllocator.NextValueAsync(
                     connection, NumberSequences.DeviceSeqStockMovements,
-                    businessDate: string.Empty, nowUtcMs, ct)
+                    string.Empty, nowUtcMs, ct)
                 .ConfigureAwait(false);
             // Movement ids use a different prefix for receive and for cancel. A transfer settles
             // only once, but the two kinds of id still never collide with each other or with the
@@ -565,28 +565,28 @@ public sealed class BranchTransferService
             await StockMovementWriter.ApplyAsync(
                     connection,
                     new MovementRequest(
-                        Id: movementId,
+                        MovementId: movementId,
                         BranchId: receiving ? head.ToBranchId : head.FromBranchId,
                         MovementType: "TransferIn",
                         ItemId: line.ItemId,
                         ItemBatchId: targetBatchId,
-                        DeltaBase: line.QtyBase,
-                        UnitCostBasisMilli: line.UnitCostMilli,
-                        UnitSalePriceSnapshotMilli: 0,
-                        SourceType: "Transfer",
-                        SourceId: transferId,
-                        SourceLineId: line.Id,
-                        Notes: string.Empty,
-                        ReferenceNo: receiving
+                        QtyDelta: line.QtyBase,
+                        UnitCostMilli: line.UnitCostMilli,
+                        UnitPriceMilli: 0,
+                        SourceDocType: "Transfer",
+                        SourceDocId: transferId,
+                        SourceDocLineId: line.Id,
+                        ReasonCode: string.Empty,
+                        Notes: receiving
                             ? head.TransferNumber
                             : head.TransferNumber + " (ملغى)",
-                        ActingUserId: actingAppUserId,
-                        ShiftId: null,
+                        AppUserId: actingAppUserId,
+                        ApprovedByUserId: null,
                         DeviceId: deviceId,
-                        DeviceSeq: seq,
-                        ClientTsUtc: nowUtcMs,
+                        DeviceSequence: seq,
+                        OccurredAtUtc: nowUtcMs,
                         BusinessDate: businessDate,
-                        StockSemantic: "Main"),
+                        MovementRole: "Main"),
                     ct)
                 .ConfigureAwait(false);
         }

@@ -90,10 +90,10 @@ public sealed class EmployeeDisciplineService
             rows.Add(new DisciplineRecord(
                 Id: GuidBigEndian.FromBytes((byte[])reader[0]),
                 Level: Enum.Parse<DisciplineLevel>(reader.GetString(1), ignoreCase: false),
-                PenaltyAmountMinor: reader.GetInt64(2),
+                PenaltyMinor: reader.GetInt64(2),
                 ReasonAr: reader.GetString(3),
                 BusinessDate: reader.GetString(4),
-                AlreadyInPayslip: reader.GetInt64(5) != 0));
+                IsCharged: reader.GetInt64(5) != 0));
         }
 
         return rows;

@@ -316,18 +316,18 @@ public sealed class SupplierReturnService
         long deviceSeq = await NumberSequenceAllocator.NextValueAsync(
             connection, NumberSequences.DeviceSeqStockMovements, string.Empty, nowUtcMs, cancellationToken).ConfigureAwait(false);
 
-        // VAT is written as zero on this movement. The value is carried at the batch's unit cost
+        // The sale price is written as zero on this movement. The value is carried at the batch's unit cost
         // only.
         await StockMovementWriter.InsertOnlyAsync(
             connection,
             new MovementRequest(
-                Id: line.MovementId, BranchId: branchId, MovementType: SupplierReturnMovementType,
-                ItemId: line.ItemId, ItemBatchId: line.ItemBatchId, QtyDeltaBase: delta,
-                UnitCostMilli: line.UnitCostMilli, VatAmountMilli: 0,
-                RefType: "SupplierReturn", RefId: supplierReturnId, RefLineId: line.LineId,
-                Reason: reason, Remarks: string.Empty, AppUserId: appUserId, CounterpartyCustomerId: null,
-                DeviceId: deviceId, DeviceSeq: deviceSeq, CreatedAtUtcMs: nowUtcMs,
-                BusinessDate: businessDate, PostingState: "Main"),
+                MovementId: line.MovementId, BranchId: branchId, MovementType: SupplierReturnMovementType,
+                ItemId: line.ItemId, ItemBatchId: line.ItemBatchId, QtyDelta: delta,
+                UnitCostMilli: line.UnitCostMilli, UnitPriceMilli: 0,
+                SourceDocType: "SupplierReturn", SourceDocId: supplierReturnId, SourceDocLineId: line.LineId,
+                ReasonCode: reason, Notes: string.Empty, AppUserId: appUserId, ApprovedByUserId: null,
+                DeviceId: deviceId, DeviceSequence: deviceSeq, OccurredAtUtc: nowUtcMs,
+                BusinessDate: businessDate, MovementRole: "Main"),
             cancellationToken).ConfigureAwait(false);
     }
 

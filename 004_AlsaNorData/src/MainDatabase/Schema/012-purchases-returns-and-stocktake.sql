@@ -28,6 +28,9 @@ CREATE TABLE purchase_invoices (
     updated_at_utc       INTEGER NOT NULL
 );
 CREATE INDEX ix_purchase_invoices_supplier ON purchase_invoices (supplier_id);
+-- A supplier's own invoice reference is on the books once; a delivery without one is not held to it.
+CREATE UNIQUE INDEX ux_purchase_invoices_supplier_ref ON purchase_invoices (supplier_id, supplier_invoice_no)
+    WHERE supplier_invoice_no <> '';
 
 CREATE TABLE purchase_invoice_lines (
     id                         BLOB    NOT NULL PRIMARY KEY,
