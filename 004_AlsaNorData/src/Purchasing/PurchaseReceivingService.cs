@@ -538,7 +538,7 @@ public sealed class PurchaseReceivingService
         command.Parameters.Add(new SqliteParameter("@businessDate", businessDate));
         command.Parameters.Add(Blob("@deviceId", deviceId));
         command.Parameters.Add(Blob("@userId", request.AppUserId));
-        command.Parameters.Add(new SqliteParameter("@notes", request.Notes));
+        command.Parameters.Add(new SqliteParameter("@notes", request.Notes ?? string.Empty));
 
         try
         {

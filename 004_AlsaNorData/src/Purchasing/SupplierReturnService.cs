@@ -361,11 +361,11 @@ public sealed class SupplierReturnService
         command.Parameters.Add(NullableBlob("@purchaseInvoiceId", request.PurchaseInvoiceId));
         command.Parameters.Add(new SqliteParameter("@businessDate", businessDate));
         command.Parameters.Add(new SqliteParameter("@reason", request.Reason));
-        command.Parameters.Add(new SqliteParameter("@creditNoteNo", request.CreditNoteNo));
+        command.Parameters.Add(new SqliteParameter("@creditNoteNo", request.CreditNoteNo ?? string.Empty));
         command.Parameters.Add(new SqliteParameter("@settlementType", request.SettlementType));
         command.Parameters.Add(Blob("@deviceId", deviceId));
         command.Parameters.Add(Blob("@userId", request.AppUserId));
-        command.Parameters.Add(new SqliteParameter("@notes", request.Notes));
+        command.Parameters.Add(new SqliteParameter("@notes", request.Notes ?? string.Empty));
         command.Parameters.Add(new SqliteParameter("@now", nowUtcMs));
 
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
