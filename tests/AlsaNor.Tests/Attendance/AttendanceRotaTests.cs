@@ -22,6 +22,7 @@ public sealed class AttendanceRotaTests
             await using var rig = new AttendanceRig(host: services =>
             {
                 services.AddSingleton(mainDb.Get<IMainDbConnectionSource>());
+                services.AddSingleton(mainDb.Get<IMainDbWriteGate>());
                 services.AddSingleton<EmployeeFileStore>();
                 services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
             });
