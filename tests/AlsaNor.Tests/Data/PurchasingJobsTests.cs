@@ -67,6 +67,25 @@ internal sealed class PurchasingRig : IAsyncDisposable
         return id;
     }
 
+    /// <summary>An open cash session on this device (the session store belongs to the sales part).</summary>
+    public static async Task<Guid> OpenCashSessionAsync(MainDatabaseHost host, Guid owner)
+    {
+        Guid id = Guid.CreateVersion7();
+        await using var connection = new SqliteConnection(MainDatabasePaths.ConnectionStringFor(host.DataRoot));
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO cash_sessions
+                (id, branch_id, session_number, device_id, opened_by_user_id, opened_at_utc, business_date,
+                 created_at_utc, updated_at_utc)
+            SELECT @id, branch_id, 'CS-1', id, @owner, 1, '2026-12-01', 1, 1 FROM devices WHERE is_this_device = 1;
+            """;
+        command.Parameters.Add(new SqliteParameter("@id", GuidBigEndian.ToBytes(id)));
+        command.Parameters.Add(new SqliteParameter("@owner", GuidBigEndian.ToBytes(owner)));
+        await command.ExecuteNonQueryAsync();
+        return id;
+    }
+
     public async Task<long> ScalarAsync(string sql, Guid id)
     {
         await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
@@ -164,12 +183,19 @@ public sealed class PurchasingJobsTests
         Assert.Equal(paid.SettlementNumber, account.Lines[1].DocumentNumber);
         Assert.Equal(4000, await rig.ScalarAsync("SELECT paid_amount FROM purchase_invoices WHERE id = @id;", received.PurchaseInvoiceId));
 
+        // Cash leaves the open drawer as a PayOut and comes off the account as well.
+        Guid session = await PurchasingRig.OpenCashSessionAsync(rig.Host, rig.OwnerId);
+        RecordedSupplierSettlement cash = await settlements.RecordPaymentAsync(
+            new SupplierPaymentRequest(supplierId, 1000, "Cash", session, null, "", rig.OwnerId, null));
+        Assert.Equal(-1000, await rig.ScalarAsync("SELECT amount FROM cash_movements WHERE id = @id;", cash.CashMovementId!.Value));
+        Assert.Equal(3000, (await rig.Get<SupplierAccountReader>().ReadAsync(supplierId)).BalanceMinor);
+
         // 4000 is still owed on the invoice, so 4001 against it is refused; cash needs a drawer.
         await Assert.ThrowsAsync<InvalidSupplierSettlementException>(() => settlements.RecordPaymentAsync(
             new SupplierPaymentRequest(supplierId, 4001, "Transfer", null, received.PurchaseInvoiceId, "", rig.OwnerId, null)));
         await Assert.ThrowsAsync<InvalidSupplierSettlementException>(() => settlements.RecordPaymentAsync(
             new SupplierPaymentRequest(supplierId, 100, "Cash", null, null, "", rig.OwnerId, null)));
-        Assert.Equal(2, await rig.ScalarAsync("SELECT COUNT(*) FROM supplier_settlements WHERE supplier_id = @id;", supplierId));
+        Assert.Equal(3, await rig.ScalarAsync("SELECT COUNT(*) FROM supplier_settlements WHERE supplier_id = @id;", supplierId));
     }
 
     [Fact]

@@ -77,7 +77,7 @@ public sealed class StaffJobsTests
         var (host, owner, employeeId) = await StartAsync();
         try
         {
-            Guid session = await OpenCashSessionAsync(host, owner);
+            Guid session = await PurchasingRig.OpenCashSessionAsync(host, owner);
             GrantedAdvance advance = await host.Get<EmployeeAdvanceService>().GrantAsync(employeeId, session, 50_000, "سلفة", owner);
             var payroll = host.Get<PayrollService>();
             Assert.Equal(50_000, await payroll.ReadAdvanceBalanceAsync(employeeId));
@@ -99,25 +99,6 @@ public sealed class StaffJobsTests
             await host.DisposeAsync();
             MainDatabaseHost.Delete(host.DataRoot);
         }
-    }
-
-    /// <summary>An open cash session on this device (the session store belongs to the sales part).</summary>
-    private static async Task<Guid> OpenCashSessionAsync(MainDatabaseHost host, Guid owner)
-    {
-        Guid id = Guid.CreateVersion7();
-        await using var connection = new SqliteConnection(MainDatabasePaths.ConnectionStringFor(host.DataRoot));
-        await connection.OpenAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO cash_sessions
-                (id, branch_id, session_number, device_id, opened_by_user_id, opened_at_utc, business_date,
-                 created_at_utc, updated_at_utc)
-            SELECT @id, branch_id, 'CS-1', id, @owner, 1, '2026-12-01', 1, 1 FROM devices WHERE is_this_device = 1;
-            """;
-        command.Parameters.Add(new SqliteParameter("@id", GuidBigEndian.ToBytes(id)));
-        command.Parameters.Add(new SqliteParameter("@owner", GuidBigEndian.ToBytes(owner)));
-        await command.ExecuteNonQueryAsync();
-        return id;
     }
 
     private static async Task<long> ScalarAsync(MainDatabaseHost host, string sql, Guid id)
