@@ -538,7 +538,7 @@ public sealed class PurchaseReceivingService
         command.Parameters.Add(new SqliteParameter("@businessDate", businessDate));
         command.Parameters.Add(Blob("@deviceId", deviceId));
         command.Parameters.Add(Blob("@userId", request.AppUserId));
-        command.Parameters.Add(new SqliteParameter("@notes", request.Notes));
+        command.Parameters.Add(new SqliteParameter("@notes", request.Notes ?? string.Empty));
 
         try
         {
@@ -627,24 +627,24 @@ public sealed class PurchaseReceivingService
             connection, NumberSequences.DeviceSeqStockMovements, string.Empty, nowUtcMs, cancellationToken).ConfigureAwait(false);
 
         await StockMovementWriter.ApplyAsync(connection, new MovementRequest(
-            Id: movementId,
+            MovementId: movementId,
             BranchId: branchId,
             MovementType: movementType,
             ItemId: line.Source.ItemId,
-            BatchId: line.BatchId,
+            ItemBatchId: line.BatchId,
             QtyDelta: qtyDelta,
-            UnitCost: line.EffectiveUnitCostMilli,
-            UnitPrice: 0,
-            RefType: "PurchaseInvoice",
-            RefId: purchaseInvoiceId,
-            RefLineId: line.LineId,
-            Reason: string.Empty,
-            Note: string.Empty,
+            UnitCostMilli: line.EffectiveUnitCostMilli,
+            UnitPriceMilli: 0,
+            SourceDocType: "PurchaseInvoice",
+            SourceDocId: purchaseInvoiceId,
+            SourceDocLineId: line.LineId,
+            ReasonCode: string.Empty,
+            Notes: string.Empty,
             AppUserId: appUserId,
-            AppUserPinId: null,
+            ApprovedByUserId: null,
             DeviceId: deviceId,
-            DevSeqStockMovement: devSeqStockMovement,
-            OccurredAtUtcMs: nowUtcMs,
+            DeviceSequence: devSeqStockMovement,
+            OccurredAtUtc: nowUtcMs,
             BusinessDate: businessDate,
             MovementRole: movementRole), cancellationToken).ConfigureAwait(false);
     }
