@@ -188,30 +188,30 @@ public sealed class DrugCatalogueStore
                     : entry.ScientificNameEn;
 
                 var draft = new NewItem(
-                    ArabicName: arabicName,
-                    ForeignName: foreignName,
+                    NameAr: arabicName,
+                    NameEn: foreignName,
                     ScientificName: scientific,
                     BaseUnitCode: choices.BaseUnitCode,
                     UnitsPerPack: choices.UnitsPerPack,
                     UnitsPerSubpack: choices.UnitsPerSubpack,
-                    SaleUnitFlow: choices.UnitsPerSubpack.HasValue ? "Subpack" : "Pack",
+                    SaleMode: choices.UnitsPerSubpack.HasValue ? "Subpack" : "Pack",
                     PackSalePriceMilli: choices.PackSalePriceMilli,
                     DefaultSalePriceMilli: choices.DefaultSalePriceMilli,
-                    SpecialtyPharmacyId: null,
+                    CategoryId: null,
                     ManufacturerId: manufacturer,
                     DosageFormId: dosageForm,
-                    Strength: entry.StrengthText,
+                    StrengthText: entry.StrengthText,
                     PackDescription: entry.PackDescription,
-                    PurchasePriceMilli: 0,
-                    AlternateSalePriceMilli: 0,
-                    PriceHistoryLimit: 0,
-                    CanBeSold: false,
+                    UnitCostMilli: 0,
+                    ReorderLevelBase: 0,
+                    ReorderQtyBase: 0,
                     RequiresPrescription: false,
-                    TrackStock: true,
-                    AllowNegativeStock: true,
+                    IsControlled: false,
+                    TrackBatches: true,
+                    IsActive: true,
                     Notes: "",
-                    PrimaryBarcode: choices.Barcode,
-                    InitialQuantityPackMilli: 0);
+                    Barcode: choices.Barcode,
+                    PackWholesalePriceMilli: 0);
 
                 await ItemStore.CreateCoreAsync(
                     connection, draft, itemId, barcodeId, auditId, appUserId, txnId, nowUtcMs, ct).ConfigureAwait(false);

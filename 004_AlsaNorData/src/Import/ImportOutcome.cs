@@ -4,7 +4,7 @@ using AlsaNor.Core.Ids;
 using AlsaNor.Core.Import;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Sales;
-using static AlsaNor.Core.Import.ArabicNormalizer;
+using static AlsaNor.Core.Text.ArabicTextNormalizer;
 
 namespace AlsaNor.Data.Import;
 

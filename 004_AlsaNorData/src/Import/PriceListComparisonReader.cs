@@ -92,7 +92,7 @@ public sealed class PriceListComparisonReader
         var lists = new List<Guid>();
         await using var command = connection.CreateCommand();
         command.CommandText = RecentListsSql;
-        command.Parameters.Add(new SqliteParameter("@branch", SqliteType.Blob) { Value = branchId.ToBytes() });
+        command.Parameters.Add(new SqliteParameter("@branch", SqliteType.Blob) { Value = GuidBigEndian.ToBytes(branchId) });
         await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
             lists.Add(GuidBigEndian.FromBytes((byte[])reader[0]));
@@ -105,7 +105,7 @@ public sealed class PriceListComparisonReader
         var lines = new Dictionary<Guid, (string, long)>();
         await using var command = connection.CreateCommand();
         command.CommandText = LinesSql;
-        command.Parameters.Add(new SqliteParameter("@list", SqliteType.Blob) { Value = listId.ToBytes() });
+        command.Parameters.Add(new SqliteParameter("@list", SqliteType.Blob) { Value = GuidBigEndian.ToBytes(listId) });
         await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
             lines[GuidBigEndian.FromBytes((byte[])reader[0])] = (reader.GetString(1), reader.GetInt64(2));

@@ -9,4 +9,10 @@ public sealed class DuplicateIngredientException : Exception
     /// Holds the English name that caused the duplicate.
     /// </summary>
     public string NameEn { get; }
+
+    public DuplicateIngredientException(string nameEn)
+        : base($"An ingredient named '{nameEn}' is already in the register.")
+    {
+        NameEn = nameEn;
+    }
 }

@@ -130,9 +130,9 @@ public sealed class IngredientStore
 
                 var context = new OutboxContext(
                     identity.DeviceId,
-                    identity.Generation,
-                    identity.LocalInstallationId,
-                    identity.StoreId,
+                    identity.DeviceWireId,
+                    identity.BranchId,
+                    identity.DbInstanceId,
                     txnId,
                     nowUtcMs,
                     actingAppUserId);

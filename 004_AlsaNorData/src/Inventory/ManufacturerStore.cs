@@ -13,6 +13,12 @@ using AlsaNor.Data.Sync;
 public sealed class DuplicateManufacturerException : Exception
 {
     public string NameAr { get; }
+
+    public DuplicateManufacturerException(string nameAr)
+        : base($"A manufacturer named '{nameAr}' is already on file.")
+    {
+        NameAr = nameAr;
+    }
 }
 
 public sealed class ManufacturerStore

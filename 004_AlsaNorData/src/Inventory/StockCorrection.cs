@@ -191,11 +191,11 @@ public sealed class StockCorrectionService
         await StockMovementWriter.ApplyAsync(connection, new MovementRequest(
             movementId, branchId, movementType, itemId, request.ItemBatchId,
             request.QtyDelta, unitCostMilli, 0,
-            RefType: "Adjustment", RefId: null, RefLineId: movementId,
-            ReasonCode: request.ReasonCode, Note: request.Notes,
+            SourceDocType: "Adjustment", SourceDocId: null, SourceDocLineId: movementId,
+            ReasonCode: request.ReasonCode, Notes: request.Notes,
             AppUserId: request.AppUserId, ApprovedByUserId: request.ApprovedByUserId,
-            DeviceId: deviceId, DeviceSeq: seq, NowUtcMs: nowUtcMs,
-            BusinessDate: businessDate, IdentityDomain: "Main"), ct).ConfigureAwait(false);
+            DeviceId: deviceId, DeviceSequence: seq, OccurredAtUtc: nowUtcMs,
+            BusinessDate: businessDate, MovementRole: "Main"), ct).ConfigureAwait(false);
 
         // The outbox row carries the txnId fixed before the gate, tying it to this one write.
         var outbox = new OutboxContext(deviceId, deviceWireId, branchId, dbInstanceId, txnId, nowUtcMs, request.AppUserId);

@@ -40,12 +40,18 @@ BEGIN
     VALUES (NEW.doc_id, NEW.name_ar, NEW.name_en, NEW.scientific_name, NEW.sku);
 END;
 
--- Extra words that find an item (a synonym, a local name), normalised for matching.
+-- Extra words that find an item (a synonym, a local name), normalised for matching, with their kind,
+-- source and evidence.
 CREATE TABLE item_search_terms (
     id                 BLOB    NOT NULL PRIMARY KEY,
     item_id            BLOB    NOT NULL REFERENCES items (id),
     term               TEXT    NOT NULL CHECK (TRIM(term) <> ''),
     term_normalized    TEXT    NOT NULL,
+    -- What the term is (Trade, Foreign, Scientific, Shorthand, Synonym...), where it came from
+    -- (SearchTermSource: Catalogue, Manual, Learned) and how often a sale chose the item for it.
+    kind               TEXT    NOT NULL DEFAULT 'Synonym',
+    source             TEXT    NOT NULL DEFAULT 'Manual' CHECK (source IN ('Catalogue', 'Manual', 'Learned')),
+    evidence_count     INTEGER NOT NULL DEFAULT 0 CHECK (evidence_count >= 0),
     is_deleted         INTEGER NOT NULL DEFAULT 0 CHECK (is_deleted IN (0, 1)),
     row_version        INTEGER NOT NULL DEFAULT 0,
     created_at_utc     INTEGER NOT NULL,
