@@ -33,7 +33,11 @@ public sealed record StockCountLine(
     long UnitCostMilli,
     long VarianceValueAmount,
     int UnitsPerPackSnapshot = 1,
-    string BaseUnitCode = "piece");
+    string BaseUnitCode = "piece")
+{
+    /// <summary>True once a count was keyed for the line; an uncounted line is never read as zero.</summary>
+    public bool IsCounted => CountedQtyBase.HasValue;
+}
 
 /// <summary>
 /// The scope type given is not one <c>stock_count_sessions.scope_type</c>
