@@ -192,7 +192,7 @@ public sealed class StockCorrectionService
             movementId, branchId, movementType, itemId, request.ItemBatchId,
             request.QtyDelta, unitCostMilli, 0,
             SourceDocType: "Adjustment", SourceDocId: null, SourceDocLineId: movementId,
-            ReasonCode: request.ReasonCode, Notes: request.Notes,
+            ReasonCode: request.ReasonCode, Notes: request.Notes ?? string.Empty,
             AppUserId: request.AppUserId, ApprovedByUserId: request.ApprovedByUserId,
             DeviceId: deviceId, DeviceSequence: seq, OccurredAtUtc: nowUtcMs,
             BusinessDate: businessDate, MovementRole: "Main"), ct).ConfigureAwait(false);
