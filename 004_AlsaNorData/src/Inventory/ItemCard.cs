@@ -44,9 +44,5 @@ public sealed class ItemNotFoundException : Exception
     public ItemNotFoundException(Guid itemId)
         : base($"No live item carries id {itemId}.")
     {
-        ItemId = itemId;
     }
-
-    /// <summary>The id that named no live item.</summary>
-    public Guid ItemId { get; }
 }

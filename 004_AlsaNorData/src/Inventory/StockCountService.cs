@@ -342,7 +342,7 @@ public sealed class StockCountService
                         DeviceId: deviceId, DeviceSequence: seq, OccurredAtUtc: nowUtcMs, BusinessDate: businessDate), ct)
                         .ConfigureAwait(false);
                     await OutboxWriter.AppendAsync(connection, context, new OutboxRow(
-                        movementId, "StockMovement", movementId, OutboxOperation.Insert, "money", "StockCount", sessionId,
+                        movementId, "StockMovement", movementId, OutboxOperation.Insert, "money", "StockMovement", movementId,
                         new CanonicalJsonBuilder()
                             .AddId("movement_id", movementId)
                             .AddId("branch_id", context.BranchId)

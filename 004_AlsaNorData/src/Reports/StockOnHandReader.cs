@@ -6,7 +6,7 @@ using AlsaNor.Data.Sales;
 namespace AlsaNor.Data.Reports;
 
 /// <summary>One item at or below its reorder level on this branch.</summary>
-public sealed record LowStockItemRow(Guid ItemId, string NameAr, long OnHandBase, long ReorderLevelBase, bool IsOutOfStock);
+public sealed record LowStockItemRow(string NameAr, long OnHandBase, long ReorderLevelBase, bool IsOutOfStock);
 
 /// <summary>The reorder list: items at or below their reorder level, the sold-out ones first.</summary>
 public sealed record LowStockReport(IReadOnlyList<LowStockItemRow> Rows, int OutOfStockCount);
@@ -19,7 +19,7 @@ public sealed class StockOnHandReader
 {
     // Every active item with a reorder level whose balance over all its live lots has reached it.
     internal const string LowStockSql = """
-        SELECT i.id, i.name_ar, COALESCE(SUM(b.qty_on_hand_base), 0) AS on_hand, i.reorder_level_base
+        SELECT i.name_ar, COALESCE(SUM(b.qty_on_hand_base), 0) AS on_hand, i.reorder_level_base
           FROM items i
           LEFT JOIN item_batches b
                  ON b.item_id = i.id AND b.branch_id = @branch AND b.is_deleted = 0
@@ -50,11 +50,10 @@ public sealed class StockOnHandReader
         await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            long onHand = reader.GetInt64(2);
+            long onHand = reader.GetInt64(1);
             bool isOut = onHand <= 0;
             outOfStock += isOut ? 1 : 0;
-            rows.Add(new LowStockItemRow(
-                GuidBigEndian.FromBytes((byte[])reader[0]), reader.GetString(1), onHand, reader.GetInt64(3), isOut));
+            rows.Add(new LowStockItemRow(reader.GetString(0), onHand, reader.GetInt64(2), isOut));
         }
 
         return new LowStockReport(rows, outOfStock);
