@@ -372,7 +372,7 @@ public sealed class ItemBatchStore
                 // The sequence number is taken inside the same gated delegate as the movement it
                 // numbers, so each stock movement on this device gets its own LocalSeq.
                 long seq = await NumberSequenceAllocator.NextValueAsync(
-                    connection, NumberSequences.DeviceSeqStockMovements, scopeKey: string.Empty,
+                    connection, NumberSequences.DeviceSeqStockMovements, periodKey: string.Empty,
                     nowUtcMs: context.NowUtcMs, ct).ConfigureAwait(false);
                 await StockMovementWriter.ApplyAsync(connection, new MovementRequest(
                     MovementId: movementId,
@@ -380,21 +380,21 @@ public sealed class ItemBatchStore
                     MovementType: "PurchaseIn",
                     ItemId: batch.ItemId,
                     ItemBatchId: batchId,
-                    QtyBase: batch.QtyBase,
-                    UnitCostMilliAtMove: batch.PurchasePriceMilli,
-                    UnitPriceMilliAtMove: 0,
-                    ReferenceKind: "PurchaseInvoice",
-                    ReferenceId: null,
-                    ReverseOfId: movementId,
-                    Notes: string.Empty,
+                    QtyDelta: batch.QtyBase,
+                    UnitCostMilli: batch.PurchasePriceMilli,
+                    UnitPriceMilli: 0,
+                    SourceDocType: "PurchaseInvoice",
+                    SourceDocId: null,
+                    SourceDocLineId: movementId,
                     ReasonCode: string.Empty,
+                    Notes: string.Empty,
                     AppUserId: appUserId,
                     null,
                     context.DeviceId,
-                    LocalSeq: seq,
-                    CreatedAtUtc: context.NowUtcMs,
+                    DeviceSequence: seq,
+                    OccurredAtUtc: context.NowUtcMs,
                     BusinessDate: businessDate,
-                    FiscalBook: "Main"), ct).ConfigureAwait(false);
+                    MovementRole: "Main"), ct).ConfigureAwait(false);
 
                 // The payload carries the received quantity and the receive time, not the live
                 // on-hand, so its values stay fixed for this batch.

@@ -91,7 +91,7 @@ public sealed class DrawerOpenRecorder : IDrawerOpenRecorder
                     // type, plus the business date computed above.
                     await OutboxWriter.AppendAsync(connection, context, new OutboxRow(
                         movementId,
-                        nameof(CashMovement),
+                        "CashMovement",
                         movementId,
                         OutboxOperation.Insert,
                         "money",

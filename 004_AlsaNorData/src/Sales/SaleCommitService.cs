@@ -340,28 +340,28 @@ public sealed class SaleCommitService
             SaleShortageAdjustment adjustment = draft.Adjustments[a];
             Guid adjustmentId = SaleContextReader.DerivedId(saleId, nowUtcMs, $"adj:{a}");
             long adjustmentDeviceSeq = await NumberSequenceAllocator
-                .NextValueAsync(connection, NumberSequences.DeviceSeqStockMovements, code: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
+                .NextValueAsync(connection, NumberSequences.DeviceSeqStockMovements, periodKey: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
             await StockMovementWriter.ApplyAsync(connection, new MovementRequest(
                     MovementId: adjustmentId,
                     BranchId: branchId,
                     MovementType: ShortageMovementType,
                     ItemId: adjustment.ItemId,
                     ItemBatchId: adjustment.ItemBatchId,
-                    QtyBase: adjustment.QtyBase,
+                    QtyDelta: adjustment.QtyBase,
                     UnitCostMilli: 0,
                     UnitPriceMilli: 0,
-                    RefType: "Adjustment",
-                    RefId: saleId,
-                    RefLineId: adjustmentId,
+                    SourceDocType: "Adjustment",
+                    SourceDocId: saleId,
+                    SourceDocLineId: adjustmentId,
                     ReasonCode: adjustment.ReasonCode,
-                    Note: adjustment.Notes,
-                    UserId: draft.AppUserId,
+                    Notes: adjustment.Notes,
+                    AppUserId: draft.AppUserId,
                     ApprovedByUserId: adjustment.ApprovedByUserId,
                     DeviceId: deviceId,
                     DeviceSequence: adjustmentDeviceSeq,
-                    NowUtcMs: nowUtcMs,
+                    OccurredAtUtc: nowUtcMs,
                     BusinessDate: businessDate,
-                    Tag: "Main"),
+                    MovementRole: "Main"),
                 ct).ConfigureAwait(false);
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
                     Id: adjustmentId,
@@ -396,7 +396,7 @@ public sealed class SaleCommitService
         string invoiceNumber = await NumberSequenceAllocator
             .NextFormattedAsync(connection, NumberSequences.SaleInvoice, deviceCode, periodKey, nowUtcMs, ct).ConfigureAwait(false);
         long saleDeviceSeq = await NumberSequenceAllocator
-            .NextValueAsync(connection, NumberSequences.DeviceSeqSales, code: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
+            .NextValueAsync(connection, NumberSequences.DeviceSeqSales, periodKey: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
         // Wholesale pricing applies only when a customer is on the draft and is read as wholesale.
         // An anonymous sale is always priced at retail.
         bool customerIsWholesale = draft.CustomerId is { } pricingCustomerId
@@ -483,28 +483,28 @@ public sealed class SaleCommitService
                 lines.Add(committedLine);
 
                 long movementDeviceSeq = await NumberSequenceAllocator
-                    .NextValueAsync(connection, NumberSequences.DeviceSeqStockMovements, code: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
+                    .NextValueAsync(connection, NumberSequences.DeviceSeqStockMovements, periodKey: string.Empty, nowUtcMs, ct).ConfigureAwait(false);
                 await StockMovementWriter.ApplyAsync(connection, new MovementRequest(
                         MovementId: movementId,
                         BranchId: branchId,
                         MovementType: DispenseMovementType,
                         ItemId: draftLine.ItemId,
                         ItemBatchId: part.ItemBatchId,
-                        QtyBase: -part.QtyBase,
+                        QtyDelta: -part.QtyBase,
                         UnitCostMilli: part.UnitCostMilli,
                         UnitPriceMilli: whole.UnitPriceMilli,
-                        RefType: "Sale",
-                        RefId: saleId,
-                        RefLineId: saleLineId,
+                        SourceDocType: "Sale",
+                        SourceDocId: saleId,
+                        SourceDocLineId: saleLineId,
                         ReasonCode: string.Empty,
-                        Note: string.Empty,
-                        UserId: draft.AppUserId,
+                        Notes: string.Empty,
+                        AppUserId: draft.AppUserId,
                         ApprovedByUserId: null,
                         DeviceId: deviceId,
                         DeviceSequence: movementDeviceSeq,
-                        NowUtcMs: nowUtcMs,
+                        OccurredAtUtc: nowUtcMs,
                         BusinessDate: businessDate,
-                        Tag: "Main"),
+                        MovementRole: "Main"),
                     ct).ConfigureAwait(false);
                 movementIds.Add(movementId);
             }
@@ -671,18 +671,18 @@ public sealed class SaleCommitService
                 ct).ConfigureAwait(false);
         }
 
-        if (cashMovementId is { } movementId)
+        if (cashMovementId is { } cashRowId)
         {
             await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-                    Id: movementId,
+                    Id: cashRowId,
                     EntityType: "CashMovement",
-                    EntityId: movementId,
+                    EntityId: cashRowId,
                     Operation: OutboxOperation.Insert,
                     LedgerClass: "money",
                     ParentType: "Sale",
                     ParentId: saleId,
                     PayloadJson: new CanonicalJsonBuilder()
-                        .AddId("cash_movement_id", movementId)
+                        .AddId("cash_movement_id", cashRowId)
                         .AddId("branch_id", branchId)
                         .AddId("cash_session_id", draft.CashSessionId)
                         .Add("movement_type", "SaleCash")

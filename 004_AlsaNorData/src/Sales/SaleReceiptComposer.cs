@@ -3,7 +3,6 @@ using Microsoft.Data.Sqlite;
 using AlsaNor.Core;
 using AlsaNor.Core.Time;
 using AlsaNor.Core.Ids;
-using AlsaNor.Core.Results;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Printing.Receipts;
 

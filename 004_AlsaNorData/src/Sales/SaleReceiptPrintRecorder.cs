@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using AlsaNor.Core.Time;
 using AlsaNor.Core.Ids;
-using AlsaNor.Core.Results;
 using AlsaNor.Data.MainDatabase;
 
 namespace AlsaNor.Data.Sales;

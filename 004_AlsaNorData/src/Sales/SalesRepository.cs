@@ -3,6 +3,16 @@ using AlsaNor.Core;
 
 namespace AlsaNor.Data.Sales;
 
+/// <summary>The stored values of <c>sales.status</c> that readers test a sale against.</summary>
+public static class SalesRepository
+{
+    /// <summary>A sale held before completion.</summary>
+    public const string StatusParked = "Parked";
+
+    /// <summary>A sale voided after it was recorded.</summary>
+    public const string StatusCancelled = "Voided";
+}
+
 /// <summary>
 /// Stored record of one sale. Monetary values are whole thousandths (milli units).
 /// </summary>
