@@ -1,10 +1,7 @@
-using System.Globalization;
 using Microsoft.Data.Sqlite;
-using AlsaNor.Core.Audit;
 using AlsaNor.Core.Ids;
 using AlsaNor.Core.Sync;
 using AlsaNor.Core.Time;
-using AlsaNor.Data.Audit;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Reports;
 using AlsaNor.Data.Sequences;
@@ -26,7 +23,7 @@ namespace AlsaNor.Data.Sales;
 public sealed class CashSessionStore
 {
     private static readonly WriteIntent SessionWrite = WriteIntent.On(
-        "cash_sessions", "number_sequences", "outbox_messages", "sync_gate", "audit_log", "audit_chain");
+        "cash_sessions", "number_sequences", "outbox_messages", "sync_gate");
 
     private readonly IMainDbWriteGate _gate;
     private readonly IMainDbConnectionSource _connections;
@@ -158,25 +155,34 @@ public sealed class CashSessionStore
                     await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
                 }
 
-                await AuditAsync(
-                    connection, cashSessionId, actingAppUserId, nowUtcMs, "DrawerCountCleared", "Warning", null,
-                    string.Create(CultureInfo.InvariantCulture, $"Submitted count {row.SubmittedCountMinor} cleared, approved by {approver:D}."),
+                await AppendEventAsync(
+                    connection, cashSessionId, OutboxOperation.Update, "count-cleared", actingAppUserId, nowUtcMs,
+                    new CanonicalJsonBuilder()
+                        .AddId("cash_session_id", cashSessionId)
+                        .Add("counted_cash_amount", (long?)null)
+                        .Add("cleared_count_amount", row.SubmittedCountMinor)
+                        .AddId("approved_by_user_id", approver),
                     ct).ConfigureAwait(false);
                 return true;
             },
             cancellationToken);
     }
 
-    /// <summary>Records that the session's Z report was printed (an audit entry against the session).</summary>
+    /// <summary>Records that the session's Z report was printed, as an event on the session's outbox stream.</summary>
     public Task MarkZReportPrintedAsync(Guid cashSessionId, CancellationToken cancellationToken = default)
     {
         long nowUtcMs = _clock.UnixMillisecondsUtc();
         return _gate.ExecuteAsync(
-            WriteIntent.On("audit_log", "audit_chain"),
+            WriteIntent.On("outbox_messages", "sync_gate"),
             async (connection, ct) =>
             {
-                await AuditAsync(connection, cashSessionId, null, nowUtcMs, "ZReportPrinted", "Info", null, "Z report printed.", ct)
-                    .ConfigureAwait(false);
+                await AppendEventAsync(
+                    connection, cashSessionId, OutboxOperation.Event, "z-report", Guid.Empty, nowUtcMs,
+                    new CanonicalJsonBuilder()
+                        .AddId("cash_session_id", cashSessionId)
+                        .Add("event", "ZReportPrinted")
+                        .Add("printed_at_utc", nowUtcMs),
+                    ct).ConfigureAwait(false);
                 return true;
             },
             cancellationToken);
@@ -315,10 +321,11 @@ public sealed class CashSessionStore
             await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
         OutboxContext outbox = new(deviceId, deviceWireId, branchId, dbInstanceId, txnId, nowUtcMs, appUserId);
         await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
-            cashSessionId, "CashSession", cashSessionId, OutboxOperation.Update, "money", "CashSession", cashSessionId,
+            SaleContextReader.DerivedId(cashSessionId, nowUtcMs, "close"), "CashSession", cashSessionId, OutboxOperation.Update, "money", "CashSession", cashSessionId,
             new CanonicalJsonBuilder()
                 .AddId("cash_session_id", cashSessionId)
                 .AddId("closed_by_user_id", appUserId)
+                .AddId("approved_by_user_id", approvedByAppUserId)
                 .Add("status", "Closed")
                 .Add("closed_at_utc", nowUtcMs)
                 .Add("expected_cash_amount", expected)
@@ -336,14 +343,6 @@ public sealed class CashSessionStore
                 .Add("sales_count", totals.SalesCount)
                 .Build(),
             [], 10), ct).ConfigureAwait(false);
-
-        if (variance != 0 || approvedByAppUserId is not null)
-        {
-            await AuditAsync(
-                connection, cashSessionId, appUserId, nowUtcMs, "ShiftClosed", variance == 0 ? "Info" : "Warning", variance,
-                string.Create(CultureInfo.InvariantCulture, $"Closed with variance {variance}: {reason} (approved_by={approvedByAppUserId:D})"),
-                ct).ConfigureAwait(false);
-        }
 
         return new CloseOutcome(new ClosedCashSession(cashSessionId, expected, counted, variance), variance, null);
     }
@@ -368,16 +367,16 @@ public sealed class CashSessionStore
         return new SessionRow(status, GuidBigEndian.FromBytes((byte[])reader[1]), reader.IsDBNull(2) ? null : reader.GetInt64(2));
     }
 
-    private static async Task AuditAsync(
-        SqliteConnection connection, Guid cashSessionId, Guid? appUserId, long nowUtcMs, string action, string severity,
-        long? amountImpact, string note, CancellationToken ct)
+    private static async Task AppendEventAsync(
+        SqliteConnection connection, Guid cashSessionId, OutboxOperation operation, string salt, Guid actorUserId, long nowUtcMs,
+        CanonicalJsonBuilder payload, CancellationToken ct)
     {
-        TenantSettings settings = await SaleContextReader.ReadTenantAsync(connection, ct).ConfigureAwait(false);
-        (Guid deviceId, _, _, _, _) = await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
-        await AuditLogWriter.AppendAsync(connection, new AuditEntry(
-            SaleContextReader.DerivedId(cashSessionId, nowUtcMs, "audit:" + action), nowUtcMs, BusinessDateAt(settings, nowUtcMs),
-            appUserId, deviceId, action, severity, "cash_session", cashSessionId, string.Empty, string.Empty, amountImpact, note), ct)
-            .ConfigureAwait(false);
+        (Guid deviceId, Guid branchId, _, Guid dbInstanceId, string deviceWireId) =
+            await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
+        OutboxContext outbox = new(deviceId, deviceWireId, branchId, dbInstanceId, TxnId.New(), nowUtcMs, actorUserId);
+        await OutboxWriter.AppendAsync(connection, outbox, new OutboxRow(
+            SaleContextReader.DerivedId(cashSessionId, nowUtcMs, salt), "CashSession", cashSessionId, operation, "money",
+            "CashSession", cashSessionId, payload.Build(), [], 10), ct).ConfigureAwait(false);
     }
 
     private static string BusinessDateAt(TenantSettings settings, long nowUtcMs) =>
