@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Core;
 using AlsaNor.Core.Ids;
 using AlsaNor.Core.Pricing;
 using AlsaNor.Core.Security;
@@ -29,8 +30,8 @@ public sealed class SalesJobsTests : IAsyncLifetime
         {
             services.AddSingleton<ItemBatchStore>();
             services.AddSingleton<CustomerStore>();
-            // services.AddSingleton<CustomerLookupReader>();
-            // services.AddSingleton<CustomerDebtReader>();
+            services.AddSingleton<CustomerLookupReader>();
+            services.AddSingleton<CustomerDebtReader>();
             services.AddSingleton<SaleCommitService>();
             services.AddSingleton<SaleReturnService>();
             services.AddSingleton<CustomerDebtCollectionService>();
@@ -41,8 +42,8 @@ public sealed class SalesJobsTests : IAsyncLifetime
             services.AddSingleton<SaleDraftStore>();
             services.AddSingleton<ExpenseService>();
             services.AddSingleton<ExpenseCategoryStore>();
-            // services.AddSingleton<CashBookReader>();
-            // services.AddSingleton<DayReportReader>();
+            services.AddSingleton<CashBookReader>();
+            services.AddSingleton<DayReportReader>();
         });
         _owner = await _host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية", "0770", "بغداد", "1234"));
     }
@@ -107,6 +108,149 @@ public sealed class SalesJobsTests : IAsyncLifetime
         Assert.Equal((7_000 * Dinar, 3_000 * Dinar), (cash.AmountMinor, cash.ChangeMinor));
         Assert.Equal((0L, 14L), (await OnHandAsync(early), await OnHandAsync(late)));
         Assert.Equal(7_000 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+    }
+
+    [Fact]
+    public async Task A_split_cash_card_credit_sale_is_held_to_the_customers_credit_limit()
+    {
+        Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 0)).CashSessionId;
+        Guid item = await AddItemAsync("شراب", unitsPerPack: 1, packPrice: 2_000 * Dinar);
+        Guid batch = await ReceiveAsync(item, "S1", "2031-01-31", 10);
+        CustomerStore customers = _host.Get<CustomerStore>();
+        Guid customer = await customers.CreateAsync("علي", "0771", isCreditAllowed: true, creditLimitMinor: 5_000 * Dinar);
+
+        SaleCommitResult split = await _host.Get<SaleCommitService>().CommitAsync(Draft(
+            session, customer, [new SaleDraftLine(item, 3, 0)],
+            [Cash(1_000 * Dinar), Tender("Card", 2_000 * Dinar), Tender("Credit", 3_000 * Dinar)]));
+        Assert.Equal(["Cash", "Card", "Credit"], split.Payments.Select(p => p.Method));
+        Assert.Equal((true, 5_000 * Dinar, 3_000 * Dinar), await customers.ReadCreditStateAsync(customer));
+
+        // 3,000 owed + 4,000 more passes the 5,000 limit: nothing of the sale is kept.
+        await Assert.ThrowsAsync<CreditLimitExceededException>(() => _host.Get<SaleCommitService>().CommitAsync(Draft(
+            session, customer, [new SaleDraftLine(item, 2, 0)], [Tender("Credit", 4_000 * Dinar)])));
+        Assert.Equal(3_000 * Dinar, (await customers.ReadCreditStateAsync(customer)).OutstandingMinor);
+        Assert.Equal(7, await OnHandAsync(batch));
+        Assert.Equal(3_000 * Dinar, Assert.Single(await _host.Get<CustomerDebtReader>().ReadDebtorsAsync()).BalanceMinor);
+    }
+
+    [Fact]
+    public async Task A_held_draft_is_listed_and_resumed_with_its_basket()
+    {
+        SaleDraftStore drafts = _host.Get<SaleDraftStore>();
+        Guid draftId = Guid.NewGuid();
+        await drafts.SaveAsync(draftId, _owner.AppUserId, null, SaleDraftState.Draft, string.Empty, """{"lines":[1]}""", 1);
+        Assert.Equal(draftId, (await drafts.FindActiveForAsync(_owner.AppUserId))!.DraftId);
+
+        // Holding rewrites state and label; a null payload keeps the basket already saved.
+        await drafts.SaveAsync(draftId, _owner.AppUserId, null, SaleDraftState.Held, "زبون ينتظر", null, 1);
+        Assert.Null(await drafts.FindActiveForAsync(_owner.AppUserId));
+        SaleDraftSummary held = Assert.Single(await drafts.ListHeldAsync());
+        Assert.Equal((draftId, "زبون ينتظر", 1), (held.DraftId, held.Label, held.LineCount));
+
+        StoredSaleDraft resumed = (await drafts.ReadAsync(draftId))!;
+        Assert.Equal(("""{"lines":[1]}""", SaleDraftState.Held), (resumed.PayloadJson, resumed.State));
+        await drafts.DeleteAsync(draftId);
+        Assert.Empty(await drafts.ListHeldAsync());
+    }
+
+    [Fact]
+    public async Task Part_of_a_sale_is_returned_to_its_batch_and_refunded_from_the_drawer()
+    {
+        Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 0)).CashSessionId;
+        Guid boxed = await AddItemAsync("أموكسيسيلين", unitsPerPack: 10, packPrice: 5_000 * Dinar);
+        Guid early = await ReceiveAsync(boxed, "L1", "2031-03-31", 4);
+        await ReceiveAsync(boxed, "L2", "2031-09-30", 20);
+        SaleCommitResult sale = await _host.Get<SaleCommitService>().CommitAsync(Draft(
+            session, null, [new SaleDraftLine(boxed, 10, 0)], [Cash(5_000 * Dinar)]));
+
+        SaleReturnService returns = _host.Get<SaleReturnService>();
+        SaleReturnResult returned = await returns.ReturnAsync(new SaleReturnRequest(
+            sale.SaleId, _owner.AppUserId, session, null, "غير مناسب", "Cash",
+            [new SaleReturnLineRequest(sale.Lines[0].SaleLineId, 4, true, "Sellable")]));
+
+        Assert.Equal(2_000 * Dinar, returned.TotalRefundMinor);
+        Assert.Equal(4, await OnHandAsync(early));
+        Assert.Equal(3_000 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => returns.ReturnAsync(new SaleReturnRequest(
+            sale.SaleId, _owner.AppUserId, session, null, "غير مناسب", "Cash",
+            [new SaleReturnLineRequest(sale.Lines[0].SaleLineId, 1, true, "Sellable")])));
+    }
+
+    [Fact]
+    public async Task A_debt_collection_lowers_the_balance_and_its_one_reversal_restores_it()
+    {
+        Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 0)).CashSessionId;
+        Guid item = await AddItemAsync("شراب", unitsPerPack: 1, packPrice: 3_000 * Dinar);
+        await ReceiveAsync(item, "S1", "2031-01-31", 5);
+        Guid customer = await _host.Get<CustomerStore>().CreateAsync("علي", null, true, null);
+        await _host.Get<SaleCommitService>().CommitAsync(Draft(
+            session, customer, [new SaleDraftLine(item, 1, 0)], [Tender("Credit", 3_000 * Dinar)]));
+
+        CustomerDebtCollectionService collections = _host.Get<CustomerDebtCollectionService>();
+        DebtPaymentResult paid = await collections.CollectAsync(new DebtPaymentRequest(
+            customer, 2_000 * Dinar, "Cash", null, null, session, _owner.AppUserId, null, null));
+        Assert.Equal(1_000 * Dinar, paid.BalanceAfterMinor);
+        Assert.Equal(2_000 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+
+        DebtPaymentResult reversed = await collections.ReverseAsync(paid.CustomerPaymentId, _owner.AppUserId, "خطأ في المبلغ");
+        Assert.Equal((-2_000 * Dinar, 3_000 * Dinar), (reversed.AmountMinor, reversed.BalanceAfterMinor));
+        await Assert.ThrowsAsync<PaymentAlreadyReversedException>(
+            () => collections.ReverseAsync(paid.CustomerPaymentId, _owner.AppUserId, "مرة ثانية"));
+        Assert.Equal(0, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+        Assert.Equal(
+            [("Sale", 3_000 * Dinar), ("Payment", 1_000 * Dinar), ("PaymentReversal", 3_000 * Dinar)],
+            (await _host.Get<CustomerDebtReader>().ReadStatementAsync(customer)).Select(r => (r.Kind, r.RunningBalanceMinor)));
+    }
+
+    [Fact]
+    public async Task An_expense_is_paid_out_under_its_category_and_reversed_once()
+    {
+        Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 10_000 * Dinar)).CashSessionId;
+        Guid category = await _host.Get<ExpenseCategoryStore>().CreateAsync("تنظيف", _owner.AppUserId);
+        ExpenseService expenses = _host.Get<ExpenseService>();
+        RecordedExpense paid = await expenses.RecordAsync(new ExpenseRequest(session, category, 1_500 * Dinar, "مواد تنظيف", _owner.AppUserId, null));
+        Assert.Equal(8_500 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+
+        await expenses.ReverseAsync(paid.ExpenseId, "قيد عكسي", _owner.AppUserId, null);
+        await Assert.ThrowsAsync<ExpenseAlreadyReversedException>(
+            () => expenses.ReverseAsync(paid.ExpenseId, "قيد عكسي", _owner.AppUserId, null));
+        CashBook book = (await _host.Get<CashBookReader>().ReadAsync(session))!;
+        Assert.Equal(
+            [(CashBookClass.OpeningFloat, 10_000 * Dinar, false), (CashBookClass.Expense, -1_500 * Dinar, false), (CashBookClass.Expense, 1_500 * Dinar, true)],
+            book.Lines.Select(l => (l.Class, l.AmountMinor, l.IsReversal)));
+        Assert.All(book.Lines.Skip(1), l => Assert.Equal("تنظيف", l.ExpenseCategoryAr));
+        Assert.Equal(10_000 * Dinar, book.Lines[^1].RunningBalanceMinor);
+    }
+
+    [Fact]
+    public async Task The_day_report_and_the_cash_book_show_the_days_sales_returns_collections_and_expenses()
+    {
+        Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 10_000 * Dinar)).CashSessionId;
+        Guid item = await AddItemAsync("شراب", unitsPerPack: 1, packPrice: 2_000 * Dinar);
+        await ReceiveAsync(item, "S1", "2031-01-31", 10);
+        Guid customer = await _host.Get<CustomerStore>().CreateAsync("علي", null, true, null);
+        SaleCommitService sales = _host.Get<SaleCommitService>();
+        SaleCommitResult cash = await sales.CommitAsync(Draft(session, null, [new SaleDraftLine(item, 1, 0)], [Cash(2_000 * Dinar)]));
+        await sales.CommitAsync(Draft(session, customer, [new SaleDraftLine(item, 1, 0)], [Tender("Credit", 2_000 * Dinar)]));
+        await _host.Get<CustomerDebtCollectionService>().CollectAsync(new DebtPaymentRequest(
+            customer, 1_000 * Dinar, "Cash", null, null, session, _owner.AppUserId, null, null));
+        Guid category = await _host.Get<ExpenseCategoryStore>().CreateAsync("نقل", _owner.AppUserId);
+        await _host.Get<ExpenseService>().RecordAsync(new ExpenseRequest(session, category, 500 * Dinar, "أجرة", _owner.AppUserId, null));
+        await _host.Get<SaleReturnService>().ReturnAsync(new SaleReturnRequest(
+            cash.SaleId, _owner.AppUserId, session, null, "تالف", "Cash", [new SaleReturnLineRequest(cash.Lines[0].SaleLineId, 1, true, "Sellable")]));
+
+        DayReport day = await _host.Get<DayReportReader>().ReadAsync(cash.BusinessDate);
+        Assert.Equal(
+            new ShiftTotals(4_000 * Dinar, 2_000 * Dinar, 0, 2_000 * Dinar, 2_000 * Dinar, 0, -500 * Dinar, 1_000 * Dinar, 2),
+            day.Totals);
+        Assert.Equal((200 * Dinar, 3_800 * Dinar, 1), (day.CostOfGoodsMinor, day.GrossProfitMinor, day.OpenSessionCount));
+
+        CashBook book = (await _host.Get<CashBookReader>().ReadAsync(session))!;
+        Assert.Equal(
+            [CashBookClass.OpeningFloat, CashBookClass.CashSale, CashBookClass.CreditSale, CashBookClass.Expense, CashBookClass.Return],
+            book.Lines.Select(l => l.Class));
+        Assert.Equal((13_000 * Dinar, -2_500 * Dinar), (book.TotalInMinor, book.TotalOutMinor));
+        Assert.Equal((await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor, book.Lines[^1].RunningBalanceMinor);
     }
 
     private SaleDraft Draft(Guid session, Guid? customer, IReadOnlyList<SaleDraftLine> lines, IReadOnlyList<SaleDraftPayment> payments) =>
