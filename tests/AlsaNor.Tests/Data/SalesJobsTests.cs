@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Core;
 using AlsaNor.Core.Ids;
+using AlsaNor.Core.Inventory;
 using AlsaNor.Core.Pricing;
 using AlsaNor.Core.Security;
 using AlsaNor.Data;
@@ -108,6 +109,31 @@ public sealed class SalesJobsTests : IAsyncLifetime
         Assert.Equal((7_000 * Dinar, 3_000 * Dinar), (cash.AmountMinor, cash.ChangeMinor));
         Assert.Equal((0L, 14L), (await OnHandAsync(early), await OnHandAsync(late)));
         Assert.Equal(7_000 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+    }
+
+    [Fact]
+    public async Task A_sale_is_refused_whole_on_short_or_expired_stock_and_on_a_closed_shift()
+    {
+        CashSessionStore sessions = _host.Get<CashSessionStore>();
+        Guid session = (await sessions.OpenAsync(_owner.AppUserId, 0)).CashSessionId;
+        Guid fresh = await AddItemAsync("شراب", unitsPerPack: 1, packPrice: 2_000 * Dinar);
+        Guid stale = await AddItemAsync("مرهم", unitsPerPack: 1, packPrice: 2_000 * Dinar);
+        Guid batch = await ReceiveAsync(fresh, "S1", "2031-01-31", 2);
+        await ReceiveAsync(stale, "E1", "2020-01-31", 5);
+        SaleCommitService sales = _host.Get<SaleCommitService>();
+
+        StockShortageException shortage = await Assert.ThrowsAsync<StockShortageException>(() => sales.CommitAsync(Draft(
+            session, null, [new SaleDraftLine(fresh, 1, 0), new SaleDraftLine(fresh, 2, 0)], [Cash(6_000 * Dinar)])));
+        Assert.Equal((ShortageReason.InsufficientQuantity, 1L), (shortage.Reason, shortage.AvailableQtyBase));
+        StockShortageException expired = await Assert.ThrowsAsync<StockShortageException>(() => sales.CommitAsync(Draft(
+            session, null, [new SaleDraftLine(stale, 1, 0)], [Cash(2_000 * Dinar)])));
+        Assert.Equal(ShortageReason.AllBatchesExpired, expired.Reason);
+        Assert.Equal(2, await OnHandAsync(batch));
+
+        await sessions.CloseAsync(session, _owner.AppUserId, 0, string.Empty);
+        await Assert.ThrowsAsync<CashSessionNotOpenException>(() => sales.CommitAsync(Draft(
+            session, null, [new SaleDraftLine(fresh, 1, 0)], [Cash(2_000 * Dinar)])));
+        Assert.Equal(2, await OnHandAsync(batch));
     }
 
     [Fact]
