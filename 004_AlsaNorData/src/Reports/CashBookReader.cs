@@ -20,7 +20,7 @@ public sealed class CashBookReader
           LEFT JOIN app_users u ON u.id = m.app_user_id
          WHERE m.cash_session_id = @session
            AND m.movement_type NOT IN ('OpeningFloat','ClosingCount')
-         ORDER BY m.occurred_at_utc, m.created_at_utc, m.id;
+         ORDER BY m.occurred_at_utc, m.rowid;
         """;
 
     private readonly IMainDbConnectionSource _connections;

@@ -11,16 +11,16 @@ namespace AlsaNor.Data.Reports;
 public sealed class CustomerDebtReader
 {
     private const string StatementSql = """
-        SELECT sale_datetime_utc, business_date, 'Sale', invoice_number, credit_amount
+        SELECT sale_datetime_utc, business_date, 'Sale', invoice_number, credit_amount, 0
           FROM sales
          WHERE customer_id = @customer AND credit_amount > 0 AND status = 'Completed'
         UNION ALL
         SELECT received_at_utc, business_date,
                CASE WHEN reverses_payment_id IS NULL THEN 'Payment' ELSE 'PaymentReversal' END,
-               payment_number, -amount
+               payment_number, -amount, CASE WHEN reverses_payment_id IS NULL THEN 1 ELSE 2 END
           FROM customer_payments
          WHERE customer_id = @customer
-         ORDER BY 1, 3;
+         ORDER BY 1, 6;
         """;
 
     private readonly IMainDbConnectionSource _connections;

@@ -12,6 +12,7 @@ using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Reports;
 using AlsaNor.Data.Sales;
 using AlsaNor.Data.Sync;
+using AlsaNor.Printing.Receipts;
 
 namespace AlsaNor.Tests.Data.Sales;
 
@@ -45,6 +46,10 @@ public sealed class SalesJobsTests : IAsyncLifetime
             services.AddSingleton<ExpenseCategoryStore>();
             services.AddSingleton<CashBookReader>();
             services.AddSingleton<DayReportReader>();
+            services.AddSingleton<SaleReceiptReader>();
+            services.AddSingleton<SaleReceiptComposer>();
+            services.AddSingleton<DrawerCashService>();
+            services.AddSingleton<DrawerOpenRecorder>();
         });
         _owner = await _host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية", "0770", "بغداد", "1234"));
     }
@@ -109,6 +114,8 @@ public sealed class SalesJobsTests : IAsyncLifetime
         Assert.Equal((7_000 * Dinar, 3_000 * Dinar), (cash.AmountMinor, cash.ChangeMinor));
         Assert.Equal((0L, 14L), (await OnHandAsync(early), await OnHandAsync(late)));
         Assert.Equal(7_000 * Dinar, (await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+        ReceiptDocument receipt = (await _host.Get<SaleReceiptComposer>().ComposeAsync(sale.SaleId))!;
+        Assert.Equal((2, sale.InvoiceNumber), (receipt.Items.Count, receipt.InvoiceNumber));
     }
 
     [Fact]
@@ -249,7 +256,7 @@ public sealed class SalesJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_day_report_and_the_cash_book_show_the_days_sales_returns_collections_and_expenses()
+    public async Task The_day_report_and_the_cash_book_show_the_days_sales_returns_collections_expenses_and_drawer_moves()
     {
         Guid session = (await _host.Get<CashSessionStore>().OpenAsync(_owner.AppUserId, 10_000 * Dinar)).CashSessionId;
         Guid item = await AddItemAsync("شراب", unitsPerPack: 1, packPrice: 2_000 * Dinar);
@@ -262,20 +269,25 @@ public sealed class SalesJobsTests : IAsyncLifetime
             customer, 1_000 * Dinar, "Cash", null, null, session, _owner.AppUserId, null, null));
         Guid category = await _host.Get<ExpenseCategoryStore>().CreateAsync("نقل", _owner.AppUserId);
         await _host.Get<ExpenseService>().RecordAsync(new ExpenseRequest(session, category, 500 * Dinar, "أجرة", _owner.AppUserId, null));
+        await _host.Get<DrawerCashService>().RecordAsync(new DrawerCashRequest(
+            session, DrawerCashKind.PayIn, 3_000 * Dinar, true, "فكة", _owner.AppUserId, null));
+        await _host.Get<DrawerOpenRecorder>().RecordAsync(new DrawerKickRequest(
+            _owner.AppUserId, _owner.AppUserId, DrawerOpenReason.NoSale, null, "فتح الدرج بلا بيع", session));
         await _host.Get<SaleReturnService>().ReturnAsync(new SaleReturnRequest(
             cash.SaleId, _owner.AppUserId, session, null, "تالف", "Cash", [new SaleReturnLineRequest(cash.Lines[0].SaleLineId, 1, true, "Sellable")]));
 
         DayReport day = await _host.Get<DayReportReader>().ReadAsync(cash.BusinessDate);
         Assert.Equal(
-            new ShiftTotals(4_000 * Dinar, 2_000 * Dinar, 0, 2_000 * Dinar, 2_000 * Dinar, 0, -500 * Dinar, 1_000 * Dinar, 2),
+            new ShiftTotals(4_000 * Dinar, 2_000 * Dinar, 0, 2_000 * Dinar, 2_000 * Dinar, 3_000 * Dinar, -500 * Dinar, 1_000 * Dinar, 2),
             day.Totals);
         Assert.Equal((200 * Dinar, 3_800 * Dinar, 1), (day.CostOfGoodsMinor, day.GrossProfitMinor, day.OpenSessionCount));
 
         CashBook book = (await _host.Get<CashBookReader>().ReadAsync(session))!;
         Assert.Equal(
-            [CashBookClass.OpeningFloat, CashBookClass.CashSale, CashBookClass.CreditSale, CashBookClass.Expense, CashBookClass.Return],
+            [CashBookClass.OpeningFloat, CashBookClass.CashSale, CashBookClass.CreditSale, CashBookClass.Expense, CashBookClass.Other,
+             CashBookClass.Other, CashBookClass.Return],
             book.Lines.Select(l => l.Class));
-        Assert.Equal((13_000 * Dinar, -2_500 * Dinar), (book.TotalInMinor, book.TotalOutMinor));
+        Assert.Equal((16_000 * Dinar, -2_500 * Dinar), (book.TotalInMinor, book.TotalOutMinor));
         Assert.Equal((await _host.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor, book.Lines[^1].RunningBalanceMinor);
     }
 
