@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Core;
 using AlsaNor.Core.Ids;
 using AlsaNor.Core.Inventory;
-using AlsaNor.Core.Pricing;
 using AlsaNor.Core.Security;
 using AlsaNor.Data;
 using AlsaNor.Data.Identity;
@@ -32,7 +31,6 @@ public sealed class SalesJobsTests : IAsyncLifetime
         {
             services.AddSingleton<ItemBatchStore>();
             services.AddSingleton<CustomerStore>();
-            services.AddSingleton<CustomerLookupReader>();
             services.AddSingleton<CustomerDebtReader>();
             services.AddSingleton<SaleCommitService>();
             services.AddSingleton<SaleReturnService>();
