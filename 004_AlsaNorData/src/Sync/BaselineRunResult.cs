@@ -1,7 +1,4 @@
-using AlsaNor.Core.Sync.Baseline;
 using AlsaNor.Core.Sync.Wire;
-using AlsaNor.Data.Sync.Config;
-using AlsaNor.Data.Sync.State;
 
 namespace AlsaNor.Data.Sync;
 

@@ -266,9 +266,9 @@ public sealed class EmergencyBypass
             DeviceId: deviceId,
             DeviceWireId: DeviceIdentity.ToWireId(deviceId),
             BranchId: GuidBigEndian.FromBytes((byte[])reader[1]),
-            DatabaseInstanceId: GuidBigEndian.FromBytes((byte[])reader[2]),
+            DbInstanceId: GuidBigEndian.FromBytes((byte[])reader[2]),
             TxnId: TxnId.New(),
-            BusinessAtUtc: now,
+            NowUtcMs: now,
             ActorUserId: actorUserId);
     }
 }

@@ -60,7 +60,7 @@ public sealed class HeartbeatTransport : IHeartbeatTransport
             // A response that arrived, whatever its status code, is classified by the gate rather
             // than thrown, so a rejected beat still comes back as a result.
             return await _gate
-                .ReadAsync<HeartbeatResponse>(response, attempts: 1, cancellationToken)
+                .ReadAsync<HeartbeatResponse>(response, attempt: 1, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (Exception ex) when (SyncTransport.IsTransportFault(ex) && !cancellationToken.IsCancellationRequested)
@@ -68,7 +68,7 @@ public sealed class HeartbeatTransport : IHeartbeatTransport
             _log.LogDebug(ex, "The heartbeat could not reach the server.");
             // Attempts is one because there is no retry here; the next periodic tick sends a fresh
             // beat.
-            return SyncResult<HeartbeatResponse>.Failed(_gate.FromException(ex, attempts: 1));
+            return SyncResult<HeartbeatResponse>.Failed(_gate.FromException(ex, attempt: 1));
         }
     }
 }

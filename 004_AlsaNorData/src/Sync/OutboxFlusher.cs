@@ -3,7 +3,7 @@ using AlsaNor.Data.MainDatabase;
 namespace AlsaNor.Data.Sync;
 
 /// <summary>Ships the outbox to the cloud, as far as the sync gate allows.</summary>
-public sealed class OutboxFlusher
+public sealed partial class OutboxFlusher : IOutboxFlusher
 {
     /// <summary>The stored <c>sync_gate.gate_state</c>, or null when the row is missing.</summary>
     public static async Task<string?> ReadGateStateAsync(IMainDbConnectionSource reads, CancellationToken cancellationToken)

@@ -1,5 +1,3 @@
-using AlsaNor.Data.Network.Imports;
-using AlsaNor.Data.Network.Sync;
 
 namespace AlsaNor.Data.Sync;
 

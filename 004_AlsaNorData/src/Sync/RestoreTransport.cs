@@ -47,12 +47,12 @@ public sealed class RestoreTransport : IRestoreTransport
                 .ConfigureAwait(false);
 
             return await _gate
-                .ReadAsync<OpenRestoreResponse>(response, expectedCursor: 1, cancellationToken)
+                .ReadAsync<OpenRestoreResponse>(response, attempt: 1, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (Exception exception) when (SyncTransport.IsTransportFault(exception) && !cancellationToken.IsCancellationRequested)
         {
-            return SyncResult<OpenRestoreResponse>.Failed(_gate.FromException(exception, expectedCursor: 1));
+            return SyncResult<OpenRestoreResponse>.Failed(_gate.FromException(exception, attempt: 1));
         }
         finally
         {
@@ -85,7 +85,7 @@ public sealed class RestoreTransport : IRestoreTransport
             if (!response.IsSuccessStatusCode)
             {
                 return await _gate
-                    .ReadAsync<RestoreChunkBody>(response, expectedCursor: 1, cancellationToken)
+                    .ReadAsync<RestoreChunkBody>(response, attempt: 1, cancellationToken)
                     .ConfigureAwait(false);
             }
 
@@ -107,7 +107,7 @@ public sealed class RestoreTransport : IRestoreTransport
         }
         catch (Exception exception) when (SyncTransport.IsTransportFault(exception) && !cancellationToken.IsCancellationRequested)
         {
-            return SyncResult<RestoreChunkBody>.Failed(_gate.FromException(exception, expectedCursor: 1));
+            return SyncResult<RestoreChunkBody>.Failed(_gate.FromException(exception, attempt: 1));
         }
         finally
         {

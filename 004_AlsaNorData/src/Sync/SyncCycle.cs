@@ -105,7 +105,7 @@ public sealed class SyncCycle : ISyncCycle
         try
         {
             RecoveryBootDecision decided = await _recovery.DecideAtBootAsync(cancellationToken).ConfigureAwait(false);
-            if (decided != RecoveryBootDecision.Untouched)
+            if (decided != RecoveryBootDecision.NotRequired)
             {
                 _log.LogWarning("sync.startup: the recovery gate decided {Decision}.", decided);
             }

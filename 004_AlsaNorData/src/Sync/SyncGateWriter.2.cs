@@ -1,6 +1,4 @@
 using Microsoft.Data.Sqlite;
-using AlsaNor.Core.Sync.ChangeCapture;
-using AlsaNor.Core.Sync.Limits;
 using AlsaNor.Core.Sync.Wire;
 
 namespace AlsaNor.Data.Sync;

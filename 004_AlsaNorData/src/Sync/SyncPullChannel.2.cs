@@ -5,28 +5,11 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using AlsaNor.Core;
 using AlsaNor.Core.Ids;
-using AlsaNor.Core.Money;
-using AlsaNor.Core.Outbox;
-using AlsaNor.Core.Patients;
-using AlsaNor.Core.Sale;
-using AlsaNor.Core.SaleReturn;
 using AlsaNor.Core.Inventory;
-using AlsaNor.Core.Expense;
-using AlsaNor.Core.Purchase;
-using AlsaNor.Core.Staff;
-using AlsaNor.Core.CashSession;
-using AlsaNor.Core.StockCount;
-using AlsaNor.Core.Formulary;
-using AlsaNor.Core.CashMovement;
-using AlsaNor.Core.SupplierReturn;
 using AlsaNor.Core.Sync;
 using AlsaNor.Core.Sync.Wire;
-using AlsaNor.Core.Telemetry;
-using AlsaNor.Core.Validation;
 using AlsaNor.Data.MainDatabase;
-using AlsaNor.Data.Outbox;
 using AlsaNor.Data.Search;
-using AlsaNor.Data.Sql;
 
 namespace AlsaNor.Data.Sync;
 
@@ -337,9 +320,9 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
                 ("@type", movementType),
                 ("@role", movementRole),
                 ("@reason", reasonCode),
-                ("@approver", ToBytesOrNull(approvedBy) ?? DBNull.Value),
-                ("@docId", ToBytesOrNull(referenceDocId) ?? DBNull.Value),
-                ("@docLine", ToBytesOrNull(referenceDocLineId) ?? DBNull.Value),
+                ("@approver", ToBytesOrNull(approvedBy) ?? (object)DBNull.Value),
+                ("@docId", ToBytesOrNull(referenceDocId) ?? (object)DBNull.Value),
+                ("@docLine", ToBytesOrNull(referenceDocLineId) ?? (object)DBNull.Value),
                 ("@item", GuidBigEndian.ToBytes(itemId)),
                 ("@batch", GuidBigEndian.ToBytes(batchId)),
                 ("@delta", qtyDelta),

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
-using AlsaNor.Core.Abstractions;
 using AlsaNor.Core.Ids;
-using AlsaNor.Core.Schema;
 using AlsaNor.Core.Sync;
 using AlsaNor.Core.Sync.Wire;
 
@@ -105,7 +103,7 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
                         key,
                         "LastWriterWinsRejected",
                         change,
-                        localVersion: same.CreatedAtUtc,
+                        localUpdatedAtUtc: same.CreatedAtUtc,
                         now,
                         $"this collection is already on this device and customer_payments is "
                             + "append-only",
@@ -184,7 +182,7 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
                     key,
                     "MissingForeignKey",
                     change,
-                    localVersion: null,
+                    localUpdatedAtUtc: null,
                     now,
                     $"no {missing} row on this device for this collection; the customer's balance "
                         + $"here is {direction}",
@@ -220,7 +218,7 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
                     key,
                     "MissingForeignKey",
                     change,
-                    localVersion: null,
+                    localUpdatedAtUtc: null,
                     now,
                     "this collection was approved by a user with no app_users row on this device; "
                         + "the collection is applied without him and he is still in the cloud's "

@@ -2,8 +2,6 @@ using System.Collections.Frozen;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
-using AlsaNor.Core.Sync.Contracts;
-using AlsaNor.Core.Sync.Correction;
 using AlsaNor.Core.Sync.Wire;
 using AlsaNor.Core.Time;
 using AlsaNor.Data.MainDatabase;
@@ -839,7 +837,7 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
             {
                 await OnFailureAsync(failure, cancellationToken).ConfigureAwait(false);
                 // A pull failure is not proof the outbox flush is corrupt. Retry later.
-                return new SyncPullOutcome(true, HasMore: false, ReceivedChanges: false);
+                return new SyncPullOutcome(true, HasMore: false, Received: false);
             }
 
             // Value is taken as present whenever Failure is absent.
@@ -855,7 +853,7 @@ public sealed partial class SyncPullChannel : ISyncPullChannel
                 await OnCursorDidNotAdvanceAsync(cancellationToken).ConfigureAwait(false);
                 // HasMore is reported false so the caller does not immediately pull again into the
                 // same stuck cursor. Pages committed earlier in this turn stay committed.
-                return new SyncPullOutcome(true, HasMore: false, ReceivedChanges: false);
+                return new SyncPullOutcome(true, HasMore: false, Received: false);
             }
 
             // Reset only once the cursor check has passed. The streak therefore counts

@@ -49,11 +49,11 @@ public sealed record SyncSnapshot(
         Severity: SyncSeverity.Info);
 
     /// <summary>
-    /// Only these two recovery states gate the user. Healed and failed recovery states are reported
-    /// but do not block.
+    /// Only these two recovery states gate the user: a restore owed and a restore under way. Completed,
+    /// bypassed and failed recovery states are reported but do not block.
     /// </summary>
-    public bool IsBlocking => Recovery is RecoveryState.Pending
-                                       or RecoveryState.ResetUncertain;
+    public bool IsBlocking => Recovery is RecoveryState.Required
+                                       or RecoveryState.InProgress;
 }
 
 public sealed record LocalApiState(
