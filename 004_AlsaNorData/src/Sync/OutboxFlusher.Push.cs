@@ -106,7 +106,7 @@ public sealed partial class OutboxFlusher
         }
 
         int budget = Math.Min(_circuit.PeekEventBudget(), SyncFlushLimits.MaxEvents);
-        OutboxBatchPlan plan = Plan(await ReadRowsAsync(ReadEligibleSql, budget, cancellationToken).ConfigureAwait(false));
+        OutboxBatchPlan plan = Plan(await ReadRowsAsync(ReadEligibleSql, budget, cancellationToken).ConfigureAwait(false), budget);
         if (plan.IsEmpty || !_circuit.TryEnter(out _))
         {
             return OutboxFlushOutcome.Idle;
@@ -198,7 +198,7 @@ public sealed partial class OutboxFlusher
     }
 
     /// <summary>The leading whole groups of <paramref name="rows"/> that fit the byte cap (a lone oversize group still goes).</summary>
-    private static OutboxBatchPlan Plan(IReadOnlyList<OutboxRowSnapshot> rows)
+    private static OutboxBatchPlan Plan(IReadOnlyList<OutboxRowSnapshot> rows, int limit)
     {
         OutboxGroupSnapshot[] groups = GroupsOf(rows);
         var chosen = new List<OutboxGroupSnapshot>();
@@ -214,8 +214,9 @@ public sealed partial class OutboxFlusher
             bytes += group.PayloadBytes;
         }
 
-        // A group cut by the row limit is left for the next turn unless it is all there is.
-        if (chosen.Count > 1 && rows.Count > 0 && chosen[^1].TxnId == rows[^1].TxnId)
+        // When the read stopped at the row limit, the last group may be cut short: it is left for the next turn
+        // unless it is all there is.
+        if (rows.Count == limit && chosen.Count > 1 && chosen[^1].TxnId == rows[^1].TxnId)
         {
             bytes -= chosen[^1].PayloadBytes;
             chosen.RemoveAt(chosen.Count - 1);

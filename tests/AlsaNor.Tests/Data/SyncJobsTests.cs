@@ -18,6 +18,7 @@ namespace AlsaNor.Tests.Data;
 public sealed class SyncJobsTests : IAsyncLifetime
 {
     private SyncServerStandIn _server = null!;
+    private bool _serverStopped;
     private readonly List<SyncTill> _tills = [];
 
     public async Task InitializeAsync()
@@ -33,7 +34,10 @@ public sealed class SyncJobsTests : IAsyncLifetime
             await till.DisposeAsync();
         }
 
-        await _server.DisposeAsync();
+        if (!_serverStopped)
+        {
+            await _server.DisposeAsync();
+        }
     }
 
     [Fact]
@@ -171,6 +175,63 @@ public sealed class SyncJobsTests : IAsyncLifetime
             (quarantined.EntityType, quarantined.ServerErrorCode, quarantined.MoneyImpactMinor));
         SyncStatusFacts facts = await a.Get<SyncStatusReader>().ReadAsync();
         Assert.Equal((1, 1, 9_000L), (facts.PendingCount, facts.DeadLetteredCount, facts.DeadLetteredValueMinor));
+    }
+
+    [Fact]
+    public async Task A_push_that_gets_no_answer_leaves_its_rows_to_be_sent_again()
+    {
+        SyncTill till = await StartEnrolledAsync();
+        await till.CommitSaleAsync("INV-000100", 1_000);
+        _serverStopped = true;
+        await _server.DisposeAsync();
+
+        SyncCycleOutcome turn = await till.TurnAsync();
+
+        Assert.Equal(SyncErrorCodes.Network, turn.Push?.Failure?.Code);
+        Assert.Equal(1, till.Get<ISyncCircuitBreaker>().ConsecutiveFailures);
+        SyncStatusFacts facts = await till.Get<SyncStatusReader>().ReadAsync();
+        Assert.Equal((0, 2), (facts.PendingCount, facts.FailedCount));
+        Assert.StartsWith("HTTP 0 NETWORK", (string?)await till.ScalarAsync("SELECT last_error FROM sync_state;"));
+    }
+
+    [Fact]
+    public async Task An_expired_access_token_is_refreshed_and_the_push_goes_through()
+    {
+        SyncTill till = await StartEnrolledAsync();
+        ICloudCredentialStore store = till.Get<ICloudCredentialStore>();
+        CloudCredentials before = store.Current;
+        await store.SaveAsync(before with { AccessTokenExpiresAtUnixMs = 0 });
+        await till.CommitSaleAsync("INV-000200", 1_000);
+
+        SyncCycleOutcome turn = await till.TurnAsync();
+
+        Assert.Null(turn.Push?.Failure);
+        Assert.NotEqual(before.AccessToken, store.Current.AccessToken);
+        Assert.Equal(before.RefreshToken, store.Current.PreviousRefreshToken);
+    }
+
+    [Fact]
+    public async Task A_page_pulled_again_is_applied_once()
+    {
+        SyncTill a = await StartEnrolledAsync();
+        SyncTill b = await StartAsync();
+        await b.EnrolAsync();
+        await b.TurnAsync();
+        await a.CommitSaleAsync("INV-000300", 4_000);
+        await a.TurnAsync();
+        await b.TurnAsync();
+
+        await b.Get<IMainDbWriteGate>().ExecuteAsync(WriteIntent.On("sync_state"), async (connection, ct) =>
+        {
+            await using SqliteCommand reset = WriteGate.CreateCommand(connection);
+            reset.CommandText = "UPDATE sync_state SET last_pull_cursor = '';";
+            return await reset.ExecuteNonQueryAsync(ct);
+        });
+        SyncCycleOutcome again = await b.TurnAsync();
+
+        Assert.True(again.Pull.Received);
+        Assert.Equal(1L, await b.ScalarAsync("SELECT COUNT(*) FROM sales;"));
+        Assert.Equal(0L, await b.ScalarAsync("SELECT COUNT(*) FROM sync_conflicts;"));
     }
 
     private static readonly Guid SaleContextReaderBranch = MainDatabaseSeeder.SeedIds.DefaultBranch;
