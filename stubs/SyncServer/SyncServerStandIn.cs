@@ -56,7 +56,8 @@ public sealed class SyncServerStandIn : IAsyncDisposable
 
     public int BaselineRowCount(string tenantId) => _state.BaselineRowCount(tenantId);
 
-    public int EventCount(string tenantId) => _state.EventCount(tenantId);
+    /// <summary>How many licence requests it refused.</summary>
+    public int LicenceRefusals => _state.LicenceRefusals;
 
     public async ValueTask DisposeAsync()
     {
@@ -110,15 +111,18 @@ public sealed class SyncServerStandIn : IAsyncDisposable
             Task.FromResult(state.RestoreChunk(device, id, chunk))));
 
         // The licence server: a refetch or an activation is always refused, so no lease is ever issued here.
-        app.MapGet("/v1/licence", (HttpRequest http) => AsDevice(http, state, _ =>
-            Task.FromResult(Answer.Refuse(403, "licence_refused", "This server issues no licence."))));
-        app.MapPost("/licence/activate", () =>
-            Reply(Answer.Refuse(403, "licence_refused", "This server issues no licence.")));
+        app.MapGet("/v1/licence", (HttpRequest http) => AsDevice(http, state, _ => Task.FromResult(state.RefuseLicence())));
+        app.MapPost("/licence/activate", () => Reply(state.RefuseLicence()));
 
         // The operator console's gate switch, for a run by hand.
         app.MapPost("/admin/devices/{id}/gate", (string id, string gate) =>
         {
             state.SetGate(id, gate);
+            return Results.NoContent();
+        });
+        app.MapPost("/admin/devices/{id}/directives", (string id, string type) =>
+        {
+            state.QueueDirective(id, type);
             return Results.NoContent();
         });
     }

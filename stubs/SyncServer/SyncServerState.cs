@@ -85,6 +85,7 @@ internal sealed class SyncServerState
     private readonly Dictionary<string, BaselineSession> _baselines = new(StringComparer.Ordinal);
     private readonly Dictionary<string, RestoreSession> _restores = new(StringComparer.Ordinal);
     private readonly List<LedgerFlagRequest> _flags = [];
+    private int _licenceRefusals;
 
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -136,12 +137,14 @@ internal sealed class SyncServerState
         }
     }
 
-    public int EventCount(string tenantId)
+    /// <summary>How many licence requests were refused (all of them).</summary>
+    public int LicenceRefusals => Volatile.Read(ref _licenceRefusals);
+
+    /// <summary>The licence server's answer: no lease is ever issued here.</summary>
+    public Answer RefuseLicence()
     {
-        lock (_lock)
-        {
-            return _events.Count(e => e.TenantId == tenantId);
-        }
+        Interlocked.Increment(ref _licenceRefusals);
+        return Answer.Refuse(403, "licence_refused", "This server issues no licence.");
     }
 
     // ---------------------------------------------------------------- auth

@@ -140,6 +140,7 @@ public sealed class SyncJobsTests : IAsyncLifetime
 
         await till.Get<ILicenceRefresher>().RefreshAsync(CancellationToken.None);
 
+        Assert.Equal(1, _server.LicenceRefusals);
         Assert.Null(till.Get<LicenceStore>().Current);
         Assert.Null(await till.ScalarAsync("SELECT setting_value FROM app_settings WHERE setting_key = 'licence.lease';"));
         Guid saleId = await till.CommitSaleAsync("INV-000007", 2_500);
