@@ -73,7 +73,7 @@ public sealed class SyncResponseGate
         {
             envelope = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(SyncJson.Options, cancellationToken).ConfigureAwait(false);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
         {
             // Not an envelope (a proxy's page, an empty body): the status alone speaks.
         }

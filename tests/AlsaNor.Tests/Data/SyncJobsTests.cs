@@ -129,6 +129,8 @@ public sealed class SyncJobsTests : IAsyncLifetime
         await till.Get<ISyncHeartbeatReporter>().BeatOnceAsync(CancellationToken.None);
         Assert.Equal(EmergencyBypassOutcome.Authorised, (await till.BypassAsync()).Outcome);
 
+        // The next heartbeat still names the owed restore; the bypass's window keeps the till selling.
+        await till.Get<ISyncHeartbeatReporter>().BeatOnceAsync(CancellationToken.None);
         Assert.Equal(WriteMode.Normal, till.Get<IWriteGuard>().Mode);
         await till.Get<PharmacySettingsStore>().SaveIdentityAsync(identity, till.Owner);
     }
