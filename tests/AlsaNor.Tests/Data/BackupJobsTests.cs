@@ -11,14 +11,6 @@ namespace AlsaNor.Tests.Data;
 
 public sealed class BackupJobsTests
 {
-    /// <summary>The backup parts as AddMainDatabase registers them.</summary>
-    private static void AddBackup(IServiceCollection services)
-    {
-        services.AddSingleton<BackupService>();
-        services.AddSingleton<BackupDestinationReader>();
-        services.AddSingleton<DatabaseRestoreService>();
-        services.AddSingleton<DiagnosticBundleBuilder>();
-    }
 
     [Fact]
     public async Task A_scheduled_backup_is_mirrored_its_health_read_and_a_restore_brings_the_data_back()
@@ -38,7 +30,6 @@ public sealed class BackupJobsTests
             // The scheduler takes the first run on start, as there is none yet, and mirrors it.
             await using var host = await MainDatabaseHost.StartAsync(root, services =>
             {
-                AddBackup(services);
                 services.AddHostedService<BackupScheduler>();
             });
             BackupDestinationReader destinations = host.Get<BackupDestinationReader>();
@@ -90,7 +81,7 @@ public sealed class BackupJobsTests
     [Fact]
     public async Task The_diagnostic_bundle_is_written_with_the_report_and_the_logs()
     {
-        await using var host = await MainDatabaseHost.StartAsync(configure: AddBackup);
+        await using var host = await MainDatabaseHost.StartAsync();
         string logs = Path.Combine(host.DataRoot, "logs");
         try
         {

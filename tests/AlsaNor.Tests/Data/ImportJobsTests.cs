@@ -17,14 +17,7 @@ public sealed class ImportJobsTests
 
     private static async Task RunAsync(Func<MainDatabaseHost, Guid, Task> body)
     {
-        await using var host = await MainDatabaseHost.StartAsync(configure: services =>
-        {
-            InventoryJobsTests.AddInventory(services);
-            services.AddSingleton<DrugCatalogueStore>();
-            services.AddSingleton<DrugCatalogueImportService>();
-            services.AddSingleton<PriceListPreviewReader>();
-            services.AddSingleton<PriceListImportService>();
-        });
+        await using var host = await MainDatabaseHost.StartAsync();
         try
         {
             var owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);

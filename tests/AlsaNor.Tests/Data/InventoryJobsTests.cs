@@ -15,20 +15,6 @@ public sealed class InventoryJobsTests
 {
     private static readonly FirstRunDetails Pharmacy = new("صيدلية الشفاء", "07700000000", "بغداد", "1234");
 
-    internal static void AddInventory(IServiceCollection services)
-    {
-        services.AddSingleton<ItemCatalogueReader>();
-        services.AddSingleton<ItemCategoryStore>();
-        services.AddSingleton<StockWriteOffDocumentComposer>();
-        services.AddSingleton<ItemBatchStore>();
-        services.AddSingleton<StockCorrectionService>();
-        services.AddSingleton<StockWriteOffService>();
-        services.AddSingleton<StockCountService>();
-        services.AddSingleton<StockLookupReader>();
-        services.AddSingleton<DrugLocatorReader>();
-        services.AddSingleton<SearchTermStore>();
-        services.AddSingleton<ItemSearchService>();
-    }
 
     internal static NewItem Amoxicillin(string barcode = "6291234567890") => new(
         "أموكسيسيلين", "Amoxicillin", "amoxicillin", "capsule", 20, null, "Pack", 5_000_000, 250_000,
@@ -48,7 +34,7 @@ public sealed class InventoryJobsTests
 
     private static async Task RunAsync(Func<MainDatabaseHost, Guid, Task> body)
     {
-        await using var host = await MainDatabaseHost.StartAsync(configure: AddInventory);
+        await using var host = await MainDatabaseHost.StartAsync();
         try
         {
             var owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);

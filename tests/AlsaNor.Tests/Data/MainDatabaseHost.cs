@@ -14,9 +14,8 @@ using AlsaNor.Data.Sync;
 namespace AlsaNor.Tests.Data;
 
 /// <summary>
-/// A main database in a temp data root, composed the way <c>AddMainDatabase</c> registers the parts the
-/// tests use (that extension also registers services that do not build yet), and started through
-/// <see cref="MainDatabaseHostedService"/>.
+/// A main database in a temp data root, composed by <c>AddMainDatabase</c> (its schedulers off) and started
+/// through <see cref="MainDatabaseHostedService"/>.
 /// </summary>
 internal sealed class MainDatabaseHost : IAsyncDisposable
 {
@@ -39,34 +38,11 @@ internal sealed class MainDatabaseHost : IAsyncDisposable
         {
             DataRoot = dataRoot, RunBackupScheduler = false, RunIntegrityAuditScheduler = false,
         };
-        Directory.CreateDirectory(MainDatabasePaths.DirectoryFor(options.DataRoot));
 
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton<IClock, SystemClock>();
-        services.AddSingleton(options);
-        services.AddSingleton<WriteGuard>();
-        services.AddSingleton<IWriteGuard>(static provider => provider.GetRequiredService<WriteGuard>());
-        services.AddSingleton<IMainDbWriteGate>(provider => new MainDbWriteGate(
-            MainDatabasePaths.ConnectionStringFor(options.DataRoot),
-            provider.GetRequiredService<IWriteGuard>(),
-            provider.GetService<ISyncWake>()));
-        services.AddSingleton<SyncGateWriter>();
-        services.AddSingleton<ISyncGateWriter>(static provider => provider.GetRequiredService<SyncGateWriter>());
-        services.AddSingleton<SchemaMigrator>();
-        services.AddSingleton<MainDatabaseSeeder>();
-        services.AddSingleton<IMainDbConnectionSource, MainDbConnectionSource>();
-        services.AddSingleton<ItemStore>();
-        services.AddSingleton<IntegrityAuditService>();
-        services.AddSingleton<AuditChainVerifier>();
-        services.AddSingleton<OutboxChainVerifier>();
-        services.AddSingleton<SoundKeyRebuild>();
-        services.AddSingleton<ItemSearchDocRebuild>();
-        services.AddSingleton<AppUserStore>();
-        services.AddSingleton<IPinAuthenticator>(provider => provider.GetRequiredService<AppUserStore>());
-        services.AddSingleton<FirstRunProvisioner>();
-        services.AddSingleton<PharmacySettingsStore>();
-        services.AddHostedService<MainDatabaseHostedService>();
+        services.AddMainDatabase(options);
         configure?.Invoke(services);
 
         ServiceProvider provider = services.BuildServiceProvider();

@@ -32,21 +32,7 @@ internal sealed class PurchasingRig : IAsyncDisposable
 
     public static async Task<PurchasingRig> StartAsync()
     {
-        var host = await MainDatabaseHost.StartAsync(configure: services =>
-        {
-            services.AddSingleton<PurchaseReceivingService>();
-            services.AddSingleton<SupplierReader>();
-            services.AddSingleton<SupplierStore>();
-            services.AddSingleton<SupplierReturnService>();
-            services.AddSingleton<SupplierReturnDocumentComposer>();
-            services.AddSingleton<SupplierSettlementService>();
-            services.AddSingleton<SupplierAccountReader>();
-            services.AddSingleton<ShorthandStore>();
-            services.AddSingleton<BranchService>();
-            services.AddSingleton<BranchTransferService>();
-            services.AddSingleton<PrescriptionService>();
-            services.AddSingleton<PrescriptionDocumentComposer>();
-        });
+        var host = await MainDatabaseHost.StartAsync();
         SignedInUser owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(
             new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"));
         return new PurchasingRig(host, owner.AppUserId);

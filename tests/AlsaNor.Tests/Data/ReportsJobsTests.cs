@@ -21,20 +21,6 @@ public sealed class ReportsJobsTests
     /// <summary>The report readers as AddMainDatabase registers them, plus the alert, support and feedback parts.</summary>
     internal static void AddReports(IServiceCollection services)
     {
-        services.AddSingleton<ShiftTotalsReader>();
-        services.AddSingleton<TopSellingItemsReader>();
-        services.AddSingleton<BatchProfitabilityReader>();
-        services.AddSingleton<DemandForecastReader>();
-        services.AddSingleton<ExpiryHorizonReader>();
-        services.AddSingleton<StockOnHandReader>();
-        services.AddSingleton<ItemLedgerReader>();
-        services.AddSingleton<ControlledRegisterReader>();
-        services.AddSingleton<StockCountVarianceReader>();
-        services.AddSingleton<StockDiscrepancyReader>();
-        services.AddSingleton<TheftSignalReader>();
-        services.AddSingleton<AuditLogReader>();
-        services.AddSingleton<AlertInboxReader>();
-        services.AddSingleton<AlertStore>();
         services.AddSingleton(provider => new SupportTicketService(
             provider.GetRequiredService<IMainDbWriteGate>(), provider.GetRequiredService<IMainDbConnectionSource>(),
             provider.GetRequiredService<IClock>(), "1.0-test"));

@@ -29,24 +29,6 @@ public sealed class SalesJobsTests : IAsyncLifetime
     {
         _host = await MainDatabaseHost.StartAsync(configure: services =>
         {
-            services.AddSingleton<ItemBatchStore>();
-            services.AddSingleton<CustomerStore>();
-            services.AddSingleton<CustomerDebtReader>();
-            services.AddSingleton<SaleCommitService>();
-            services.AddSingleton<SaleReturnService>();
-            services.AddSingleton<CustomerDebtCollectionService>();
-            services.AddSingleton<CashSessionStore>();
-            services.AddSingleton<ShiftTotalsReader>();
-            services.AddSingleton<LedgerStateReader>();
-            services.AddSingleton<ShiftReportDocumentComposer>();
-            services.AddSingleton<SaleDraftStore>();
-            services.AddSingleton<ExpenseService>();
-            services.AddSingleton<ExpenseCategoryStore>();
-            services.AddSingleton<CashBookReader>();
-            services.AddSingleton<DayReportReader>();
-            services.AddSingleton<SaleReceiptReader>();
-            services.AddSingleton<SaleReceiptComposer>();
-            services.AddSingleton<DrawerCashService>();
             services.AddSingleton<DrawerOpenRecorder>();
         });
         _owner = await _host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية", "0770", "بغداد", "1234"));

@@ -12,13 +12,7 @@ public sealed class StaffJobsTests
 {
     private static async Task<(MainDatabaseHost Host, Guid OwnerId, Guid EmployeeId)> StartAsync()
     {
-        var host = await MainDatabaseHost.StartAsync(configure: services =>
-        {
-            services.AddSingleton<EmployeeFileStore>();
-            services.AddSingleton<EmployeeDisciplineService>();
-            services.AddSingleton<EmployeeAdvanceService>();
-            services.AddSingleton<PayrollService>();
-        });
+        var host = await MainDatabaseHost.StartAsync();
         SignedInUser owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(
             new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"));
         Guid employeeId = await host.Get<EmployeeFileStore>().CreateAsync(

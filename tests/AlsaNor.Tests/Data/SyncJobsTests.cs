@@ -285,8 +285,6 @@ internal sealed class SyncTill : IAsyncDisposable
         {
             services.AddSingleton<IDeviceFacts, TestDeviceFacts>();
             services.AddSyncClient(new SyncClientOptions());
-            services.AddSingleton<SyncStatusReader>();
-            services.AddSingleton<SyncConflictReader>();
             services.AddSingleton<IEnrolmentClient, EnrolmentClient>();
             foreach (ServiceDescriptor loop in services.Where(d => d.ServiceType == typeof(IHostedService)
                 && (d.ImplementationType == typeof(OutboxFlushService) || d.ImplementationType == typeof(SyncWatchdogService))).ToArray())
