@@ -10,7 +10,6 @@ using AlsaNor.Data.Sales;
 using AlsaNor.Data.Search;
 using AlsaNor.Data.Settings;
 using AlsaNor.Core.Time;
-using AlsaNor.Desktop.Screens.Components;
 using AlsaNor.Desktop.Security;
 using AlsaNor.Desktop.Services;
 using AlsaNor.Desktop.Session;

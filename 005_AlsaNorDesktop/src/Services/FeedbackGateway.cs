@@ -1,4 +1,5 @@
 using AlsaNor.Data.Feedback;
+using AlsaNor.Desktop.ViewModels;
 
 namespace AlsaNor.Desktop.Services;
 

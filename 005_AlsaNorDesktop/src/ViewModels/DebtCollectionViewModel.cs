@@ -344,6 +344,12 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
         WarningAr = amountMinor > debtBefore ? OverCollectionWarning(debtBefore) : string.Empty;
     }
 
+    /// <summary>A collection was recorded on this screen, so there is a voucher to reverse.</summary>
+    private bool CanReverse() => _collectedPaymentId is not null;
+
+    /// <summary>A collection was recorded on this screen, so there is a voucher to reprint.</summary>
+    private bool CanReprint() => _collectedPaymentId is not null;
+
     /// <summary>
     /// Reverses the voucher just collected: the customer owes the debt again. Needs the
     /// <see cref="PosPermission.ReverseCustomerPayment"/> permission and a written reason.

@@ -1,11 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlsaNor.Core;
-using AlsaNor.Core.Reasons;
-using AlsaNor.Data.Ar;
 using AlsaNor.Data.Inventory;
-using AlsaNor.Data.Pos;
-using AlsaNor.Hardware.Cash;
 using AlsaNor.Printing.Receipts;
 
 namespace AlsaNor.Desktop.ViewModels;

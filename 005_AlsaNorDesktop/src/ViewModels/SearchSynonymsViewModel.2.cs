@@ -3,7 +3,6 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using AlsaNor.Core.Domain;
 using AlsaNor.Core.Search;
 using AlsaNor.Data.Inventory;
 using AlsaNor.Data.Search;

@@ -73,6 +73,16 @@ public sealed partial class ShortageRow : ObservableObject
     /// </summary>
     public bool HasNoBatchToAdjust => IsAdjustable && AdjustBatchId is null;
 
+    /// <summary>
+    /// True when the row may be written: an adjustable shortage with a batch to write against,
+    /// a reason, and the free-text detail an "Other" reason owes.
+    /// </summary>
+    public bool IsSigned =>
+        IsAdjustable
+        && AdjustBatchId is not null
+        && !string.IsNullOrWhiteSpace(ReasonCode)
+        && (!NeedsFreeText || !string.IsNullOrWhiteSpace(Notes));
+
 }
 
 public sealed partial class ShortageDialogViewModel : ObservableObject

@@ -3,8 +3,6 @@ using AlsaNor.Core;
 using AlsaNor.Core.Attendance;
 using AlsaNor.Core.Hr;
 using AlsaNor.Data.Hr;
-using AlsaNor.Desktop.Models;
-using AlsaNor.Hardware.Printers.Services;
 using AlsaNor.Printing.Receipts;
 
 namespace AlsaNor.Desktop.ViewModels;

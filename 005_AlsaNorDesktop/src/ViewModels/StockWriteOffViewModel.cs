@@ -299,6 +299,9 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
         }
     }
 
+    /// <summary>A write-off was posted on this screen, so there is a note to print.</summary>
+    private bool CanPrintDocument() => _postedMovementId is not null;
+
     // Prints the note for the movement just written off; does nothing if none has been posted yet.
     [RelayCommand(CanExecute = nameof(CanPrintDocument))]
     public async Task PrintDocumentAsync()

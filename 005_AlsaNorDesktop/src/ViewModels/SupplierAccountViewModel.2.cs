@@ -55,48 +55,6 @@ public interface ISupplierAccountGateway
         CancellationToken cancellationToken = default);
 }
 
-/// <inheritdoc cref="ISupplierAccountGateway" />
-public sealed class SupplierAccountGateway : ISupplierAccountGateway
-{
-    private readonly SupplierReader _suppliers;
-    private readonly SupplierAccountReader _accounts;
-    private readonly SupplierSettlementService _settlements;
-
-    /// <summary>Binds the reader (over a Reading connection) to the handler (over a Writing one).</summary>
-    public SupplierAccountGateway(
-        SupplierReader suppliers,
-        SupplierAccountReader accounts,
-        SupplierSettlementService settlements)
-    {
-        ArgumentNullException.ThrowIfNull(suppliers);
-        ArgumentNullException.ThrowIfNull(accounts);
-        ArgumentNullException.ThrowIfNull(settlements);
-        _suppliers = suppliers;
-        _accounts = accounts;
-        _settlements = settlements;
-    }
-
-    /// <inheritdoc />
-    public Task<IReadOnlyList<SupplierListing>> ListSuppliersAsync(CancellationToken cancellationToken = default)
-        => _suppliers.ListActiveAsync(cancellationToken);
-
-    /// <inheritdoc />
-    public Task<SupplierAccount> ReadAccountAsync(Guid supplierId, CancellationToken cancellationToken = default)
-        => _accounts.ReadAsync(supplierId, cancellationToken);
-
-    /// <inheritdoc />
-    public Task<RecordedSupplierSettlement> RecordPaymentAsync(
-        SupplierPaymentRequest request,
-        CancellationToken cancellationToken = default)
-        => _settlements.RecordPaymentAsync(request, cancellationToken);
-
-    /// <inheritdoc />
-    public Task<RecordedSupplierSettlement> RecordDiscountAsync(
-        SupplierSettlementDiscountRequest request,
-        CancellationToken cancellationToken = default)
-        => _settlements.RecordDiscountAsync(request, cancellationToken);
-}
-
 /// <summary>Supplier debt and what was paid, as the form shows it.</summary>
 public sealed partial class SupplierAccountViewModel : ObservableObject
 {

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using AlsaNor.Core.Security;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Purchasing;
-using AlsaNor.Desktop.Infrastructure;
 using AlsaNor.Desktop.Security;
 using AlsaNor.Desktop.Session;
 

@@ -268,6 +268,9 @@ public sealed partial class SupplierReturnViewModel : ObservableObject
         await PrintDocumentAsync().ConfigureAwait(true);
     }
 
+    /// <summary>A return was posted in this view model, so there is a note to reprint.</summary>
+    private bool CanReprint() => _postedReturnId is not null;
+
     /// <summary>
     /// Reprints the last posted supplier return without posting it again.
     /// </summary>
