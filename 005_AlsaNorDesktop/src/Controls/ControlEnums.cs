@@ -1,7 +1,7 @@
 namespace AlsaNor.Desktop.Controls;
 
 /// <summary>Status badge kind.</summary>
-public enum BadgeTone { Neutral, Info, Ok, Warn, Danger }
+public enum BadgeTone { Neutral, Info, Ok, Attention, Warn, Danger }
 
 /// <summary>
 /// Banner tone. Mirrors <see cref="BadgeTone"/> minus Neutral.

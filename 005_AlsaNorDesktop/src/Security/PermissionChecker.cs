@@ -74,7 +74,7 @@ public sealed class PermissionChecker
 
         // A wrong PIN and an approver without the permission get the same message. The prompt does
         // not reveal which check failed.
-        if (verify.Outcome != PinVerifyOutcome.Verified || verify.User is null)
+        if (verify.Outcome != PinVerifyOutcome.Ok || verify.User is null)
         {
             return Refused(CouldNotVerify);
         }
@@ -103,7 +103,7 @@ public sealed class PermissionChecker
             .VerifyApprovalPinAsync(appUserId, pin, cancellationToken)
             .ConfigureAwait(false);
 
-        return verify.Outcome == PinVerifyOutcome.Verified ? verify.User : null;
+        return verify.Outcome == PinVerifyOutcome.Ok ? verify.User : null;
     }
 
     private static PermissionGrant Refused(string messageAr) =>

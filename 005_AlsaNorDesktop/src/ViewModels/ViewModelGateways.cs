@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace AlsaNor.Desktop.ViewModels;
 
 /// <summary>The steps of the first-run setup.</summary>
-public enum FirstRunStep { Identity, Staff, Discipline }
+public enum FirstRunStep { Pharmacy, Staff, Discipline }
 
 /// <summary>
 /// Attendance events over a time range.
