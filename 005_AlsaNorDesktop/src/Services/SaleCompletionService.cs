@@ -1,4 +1,5 @@
 using System;
+using AlsaNor.Core;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;

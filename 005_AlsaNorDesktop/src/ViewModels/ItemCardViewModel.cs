@@ -393,6 +393,9 @@ public sealed partial class ItemCardViewModel : ObservableObject
     /// <summary>Empty when saving is allowed. Arabic — this string is shown to the user.</summary>
     public string SaveNoticeAr => CanSave ? string.Empty : SaveNeedsOwnerAr;
 
+    /// <summary>True while an existing item is open for editing rather than a new one being entered.</summary>
+    public bool IsEditing => _editingItemId is not null;
+
     /// <summary>
     /// The SKU is read from EditingSku, which is set in the same call that sets the id, so the edit
     /// title always names the item being edited.

@@ -128,7 +128,7 @@ public sealed partial class LoginViewModel : ObservableObject
 
             // A success result without a user is treated as a failure and shows the result's own
             // message.
-            if (result.Outcome != PinVerifyOutcome.Succeeded || result.User is null)
+            if (result.Outcome != PinVerifyOutcome.Ok || result.User is null)
             {
                 ErrorMessageAr = result.MessageAr;
                 return;

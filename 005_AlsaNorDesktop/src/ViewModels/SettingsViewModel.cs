@@ -829,7 +829,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         // The check runs again on every command, not once when the screen opens, so a session that
         // changes user between opening the screen and saving is judged as the current user.
-        PermissionCheck decision = await _permissions.RequireAsync(
+        PermissionGrant decision = await _permissions.RequireAsync(
             actingUser,
             PosPermission.ChangeSettings,
             CancelledPrompt).ConfigureAwait(true);

@@ -79,6 +79,9 @@ public sealed partial class ShiftViewModel : ObservableObject
 
 
 
+    /// <summary>True while this device holds an open shift.</summary>
+    public bool HasOpenShift => _session.CashSessionId is not null;
+
     public ShiftViewModel(
         ICashSessionGateway sessions,
         IReceiptPrinter     printer,

@@ -281,7 +281,7 @@ public sealed partial class ShortageDialogViewModel : ObservableObject
         var result = await _approvals.VerifyApprovalPinAsync(
             approval.Value.PharmacistAppUserId, approval.Value.Pin, cancellationToken);
         // Anything but a verified login of pharmacist rank or above is refused.
-        if (result.Outcome != PinVerifyOutcome.Verified || result.User is null || result.User.Role < AppRole.Pharmacist)
+        if (result.Outcome != PinVerifyOutcome.Ok || result.User is null || result.User.Role < AppRole.Pharmacist)
         {
             ApprovalMessageAr = CouldNotVerifyAr;
             return;

@@ -398,7 +398,7 @@ public sealed partial class StockCorrectionViewModel : ObservableObject
             .ConfigureAwait(true);
         // Both a verified outcome and a returned user are required. Any other outcome is reported
         // with one generic message, which does not reveal why the check failed.
-        if (check.Outcome != PinVerifyOutcome.Verified || check.User is null)
+        if (check.Outcome != PinVerifyOutcome.Ok || check.User is null)
         {
             return (false, null, "تعذّر التحقّق من التوقيع الثاني.");
         }
