@@ -443,7 +443,7 @@ public sealed partial class CashboxViewModel : ObservableObject, IExportableGrid
             user,
             PosPermission.RecordCashExpense,
             requireApprovalPin: requireApprovalPin,
-            approvalPin: ApprovalPrompt ?? CancelledPrompt);
+            promptForApproval: ApprovalPrompt ?? CancelledPrompt);
 
         if (!grant.Granted)
         {

@@ -471,8 +471,8 @@ public sealed partial class StockCountViewModel : ObservableObject
             // Not the acting user's session: the owner approves through the permission checker,
             // and the cancellation is attempted once more under that approval.
             var grant = await _permissions.RequireAsync(actingUser,
-                PosPermission.PostStockCount, requiresApprover: true,
-                approvalPrompt: ApprovalPrompt ?? CancelledPrompt)
+                PosPermission.PostStockCount, requireApprovalPin: true,
+                promptForApproval: ApprovalPrompt ?? CancelledPrompt)
                 .ConfigureAwait(true);
             // With no approval, or a grant that names no approver, the original not-yours
             // exception is rethrown. The caller then shows its message and nothing is retried
@@ -525,7 +525,7 @@ public sealed partial class StockCountViewModel : ObservableObject
         // with the grant's message, or with a default one if that message is empty.
         var grant = await _permissions.RequireAsync(actingUser,
             PosPermission.PostStockCount,
-            approvalPrompt: ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
+            promptForApproval: ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
         if (!grant.Granted)
         {
             ErrorMessageAr = string.IsNullOrEmpty(grant.MessageAr)
@@ -615,8 +615,8 @@ public sealed partial class StockCountViewModel : ObservableObject
         catch (StockCountApprovalRequiredException)
         {
             var grant = await _permissions.RequireAsync(actingUser,
-                PosPermission.PostStockCount, requiresApprover: true,
-                approvalPrompt: ApprovalPrompt ?? CancelledPrompt)
+                PosPermission.PostStockCount, requireApprovalPin: true,
+                promptForApproval: ApprovalPrompt ?? CancelledPrompt)
                 .ConfigureAwait(true);
             // The same rule as cancelling applies here. A post that needs approval is attempted
             // once more only under a named approver, and otherwise the approval-required error
