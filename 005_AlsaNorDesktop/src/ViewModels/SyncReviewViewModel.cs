@@ -110,27 +110,27 @@ public sealed partial class SyncReviewViewModel : ObservableObject
             // same moment.
             DateTimeOffset now = DateTimeOffset.FromUnixTimeMilliseconds(_clock.UnixMillisecondsUtc());
             Replace(Queue, queue, (row) => new SyncReviewRow(
-                When: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.EnqueuedAtUtc)),
-                EntityType: row.EntityType,
+                WhenAr: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.EnqueuedAtUtc)),
+                WhatAr: row.EntityType,
                 DetailAr: DescribeAttempts(row),
-                ExtraAr: string.Empty,
-                StatusAr: StatusAr(row.Status)));
+                ValueAr: string.Empty,
+                StateAr: StatusAr(row.Status)));
 
             Replace(Conflicts, conflicts, (row) => new SyncReviewRow(
-                When: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.DetectedAtUtc)),
-                EntityType: row.EntityType,
+                WhenAr: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.DetectedAtUtc)),
+                WhatAr: row.EntityType,
                 DetailAr: string.IsNullOrWhiteSpace(row.ServerMessage) ? ConflictTypeAr(row.ConflictType) : row.ServerMessage,
-                ExtraAr: string.Empty,
-                StatusAr: ConflictTypeAr(row.ConflictType)));
+                ValueAr: string.Empty,
+                StateAr: ConflictTypeAr(row.ConflictType)));
 
             Replace(Quarantine, quarantine, (row) => new SyncReviewRow(
-                When: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.QuarantinedAtUtc)),
-                EntityType: row.EntityType,
+                WhenAr: SyncStatusText.Ago(now - DateTimeOffset.FromUnixTimeMilliseconds(row.QuarantinedAtUtc)),
+                WhatAr: row.EntityType,
                 DetailAr: string.IsNullOrWhiteSpace(row.ServerErrorDetail) ? row.ServerErrorCode : row.ServerErrorDetail,
-                ExtraAr: row.MoneyImpactMinor == 0
+                ValueAr: row.MoneyImpactMinor == 0
                     ? string.Empty
                     : MoneyText.FormatWholeDinars(AlsaNor.Core.Money.FromMilli(row.MoneyImpactMinor)) + " د.ع",
-                StatusAr: LedgerClassAr(row.LedgerClass)));
+                StateAr: LedgerClassAr(row.LedgerClass)));
 
             // 200 or more rows is read as a cut-off list. The total shown beside it comes from the
             // banner's PendingCount, not from this read.
