@@ -18,14 +18,15 @@ public sealed record BatchSnapshot(
     long PackSalePrice,
     string LocationCode);
 
-/// <summary>The quantity one line takes from one lot, with that lot's cost and expiry.</summary>
+/// <summary>The quantity one line takes from one lot, with that lot's cost, expiry and shelf location.</summary>
 public sealed record AllocationPart(
     Guid ItemBatchId,
     long QtyBase,
     long UnitCostMilli,
     string BatchNo,
     string ExpiryDate,
-    int FefoRank);
+    int FefoRank,
+    string LocationCode = "");
 
 /// <summary>
 /// What a line could take from its lots. An incomplete result says how much was allocated and how
@@ -93,7 +94,7 @@ public static class FefoAllocator
             }
 
             var take = Math.Min(remaining, batch.QtyOnHandBase);
-            parts.Add(new AllocationPart(batch.ItemBatchId, take, batch.PurchasePrice, batch.BatchNo, batch.ExpiryDate, i + 1));
+            parts.Add(new AllocationPart(batch.ItemBatchId, take, batch.PurchasePrice, batch.BatchNo, batch.ExpiryDate, i + 1, batch.LocationCode));
             remaining -= take;
         }
 

@@ -2,7 +2,8 @@ namespace AlsaNor.Data.Sales;
 
 /// <summary>
 /// One customer as the picker and the directory list them: code, name, phone, the balance owed
-/// (minor units; negative is credit in the customer's favour) and the credit terms.
+/// (minor units; negative is credit in the customer's favour), the credit terms and the allergy note
+/// (empty when none is recorded).
 /// </summary>
 public sealed record CustomerListing(
     Guid CustomerId,
@@ -11,4 +12,5 @@ public sealed record CustomerListing(
     string Phone,
     long BalanceMinor,
     bool IsCreditAllowed,
-    long? CreditLimitMinor);
+    long? CreditLimitMinor,
+    string AllergiesNote = "");

@@ -100,7 +100,7 @@ public sealed class SaleHistoryReader
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            // ReturnableSaleLine lists ReturnedQty before OriginalLineTotalMinor while the SELECT
+            // ReturnableSaleLine lists QtyReturnedBase before OriginalLineTotalMinor while the SELECT
             // has the line total at 4 and the returned sum at 5, hence reading 5 before 4.
             lines.Add(new ReturnableSaleLine(
                 GuidBigEndian.FromBytes((byte[])reader[0]),
@@ -116,18 +116,18 @@ public sealed class SaleHistoryReader
 }
 
 /// <summary>
-/// One recent receipt with its live posture — <see cref="ReturnedMinor"/> is the total of the returns that
+/// One recent receipt with its live posture — <see cref="RefundedMinor"/> is the total of the returns that
 /// have posted against the sale and were not voided.
 /// </summary>
 public sealed record RecentSaleRow(
-    Guid Id,
+    Guid SaleId,
     string InvoiceNumber,
-    long SaleDateTimeUtcMs,
+    long SoldAtUtcMs,
     string BusinessDate,
     long TotalMinor,
     long CreditMinor,
     string Status,
-    long ReturnedMinor)
+    long RefundedMinor)
 {
     /// <summary>
     /// The comparison ignores case, so a stored status differing only in letter case still counts.
@@ -147,6 +147,6 @@ public sealed record ReturnableSaleLine(
     Guid SaleLineId,
     string ItemNameSnapshot,
     string BatchNoSnapshot,
-    long HoldingBaseQty,
-    long ReturnedQty,
+    long QtySoldBase,
+    long QtyReturnedBase,
     long OriginalLineTotalMinor);

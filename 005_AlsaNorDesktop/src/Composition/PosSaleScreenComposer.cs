@@ -573,10 +573,10 @@ public sealed class PosSaleScreenComposer(
         // NoSale with no sale id or invoice number. The opening is tied to the shift's cash
         // session, and approval is left to the drawer service through the prompt.
         return _drawer.KickAsync(
-            actingUser, DrawerOpenReason.NoSale, attributionSaleId: null,
-            approvalPrompt: () => _prompter.PromptAsync("فتح الدرج بلا بيع يحتاج موافقة صيدلاني."),
-            cashSessionId: _session.CashSessionId, invoiceNo: null,
-            CancellationToken.None);
+            actingUser, DrawerOpenReason.NoSale, documentId: null,
+            promptForApproval: () => _prompter.PromptAsync("فتح الدرج بلا بيع يحتاج موافقة صيدلاني."),
+            cashSessionId: _session.CashSessionId,
+            cancellationToken: CancellationToken.None);
     }
 
     /// <summary>

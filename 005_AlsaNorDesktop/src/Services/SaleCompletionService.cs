@@ -126,8 +126,8 @@ public sealed class SaleCompletionService
         ReceiptDocument? document;
         try
         {
-            // isCopy marks the document as a reprint.
-            document = await _receipts.ComposeAsync(saleId, isCopy: true, cancellationToken)
+            // isReprint marks the document as a copy.
+            document = await _receipts.ComposeAsync(saleId, isReprint: true, cancellationToken)
                 .ConfigureAwait(true);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

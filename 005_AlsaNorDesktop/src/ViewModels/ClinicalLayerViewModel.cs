@@ -137,9 +137,10 @@ public sealed partial class ClinicalLayerViewModel : ObservableObject
             var outcome = await _gateway.CheckAsync(named, cancellationToken).ConfigureAwait(true);
 
             foreach (var finding in outcome.Findings) Findings.Add(new DuplicateFindingLine(finding));
-            // Rows the gateway returns as unchecked are listed by name before the count of lines
-            // without an item.
-            foreach (var carried in outcome.Unchecked) Unchecked.Add(carried.ItemNameAr);
+            // Named items the catalogue links no ingredient to are unchecked; they are listed by name
+            // before the count of lines without an item.
+            foreach (var line in detail.Lines.Where(l => l.ItemId is Guid id && !outcome.Catalogue.Any(c => c.ItemId == id)))
+                Unchecked.Add(line.ItemNameAr);
             if (withoutItem > 0)
                 Unchecked.Add(string.Create(CultureInfo.InvariantCulture, $"و{withoutItem} سطرًا بلا دواءٍ محدَّد"));
 

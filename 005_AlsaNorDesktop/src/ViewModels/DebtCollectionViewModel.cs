@@ -302,7 +302,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
                     amountMinor,
                     method,
                     Reference.Trim(),
-                    PosTerminalId: null,
+                    SaleId: null,
                     cashSessionId,
                     actingAppUserId,
                     Notes,
@@ -560,7 +560,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
         return string.Create(
             CultureInfo.InvariantCulture,
             $"المبلغ أكبر من الدين المستحق ({MoneyText.FormatWholeDinars(Money.FromMilli(debtMinor))} د.ع). "
-            + "سيصبح للزبون رصيد دائن.");
+            + $"سيصبح للزبون رصيد دائن.");
     }
 
     /// <summary>

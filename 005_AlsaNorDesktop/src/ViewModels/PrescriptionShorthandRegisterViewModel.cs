@@ -175,7 +175,7 @@ public sealed partial class ShorthandRegisterViewModel : ObservableObject
         {
             await _gateway.CreateAsync(
                     NewCode, NewExpansionAr,
-                    itemPartId: null, qtyBase: null, NewNotes ?? string.Empty,
+                    itemId: null, qtyBase: null, NewNotes ?? string.Empty,
                     _session.RequireActingAppUserId(), cancellationToken)
                 .ConfigureAwait(true);
         }

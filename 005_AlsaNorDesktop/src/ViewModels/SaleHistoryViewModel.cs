@@ -324,10 +324,10 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
         {
             SaleReturnResult result = await _gateway
                 .ReturnAsync(new SaleReturnRequest(
-                    SaleId: sale.SaleId,
-                    ActingAppUserId: actingUser.AppUserId,
+                    OriginalSaleId: sale.SaleId,
+                    AppUserId: actingUser.AppUserId,
                     CashSessionId: cashSessionId,
-                    ApproverAppUserId: null,
+                    CustomerId: null,
                     Reason: Reason,
                     RefundMethod: RefundMethod,
                     Lines: lines))
@@ -393,10 +393,10 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
             }
 
             lines.Add(new SaleReturnLineRequest(
-                SaleLineId: line.SaleLineId,
-                QuantityInBaseUnits: quantity,
+                OriginalSaleLineId: line.SaleLineId,
+                QtyBase: quantity,
                 Restock: line.Restock,
-                ConditionCode: line.ConditionCode));
+                ItemCondition: line.ConditionCode));
         }
 
         // When every line is blank, nothing is sent and the cashier is asked to enter at least one

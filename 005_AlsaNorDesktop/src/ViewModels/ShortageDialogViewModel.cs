@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlsaNor.Core.Inventory;
+using AlsaNor.Core.Security;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Sales;
 
@@ -54,7 +55,7 @@ public sealed partial class ShortageRow : ObservableObject
 
     public long AvailableQtyBase => Line.Allocation.AllocatedQtyBase;
 
-    public long ShortfallQtyBase => Line.Allocation.ShortfallQtyBase;
+    public long ShortfallQtyBase => Line.Allocation.RequestedQtyBase - Line.Allocation.AllocatedQtyBase;
 
     /// <summary>
     /// Only routes that ShortageRouting refuses outright count here. Every other shortage route
@@ -281,7 +282,7 @@ public sealed partial class ShortageDialogViewModel : ObservableObject
         var result = await _approvals.VerifyApprovalPinAsync(
             approval.Value.PharmacistAppUserId, approval.Value.Pin, cancellationToken);
         // Anything but a verified login of pharmacist rank or above is refused.
-        if (result.Outcome != PinVerifyOutcome.Ok || result.User is null || result.User.Role < AppRole.Pharmacist)
+        if (result.Outcome != PinVerifyOutcome.Ok || result.User is null || result.User.Role < PosRole.Pharmacist)
         {
             ApprovalMessageAr = CouldNotVerifyAr;
             return;
