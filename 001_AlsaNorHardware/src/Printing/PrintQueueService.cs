@@ -27,6 +27,7 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
 
     // Jobs enqueued and not yet printed or failed.
     private int _pending;
+    private int _disposed;
 
     public PrintQueueService(IReceiptPrinter printer, PrinterOptions options, IClock clock, ILogger<PrintQueueService> logger)
     {
@@ -104,8 +105,17 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
         }
     }
 
+    /// <summary>
+    /// The container disposes the one instance once per registration that hands it out (itself, IPrintQueue and the
+    /// hosted service), so only the first call does anything.
+    /// </summary>
     public void Dispose()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
+
         _stopping.Cancel();
         _stopping.Dispose();
     }

@@ -320,6 +320,7 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
             return;
         }
 
+        string doneAr;
         try
         {
             SaleReturnResult result = await _gateway
@@ -333,7 +334,7 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
                     Lines: lines))
                 .ConfigureAwait(true);
 
-            StatusMessageAr =
+            doneAr =
                 $"سُجّل المرتجع {result.ReturnNumber} بمبلغ " +
                 $"{MoneyText.FormatWholeDinars(Money.FromMilli(result.TotalRefundMinor))} د.ع.";
         }
@@ -354,6 +355,8 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
         // If the sale has dropped out of the last RecentLimit sales, the selection becomes null
         // and the lines stay empty.
         SelectedSale = Sales.FirstOrDefaultById(saleId);
+        // Reselecting clears the status line, so the return's confirmation is shown after it.
+        StatusMessageAr = doneAr;
     }
 
     private bool BuildLines(out List<SaleReturnLineRequest> lines, out string refusalAr)
