@@ -149,5 +149,5 @@ public sealed record PrescriptionQueueItem(PrescriptionQueueRow Row)
 /// receipt reaches every checked prescription, not only the first one.</remarks>
 public sealed record PrescriptionHandover(
     Guid PrescriptionId,
-    IReadOnlyList<(Guid PrescriptionId, long TotalMilli)> Matched,
+    IReadOnlyList<(Guid ItemId, long QtyBase)> Matched,
     int UnmatchedCount);

@@ -138,11 +138,16 @@ internal sealed class TillRig : IAsyncDisposable
         return item;
     }
 
-    public async Task<long> ScalarAsync(string sql)
+    public async Task<long> ScalarAsync(string sql, params (string Name, object Value)[] parameters)
     {
         await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
         await using SqliteCommand command = connection.CreateCommand();
         command.CommandText = sql;
+        foreach (var (name, value) in parameters)
+        {
+            command.Parameters.Add(new SqliteParameter(name, value));
+        }
+
         return Convert.ToInt64(await command.ExecuteScalarAsync());
     }
 
