@@ -26,6 +26,8 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public string HoldLabel { get; set; } = string.Empty;
 
+    public string CustomerSearch { get; set; } = string.Empty;
+
     public Task SaleHistoryAsync(SaleHistoryViewModel viewModel) => Open(nameof(SaleHistoryAsync), History(viewModel));
 
     public Task<string> HoldLabelAsync() => Open(nameof(HoldLabelAsync), Task.FromResult(HoldLabel));
@@ -48,7 +50,16 @@ internal sealed class TillDialogs : ISaleDialogs
     public Task<long?> InvoiceDiscountAsync(long currentDiscountMinor, long invoiceAmountMinor, int ceilingPercent) =>
         throw new NotSupportedException();
 
-    public Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel) => throw new NotSupportedException();
+    /// <summary>Searches for <see cref="CustomerSearch"/> and chooses the first hit.</summary>
+    public async Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel)
+    {
+        Opened.Add(nameof(CustomerPickerAsync));
+        viewModel.SearchText = CustomerSearch;
+        await viewModel.SearchCommand.ExecuteAsync(null);
+        viewModel.SelectedHit = viewModel.Results[0];
+        viewModel.ChooseCommand.Execute(null);
+        return viewModel.Picked!;
+    }
 
     public Task<bool> ShortageAsync(ShortageDialogViewModel viewModel, Func<Task<(Guid UserId, string Reason)?>> approvalPrompt) =>
         Open(nameof(ShortageAsync), Shortage(viewModel, approvalPrompt));

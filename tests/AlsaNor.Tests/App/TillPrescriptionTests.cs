@@ -21,20 +21,7 @@ public sealed class TillPrescriptionTests : IAsyncLifetime
     {
         await _rig.OpenShiftAsync();
         Guid item = await _rig.StockItemAsync("أموكسيسيلين", "6221234567890", 5_000 * Dinar, 10);
-        PrescriptionsViewModel prescriptions = _rig.Get<PrescriptionsViewModel>();
-        prescriptions.PatientNameAr = "مريم";
-        prescriptions.PrescriptionDate = "2030-01-01";
-        await prescriptions.NewPrescriptionAsync();
-        prescriptions.ItemSearch = "أموكسيسيلين";
-        await prescriptions.SearchItemsAsync();
-        prescriptions.SelectedItem = Assert.Single(prescriptions.ItemMatches);
-        prescriptions.QtyText = "2";
-        await prescriptions.AddLineAsync();
-        Assert.Equal("اكتب ما هو مكتوب في الوصفة.", prescriptions.ErrorMessageAr);
-        prescriptions.WrittenText = "Amoxil 500 ×2";
-        await prescriptions.AddLineAsync();
-        await prescriptions.ReviewAsync();
-        Assert.Equal(string.Empty, prescriptions.ErrorMessageAr);
+        PrescriptionsViewModel prescriptions = await WriteAndReviewAsync("أموكسيسيلين");
 
         PrescriptionHandover? handed = null;
         prescriptions.DispenseRequested += (_, handover) => handed = handover;
@@ -56,5 +43,56 @@ public sealed class TillPrescriptionTests : IAsyncLifetime
         Assert.Equal(1, await _rig.ScalarAsync(
             "SELECT COUNT(*) FROM sales WHERE id = @sale AND prescription_id = @prescription;",
             ("@sale", GuidBigEndian.ToBytes(saleId)), ("@prescription", GuidBigEndian.ToBytes(handed.PrescriptionId))));
+    }
+
+    [Fact]
+    public async Task The_clinical_check_lists_an_item_with_no_recorded_ingredient_as_unchecked()
+    {
+        await _rig.StockItemAsync("أموكسيسيلين", "6221234567890", 5_000 * Dinar, 10);
+        await WriteAndReviewAsync("أموكسيسيلين");
+        ClinicalLayerViewModel clinical = _rig.Get<ClinicalLayerViewModel>();
+        await clinical.LoadAsync();
+        clinical.Selected = Assert.Single(clinical.Queue);
+
+        await clinical.CheckAsync();
+
+        Assert.Equal(["أموكسيسيلين"], clinical.Unchecked);
+        Assert.Equal((ClinicalLayerViewModel.NothingCheckedAr, true), (clinical.VerdictAr, clinical.VerdictIsWarning));
+    }
+
+    [Fact]
+    public async Task A_shorthand_is_registered_once_and_its_repeat_refused()
+    {
+        _rig.Get<AlsaNor.Desktop.Session.PosSession>().SignIn(_rig.Owner);
+        ShorthandRegisterViewModel register = _rig.Get<ShorthandRegisterViewModel>();
+        for (int i = 0; i < 2; i++)
+        {
+            register.NewCode = "amx";
+            register.NewExpansionAr = "أموكسيسيلين ٥٠٠ ملغ";
+            await register.RegisterAsync();
+        }
+
+        Assert.Single(register.Shorthands);
+        Assert.EndsWith("مسجَّلٌ في هذا الفرع.", register.ErrorMessageAr);
+    }
+
+    /// <summary>A prescription for two of the named item, written on the screen and reviewed; an empty line is refused.</summary>
+    private async Task<PrescriptionsViewModel> WriteAndReviewAsync(string itemNameAr)
+    {
+        PrescriptionsViewModel prescriptions = _rig.Get<PrescriptionsViewModel>();
+        prescriptions.PatientNameAr = "مريم";
+        prescriptions.PrescriptionDate = "2030-01-01";
+        await prescriptions.NewPrescriptionAsync();
+        prescriptions.ItemSearch = itemNameAr;
+        await prescriptions.SearchItemsAsync();
+        prescriptions.SelectedItem = Assert.Single(prescriptions.ItemMatches);
+        prescriptions.QtyText = "2";
+        await prescriptions.AddLineAsync();
+        Assert.Equal("اكتب ما هو مكتوب في الوصفة.", prescriptions.ErrorMessageAr);
+        prescriptions.WrittenText = "Amoxil 500 ×2";
+        await prescriptions.AddLineAsync();
+        await prescriptions.ReviewAsync();
+        Assert.Equal(string.Empty, prescriptions.ErrorMessageAr);
+        return prescriptions;
     }
 }
