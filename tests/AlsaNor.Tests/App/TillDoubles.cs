@@ -28,6 +28,10 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public string CustomerSearch { get; set; } = string.Empty;
 
+    public string BatchNo { get; set; } = string.Empty;
+
+    public string BatchReason { get; set; } = string.Empty;
+
     public Task SaleHistoryAsync(SaleHistoryViewModel viewModel) => Open(nameof(SaleHistoryAsync), History(viewModel));
 
     public Task<string> HoldLabelAsync() => Open(nameof(HoldLabelAsync), Task.FromResult(HoldLabel));
@@ -35,8 +39,9 @@ internal sealed class TillDialogs : ISaleDialogs
     public Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves) =>
         throw new NotSupportedException();
 
+    /// <summary>Picks the batch numbered <see cref="BatchNo"/>, giving <see cref="BatchReason"/>.</summary>
     public Task<(Guid BatchId, string Label)?> BatchPickerAsync(string itemNameAr, IReadOnlyList<CorrectableBatch> batches, string businessDate) =>
-        throw new NotSupportedException();
+        Open(nameof(BatchPickerAsync), Task.FromResult<(Guid, string)?>((batches.Single(b => b.BatchNo == BatchNo).ItemBatchId, BatchReason)));
 
     public Task<long?> LineDiscountAsync(PosBasketLine line, long lineAmountMinor, int ceilingPercent) =>
         Open(nameof(LineDiscountAsync), Task.FromResult(LineDiscount));

@@ -95,6 +95,8 @@ internal sealed class TillRig : IAsyncDisposable
         services.AddSingleton<SaleCompletionService>();
         services.AddSingleton<PosSaleViewModel>();
         services.AddSingleton<PosSaleScreenComposer>();
+        services.AddSingleton<ICustomerDisplayBranding, CustomerDisplayBranding>();
+        services.AddSingleton<CustomerDisplayViewModel>();
         services.AddHostedService(provider => provider.GetRequiredService<PosSaleScreenComposer>());
 
         services.AddSingleton<IPrescriptionScanGateway, PrescriptionScanGateway>();
@@ -130,12 +132,18 @@ internal sealed class TillRig : IAsyncDisposable
         Guid item = await Get<ItemStore>().CreateAsync(
             new NewItem(nameAr, string.Empty, string.Empty, "tablet", 1, null, "Pack", price, price, Barcode: barcode),
             Owner.AppUserId);
+        await ReceiveAsync(item, "B1", "2031-01-31", qty, price / 2);
+        return item;
+    }
+
+    /// <summary>A batch of the item received at the given cost; its id.</summary>
+    public async Task<Guid> ReceiveAsync(Guid item, string batchNo, string expiry, long qty, long cost)
+    {
         await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
         var (deviceId, branchId, _, dbInstanceId, wireId) = await SaleContextReader.ReadDeviceIdentityAsync(connection, default);
         var context = new OutboxContext(deviceId, wireId, branchId, dbInstanceId, Guid.NewGuid(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        await Get<ItemBatchStore>().ReceiveAsync(
-            new NewBatch(item, "B1", "2031-01-31", qty, price / 2, 0, 0, 1), context, Owner.AppUserId, "2030-01-01");
-        return item;
+        return await Get<ItemBatchStore>().ReceiveAsync(
+            new NewBatch(item, batchNo, expiry, qty, cost, 0, 0, 1), context, Owner.AppUserId, "2030-01-01");
     }
 
     public async Task<long> ScalarAsync(string sql, params (string Name, object Value)[] parameters)

@@ -1,3 +1,4 @@
+using AlsaNor.Core.Ids;
 using AlsaNor.Core.Scanning;
 using AlsaNor.Data.Sales;
 using AlsaNor.Desktop.ViewModels;
@@ -30,9 +31,11 @@ public sealed class TillSaleTests : IAsyncLifetime
         Guid session = await _rig.OpenShiftAsync();
         await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
 
+        using CustomerDisplayViewModel display = _rig.Get<CustomerDisplayViewModel>();
         await _sale.HandleScanAsync(new ScannedCode(Barcode, null, null, null, null, null));
         _rig.Dialogs.Quantity = 3;
         await _sale.EditSelectedQuantityAsync();
+        Assert.Equal(("شراب", "3"), (Assert.Single(display.Lines).NameAr, display.Lines[0].QuantityText));
         _rig.Dialogs.LineDiscount = 1_000 * Dinar;
         await _sale.DiscountSelectedLineAsync();
         _rig.Dialogs.Payment = payment =>
@@ -47,6 +50,7 @@ public sealed class TillSaleTests : IAsyncLifetime
         Guid saleId = Assert.IsType<Guid>(_sale.LastSaleId);
         Assert.StartsWith("تمّت الفاتورة", _sale.StatusMessageAr);
         Assert.Empty(_sale.Lines);
+        Assert.Equal(CustomerDisplayStage.Payment, display.Stage);
         ReturnableSaleLine line = Assert.Single(await _rig.Get<SaleHistoryReader>().ReadReturnableLinesAsync(saleId));
         Assert.Equal((3L, 5_000 * Dinar), (line.QtySoldBase, line.OriginalLineTotalMinor));
         Assert.Equal(3_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
@@ -88,6 +92,37 @@ public sealed class TillSaleTests : IAsyncLifetime
 
         Assert.NotNull(_sale.LastSaleId);
         Assert.Equal(3_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+    }
+
+    [Fact]
+    public async Task A_batch_is_chosen_over_fefo_only_on_the_owners_pin_and_the_sale_takes_it()
+    {
+        await _rig.OpenShiftAsync();
+        Guid item = await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 5);
+        Guid later = await _rig.ReceiveAsync(item, "B2", "2032-06-30", 5, 1_000 * Dinar);
+        await _sale.AddItemAsync(item, 1);
+        _rig.Dialogs.BatchNo = "B2";
+        _rig.Dialogs.BatchReason = "الزبون طلب الأبعد صلاحية";
+
+        _rig.OwnerApprovesWith("0000");
+        await _sale.OverrideBatchForSelectedLineAsync();
+        Assert.Null(Assert.Single(_sale.Lines).ForcedBatchId);
+        Assert.Equal("تعذّر التحقّق من الصلاحية.", _sale.StatusMessageAr);
+        Assert.DoesNotContain("BatchPickerAsync", _rig.Dialogs.Opened);
+
+        _rig.OwnerApprovesWith(OwnerPin);
+        await _sale.OverrideBatchForSelectedLineAsync();
+        Assert.Equal(later, _sale.Lines[0].ForcedBatchId);
+        _rig.Dialogs.Payment = payment =>
+        {
+            payment.TenderedText = "2000";
+            return Task.FromResult(true);
+        };
+        await _sale.CompleteSaleCommand.ExecuteAsync(null);
+
+        Assert.NotNull(_sale.LastSaleId);
+        Assert.Equal(4, await _rig.ScalarAsync(
+            "SELECT qty_on_hand_base FROM item_batches WHERE id = @id;", ("@id", GuidBigEndian.ToBytes(later))));
     }
 
     [Fact]
