@@ -44,6 +44,20 @@ public sealed class TillCashTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_open_shifts_on_this_device_name_the_cashiers_own()
+    {
+        await _rig.OpenShiftAsync();
+        await _rig.Get<CashSessionStore>().OpenAsync(_rig.Owner.AppUserId, 0);
+        OpenShiftsViewModel shifts = _rig.Get<OpenShiftsViewModel>();
+
+        await shifts.LoadAsync();
+
+        Assert.Equal(2, shifts.OpenCount);
+        Assert.False(shifts.IsAloneOnThisTill);
+        Assert.Contains(shifts.Shifts, line => line.WhoAr == "سارة — أنت");
+    }
+
+    [Fact]
     public async Task A_pay_in_enters_the_drawer_and_the_cash_book_and_a_blank_reason_is_refused()
     {
         Guid session = await _rig.OpenShiftAsync(10_000 * Dinar);

@@ -76,6 +76,26 @@ public sealed class TillPrescriptionTests : IAsyncLifetime
         Assert.EndsWith("مسجَّلٌ في هذا الفرع.", register.ErrorMessageAr);
     }
 
+    [Fact]
+    public async Task An_insurer_is_registered_once_and_unreadable_terms_or_a_repeat_are_refused()
+    {
+        _rig.Get<AlsaNor.Desktop.Session.PosSession>().SignIn(_rig.Owner);
+        InsuranceRegisterViewModel insurers = _rig.Get<InsuranceRegisterViewModel>();
+        insurers.NewNameAr = "شركة الرافدين";
+        insurers.NewTermsDays = "ثلاثون";
+        await insurers.RegisterAsync();
+        Assert.Equal("مدّةُ المطالبة تُكتب بالأرقام — عددُ الأيّام.", insurers.ErrorMessageAr);
+
+        insurers.NewTermsDays = "30";
+        await insurers.RegisterAsync();
+        Assert.StartsWith("سُجِّلت الشركة «شركة الرافدين»", insurers.StatusAr);
+        insurers.NewNameAr = "شركة الرافدين";
+        await insurers.RegisterAsync();
+
+        Assert.Equal("شركة الرافدين", Assert.Single(insurers.Insurers).NameAr);
+        Assert.Equal("الشركة «شركة الرافدين» مسجَّلةٌ بالفعل.", insurers.ErrorMessageAr);
+    }
+
     /// <summary>A prescription for two of the named item, written on the screen and reviewed; an empty line is refused.</summary>
     private async Task<PrescriptionsViewModel> WriteAndReviewAsync(string itemNameAr)
     {

@@ -112,6 +112,8 @@ internal sealed class TillRig : IAsyncDisposable
         services.AddSingleton<ShorthandRegisterViewModel>();
         services.AddSingleton<IClinicalLayerGateway, ClinicalLayerGateway>();
         services.AddSingleton<ClinicalLayerViewModel>();
+        services.AddSingleton<IInsuranceRegistryGateway, InsuranceRegistryGateway>();
+        services.AddSingleton<InsuranceRegisterViewModel>();
         services.AddSingleton<IOpenShiftsGateway, OpenShiftsGateway>();
         services.AddSingleton<OpenShiftsViewModel>();
     }

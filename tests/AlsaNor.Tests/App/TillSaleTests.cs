@@ -126,6 +126,37 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_credit_sale_over_the_customers_limit_is_refused_at_payment_and_one_within_it_is_booked_to_the_debt()
+    {
+        await _rig.OpenShiftAsync();
+        Guid item = await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
+        Guid customer = await _rig.Get<CustomerStore>().CreateAsync("علي حسن", "0771", true, 3_000 * Dinar);
+        _rig.Dialogs.CustomerSearch = "علي";
+        await _sale.ChooseCustomerAsync();
+        await _sale.AddItemAsync(item, 2);
+        string refusal = string.Empty;
+        _rig.Dialogs.Payment = async payment =>
+        {
+            payment.Mode = TenderMode.Credit;
+            await payment.ValidateCreditCommand.ExecuteAsync(null);
+            refusal = payment.ErrorMessageAr;
+            return payment.CanConfirm;
+        };
+
+        await _sale.CompleteSaleCommand.ExecuteAsync(null);
+        Assert.Null(_sale.LastSaleId);
+        Assert.NotEqual(string.Empty, refusal);
+
+        _sale.SelectedLine = _sale.Lines[0];
+        _rig.Dialogs.Quantity = 1;
+        await _sale.EditSelectedQuantityAsync();
+        await _sale.CompleteSaleCommand.ExecuteAsync(null);
+
+        Assert.NotNull(_sale.LastSaleId);
+        Assert.Equal((true, 3_000 * Dinar, 2_000 * Dinar), await _rig.Get<CustomerStore>().ReadCreditStateAsync(customer));
+    }
+
+    [Fact]
     public async Task A_held_invoice_is_resumed_with_its_basket()
     {
         await _rig.OpenShiftAsync();
