@@ -19,7 +19,7 @@ public sealed class TillCashTests : IAsyncLifetime
     public async Task DisposeAsync() => await _rig.DisposeAsync();
 
     [Fact]
-    public async Task A_shift_is_refused_on_an_empty_float_opened_and_closed_short_only_with_a_reason()
+    public async Task A_shift_is_refused_on_an_empty_float_opened_closed_short_only_with_a_reason_and_its_z_report_printed()
     {
         ShiftViewModel shift = _rig.Get<ShiftViewModel>();
         shift.OpeningFloatText = "";
@@ -41,6 +41,10 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(new ClosedCashSession(session, 50_000 * Dinar, 49_000 * Dinar, -1_000 * Dinar), shift.LastClose);
         Assert.False(shift.HasOpenShift);
         Assert.Null(await _rig.Get<CashSessionStore>().FindOpenAsync(_rig.Cashier.AppUserId));
+
+        await shift.PrintShiftReportCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, shift.ErrorMessageAr);
+        Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the Z report was printed and cut");
     }
 
     [Fact]
