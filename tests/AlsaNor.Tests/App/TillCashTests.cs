@@ -82,6 +82,27 @@ public sealed class TillCashTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_expense_is_paid_out_under_a_new_category_and_refused_without_one()
+    {
+        Guid session = await _rig.OpenShiftAsync(10_000 * Dinar);
+        CashboxViewModel cashbox = _rig.Get<CashboxViewModel>();
+        cashbox.ApprovalPrompt = () => _rig.Approver.PromptAsync("مصروف");
+        _rig.OwnerApprovesWith(OwnerPin);
+        cashbox.AmountText = "1500";
+        await cashbox.RecordCommand.ExecuteAsync(null);
+        Assert.Equal("اختر فئة المصروف. لا يُسجَّل مصروف بلا فئة.", cashbox.ErrorMessageAr);
+
+        cashbox.NewCategoryNameAr = "تنظيف";
+        await cashbox.AddCategoryCommand.ExecuteAsync(null);
+        Assert.Equal("تنظيف", cashbox.SelectedCategory?.NameAr);
+        cashbox.NoteAr = "مواد تنظيف";
+        await cashbox.RecordCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, cashbox.ErrorMessageAr);
+        Assert.Equal(8_500 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
+    }
+
+    [Fact]
     public async Task The_drawer_opens_without_a_sale_only_after_the_opening_is_recorded()
     {
         await _rig.OpenShiftAsync();
@@ -117,5 +138,6 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(1_000 * Dinar, Assert.Single(debts.Debtors).BalanceMinor);
         Assert.Equal(2_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
         Assert.True(debts.ReverseCommand.CanExecute(null));
+        Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the payment receipt was printed");
     }
 }
