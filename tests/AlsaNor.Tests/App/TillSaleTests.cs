@@ -177,7 +177,7 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_return_from_the_sale_history_is_refused_over_the_remaining_quantity_or_on_a_wrong_pin_and_taken_on_the_approval()
+    public async Task A_sale_in_the_history_is_reprinted_and_its_return_refused_over_the_remaining_quantity_or_on_a_wrong_pin_and_taken_on_the_approval()
     {
         Guid session = await _rig.OpenShiftAsync();
         Guid item = await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
@@ -197,6 +197,8 @@ public sealed class TillSaleTests : IAsyncLifetime
             screen.SelectedSale = Assert.Single(screen.Sales);
             for (int i = 0; i < 100 && screen.Lines.Count == 0; i++) await Task.Delay(20);
             Assert.Equal("2", Assert.Single(screen.Lines).RemainingAr);
+            await screen.ReprintReceiptCommand.ExecuteAsync(null);
+            Assert.Equal("أُرسلت نسخة الفاتورة إلى الطابعة.", screen.StatusMessageAr);
             screen.Lines[0].QtyToReturnText = "3";
             await screen.TakeReturnCommand.ExecuteAsync(null);
             Assert.Contains("المتبقّي للإرجاع 2", screen.ErrorMessageAr);
