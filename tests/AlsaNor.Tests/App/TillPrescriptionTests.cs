@@ -1,4 +1,5 @@
 using AlsaNor.Core.Ids;
+using AlsaNor.Data.Inventory;
 using AlsaNor.Desktop.ViewModels;
 using static AlsaNor.Tests.App.TillRig;
 
@@ -46,18 +47,26 @@ public sealed class TillPrescriptionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_clinical_check_lists_an_item_with_no_recorded_ingredient_as_unchecked()
+    public async Task The_clinical_check_finds_a_salt_carried_twice_and_lists_an_item_with_no_recorded_ingredient_as_unchecked()
     {
-        await _rig.StockItemAsync("أموكسيسيلين", "6221234567890", 5_000 * Dinar, 10);
-        await WriteAndReviewAsync("أموكسيسيلين");
+        Guid amoxil = await _rig.StockItemAsync("أموكسيل", "6221234567890", 5_000 * Dinar, 10);
+        Guid augmentin = await _rig.StockItemAsync("أوجمنتين", "6221234567891", 7_000 * Dinar, 10);
+        await _rig.StockItemAsync("باراسيتامول", "6221234567892", 1_000 * Dinar, 10);
+        IngredientStore ingredients = _rig.Get<IngredientStore>();
+        Guid amoxicillin = await ingredients.CreateAsync("Amoxicillin", "أموكسيسيلين", _rig.Owner.AppUserId);
+        await ingredients.AttachAsync(amoxil, amoxicillin, 500, "mg", true, _rig.Owner.AppUserId);
+        await ingredients.AttachAsync(augmentin, amoxicillin, 875, "mg", true, _rig.Owner.AppUserId);
+        await WriteAndReviewAsync("أموكسيل", "أوجمنتين", "باراسيتامول");
         ClinicalLayerViewModel clinical = _rig.Get<ClinicalLayerViewModel>();
         await clinical.LoadAsync();
         clinical.Selected = Assert.Single(clinical.Queue);
 
         await clinical.CheckAsync();
 
-        Assert.Equal(["أموكسيسيلين"], clinical.Unchecked);
-        Assert.Equal((ClinicalLayerViewModel.NothingCheckedAr, true), (clinical.VerdictAr, clinical.VerdictIsWarning));
+        Assert.Single(clinical.Findings);
+        Assert.Equal(["باراسيتامول"], clinical.Unchecked);
+        Assert.True(clinical.VerdictIsWarning);
+        Assert.StartsWith("تكرارٌ في 1 مادّة فعّالة", clinical.VerdictAr);
     }
 
     [Fact]
@@ -96,21 +105,26 @@ public sealed class TillPrescriptionTests : IAsyncLifetime
         Assert.Equal("الشركة «شركة الرافدين» مسجَّلةٌ بالفعل.", insurers.ErrorMessageAr);
     }
 
-    /// <summary>A prescription for two of the named item, written on the screen and reviewed; an empty line is refused.</summary>
-    private async Task<PrescriptionsViewModel> WriteAndReviewAsync(string itemNameAr)
+    /// <summary>A prescription for two of each named item, written on the screen and reviewed; a line with no text is refused.</summary>
+    private async Task<PrescriptionsViewModel> WriteAndReviewAsync(params string[] itemNamesAr)
     {
         PrescriptionsViewModel prescriptions = _rig.Get<PrescriptionsViewModel>();
         prescriptions.PatientNameAr = "مريم";
         prescriptions.PrescriptionDate = "2030-01-01";
         await prescriptions.NewPrescriptionAsync();
-        prescriptions.ItemSearch = itemNameAr;
-        await prescriptions.SearchItemsAsync();
-        prescriptions.SelectedItem = Assert.Single(prescriptions.ItemMatches);
-        prescriptions.QtyText = "2";
-        await prescriptions.AddLineAsync();
-        Assert.Equal("اكتب ما هو مكتوب في الوصفة.", prescriptions.ErrorMessageAr);
-        prescriptions.WrittenText = "Amoxil 500 ×2";
-        await prescriptions.AddLineAsync();
+        foreach (string itemNameAr in itemNamesAr)
+        {
+            prescriptions.ItemSearch = itemNameAr;
+            await prescriptions.SearchItemsAsync();
+            prescriptions.SelectedItem = Assert.Single(prescriptions.ItemMatches);
+            prescriptions.QtyText = "2";
+            await prescriptions.AddLineAsync();
+            Assert.Equal("اكتب ما هو مكتوب في الوصفة.", prescriptions.ErrorMessageAr);
+            prescriptions.WrittenText = itemNameAr + " ×2";
+            prescriptions.QtyText = "2";
+            await prescriptions.AddLineAsync();
+        }
+
         await prescriptions.ReviewAsync();
         Assert.Equal(string.Empty, prescriptions.ErrorMessageAr);
         return prescriptions;
