@@ -1,3 +1,5 @@
+using AlsaNor.Core.Security;
+using AlsaNor.Data.Identity;
 using AlsaNor.Data.Reports;
 using AlsaNor.Data.Sales;
 using AlsaNor.Desktop.Session;
@@ -45,6 +47,28 @@ public sealed class TillCashTests : IAsyncLifetime
         await shift.PrintShiftReportCommand.ExecuteAsync(null);
         Assert.Equal(string.Empty, shift.ErrorMessageAr);
         Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the Z report was printed and cut");
+    }
+
+    [Fact]
+    public async Task The_drawer_is_handed_over_to_another_cashier_who_proves_himself_and_not_to_the_same_one()
+    {
+        Guid ali = await _rig.Get<AppUserStore>().CreateAsync("ali", "علي", PosRole.Cashier, "4321", _rig.Owner.AppUserId);
+        ShiftViewModel shift = _rig.Get<ShiftViewModel>();
+        shift.OpeningFloatText = "20000";
+        await shift.OpenShiftCommand.ExecuteAsync(null);
+        shift.CountedCashText = "20000";
+
+        shift.IncomingCashierPrompt = () => Task.FromResult<(Guid, string)?>((_rig.Cashier.AppUserId, "5678"));
+        await shift.HandOverDrawerCommand.ExecuteAsync(null);
+        Assert.Equal(("الدرج بيدك أصلًا. اختر الكاشير الذي يستلمه.", true), (shift.ErrorMessageAr, shift.HasOpenShift));
+
+        shift.IncomingCashierPrompt = () => Task.FromResult<(Guid, string)?>((ali, "4321"));
+        await shift.HandOverDrawerCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("سُلِّم الدرج.", shift.SummaryAr);
+        Assert.False(shift.HasOpenShift);
+        Guid received = Assert.IsType<Guid>(await _rig.Get<CashSessionStore>().FindOpenAsync(ali));
+        Assert.Equal(20_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(received)).ExpectedCashMinor);
     }
 
     [Fact]
