@@ -28,6 +28,8 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public string CustomerSearch { get; set; } = string.Empty;
 
+    public string ItemSearch { get; set; } = string.Empty;
+
     public string BatchNo { get; set; } = string.Empty;
 
     public string BatchReason { get; set; } = string.Empty;
@@ -36,8 +38,13 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public Task<string> HoldLabelAsync() => Open(nameof(HoldLabelAsync), Task.FromResult(HoldLabel));
 
-    public Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves) =>
-        throw new NotSupportedException();
+    /// <summary>Types <see cref="ItemSearch"/> and picks the first item ranked.</summary>
+    public async Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves)
+    {
+        Opened.Add(nameof(ItemSearchAsync));
+        ItemSearchOutcome outcome = await search(ItemSearch);
+        return outcome.Items.Count > 0 ? outcome.Items[0].Card.ItemId : null;
+    }
 
     /// <summary>Picks the batch numbered <see cref="BatchNo"/>, giving <see cref="BatchReason"/>.</summary>
     public Task<(Guid BatchId, string Label)?> BatchPickerAsync(string itemNameAr, IReadOnlyList<CorrectableBatch> batches, string businessDate) =>

@@ -95,6 +95,19 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_item_found_by_name_is_added_to_the_basket()
+    {
+        await _rig.StockItemAsync("بانادول", Barcode, 1_000 * Dinar, 10);
+        _rig.Dialogs.ItemSearch = "بانادول";
+
+        await _sale.SearchByNameAsync();
+
+        PosBasketLine line = Assert.Single(_sale.Lines);
+        Assert.Equal(("بانادول", 1L), (line.NameAr, line.QtyBase));
+        Assert.Equal(1_000 * Dinar, _sale.TotalMinor);
+    }
+
+    [Fact]
     public async Task A_batch_is_chosen_over_fefo_only_on_the_owners_pin_and_the_sale_takes_it()
     {
         await _rig.OpenShiftAsync();
