@@ -24,6 +24,8 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public long? Quantity { get; set; }
 
+    public long? InvoiceDiscount { get; set; }
+
     public string HoldLabel { get; set; } = string.Empty;
 
     public string CustomerSearch { get; set; } = string.Empty;
@@ -60,7 +62,7 @@ internal sealed class TillDialogs : ISaleDialogs
         Open(nameof(HeldInvoicesAsync), Task.FromResult<Guid?>(rows.Count > 0 ? rows[0].Draft.DraftId : null));
 
     public Task<long?> InvoiceDiscountAsync(long currentDiscountMinor, long invoiceAmountMinor, int ceilingPercent) =>
-        throw new NotSupportedException();
+        Open(nameof(InvoiceDiscountAsync), Task.FromResult(InvoiceDiscount));
 
     /// <summary>Searches for <see cref="CustomerSearch"/> and chooses the first hit.</summary>
     public async Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel)

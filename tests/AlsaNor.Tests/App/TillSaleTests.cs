@@ -170,13 +170,16 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_held_invoice_is_resumed_with_its_basket()
+    public async Task A_held_invoice_is_resumed_with_its_basket_and_its_approved_invoice_discount()
     {
         await _rig.OpenShiftAsync();
         await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
         await _sale.HandleScanAsync(new ScannedCode(Barcode, null, null, null, null, null));
         await _sale.HandleScanAsync(new ScannedCode(Barcode, null, null, null, null, null));
 
+        _rig.Dialogs.InvoiceDiscount = 500 * Dinar;
+        await _sale.DiscountInvoiceAsync();
+        Assert.Equal(3_500 * Dinar, _sale.TotalMinor);
         _rig.Dialogs.HoldLabel = "طاولة ٣";
         await _sale.HoldInvoiceAsync();
         Assert.Empty(_sale.Lines);
@@ -186,6 +189,8 @@ public sealed class TillSaleTests : IAsyncLifetime
 
         PosBasketLine line = Assert.Single(_sale.Lines);
         Assert.Equal(("شراب", 2L), (line.NameAr, line.QtyBase));
+        Assert.Equal((500 * Dinar, 3_500 * Dinar), (_sale.InvoiceDiscountMinor, _sale.TotalMinor));
+        Assert.Equal(_rig.Cashier.AppUserId, _sale.InvoiceDiscountApprovedByUserId);
         Assert.Empty(await _sale.ListHeldAsync());
     }
 
