@@ -27,7 +27,6 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
 
     // Jobs enqueued and not yet printed or failed.
     private int _pending;
-    private int _disposed;
 
     public PrintQueueService(IReceiptPrinter printer, PrinterOptions options, IClock clock, ILogger<PrintQueueService> logger)
     {
@@ -105,12 +104,12 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
         }
     }
 
-    /// <summary>
-    /// The container disposes the one instance once per registration that hands it out (itself, IPrintQueue and the
-    /// hosted service), so only the first call does anything.
-    /// </summary>
+    private int _disposed;
+
     public void Dispose()
     {
+        // The one instance is handed out as itself, as IPrintQueue and as the hosted service, so the container
+        // disposes it once for each.
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
         {
             return;
