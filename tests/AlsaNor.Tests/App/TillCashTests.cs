@@ -140,7 +140,7 @@ public sealed class TillCashTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_debt_is_collected_in_cash_lowering_the_balance_and_an_empty_amount_is_refused()
+    public async Task A_debt_is_collected_in_cash_and_reversed_on_the_owners_pin_and_an_empty_amount_is_refused()
     {
         Guid session = await _rig.OpenShiftAsync();
         Guid item = await _rig.StockItemAsync("شراب", "6221234567890", 3_000 * Dinar, 5);
@@ -161,7 +161,16 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(string.Empty, debts.ErrorMessageAr);
         Assert.Equal(1_000 * Dinar, Assert.Single(debts.Debtors).BalanceMinor);
         Assert.Equal(2_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
-        Assert.True(debts.ReverseCommand.CanExecute(null));
         Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the payment receipt was printed");
+
+        debts.ApprovalPrompt = () => _rig.Approver.PromptAsync("إلغاء التحصيل");
+        debts.ReversalReason = "خطأ في المبلغ";
+        _rig.OwnerApprovesWith("0000");
+        await debts.ReverseCommand.ExecuteAsync(null);
+        Assert.Equal("تعذّر التحقّق من الصلاحية.", debts.ErrorMessageAr);
+        _rig.OwnerApprovesWith(OwnerPin);
+        await debts.ReverseCommand.ExecuteAsync(null);
+        Assert.Equal(3_000 * Dinar, Assert.Single(debts.Debtors).BalanceMinor);
+        Assert.False(debts.ReverseCommand.CanExecute(null));
     }
 }
