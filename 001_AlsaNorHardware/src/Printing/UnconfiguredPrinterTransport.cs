@@ -20,10 +20,10 @@ public sealed class UnconfiguredPrinterTransport : IPrinterTransport
     public bool CanRead => false;
 
     public Task ConnectAsync(CancellationToken cancellationToken) =>
-        throw new InvalidOperationException("No receipt printer is configured: set a printer name or a network address in the settings.");
+        throw new PrinterNotConfiguredException();
 
     public Task WriteAsync(ReadOnlyMemory<byte> data, CancellationToken cancellationToken) =>
-        throw new InvalidOperationException("No receipt printer is configured: set a printer name or a network address in the settings.");
+        throw new PrinterNotConfiguredException();
 
     public Task<int> ReadAsync(Memory<byte> buffer, TimeSpan timeout, CancellationToken cancellationToken) =>
         Task.FromResult(0);

@@ -1,7 +1,12 @@
 namespace AlsaNor.Data.Reports;
 
-/// <summary>One shift of the business day: its number, who opened it and its status.</summary>
-public sealed record DaySessionLine(Guid CashSessionId, string SessionNumber, string OpenedByDisplayName, string Status);
+/// <summary>
+/// One shift of the business day: its number, who opened it, its status, and its drawer: the cash expected (zero
+/// until the shift is closed), and the cash counted and the variance (null while nothing was counted). Minor units.
+/// </summary>
+public sealed record DaySessionLine(
+    Guid CashSessionId, string SessionNumber, string OpenedByDisplayName, string Status,
+    long ExpectedCashMinor = 0, long? CountedCashMinor = null, long? VarianceMinor = null);
 
 /// <summary>
 /// One business day of this branch: the nine totals over every sale, return, drawer movement and

@@ -64,10 +64,10 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
         // A heartbeat stamp later than the clock clamps to zero elapsed time instead of a negative
         // span.
         var liveness = new SyncLiveness(
-            TimeSinceLastBeat: TimeSpan.FromMilliseconds(
+            HeartbeatAge: TimeSpan.FromMilliseconds(
                 Math.Max(0, _clock.UnixMillisecondsUtc() - _heartbeat.LastBeatUnixMs)),
-            Running: _heartbeat.HasEverBeaten,
-            OpenSyncAlert: facts.OpenSyncAlertType);
+            FlusherEverBeat: _heartbeat.HasEverBeaten,
+            OpenSyncAlertType: facts.OpenSyncAlertType);
 
         var snapshot = new SyncSnapshot(
             Connectivity: Connectivity(facts, now),
@@ -75,18 +75,18 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
             FailedCount: facts.FailedCount,
             DeadLetteredCount: facts.DeadLetteredCount,
             DeadLetteredValueMinor: facts.DeadLetteredValueMinor,
-            LastPushSuccess: Moment(facts.LastPushSuccessAtUtc),
-            LastPullSuccess: Moment(facts.LastPullSuccessAtUtc),
-            OldestPending: Moment(facts.OldestPendingAtUtc),
-            TimeSinceLastContact: facts.LastPullSuccessAtUtc is { } pull
+            LastPushSuccessUtc: Moment(facts.LastPushSuccessAtUtc),
+            LastPullSuccessUtc: Moment(facts.LastPullSuccessAtUtc),
+            OldestPendingUtc: Moment(facts.OldestPendingAtUtc),
+            PullLag: facts.LastPullSuccessAtUtc is { } pull
                 ? now - DateTimeOffset.FromUnixTimeMilliseconds(pull)
                 : null,
-            ConsecutiveRetryFailures: _circuit.ConsecutiveFailures,
-            BackoffRemaining: null,
-            LastError: string.IsNullOrWhiteSpace(facts.LastErrorText) ? null : facts.LastErrorText,
+            ConsecutiveFailures: _circuit.ConsecutiveFailures,
+            ClockSkew: null,
+            LastErrorMessageAr: string.IsNullOrWhiteSpace(facts.LastErrorText) ? null : facts.LastErrorText,
             Recovery: facts.Recovery,
             LocalApi: LocalApi(),
-            Severity: SyncSeverity.Healthy,
+            Severity: SyncSeverity.Ok,
             GateState: facts.GateState);
 
         var derived = snapshot with
@@ -94,7 +94,7 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
             Severity = SyncSeverityLadder.Evaluate(snapshot, liveness, now, CloudConfigured),
         };
 
-        // Published after severity is derived, so subscribers never see the placeholder Healthy
+        // Published after severity is derived, so subscribers never see the placeholder Ok
         // value.
         _status.Publish(derived);
         return derived;
@@ -105,7 +105,7 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
         // Authentication state dominates ordinary circuit state.
         if (facts.GateState is "sync_unauthenticated" or "sync_revoked")
         {
-            return ConnectivityState.NeedsSignIn;
+            return ConnectivityState.Unauthenticated;
         }
 
         // Either direction succeeding counts as contact; with neither recorded, contact stays null
@@ -114,7 +114,7 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
         // Contact exactly 360 seconds old is no longer recent.
         if (contact is { } at && now - DateTimeOffset.FromUnixTimeMilliseconds(at) < RecentContact)
         {
-            return ConnectivityState.Reachable;
+            return ConnectivityState.Online;
         }
 
         // A closed circuit with no failures means simply offline; an open circuit or any failure
@@ -128,13 +128,13 @@ public sealed class SyncStatusGateway : ISyncStatusGateway
     {
         if (_localApi.IsRunning && _localApi.BoundPort is { } port)
         {
-            return new LocalApiState(Running: true, PortDescription: $":{port}", LoopbackOnly: true);
+            return new LocalApiState(Listening: true, EndpointText: $":{port}");
         }
 
         // Any failure text is shown in place of the port; with neither a port nor a failure the
         // state is unknown.
         return _localApi.FailureMessageArabic is { } failure
-            ? new LocalApiState(Running: false, PortDescription: failure, LoopbackOnly: true)
+            ? new LocalApiState(Listening: false, EndpointText: failure)
             : LocalApiState.Unknown;
     }
 

@@ -99,7 +99,7 @@ public sealed partial class AuditLogViewModel : ObservableObject
                 ToBusinessDate.Trim(),
                 SelectedAction.Token,
                 Severity,
-                AuditSubjectId: null,
+                AppUserId: null,
                 Skip,
                 Take: PageSize);
 

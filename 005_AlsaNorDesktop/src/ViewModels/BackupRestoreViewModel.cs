@@ -159,8 +159,8 @@ public sealed partial class BackupRestoreViewModel : ObservableObject
             WarningAr = string.Create(
                 CultureInfo.InvariantCulture,
                 $"ستُستبدل قاعدة البيانات الحالية بالكامل بنسخة {row.WhenAr}. "
-                + "كل بيعة وكل دفعة وكل حركة مخزون جرت بعد ذلك الوقت ستُمحى. "
-                + "تُحفظ نسخة من الوضع الحالي قبل الاستبدال حتى يمكن التراجع.");
+                + $"كل بيعة وكل دفعة وكل حركة مخزون جرت بعد ذلك الوقت ستُمحى. "
+                + $"تُحفظ نسخة من الوضع الحالي قبل الاستبدال حتى يمكن التراجع.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

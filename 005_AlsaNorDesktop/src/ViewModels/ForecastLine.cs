@@ -37,9 +37,9 @@ public sealed class ForecastLine
     {
         DemandClass.Star => "نجم",
         DemandClass.Earner => "رابح",
-        DemandClass.Stable => "ثابت",
+        DemandClass.Steady => "ثابت",
         DemandClass.Slow => "بطيء",
-        DemandClass.Dead => "راكد",
+        DemandClass.Stagnant => "راكد",
         _ => Row.ClassFloorIsStockDays
             ? string.Create(CultureInfo.InvariantCulture,
                 $"جديد — لم يتوفّر بالمخزون مدة كافية ({Row.ClassFloorElapsed} أيام من {Row.ClassFloorRequired})")
@@ -50,9 +50,9 @@ public sealed class ForecastLine
     /// <summary>Rising, flat, or falling — its own cell, not a word inside the line.</summary>
     public string MomentumAr => Row.Momentum switch
     {
-        DemandMomentum.Accelerating => "▲",
-        DemandMomentum.Decelerating => "▼",
-        DemandMomentum.Steady => "=",
+        DemandMomentum.Rising => "▲",
+        DemandMomentum.Falling => "▼",
+        DemandMomentum.Level => "=",
         _ => string.Empty,
     };
 
@@ -106,7 +106,7 @@ public sealed class ForecastLine
         get
         {
             // Only a Slow or a Dead line holds frozen capital.
-            bool idle = Row.Class is DemandClass.Slow or DemandClass.Dead;
+            bool idle = Row.Class is DemandClass.Slow or DemandClass.Stagnant;
 
             // "N0" with invariant culture groups thousands with commas and has no decimals; the
             // value is given as it stands, in its milli units.

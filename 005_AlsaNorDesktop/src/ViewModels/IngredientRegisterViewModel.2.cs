@@ -235,7 +235,7 @@ public sealed partial class IngredientRegisterViewModel : ObservableObject
         {
             // StrengthUnit is sent even when no strength was typed; it starts as the first entry
             // of StrengthScale.Units.
-            _ = await _gateway.AttachAsync(item.ItemId, ingredient.IngredientId, strengthE6, StrengthUnit, IsPrimary, _session.RequireActingAppUserId(), cancellationToken).ConfigureAwait(true);
+            await _gateway.AttachAsync(item.ItemId, ingredient.IngredientId, strengthE6, StrengthUnit, IsPrimary, _session.RequireActingAppUserId(), cancellationToken).ConfigureAwait(true);
         }
         catch (UnauthorizedAccessException)
         {

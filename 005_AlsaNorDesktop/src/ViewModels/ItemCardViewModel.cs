@@ -804,7 +804,7 @@ public sealed partial class ItemCardViewModel : ObservableObject
         // When no ApprovalPrompt is assigned, CancelledPrompt is used and offers no owner, so a
         // cut that needs approval is refused rather than passed.
         var auth = await _permissions
-            .RequireAsync(actingUser, operation.Permission, interactive: true,
+            .RequireAsync(actingUser, operation.Permission, requireApprovalPin: true,
                 ApprovalPrompt ?? CancelledPrompt)
             .ConfigureAwait(true);
         if (auth.Granted)

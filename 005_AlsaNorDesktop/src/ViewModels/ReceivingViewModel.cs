@@ -585,7 +585,7 @@ public sealed partial class ReceivingViewModel : ObservableObject
             supplier.SupplierId,
             SupplierInvoiceNo.Trim(),
             invoiceDate,
-            SupplierGln: null,
+            DueDate: null,
             invoiceDiscount,
             otherCharges,
             recordedBy,

@@ -158,6 +158,9 @@ public sealed partial record DaySessionLineRow(DaySessionLine Line)
         _ => BadgeTone.Warn,
     };
 
+    /// <summary>Whether the drawer of this shift was counted.</summary>
+    public bool IsCounted => Line.CountedCashMinor is not null;
+
     public string ExpectedCashText => MoneyText.FormatWholeDinars(Core.Money.FromMilli(Line.ExpectedCashMinor));
     /// <summary>
     /// The null-forgiving read assumes CountedCashMinor is set whenever IsCounted is true;

@@ -1182,7 +1182,7 @@ public sealed partial class StaffViewModel : ObservableObject
             // A zero bonus is parsed but adds no line, so the slip never carries a zero-value
             // addition.
             if (bonus > 0)
-                additions.Add(new PayslipAddition(bonus, "مكافأة", Manual: true));
+                additions.Add(new PayslipAddition(bonus, "مكافأة", IsBonus: true));
         }
 
         var manualDeductions = new List<PayslipDeduction>();

@@ -393,7 +393,7 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
         var decision = await _permissions.RequireAsync(
             user,
             policy.Permission,
-            OwnerApprovalMatrix.NeedsApproval(policy, quantity: 0, amountMinor: 0),
+            OwnerApprovalMatrix.NeedsApproval(policy, measured: 0, threshold: 0),
             ApprovalPrompt ?? CancelledPrompt).ConfigureAwait(true);
         if (!decision.Granted)
         {

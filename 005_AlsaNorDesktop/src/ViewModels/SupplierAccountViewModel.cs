@@ -262,8 +262,8 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
         var grant = await _permissions.RequireAsync(
             signedIn,
             PosPermission.WriteOffSupplierDebt,
-            isDestructive: true,
-            approvalPrompt: ApprovalPrompt ?? (() => Task.FromResult<(Guid, string)?>(null))).ConfigureAwait(true);
+            requireApprovalPin: true,
+            promptForApproval: ApprovalPrompt ?? (() => Task.FromResult<(Guid, string)?>(null))).ConfigureAwait(true);
         if (!grant.Granted)
         {
             ErrorMessageAr = string.IsNullOrEmpty(grant.MessageAr)
@@ -280,10 +280,10 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
                     SupplierId: supplier.SupplierId,
                     AmountMinor: amountMinor,
                     ReasonAr: DiscountReasonAr.Trim(),
-                    PurchaseTransactionId: null,
+                    PurchaseInvoiceId: null,
                     NoteAr: NoteAr.Trim(),
-                    ActingAppUserId: _session.RequireActingAppUserId(),
-                    ApprovedByAppUserId: grant.ApprovedByAppUserId)).ConfigureAwait(true);
+                    AppUserId: _session.RequireActingAppUserId(),
+                    ApprovedByUserId: grant.ApprovedByAppUserId)).ConfigureAwait(true);
 
             // A discount writes NO drawer line — it moved money OWED, not money
             // taken. Saying so is the point of the sentence.
@@ -359,8 +359,8 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
         var grant = await _permissions.RequireAsync(
             signedIn,
             PosPermission.SupplierSettlementOwnerApprove,
-            isDestructive: true,
-            approvalPrompt: ApprovalPrompt ?? (() => Task.FromResult<(Guid, string)?>(null))).ConfigureAwait(true);
+            requireApprovalPin: true,
+            promptForApproval: ApprovalPrompt ?? (() => Task.FromResult<(Guid, string)?>(null))).ConfigureAwait(true);
         if (!grant.Granted)
         {
             ErrorMessageAr = string.IsNullOrEmpty(grant.MessageAr)
@@ -376,12 +376,12 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
                 new SupplierPaymentRequest(
                     SupplierId: supplier.SupplierId,
                     AmountMinor: amountMinor,
-                    Method: Method,
+                    PaymentMethod: Method,
                     CashSessionId: isCash ? _session.CashSessionId : null,
-                    PurchaseTransactionId: null,
+                    PurchaseInvoiceId: null,
                     NoteAr: NoteAr.Trim(),
-                    ActingAppUserId: _session.RequireActingAppUserId(),
-                    ApprovedByAppUserId: grant.ApprovedByAppUserId)).ConfigureAwait(true);
+                    AppUserId: _session.RequireActingAppUserId(),
+                    ApprovedByUserId: grant.ApprovedByAppUserId)).ConfigureAwait(true);
 
             MessageAr = $"سُجّل التسديد {recorded.SettlementNumber} — {Dinars(recorded.AmountMinor)}.";
             AmountText = string.Empty;

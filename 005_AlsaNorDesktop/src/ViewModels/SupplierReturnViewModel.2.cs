@@ -236,10 +236,11 @@ public sealed partial class SupplierReturnViewModel : ObservableObject
         {
             result = await _gateway.PostAsync(new SupplierReturnRequest(
                 SupplierId: supplier.SupplierId,
-                ReasonCode: SelectedReason.Code,
+                PurchaseInvoiceId: null,
+                Reason: SelectedReason.Code,
                 SettlementType: SelectedSettlement.Code,
                 CreditNoteNo: CreditNoteNo.Trim(),
-                RecordedByAppUserId: actingAppUserId,
+                AppUserId: actingAppUserId,
                 Notes: Notes,
                 Lines: requests)).ConfigureAwait(true);
         }

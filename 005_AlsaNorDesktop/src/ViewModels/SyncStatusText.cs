@@ -91,7 +91,7 @@ public static class SyncStatusText
         ArgumentNullException.ThrowIfNull(snapshot);
 
         // The ACCOUNT gate dominates connectivity, so open it first.
-        if (snapshot.Recovery == RecoveryState.Inactive)
+        if (snapshot.Recovery == RecoveryState.NotNeeded)
         {
             string? gateSentence = ForGateState(snapshot.GateState);
             if (gateSentence is not null)
@@ -105,17 +105,17 @@ public static class SyncStatusText
             return RecoveryInProgressAr;
         }
 
-        if (snapshot.Recovery == RecoveryState.RequiredWaiting)
+        if (snapshot.Recovery == RecoveryState.Required)
         {
             return RecoveryRequiredAr;
         }
 
-        if (snapshot.Recovery == RecoveryState.TemporaryBypass)
+        if (snapshot.Recovery == RecoveryState.Bypassed)
         {
             return EmergencyBannerAr;
         }
 
-        if (snapshot.Recovery == RecoveryState.Applied)
+        if (snapshot.Recovery == RecoveryState.Completed)
         {
             return "تمّت الاستعادة";
         }
@@ -129,9 +129,9 @@ public static class SyncStatusText
         // failure and never as synced.
         return snapshot.Severity switch
         {
-            SyncSeverity.Healthy => SyncedAr,
-            SyncSeverity.Connectivity => OfflineAr,
-            SyncSeverity.Lag => LaggingAr,
+            SyncSeverity.Ok => SyncedAr,
+            SyncSeverity.Info => OfflineAr,
+            SyncSeverity.Warning => LaggingAr,
             _ => FailedAr,
         };
     }
@@ -199,13 +199,13 @@ public static class SyncStatusText
             return RecoveryInProgressAr;
         }
 
-        if (snapshot.Recovery == RecoveryState.RequiredWaiting)
+        if (snapshot.Recovery == RecoveryState.Required)
         {
             return "بانتظار استرجاع من السحابة — البيع متوقّف مؤقتًا"
                 + " — وضع الطوارئ (يتطلب Owner PIN)";
         }
 
-        if (snapshot.Recovery == RecoveryState.TemporaryBypass)
+        if (snapshot.Recovery == RecoveryState.Bypassed)
         {
             return EmergencyBannerAr + ". ما بِيع أو عُدِّل من الويب قبل الاستعادة لا يظهر هنا بعد.";
         }
@@ -226,7 +226,7 @@ public static class SyncStatusText
                 + " المصادقة، والبيع مستمر وكل عملية محفوظة محليًا.";
         }
 
-        if (snapshot.Severity == SyncSeverity.Failure)
+        if (snapshot.Severity == SyncSeverity.Critical)
         {
             // With no pending timestamp there is no age to name, so a sentence without a duration
             // is used.
@@ -239,7 +239,7 @@ public static class SyncStatusText
                     + " مستمر وكل عملية محفوظة محليًا.";
         }
 
-        if (snapshot.Severity == SyncSeverity.Lag)
+        if (snapshot.Severity == SyncSeverity.Warning)
         {
             // Pull lag is mentioned only above SyncSeverityLadder.WarningPullLag. A smaller lag
             // falls through to the oldest-pending sentence below.
@@ -251,7 +251,7 @@ public static class SyncStatusText
                     Duration(lag));
             }
 
-            // A null lag during Lag means nothing has ever been pulled. That gets its own sentence
+            // A null lag during Warning means nothing has ever been pulled. That gets its own sentence
             // instead of an age.
             if (snapshot.PullLag is null)
             {

@@ -75,7 +75,7 @@ public sealed partial class SyncStatusViewModel : ObservableObject, IDisposable
     private string _statusTextAr = "غير متصل — العمل محفوظ محليًا وسيُرفع تلقائيًا";
 
     [ObservableProperty]
-    private SyncSeverity _severity = SyncSeverity.Offline;
+    private SyncSeverity _severity = SyncSeverity.Info;
 
     [ObservableProperty]
     private string _pendingBadgeAr = string.Empty;
@@ -185,7 +185,7 @@ public sealed partial class SyncStatusViewModel : ObservableObject, IDisposable
     public async Task AuthoriseEmergencyBypassAsync()
     {
         EmergencyMessageAr = string.Empty;
-        // Only a Pending recovery enables the bypass; the flag is recomputed from the snapshot on
+        // Only a Required recovery enables the bypass; the flag is recomputed from the snapshot on
         // every tick.
         if (!CanAuthoriseEmergencyBypass) return;
         try
@@ -205,7 +205,7 @@ public sealed partial class SyncStatusViewModel : ObservableObject, IDisposable
                 .AuthoriseAsync(approval.Value.User, approval.Value.Reason, EmergencyConfirmation)
                 .ConfigureAwait(true);
             EmergencyMessageAr = result.MessageAr;
-            if (result.Authorised)
+            if (result.Outcome == EmergencyBypassOutcome.Authorised)
             {
                 // The confirmation phrase is cleared only on success, so a rejected attempt keeps
                 // it for correction.
@@ -266,20 +266,20 @@ public sealed partial class SyncStatusViewModel : ObservableObject, IDisposable
         HasPendingBadge = PendingBadgeAr.Length > 0;
         LastPushAr = SyncStatusText.LastPush(snapshot, now);
         LastPullAr = SyncStatusText.LastPull(snapshot);
-        // Oldest-pending age appears only at Looming or a higher severity.
-        OldestPendingAr = snapshot.Severity >= SyncSeverity.Looming
+        // Oldest-pending age appears only at Warning or a higher severity.
+        OldestPendingAr = snapshot.Severity >= SyncSeverity.Warning
             ? SyncStatusText.OldestPending(snapshot, now)
             : string.Empty;
         BannerAr = SyncStatusText.Banner(snapshot, now);
         HasBanner = BannerAr.Length > 0;
-        // A blocking banner is never dismissible, even at Looming.
-        IsBannerDismissible = snapshot.Severity == SyncSeverity.Looming && !snapshot.IsBlocking;
+        // A blocking banner is never dismissible, even at Warning.
+        IsBannerDismissible = snapshot.Severity == SyncSeverity.Warning && !snapshot.IsBlocking;
         IsBlocking = snapshot.IsBlocking;
-        CanAuthoriseEmergencyBypass = snapshot.Recovery == RecoveryState.Pending;
+        CanAuthoriseEmergencyBypass = snapshot.Recovery == RecoveryState.Required;
         IsUnderEmergencyBypass = snapshot.Recovery == RecoveryState.Bypassed;
         // The warning appears only while recovery is active and some area remains unprojected.
         ProjectionWarningAr =
-            snapshot.Recovery == RecoveryState.None
+            snapshot.Recovery == RecoveryState.NotNeeded
             || SyncProjectionCoverage.UnprojectedAreasAr.Length == 0
                 ? string.Empty
                 : SyncProjectionCoverage.WarningBodyAr;
