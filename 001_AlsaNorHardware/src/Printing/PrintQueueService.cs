@@ -104,8 +104,17 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
         }
     }
 
+    private int _disposed;
+
     public void Dispose()
     {
+        // The one instance is handed out as itself, as IPrintQueue and as the hosted service, so the container
+        // disposes it once for each.
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
+
         _stopping.Cancel();
         _stopping.Dispose();
     }

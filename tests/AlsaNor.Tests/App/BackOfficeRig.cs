@@ -1,0 +1,78 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Core.Ids;
+using AlsaNor.Data.MainDatabase;
+using AlsaNor.Data.Identity;
+using AlsaNor.Desktop.Security;
+using AlsaNor.Desktop.Session;
+using AlsaNor.Hardware;
+using AlsaNor.Hardware.Printing;
+using AlsaNor.Stubs.EscPosPrinter;
+using AlsaNor.Tests.Data;
+
+namespace AlsaNor.Tests.App;
+
+/// <summary>
+/// A back-office screen as the program composes it: AddMainDatabase on a temp data root, the printer over TCP to the
+/// stand-in on 127.0.0.1, the session lines of AddAlsaNorApp, and the screen's own gateway and view model lines; the
+/// first-run owner is signed in.
+/// </summary>
+internal sealed class BackOfficeRig : IAsyncDisposable
+{
+    private static readonly FirstRunDetails Pharmacy = new("صيدلية الشفاء", "07700000000", "بغداد", "1234");
+
+    private BackOfficeRig(MainDatabaseHost host, EscPosPrinterStandIn printer, SignedInUser owner)
+    {
+        Host = host;
+        Printer = printer;
+        Owner = owner;
+    }
+
+    public MainDatabaseHost Host { get; }
+
+    public EscPosPrinterStandIn Printer { get; }
+
+    public SignedInUser Owner { get; }
+
+    public T Get<T>() where T : notnull => Host.Get<T>();
+
+    public static async Task<BackOfficeRig> StartAsync(Action<IServiceCollection> register)
+    {
+        var printer = EscPosPrinterStandIn.Start(0, Directory.CreateTempSubdirectory("alsanor-escpos-").FullName);
+        var host = await MainDatabaseHost.StartAsync(configure: services =>
+        {
+            services.AddAlsaNorHardware(new PrinterOptions
+            {
+                Transport = PrinterTransportKind.Tcp, TcpHost = "127.0.0.1", TcpPort = printer.Port,
+            });
+            services.AddSingleton<PermissionChecker>();
+            services.AddSingleton<PosSession>();
+            services.AddSingleton<IPosUserDirectory, AppUserDirectory>();
+            register(services);
+        });
+        var owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);
+        host.Get<PosSession>().SignIn(owner);
+        return new BackOfficeRig(host, printer, owner);
+    }
+
+    /// <summary>An approval prompt that answers with the owner and the first-run PIN.</summary>
+    public Func<Task<(Guid AppUserId, string Pin)?>> OwnerApproves =>
+        () => Task.FromResult<(Guid, string)?>((Owner.AppUserId, Pharmacy.Pin));
+
+    /// <summary>The units of <paramref name="itemId"/> on hand over all its lots.</summary>
+    public async Task<long> OnHandAsync(Guid itemId)
+    {
+        await using var connection = Get<IMainDbConnectionSource>().OpenRead();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COALESCE(SUM(qty_on_hand_base), 0) FROM item_batches WHERE item_id = @item";
+        command.Parameters.Add(new SqliteParameter("@item", GuidBigEndian.ToBytes(itemId)));
+        return (long)(await command.ExecuteScalarAsync())!;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        await Printer.DisposeAsync();
+        MainDatabaseHost.Delete(Host.DataRoot);
+    }
+}
