@@ -832,6 +832,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         PermissionGrant decision = await _permissions.RequireAsync(
             actingUser,
             PosPermission.ChangeSettings,
+            requireApprovalPin: false,
             CancelledPrompt).ConfigureAwait(true);
         if (!decision.Granted)
         {

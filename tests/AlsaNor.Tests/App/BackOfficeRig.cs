@@ -1,6 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Core.Ids;
+using AlsaNor.Core.Time;
+using AlsaNor.Data.Inventory;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Identity;
 using AlsaNor.Desktop.Security;
@@ -58,6 +60,18 @@ internal sealed class BackOfficeRig : IAsyncDisposable
     /// <summary>An approval prompt that answers with the owner and the first-run PIN.</summary>
     public Func<Task<(Guid AppUserId, string Pin)?>> OwnerApproves =>
         () => Task.FromResult<(Guid, string)?>((Owner.AppUserId, Pharmacy.Pin));
+
+    /// <summary>An item with one lot in stock: 40 capsules of L1 at 100 dinars each, expiring in 2030.</summary>
+    public async Task<(Guid ItemId, Guid BatchId)> StockedItemAsync(string barcode = "6291234567890")
+    {
+        Guid itemId = await Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(barcode), Owner.AppUserId);
+        await using var connection = Get<IMainDbConnectionSource>().OpenRead();
+        var (context, businessDate, _) = await ItemStore.ReadWriteContextAsync(
+            connection, Guid.NewGuid(), Get<IClock>().UnixMillisecondsUtc(), CancellationToken.None);
+        Guid batchId = await Get<ItemBatchStore>().ReceiveAsync(
+            new NewBatch(itemId, "L1", "2030-01-31", 40, 100_000, 250_000, 5_000_000, 20), context, Owner.AppUserId, businessDate);
+        return (itemId, batchId);
+    }
 
     /// <summary>The units of <paramref name="itemId"/> on hand over all its lots.</summary>
     public async Task<long> OnHandAsync(Guid itemId)

@@ -36,4 +36,31 @@ public sealed class BackOfficeStockTests
         await SaveAsync();
         Assert.StartsWith("الباركود مسجَّل مسبقًا", vm.ErrorMessageAr);
     }
+
+    [Fact]
+    public async Task A_stock_count_is_posted_and_the_shelf_quantity_becomes_the_stock()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IStockCountGateway, StockCountGateway>();
+            services.AddSingleton<StockCountViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockCountViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal("افتح جلسة جرد أولًا.", vm.ErrorMessageAr);
+
+        await vm.OpenSessionCommand.ExecuteAsync(null);
+        vm.SelectedLine = Assert.Single(vm.Lines);
+        vm.CountedQtyText = "38";
+        await vm.RecordCountCommand.ExecuteAsync(null);
+        await vm.PostCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("رُحِّل الجرد", vm.SummaryAr);
+        Assert.Equal(38, await rig.OnHandAsync(itemId));
+        Assert.Null(vm.SessionId);
+    }
 }
