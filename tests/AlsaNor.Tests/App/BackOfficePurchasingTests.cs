@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Data.Inventory;
 using AlsaNor.Data.Purchasing;
 using AlsaNor.Desktop.Composition;
+using AlsaNor.Desktop.Services;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Tests.Data;
 
@@ -47,5 +48,48 @@ public sealed class BackOfficePurchasingTests
         Assert.Contains("INV-1", vm.ErrorMessageAr);
         Assert.Single(vm.Lines);
         Assert.Equal(40, await rig.OnHandAsync(itemId));
+    }
+
+    [Fact]
+    public async Task A_price_list_is_previewed_and_imported_into_item_prices_and_a_photo_is_refused()
+    {
+        var folder = Directory.CreateTempSubdirectory("alsanor-import-").FullName;
+        var picked = new PickedFile(Path.Combine(folder, "list.csv"));
+        await File.WriteAllTextAsync(picked.Path, "الاسم,السعر\nأموكسيسيلين,5500\nفيتامين سي,1000\n");
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IImportFileSource>(picked);
+            services.AddSingleton<ISettingsGateway, SettingsGateway>();
+            services.AddSingleton<IDrugCatalogueGateway, DrugCatalogueGateway>();
+            services.AddSingleton<IPriceImportGateway, PriceImportGateway>();
+            services.AddSingleton<IBundledCatalogueSource, ShippedCatalogueFiles>();
+            services.AddSingleton<PriceImportViewModel>();
+        });
+        var itemId = await rig.Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(), rig.Owner.AppUserId);
+        var vm = rig.Get<PriceImportViewModel>();
+
+        await vm.PreviewImportCommand.ExecuteAsync(null);
+        Assert.Equal((2, true, string.Empty), (vm.PreviewRows.Count, vm.CanConfirm, vm.ErrorMessageAr));
+        await vm.ConfirmImportCommand.ExecuteAsync(null);
+
+        Assert.EndsWith("الأصناف الجديدة بطاقات ناقصة — أكملها من «المخزون».", vm.ImportResultAr);
+        Assert.Equal(5_500_000, (await rig.Get<ItemStore>().ReadAsync(itemId))!.PackSalePriceMilli);
+        await vm.ConfirmImportCommand.ExecuteAsync(null);
+        Assert.Equal("اعرض المعاينة أولًا.", vm.ErrorMessageAr);
+
+        picked.Path = Path.Combine(folder, "list.png");
+        await vm.PreviewImportCommand.ExecuteAsync(null);
+        Assert.StartsWith("قراءة الصور وملفات PDF غير مبنية", vm.ErrorMessageAr);
+        Directory.Delete(folder, recursive: true);
+    }
+
+    /// <summary>The file the user picks in the open-file dialog.</summary>
+    private sealed class PickedFile(string path) : IImportFileSource
+    {
+        public string Path { get; set; } = path;
+
+        public string AskWhichFile() => Path;
+
+        public Stream Open(string path) => File.OpenRead(path);
     }
 }

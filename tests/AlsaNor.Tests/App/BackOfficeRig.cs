@@ -38,7 +38,10 @@ internal sealed class BackOfficeRig : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Host.Get<T>();
 
-    public static async Task<BackOfficeRig> StartAsync(Action<IServiceCollection> register)
+    /// <param name="register">The screen's own registration lines.</param>
+    /// <param name="provision">Makes the first owner (the first-run provisioning unless given).</param>
+    public static async Task<BackOfficeRig> StartAsync(
+        Action<IServiceCollection> register, Func<MainDatabaseHost, Task<SignedInUser>>? provision = null)
     {
         var printer = EscPosPrinterStandIn.Start(0, Directory.CreateTempSubdirectory("alsanor-escpos-").FullName);
         var host = await MainDatabaseHost.StartAsync(configure: services =>
@@ -52,7 +55,9 @@ internal sealed class BackOfficeRig : IAsyncDisposable
             services.AddSingleton<IPosUserDirectory, AppUserDirectory>();
             register(services);
         });
-        var owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);
+        var owner = provision is null
+            ? await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy)
+            : await provision(host);
         host.Get<PosSession>().SignIn(owner);
         return new BackOfficeRig(host, printer, owner);
     }
