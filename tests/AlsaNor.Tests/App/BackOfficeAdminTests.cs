@@ -56,13 +56,7 @@ public sealed class BackOfficeAdminTests
 
         await vm.TestPrintCommand.ExecuteAsync(null);
         Assert.Equal("أُرسل الاختبار إلى الطابعة.", vm.PrinterMessageAr);
-        var bytes = rig.Printer.ReceivedBytes();
-        for (var i = 0; i < 250 && !bytes.AsSpan().EndsWith(new byte[] { 0x1D, 0x56, 0x01 }); i++)
-        {
-            await Task.Delay(20);
-            bytes = rig.Printer.ReceivedBytes();
-        }
-        Assert.Equal([0x1B, 0x40], bytes[..2]);
+        Assert.True(await rig.PrintedAsync());
 
         var cashierId = await rig.Get<AppUserStore>().CreateAsync("ali", "علي", PosRole.Cashier, "5678", rig.Owner.AppUserId);
         rig.Get<PosSession>().SignIn(new SignedInUser(cashierId, "ali", "علي", PosRole.Cashier));

@@ -83,6 +83,68 @@ public sealed class BackOfficePurchasingTests
         Directory.Delete(folder, recursive: true);
     }
 
+    [Fact]
+    public async Task A_supplier_return_takes_the_lots_out_of_stock_and_prints_its_note_and_a_zero_quantity_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<ISupplierReturnGateway, SupplierReturnGateway>();
+            services.AddSingleton<SupplierReturnViewModel>();
+        });
+        await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner.AppUserId);
+        var (itemId, batchId) = await rig.StockedItemAsync();
+        var vm = rig.Get<SupplierReturnViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        await vm.LoadCommand.ExecuteAsync(null);
+        vm.SelectedSupplier = Assert.Single(vm.Suppliers);
+        vm.Seed([new SupplierReturnSeed(batchId, "أموكسيسيلين", "L1", "2030-01-31", "Ok", 40, 100_000)]);
+
+        vm.Lines[0].QtyText = "0";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal("أدخل كمية الإرجاع للصنف «أموكسيسيلين» بالوحدات، ولا تقلّ عن واحد.", vm.ErrorMessageAr);
+
+        vm.Lines[0].QtyText = "10";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("رُحّل سند الإرجاع", vm.SummaryAr);
+        Assert.Equal(30, await rig.OnHandAsync(itemId));
+        Assert.Empty(vm.Lines);
+        Assert.True(await rig.PrintedAsync());
+    }
+
+    [Fact]
+    public async Task A_supplier_is_paid_by_transfer_but_not_in_cash_without_an_open_shift()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<ISupplierAccountGateway, SupplierAccountGateway>();
+            services.AddSingleton<SupplierAccountViewModel>();
+        });
+        var supplier = await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner.AppUserId);
+        var itemId = await rig.Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(), rig.Owner.AppUserId);
+        await rig.Get<PurchaseReceivingService>().ReceiveAsync(
+            PurchasingRig.Delivery(supplier.SupplierId, itemId, "INV-9") with { AppUserId = rig.Owner.AppUserId });
+        var vm = rig.Get<SupplierAccountViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        await vm.LoadAsync();
+        vm.SelectedSupplier = Assert.Single(vm.Suppliers);
+        for (var i = 0; i < 250 && vm.BalanceText.Length == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        var owed = vm.BalanceText;
+
+        vm.AmountText = "5";
+        await vm.PayCommand.ExecuteAsync(null);
+        Assert.StartsWith("الدفع نقدًا يخرج من الدرج", vm.ErrorMessageAr);
+
+        vm.Method = "Transfer";
+        await vm.PayCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("سُجّل التسديد", vm.MessageAr);
+        Assert.NotEqual(owed, vm.BalanceText);
+    }
+
     /// <summary>The file the user picks in the open-file dialog.</summary>
     private sealed class PickedFile(string path) : IImportFileSource
     {

@@ -88,6 +88,22 @@ internal sealed class BackOfficeRig : IAsyncDisposable
         return (long)(await command.ExecuteScalarAsync())!;
     }
 
+    /// <summary>Whether a whole document (ending with the paper cut) reached the stand-in printer within five seconds.</summary>
+    public async Task<bool> PrintedAsync()
+    {
+        for (var i = 0; i < 250; i++)
+        {
+            if (Printer.ReceivedBytes().AsSpan().EndsWith(new byte[] { 0x1D, 0x56, 0x01 }))
+            {
+                return true;
+            }
+
+            await Task.Delay(20);
+        }
+
+        return false;
+    }
+
     public async ValueTask DisposeAsync()
     {
         await Host.DisposeAsync();

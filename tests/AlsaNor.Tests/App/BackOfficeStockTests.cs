@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Data.Inventory;
+using AlsaNor.Desktop.Composition;
 using AlsaNor.Desktop.ViewModels;
 
 namespace AlsaNor.Tests.App;
@@ -62,5 +63,39 @@ public sealed class BackOfficeStockTests
         Assert.StartsWith("رُحِّل الجرد", vm.SummaryAr);
         Assert.Equal(38, await rig.OnHandAsync(itemId));
         Assert.Null(vm.SessionId);
+    }
+
+    [Fact]
+    public async Task Broken_stock_is_written_off_on_the_owners_pin_and_a_live_lot_cannot_be_called_expired()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IStockWriteOffGateway, StockWriteOffGateway>();
+            services.AddSingleton<StockWriteOffViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockWriteOffViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        vm.ItemQuery = "6291234567890";
+        await vm.FindItemCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && vm.Batches.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        vm.SelectedBatch = Assert.Single(vm.Batches);
+        vm.QuantityText = "5";
+
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Expiry);
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.NotEqual(string.Empty, vm.ErrorMessageAr);
+        Assert.Equal(40, await rig.OnHandAsync(itemId));
+
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Damage);
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("أُتلفت 5 وحدة من الدفعة L1 (غير منتهية!)", vm.SummaryAr);
+        Assert.Equal(35, await rig.OnHandAsync(itemId));
+        Assert.True(await rig.PrintedAsync());
     }
 }
