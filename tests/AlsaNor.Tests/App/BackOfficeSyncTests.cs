@@ -1,0 +1,47 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using AlsaNor.Attendance.Hosting;
+using AlsaNor.Data.Sync;
+using AlsaNor.Desktop.Composition;
+using AlsaNor.Desktop.ViewModels;
+
+namespace AlsaNor.Tests.App;
+
+/// <summary>The sync status widget through its gateway and the sync client on a real database.</summary>
+public sealed class BackOfficeSyncTests
+{
+    [Fact]
+    public async Task An_owed_restore_blocks_selling_until_the_owner_bypasses_it_with_the_confirmation_word()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSyncClient(new SyncClientOptions());
+            foreach (var loop in services.Where(d => d.ServiceType == typeof(IHostedService)
+                && (d.ImplementationType == typeof(OutboxFlushService) || d.ImplementationType == typeof(SyncWatchdogService))).ToArray())
+            {
+                services.Remove(loop);
+            }
+            services.AddSingleton<AttendanceStatus>();
+            services.AddSingleton<ISyncStatusGateway, SyncStatusGateway>();
+            services.AddSingleton<IEmergencyBypassGateway, EmergencyBypassGateway>();
+            services.AddSingleton<SyncStatusViewModel>();
+        });
+        await rig.Get<SyncGateWriter>().ApplyAsync("awaiting_recovery_pull", "test");
+        await rig.Get<ISyncStatusGateway>().CaptureAsync();
+        var vm = rig.Get<SyncStatusViewModel>();
+        Assert.Equal((true, true, SyncStatusText.RecoveryRequiredAr), (vm.IsBlocking, vm.CanAuthoriseEmergencyBypass, vm.StatusTextAr));
+        vm.ApprovalPrompt = () => Task.FromResult<(Guid, string)?>((rig.Owner.AppUserId, "1234"));
+
+        vm.EmergencyConfirmation = "نعم";
+        await vm.AuthoriseEmergencyBypassCommand.ExecuteAsync(null);
+        Assert.Equal("نعم", vm.EmergencyConfirmation);
+        Assert.Equal(RecoveryState.Required, rig.Get<ISyncStatusSource>().Current.Recovery);
+
+        vm.EmergencyConfirmation = EmergencyBypass.ConfirmationWord;
+        await vm.AuthoriseEmergencyBypassCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.EmergencyConfirmation);
+        var snapshot = rig.Get<ISyncStatusSource>().Current;
+        Assert.Equal((RecoveryState.Bypassed, false), (snapshot.Recovery, snapshot.IsBlocking));
+        Assert.Equal(SyncStatusText.EmergencyBannerAr, SyncStatusText.Status(snapshot));
+    }
+}
