@@ -66,15 +66,15 @@ internal sealed class BackOfficeRig : IAsyncDisposable
     public Func<Task<(Guid AppUserId, string Pin)?>> OwnerApproves =>
         () => Task.FromResult<(Guid, string)?>((Owner.AppUserId, Pharmacy.Pin));
 
-    /// <summary>An item with one lot in stock: 40 capsules of L1 at 100 dinars each, expiring in 2030.</summary>
-    public async Task<(Guid ItemId, Guid BatchId)> StockedItemAsync(string barcode = "6291234567890")
+    /// <summary>An item with one lot in stock: 40 capsules of L1 at 100 dinars each, expiring in 2030 unless given.</summary>
+    public async Task<(Guid ItemId, Guid BatchId)> StockedItemAsync(string barcode = "6291234567890", string expiry = "2030-01-31")
     {
         Guid itemId = await Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(barcode), Owner.AppUserId);
         await using var connection = Get<IMainDbConnectionSource>().OpenRead();
         var (context, businessDate, _) = await ItemStore.ReadWriteContextAsync(
             connection, Guid.NewGuid(), Get<IClock>().UnixMillisecondsUtc(), CancellationToken.None);
         Guid batchId = await Get<ItemBatchStore>().ReceiveAsync(
-            new NewBatch(itemId, "L1", "2030-01-31", 40, 100_000, 250_000, 5_000_000, 20), context, Owner.AppUserId, businessDate);
+            new NewBatch(itemId, "L1", expiry, 40, 100_000, 250_000, 5_000_000, 20), context, Owner.AppUserId, businessDate);
         return (itemId, batchId);
     }
 

@@ -98,4 +98,70 @@ public sealed class BackOfficeStockTests
         Assert.Equal(35, await rig.OnHandAsync(itemId));
         Assert.True(await rig.PrintedAsync());
     }
+
+    [Fact]
+    public async Task A_lot_marked_on_the_expiry_dashboard_is_handed_to_the_write_off_and_the_supplier_return_tabs()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IReceivingGateway, ReceivingGateway>();
+            services.AddSingleton<ReceivingViewModel>();
+            services.AddSingleton<IExpiryGateway, ExpiryGateway>();
+            services.AddSingleton<IStockLookupGateway, StockLookupGateway>();
+            services.AddSingleton<StockLookupViewModel>();
+            services.AddSingleton<IDrugLocatorGateway, DrugLocatorGateway>();
+            services.AddSingleton<DrugLocatorViewModel>();
+            services.AddSingleton<ISearchSynonymsGateway, SearchSynonymsGateway>();
+            services.AddSingleton<SearchSynonymsViewModel>();
+            services.AddSingleton<IShelfRegisterGateway, ShelfRegisterGateway>();
+            services.AddSingleton<ShelfRegisterViewModel>();
+            services.AddSingleton<ISectionRegisterGateway, SectionRegisterGateway>();
+            services.AddSingleton<SectionRegisterViewModel>();
+            services.AddSingleton<IIngredientRegisterGateway, IngredientRegisterGateway>();
+            services.AddSingleton<IngredientRegisterViewModel>();
+            services.AddSingleton<ITherapeuticGroupGateway, TherapeuticGroupGateway>();
+            services.AddSingleton<TherapeuticGroupViewModel>();
+            services.AddSingleton<ExpiryDashboardViewModel>();
+            services.AddSingleton<IForecastGateway, ForecastGateway>();
+            services.AddSingleton<ForecastViewModel>();
+            services.AddSingleton<IItemLedgerGateway, ItemLedgerGateway>();
+            services.AddSingleton<ItemLedgerViewModel>();
+            services.AddSingleton<ISupplierAccountGateway, SupplierAccountGateway>();
+            services.AddSingleton<SupplierAccountViewModel>();
+            services.AddSingleton<ISupplierReturnGateway, SupplierReturnGateway>();
+            services.AddSingleton<SupplierReturnViewModel>();
+            services.AddSingleton<IStockCorrectionGateway, StockCorrectionGateway>();
+            services.AddSingleton<StockCorrectionViewModel>();
+            services.AddSingleton<IStockCountGateway, StockCountGateway>();
+            services.AddSingleton<StockCountViewModel>();
+            services.AddSingleton<IItemCardGateway, ItemCardGateway>();
+            services.AddSingleton<ItemCardViewModel>();
+            services.AddSingleton<ISupplierCardGateway, SupplierCardGateway>();
+            services.AddSingleton<SupplierCardViewModel>();
+            services.AddSingleton<IStockWriteOffGateway, StockWriteOffGateway>();
+            services.AddSingleton<StockWriteOffViewModel>();
+            services.AddSingleton<InventoryViewModel>();
+        });
+        var soon = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        var (_, batchId) = await rig.StockedItemAsync(expiry: soon);
+        var vm = rig.Get<InventoryViewModel>();
+
+        await vm.Expiry.RefreshCommand.ExecuteAsync(null);
+        vm.Expiry.WriteOffCommand.Execute(null);
+        Assert.Equal("حدّد الدفعة التي ستُتلَف أولًا.", vm.Expiry.ErrorMessageAr);
+        Assert.Single(vm.Expiry.Within30.Rows).IsSelected = true;
+
+        vm.Expiry.WriteOffCommand.Execute(null);
+        Assert.Equal(InventoryViewModel.StockWriteOffTabIndex, vm.SelectedIndex);
+        for (var i = 0; i < 250 && vm.StockWriteOff.SelectedBatch is null; i++)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(batchId, vm.StockWriteOff.SelectedBatch!.ItemBatchId);
+
+        vm.Expiry.ReturnToSupplierCommand.Execute(null);
+        Assert.Equal(InventoryViewModel.SupplierReturnsTabIndex, vm.SelectedIndex);
+        Assert.Equal(("40", batchId), (Assert.Single(vm.SupplierReturns.Lines).QtyText, vm.SupplierReturns.Lines[0].Seed.ItemBatchId));
+    }
 }
