@@ -5,7 +5,11 @@ using AlsaNor.Data.Backup;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Inventory;
 using AlsaNor.Data.MainDatabase;
+using AlsaNor.Data.Feedback;
+using AlsaNor.Data.Support;
+using AlsaNor.Desktop;
 using AlsaNor.Desktop.Composition;
+using AlsaNor.Desktop.Services;
 using AlsaNor.Desktop.Session;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Tests.Data;
@@ -97,5 +101,39 @@ public sealed class BackOfficeAdminTests
         await rig.Host.DisposeAsync();
         await using var restarted = await MainDatabaseHost.StartAsync(rig.Host.DataRoot);
         Assert.Null(await restarted.Get<ItemStore>().ReadAsync(itemId));
+    }
+
+    [Fact]
+    public async Task A_support_ticket_is_raised_and_closed_and_a_feedback_note_is_kept()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton(provider => new InternalFeedbackService(
+                provider.GetRequiredService<IMainDbWriteGate>(), provider.GetRequiredService<IMainDbConnectionSource>(),
+                provider.GetRequiredService<AlsaNor.Core.Time.IClock>(), AppVersion.Display));
+            services.AddSingleton(provider => new SupportTicketService(
+                provider.GetRequiredService<IMainDbWriteGate>(), provider.GetRequiredService<IMainDbConnectionSource>(),
+                provider.GetRequiredService<AlsaNor.Core.Time.IClock>(), AppVersion.Display));
+            services.AddSingleton<IFeedbackGateway, FeedbackGateway>();
+            services.AddSingleton<FeedbackViewModel>();
+            services.AddSingleton<ISupportGateway, SupportGateway>();
+            services.AddSingleton<SupportViewModel>();
+        });
+        var vm = rig.Get<SupportViewModel>();
+
+        vm.SubjectText = "الطابعة لا تقطع الورق";
+        await vm.RaiseCommand.ExecuteAsync(null);
+        Assert.Equal("اكتب الموضوع والشرح أولًا.", vm.ErrorMessageAr);
+        vm.BodyText = "بعد كل فاتورة يبقى الورق متصلًا.";
+        await vm.RaiseCommand.ExecuteAsync(null);
+        vm.SelectedLine = Assert.Single(vm.Lines);
+        Assert.True(vm.SelectedLine.Ticket.IsLive);
+        await vm.CloseSelectedCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.False(Assert.Single(vm.Lines).Ticket.IsLive);
+
+        vm.Feedback.BodyText = "زر البحث صغير.";
+        await vm.Feedback.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("زر البحث صغير.", Assert.Single(vm.Feedback.Lines).Body);
     }
 }
