@@ -1,9 +1,11 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Core;
 using AlsaNor.Core.Audit;
 using AlsaNor.Data;
 using AlsaNor.Desktop.ViewModels;
+using AlsaNor.Printing.Receipts;
 using AlsaNor.Tests.Data;
 
 namespace AlsaNor.Tests.App;
@@ -64,5 +66,27 @@ public sealed class BackOfficeReportsTests
         Assert.Equal(string.Empty, vm.ErrorMessageAr);
         var line = Assert.Single(vm.Lines, l => l.Entry.Action == AuditAction.PriceChanged);
         Assert.Equal(200, line.Entry.AmountImpactMinor);
+    }
+
+    [Fact]
+    public async Task The_dashboard_and_the_forecast_read_the_days_sales_and_the_lots_that_expire()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IDashboardGateway, DashboardGateway>();
+            services.AddSingleton<DashboardViewModel>();
+            services.AddSingleton<IForecastGateway, ForecastGateway>();
+            services.AddSingleton<ForecastViewModel>();
+        }, async host => (await ReportsSeed.SeedAsync(host)).Owner);
+        var dashboard = rig.Get<DashboardViewModel>();
+        var forecast = rig.Get<ForecastViewModel>();
+
+        await dashboard.RefreshCommand.ExecuteAsync(null);
+        await forecast.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal((string.Empty, string.Empty), (dashboard.ErrorMessageAr, forecast.ErrorMessageAr));
+        Assert.Equal(MoneyText.FormatWholeDinars(Money.FromMilli(21_000)), dashboard.TodaySalesText);
+        Assert.Contains(dashboard.Critical, line => line.BatchNo == "B-1");
+        Assert.Equal(["باراسيتامول", "مورفين"], forecast.Lines.Select(l => l.Row.NameAr).Order());
     }
 }
