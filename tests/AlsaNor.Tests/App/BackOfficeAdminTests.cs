@@ -1,11 +1,17 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Attendance;
+using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Attendance.Devices;
+using AlsaNor.Attendance.Employees;
+using AlsaNor.Attendance.Hosting;
 using AlsaNor.Core.Security;
 using AlsaNor.Data.Backup;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Inventory;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Feedback;
+using AlsaNor.Data.Hr;
 using AlsaNor.Data.Support;
 using AlsaNor.Desktop;
 using AlsaNor.Desktop.Composition;
@@ -135,5 +141,40 @@ public sealed class BackOfficeAdminTests
         vm.Feedback.BodyText = "زر البحث صغير.";
         await vm.Feedback.SaveCommand.ExecuteAsync(null);
         Assert.Equal("زر البحث صغير.", Assert.Single(vm.Feedback.Lines).Body);
+    }
+
+    [Fact]
+    public async Task A_payslip_is_issued_with_a_bonus_and_printed_and_an_advance_deduction_without_an_advance_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddAttendanceLan(new AttendanceLanOptions
+            {
+                DataDirectory = Path.Combine(Path.GetTempPath(), "alsanor-att-" + Guid.NewGuid().ToString("N")),
+            });
+            services.Remove(services.Single(d => d.ImplementationType == typeof(AttendanceLanHostedService)));
+            services.AddSingleton<IStaffGateway, StaffGateway>();
+            services.AddSingleton<StaffViewModel>();
+        });
+        await rig.Get<EmployeeStore>().EnsureSchemaAsync();
+        await rig.Get<AttendanceEventStore>().EnsureSchemaAsync();
+        await rig.Get<EmployeeDeviceStore>().EnsureSchemaAsync();
+        await rig.Get<EmployeeFileStore>().CreateAsync(
+            string.Empty, "سارة كاظم", "صيدلانية", "الصيدلية", string.Empty, 600_000, WageTypes.Monthly, rig.Owner.AppUserId);
+        var vm = rig.Get<StaffViewModel>();
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal("سارة كاظم", vm.SelectedEmployee!.NameAr);
+        (vm.PeriodStart, vm.PeriodEnd, vm.AdvanceDeductionText) = ("2026-11-01", "2026-11-30", "5");
+
+        await vm.IssuePayslipCommand.ExecuteAsync(null);
+        Assert.Equal("خصم السلفة أكبر من الرصيد الجاري.", vm.ErrorMessageAr);
+
+        (vm.AdvanceDeductionText, vm.BonusText) = (string.Empty, "10");
+        await vm.IssuePayslipCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("الكشف مُسجَّل", vm.PayslipStatusAr);
+        Assert.Contains(vm.PayslipLines, l => l.Line.NoteAr == "مكافأة" && l.Line.AmountMinor == 10_000);
+        await vm.PrintPayslipCommand.ExecuteAsync(null);
+        Assert.True(await rig.PrintedAsync());
     }
 }
