@@ -164,4 +164,45 @@ public sealed class BackOfficeStockTests
         Assert.Equal(InventoryViewModel.SupplierReturnsTabIndex, vm.SelectedIndex);
         Assert.Equal(("40", batchId), (Assert.Single(vm.SupplierReturns.Lines).QtyText, vm.SupplierReturns.Lines[0].Seed.ItemBatchId));
     }
+
+    [Fact]
+    public async Task A_lot_is_corrected_to_the_shelf_count_with_a_reason_and_an_unchanged_count_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IStockCorrectionGateway, StockCorrectionGateway>();
+            services.AddSingleton<StockCorrectionViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockCorrectionViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        vm.ItemQuery = "6291234567890";
+        await vm.FindItemCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && vm.Batches.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        vm.SelectedBatch = Assert.Single(vm.Batches);
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Miscount);
+
+        vm.CountedQtyText = "40";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal("الكمية المعدودة تساوي المسجَّلة — لا يوجد ما يُصحَّح.", vm.ErrorMessageAr);
+
+        vm.CountedQtyText = "42";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.NotEqual(string.Empty, vm.SummaryAr);
+        Assert.Equal(42, await rig.OnHandAsync(itemId));
+    }
+
+    [Fact]
+    public void Only_the_dashboard_and_the_reports_open_in_a_second_window()
+    {
+        Assert.All(SecondWindowPolicy.Readable, key => Assert.True(SecondWindowPolicy.MayOpen(key)));
+        Assert.False(SecondWindowPolicy.MayOpen(SecondWindowPolicy.SaleKey));
+        Assert.False(SecondWindowPolicy.MayOpen(null));
+        Assert.StartsWith("شاشة البيع تفتح في نافذة واحدة فقط", SecondWindowPolicy.RefusalAr(SecondWindowPolicy.SaleKey));
+    }
 }
