@@ -177,4 +177,29 @@ public sealed class BackOfficeAdminTests
         await vm.PrintPayslipCommand.ExecuteAsync(null);
         Assert.True(await rig.PrintedAsync());
     }
+
+    [Fact]
+    public async Task The_alert_inbox_lists_a_recorded_alert_beside_the_shelf_alerts_and_dismisses_it()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IAlertGateway, AlertGateway>();
+            services.AddSingleton<IAlertInboxGateway, AlertInboxGateway>();
+            services.AddSingleton<AlertsCenterViewModel>();
+        });
+        await rig.StockedItemAsync(expiry: DateTime.Today.AddDays(10).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        await rig.Get<AlsaNor.Data.Sync.SyncGateWriter>().RaiseSyncAlertAsync("SyncStalled", "warning", "المزامنة متوقّفة", "لم يُرفع شيء منذ ساعة.");
+        var vm = rig.Get<AlertsCenterViewModel>();
+
+        await vm.DismissCommand.ExecuteAsync(null);
+        Assert.Equal("اختر تنبيهًا مسجَّلًا أوّلًا.", vm.ErrorMessageAr);
+
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        vm.SelectedRecorded = Assert.Single(vm.Recorded);
+        Assert.NotEmpty(vm.Computed);
+        await vm.DismissCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.Empty(vm.Recorded);
+    }
 }
