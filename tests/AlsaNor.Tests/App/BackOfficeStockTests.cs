@@ -205,4 +205,36 @@ public sealed class BackOfficeStockTests
         Assert.False(SecondWindowPolicy.MayOpen(null));
         Assert.StartsWith("شاشة البيع تفتح في نافذة واحدة فقط", SecondWindowPolicy.RefusalAr(SecondWindowPolicy.SaleKey));
     }
+
+    [Fact]
+    public async Task A_lot_in_stock_shows_in_the_stock_table_the_drug_locator_and_the_item_ledger()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IStockLookupGateway, StockLookupGateway>();
+            services.AddSingleton<StockLookupViewModel>();
+            services.AddSingleton<IDrugLocatorGateway, DrugLocatorGateway>();
+            services.AddSingleton<DrugLocatorViewModel>();
+            services.AddSingleton<IItemLedgerGateway, ItemLedgerGateway>();
+            services.AddSingleton<ItemLedgerViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var lookup = rig.Get<StockLookupViewModel>();
+        var locator = rig.Get<DrugLocatorViewModel>();
+        var ledger = rig.Get<ItemLedgerViewModel>();
+
+        await lookup.LoadCommand.ExecuteAsync(null);
+        Assert.Equal("أموكسيسيلين", Assert.Single(lookup.Lines).NameAr);
+
+        locator.Query = "أموكسيسيلين";
+        await locator.SearchCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && locator.Locations.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(("L1", 40L, true), (Assert.Single(locator.Locations).Location.BatchNo, locator.Locations[0].Location.QtyOnHandBase, locator.Locations[0].Location.IsNextOut));
+
+        await ledger.ShowAsync(new ItemLedgerRequest(itemId, "أموكسيسيلين"));
+        Assert.Equal((40L, 40L), (Assert.Single(ledger.Lines).Row.QtyDelta, ledger.Lines[0].Row.BalanceAfterBase));
+    }
 }
