@@ -202,4 +202,29 @@ public sealed class BackOfficeAdminTests
         Assert.Equal(string.Empty, vm.ErrorMessageAr);
         Assert.Empty(vm.Recorded);
     }
+
+    [Fact]
+    public async Task A_branch_is_created_pending_and_approved_and_one_without_a_code_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IBranchesGateway, BranchesGateway>();
+            services.AddSingleton<BranchesViewModel>();
+        });
+        var vm = rig.Get<BranchesViewModel>();
+        await vm.LoadCommand.ExecuteAsync(null);
+        var before = vm.Branches.Count;
+
+        vm.NewBranchName = "فرع الكرادة";
+        await vm.CreateBranchCommand.ExecuteAsync(null);
+        Assert.Equal("اكتب رمز الفرع واسمه.", vm.ErrorMessageAr);
+
+        vm.NewBranchCode = "KRD";
+        await vm.CreateBranchCommand.ExecuteAsync(null);
+        Assert.Equal((string.Empty, "أُنشئ الفرع «فرع الكرادة» بانتظار الموافقة."), (vm.ErrorMessageAr, vm.StatusMessageAr));
+        Assert.Equal(before + 1, vm.Branches.Count);
+        vm.SelectedBranch = vm.Branches.Single(b => b.NameAr == "فرع الكرادة");
+        await vm.ApproveBranchCommand.ExecuteAsync(null);
+        Assert.Equal(("اعتُمد الفرع «فرع الكرادة».", string.Empty), (vm.StatusMessageAr, vm.ErrorMessageAr));
+    }
 }
