@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Data.Inventory;
+using AlsaNor.Data.Purchasing;
 using AlsaNor.Data.Search;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Tests.Data;
@@ -80,5 +81,33 @@ public sealed class BackOfficeRegistersTests
         Assert.Equal(string.Empty, vm.ErrorMessageAr);
         Assert.StartsWith("أُضيف المورّد برقم", vm.SummaryAr);
         Assert.Contains(vm.Suppliers, s => s.NameAr == "مذخر دجلة");
+    }
+
+    [Fact]
+    public async Task A_shelf_code_met_on_a_delivery_is_adopted_into_the_section_register_once()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<ISectionRegisterGateway, SectionRegisterGateway>();
+            services.AddSingleton<SectionRegisterViewModel>();
+        });
+        var supplier = await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner.AppUserId);
+        var itemId = await rig.Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(), rig.Owner.AppUserId);
+        var delivery = PurchasingRig.Delivery(supplier.SupplierId, itemId, "INV-3") with { AppUserId = rig.Owner.AppUserId };
+        await rig.Get<PurchaseReceivingService>().ReceiveAsync(delivery with { Lines = [delivery.Lines[0] with { LocationCode = "A-01" }] });
+        var vm = rig.Get<SectionRegisterViewModel>();
+        await vm.LoadCommand.ExecuteAsync(null);
+
+        vm.SelectedUnregistered = Assert.Single(vm.Unregistered);
+        vm.AdoptUnregisteredCommand.Execute(null);
+        vm.NewNameAr = "رفّ المضادّات";
+        await vm.RegisterCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.Equal("A-01", Assert.Single(vm.Sections).LocationCode);
+        Assert.Empty(vm.Unregistered);
+
+        vm.NewCode = "a-01";
+        await vm.RegisterCommand.ExecuteAsync(null);
+        Assert.Equal("الرمز «A-01» مسجَّلٌ في هذا الفرع.", vm.ErrorMessageAr);
     }
 }
