@@ -15,6 +15,7 @@ using AlsaNor.Data.Hr;
 using AlsaNor.Data.Support;
 using AlsaNor.Desktop;
 using AlsaNor.Desktop.Composition;
+using AlsaNor.Desktop.Onboarding;
 using AlsaNor.Desktop.Services;
 using AlsaNor.Desktop.Session;
 using AlsaNor.Desktop.ViewModels;
@@ -226,5 +227,24 @@ public sealed class BackOfficeAdminTests
         vm.SelectedBranch = vm.Branches.Single(b => b.NameAr == "فرع الكرادة");
         await vm.ApproveBranchCommand.ExecuteAsync(null);
         Assert.Equal(("اعتُمد الفرع «فرع الكرادة».", string.Empty), (vm.StatusMessageAr, vm.ErrorMessageAr));
+    }
+
+    [Fact]
+    public void The_tour_walks_every_screen_once_and_is_not_offered_again_after_it_is_finished()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "alsanor-tour-" + Guid.NewGuid().ToString("N"), "tour-seen.txt");
+        var vm = new TourViewModel(new TourStore(path));
+        var visited = new List<string>();
+        vm.DestinationRequested += (_, destination) => visited.Add(destination);
+
+        vm.StartIfUnseen();
+        while (vm.IsRunning)
+        {
+            vm.NextCommand.Execute(null);
+        }
+
+        Assert.Equal(TourViewModel.Steps.Where(s => s.Destination is not null).Select(s => s.Destination!), visited);
+        Assert.False(new TourViewModel(new TourStore(path)).ShouldRunOnStartup);
+        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
     }
 }
