@@ -145,6 +145,27 @@ public sealed class BackOfficePurchasingTests
         Assert.NotEqual(owed, vm.BalanceText);
     }
 
+    [Fact]
+    public async Task The_document_numbering_tab_shows_the_counter_a_delivery_advanced()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IDocumentNumberingGateway, DocumentNumberingGateway>();
+            services.AddSingleton<DocumentNumberingViewModel>();
+        });
+        var supplier = await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner.AppUserId);
+        var itemId = await rig.Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(), rig.Owner.AppUserId);
+        await rig.Get<PurchaseReceivingService>().ReceiveAsync(
+            PurchasingRig.Delivery(supplier.SupplierId, itemId, "INV-4") with { AppUserId = rig.Owner.AppUserId });
+        var vm = rig.Get<DocumentNumberingViewModel>();
+
+        await vm.LoadCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        var row = Assert.Single(vm.Rows, r => r.State.SequenceName == "purchase_invoice");
+        Assert.Equal(1, row.State.CurrentValue);
+    }
+
     /// <summary>The file the user picks in the open-file dialog.</summary>
     private sealed class PickedFile(string path) : IImportFileSource
     {
