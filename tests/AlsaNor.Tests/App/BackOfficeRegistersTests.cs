@@ -110,4 +110,27 @@ public sealed class BackOfficeRegistersTests
         await vm.RegisterCommand.ExecuteAsync(null);
         Assert.Equal("الرمز «A-01» مسجَّلٌ في هذا الفرع.", vm.ErrorMessageAr);
     }
+
+    [Fact]
+    public async Task A_shelf_with_stock_is_listed_and_its_label_printed()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IShelfRegisterGateway, ShelfRegisterGateway>();
+            services.AddSingleton<ShelfRegisterViewModel>();
+        });
+        var supplier = await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner.AppUserId);
+        var itemId = await rig.Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(), rig.Owner.AppUserId);
+        var delivery = PurchasingRig.Delivery(supplier.SupplierId, itemId, "INV-5") with { AppUserId = rig.Owner.AppUserId };
+        await rig.Get<PurchaseReceivingService>().ReceiveAsync(delivery with { Lines = [delivery.Lines[0] with { LocationCode = "A-01" }] });
+        var vm = rig.Get<ShelfRegisterViewModel>();
+
+        await vm.LoadCommand.ExecuteAsync(null);
+        vm.SelectedShelf = Assert.Single(vm.Shelves, s => s.LocationCode == "A-01");
+        await vm.PrintShelfLabelCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("طُبع ملصق", vm.StatusAr);
+        Assert.True(await rig.PrintedAsync());
+    }
 }
