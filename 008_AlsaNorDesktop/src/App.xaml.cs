@@ -211,14 +211,14 @@ public partial class App : Application
 
     /// <summary>
     /// Saves the in-flight draft before the crash is reported.
-    /// <see cref="DraftRescue.Unsaved"/> when saving it failed.
+    /// <see cref="DraftRescue.Failed"/> when saving it failed.
     /// </summary>
     private DraftRescue RescueDraft()
     {
         try
         {
             // When the host or view model is missing this returns the default DraftRescue rather
-            // than Unsaved.
+            // than Failed.
             return _host?.Services.GetService<PosSaleViewModel>()
                 ?.SaveDraftBlockingForCrashOnly()
                 ?? default;
@@ -227,7 +227,7 @@ public partial class App : Application
         {
             Log()?.LogCritical(failure,
                 "Could not save the in-flight draft during a crash");
-            return DraftRescue.Unsaved;
+            return DraftRescue.Failed;
         }
     }
 

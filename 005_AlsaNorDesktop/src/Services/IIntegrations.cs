@@ -40,7 +40,7 @@ public interface IExportDestination
     /// <summary>
     /// Synchronous, as it waits on the user's choice.
     /// </summary>
-    string AskWhereToSave(string suggestedFileName);
+    string? AskWhereToSave(string suggestedFileName);
 }
 
 /// <summary>A grid that can build an export sheet of what it shows.</summary>
@@ -49,7 +49,7 @@ public interface IExportableGrid
     /// <summary>
     /// Builds the sheet from what the grid currently shows.
     /// </summary>
-    ExportSheet BuildExportSheet();
+    ExportSheet? BuildExportSheet();
 }
 
 /// <summary>Prints an export sheet.</summary>
