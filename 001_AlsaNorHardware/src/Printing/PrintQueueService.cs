@@ -106,9 +106,19 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
 
     public void Dispose()
     {
+        // The container hands this one instance out as itself, as IPrintQueue and as a hosted service, and disposes
+        // it once for each.
+        if (_disposed)
+        {
+            return;
+        }
+
+        _disposed = true;
         _stopping.Cancel();
         _stopping.Dispose();
     }
+
+    private bool _disposed;
 
     private async Task RunAsync(CancellationToken stopping)
     {
