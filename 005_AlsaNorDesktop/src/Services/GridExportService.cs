@@ -81,6 +81,7 @@ public sealed class GridExportService
         var check = await _permissions.RequireAsync(
             actingUser,
             PosPermission.ExportTables,
+            requireApprovalPin: false,
             promptForApproval: CancelledPrompt).ConfigureAwait(true);
 
         if (!check.Granted)
@@ -173,6 +174,7 @@ public sealed class GridExportService
         var check = await _permissions.RequireAsync(
             actingUser,
             PosPermission.ExportTables,
+            requireApprovalPin: false,
             promptForApproval: CancelledPrompt).ConfigureAwait(true);
 
         if (!check.Granted)

@@ -32,6 +32,9 @@ internal sealed class ShellHost : IAsyncDisposable
 
     public ShellNavigator Shell => Get<ShellNavigator>();
 
+    /// <summary>The approval PIN dialog: closed without an answer until a test types into it.</summary>
+    public ShellApproval Approval => (ShellApproval)Get<IApprovalPrompter>();
+
     /// <summary>Registers the program's parts and the host's hand-ins on <paramref name="services"/>.</summary>
     public static void Compose(IServiceCollection services, ServiceLifetime lifetime, string dataRoot, IExportDestination? destination = null)
     {
@@ -43,7 +46,7 @@ internal sealed class ShellHost : IAsyncDisposable
         services.AddAlsaNorApp(lifetime, new AlsaNorAppOptions { LogDirectory = Path.Combine(dataRoot, "logs") });
 
         services.AddSingleton<IHostFacts, DesktopHostFacts>();
-        services.AddSingleton<IApprovalPrompter>(new NoApproval());
+        services.AddSingleton<IApprovalPrompter>(new ShellApproval());
         services.AddSingleton(Unused<ISaleDialogs>());
         services.AddSingleton(destination ?? Unused<IExportDestination>());
         services.AddSingleton(Unused<IGridPrinter>());
@@ -107,12 +110,15 @@ internal sealed class ShellHost : IAsyncDisposable
 
     private static T Unused<T>() where T : class => DispatchProxy.Create<T, ShellUnusedPort>();
 
-    /// <summary>The approval prompt closed without an answer.</summary>
-    private sealed class NoApproval : IApprovalPrompter
-    {
-        public Task<(Guid UserId, string Reason)?> PromptAsync(string promptAr) =>
-            Task.FromResult<(Guid UserId, string Reason)?>(null);
-    }
+}
+
+/// <summary>The approval PIN dialog: answers with <see cref="Answer"/>, or closes without one while it is null.</summary>
+internal sealed class ShellApproval : IApprovalPrompter
+{
+    public (Guid UserId, string Pin)? Answer { get; set; }
+
+    public Task<(Guid UserId, string Reason)?> PromptAsync(string promptAr) =>
+        Task.FromResult<(Guid UserId, string Reason)?>(Answer);
 }
 
 /// <summary>A host port the test never reaches; any call fails the test.</summary>
