@@ -27,6 +27,7 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
 
     // Jobs enqueued and not yet printed or failed.
     private int _pending;
+    private int _disposed;
 
     public PrintQueueService(IReceiptPrinter printer, PrinterOptions options, IClock clock, ILogger<PrintQueueService> logger)
     {
@@ -104,21 +105,20 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
         }
     }
 
+    /// <summary>
+    /// The container disposes the one instance once per registration that hands it out (itself, IPrintQueue and the
+    /// hosted service), so only the first call does anything.
+    /// </summary>
     public void Dispose()
     {
-        // The container hands this one instance out as itself, as IPrintQueue and as a hosted service, and disposes
-        // it once for each.
-        if (_disposed)
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
         {
             return;
         }
 
-        _disposed = true;
         _stopping.Cancel();
         _stopping.Dispose();
     }
-
-    private bool _disposed;
 
     private async Task RunAsync(CancellationToken stopping)
     {
