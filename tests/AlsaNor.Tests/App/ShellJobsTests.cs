@@ -83,12 +83,13 @@ public sealed class ShellJobsTests
         var rail = ShellNavigator.PrimaryFor(shell.SignedInRole).Concat(ShellNavigator.OverflowFor(shell.SignedInRole)).Select(d => d.Key).ToList();
         Assert.Contains("Sale", rail);
         Assert.DoesNotContain("Reports", rail);
-        Assert.DoesNotContain("Staff", rail);
+        Assert.DoesNotContain("Users", rail);
         Assert.DoesNotContain("Settings", rail);
         Assert.Equal(8, rail.Count);
 
-        shell.Navigate("Staff");
-        shell.Navigate("Reports");
+        // Users and Prescriptions have no permission check of their own: only the role on the rail keeps them shut.
+        shell.Navigate("Users");
+        shell.Navigate("Prescriptions");
         Assert.Equal("Shift", shell.CurrentScreen!.Key);
         shell.Navigate("Cashbox");
         Assert.Equal("Cashbox", shell.CurrentScreen!.Key);
