@@ -186,8 +186,52 @@ public sealed class ShellJobsTests
         Assert.Equal(LicenceState.LockedLapsedAr, export.MessageAr);
     }
 
+    [Fact]
+    public async Task Export_is_refused_to_a_cashier_and_writes_nothing_for_an_empty_grid_or_a_cancelled_dialog()
+    {
+        var destination = new TempDestination { Cancel = true };
+        await using var host = await ShellHost.StartAsync(destination);
+        var owner = await host.ProvisionOwnerAsync();
+        var cashier = await host.Get<AppUserStore>().CreateAsync("cashier1", "علي", PosRole.Cashier, "5555", owner.AppUserId);
+        var session = host.Get<PosSession>();
+        var export = host.Get<GridExportService>();
+
+        session.SignIn((await host.Get<AppUserStore>().ListActiveWithPinAsync()).Single(u => u.AppUserId == cashier));
+        Assert.Equal(GridExportService.OwnerOnlyAr, (await export.ExportAsync(new OneRowGrid())).MessageAr);
+
+        session.SignIn(owner);
+        Assert.Equal("لا توجد بيانات معروضة لتصديرها.", (await export.ExportAsync(host.Get<CashboxViewModel>())).MessageAr);
+        Assert.Null(destination.SuggestedName);
+        var cancelled = await export.ExportAsync(new OneRowGrid());
+        Assert.Equal("أُلغي التصدير.", cancelled.MessageAr);
+        Assert.Null(cancelled.Path);
+    }
+
+    [Fact]
+    public async Task The_welcome_flow_refuses_a_mismatched_pin_and_a_second_owner()
+    {
+        await using var host = await ShellHost.StartAsync();
+        var welcome = host.Get<WelcomeViewModel>();
+        welcome.PharmacyNameAr = "صيدلية الشفاء";
+        welcome.Phone = "07700000000";
+        welcome.Address = "بغداد";
+        welcome.Pin = "2468";
+        welcome.PinConfirmation = "2469";
+
+        await welcome.CreateOwnerCommand.ExecuteAsync(null);
+        Assert.Equal(WelcomeViewModel.PinConfirmationMessageAr, welcome.ErrorMessageAr);
+
+        await host.ProvisionOwnerAsync();
+        welcome.PinConfirmation = "2468";
+        await welcome.CreateOwnerCommand.ExecuteAsync(null);
+        Assert.Equal(WelcomeViewModel.AlreadyProvisionedMessageAr, welcome.ErrorMessageAr);
+        Assert.Single(await host.Get<AppUserStore>().ListAllAsync());
+    }
+
     private sealed class TempDestination : IExportDestination
     {
+        public bool Cancel { get; init; }
+
         public string? SuggestedName { get; private set; }
 
         public string? Path { get; private set; }
@@ -195,6 +239,11 @@ public sealed class ShellJobsTests
         public string? AskWhereToSave(string suggestedFileName)
         {
             SuggestedName = suggestedFileName;
+            if (Cancel)
+            {
+                return null;
+            }
+
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
             return Path;
         }
