@@ -19,7 +19,7 @@ public sealed class TillCashTests : IAsyncLifetime
     public async Task DisposeAsync() => await _rig.DisposeAsync();
 
     [Fact]
-    public async Task A_shift_is_refused_on_an_empty_float_opened_and_closed_short_only_with_a_reason()
+    public async Task A_shift_is_refused_on_an_empty_float_opened_closed_short_only_with_a_reason_and_its_z_report_printed()
     {
         ShiftViewModel shift = _rig.Get<ShiftViewModel>();
         shift.OpeningFloatText = "";
@@ -41,6 +41,24 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(new ClosedCashSession(session, 50_000 * Dinar, 49_000 * Dinar, -1_000 * Dinar), shift.LastClose);
         Assert.False(shift.HasOpenShift);
         Assert.Null(await _rig.Get<CashSessionStore>().FindOpenAsync(_rig.Cashier.AppUserId));
+
+        await shift.PrintShiftReportCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, shift.ErrorMessageAr);
+        Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the Z report was printed and cut");
+    }
+
+    [Fact]
+    public async Task The_open_shifts_on_this_device_name_the_cashiers_own()
+    {
+        await _rig.OpenShiftAsync();
+        await _rig.Get<CashSessionStore>().OpenAsync(_rig.Owner.AppUserId, 0);
+        OpenShiftsViewModel shifts = _rig.Get<OpenShiftsViewModel>();
+
+        await shifts.LoadAsync();
+
+        Assert.Equal(2, shifts.OpenCount);
+        Assert.False(shifts.IsAloneOnThisTill);
+        Assert.Contains(shifts.Shifts, line => line.WhoAr == "سارة — أنت");
     }
 
     [Fact]
@@ -61,6 +79,27 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(string.Empty, cashbox.ErrorMessageAr);
         Assert.Equal(15_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
         Assert.Equal(15_000 * Dinar, (await _rig.Get<CashBookReader>().ReadAsync(session))!.Lines[^1].RunningBalanceMinor);
+    }
+
+    [Fact]
+    public async Task An_expense_is_paid_out_under_a_new_category_and_refused_without_one()
+    {
+        Guid session = await _rig.OpenShiftAsync(10_000 * Dinar);
+        CashboxViewModel cashbox = _rig.Get<CashboxViewModel>();
+        cashbox.ApprovalPrompt = () => _rig.Approver.PromptAsync("مصروف");
+        _rig.OwnerApprovesWith(OwnerPin);
+        cashbox.AmountText = "1500";
+        await cashbox.RecordCommand.ExecuteAsync(null);
+        Assert.Equal("اختر فئة المصروف. لا يُسجَّل مصروف بلا فئة.", cashbox.ErrorMessageAr);
+
+        cashbox.NewCategoryNameAr = "تنظيف";
+        await cashbox.AddCategoryCommand.ExecuteAsync(null);
+        Assert.Equal("تنظيف", cashbox.SelectedCategory?.NameAr);
+        cashbox.NoteAr = "مواد تنظيف";
+        await cashbox.RecordCommand.ExecuteAsync(null);
+
+        Assert.Equal(string.Empty, cashbox.ErrorMessageAr);
+        Assert.Equal(8_500 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
     }
 
     [Fact]
@@ -99,5 +138,6 @@ public sealed class TillCashTests : IAsyncLifetime
         Assert.Equal(1_000 * Dinar, Assert.Single(debts.Debtors).BalanceMinor);
         Assert.Equal(2_000 * Dinar, (await _rig.Get<CashSessionStore>().PeekAsync(session)).ExpectedCashMinor);
         Assert.True(debts.ReverseCommand.CanExecute(null));
+        Assert.True(_rig.Printer.AllBytes.AsSpan().IndexOf(new byte[] { 0x1D, 0x56 }) > 0, "the payment receipt was printed");
     }
 }

@@ -26,6 +26,12 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public string HoldLabel { get; set; } = string.Empty;
 
+    public string CustomerSearch { get; set; } = string.Empty;
+
+    public string BatchNo { get; set; } = string.Empty;
+
+    public string BatchReason { get; set; } = string.Empty;
+
     public Task SaleHistoryAsync(SaleHistoryViewModel viewModel) => Open(nameof(SaleHistoryAsync), History(viewModel));
 
     public Task<string> HoldLabelAsync() => Open(nameof(HoldLabelAsync), Task.FromResult(HoldLabel));
@@ -33,8 +39,9 @@ internal sealed class TillDialogs : ISaleDialogs
     public Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves) =>
         throw new NotSupportedException();
 
+    /// <summary>Picks the batch numbered <see cref="BatchNo"/>, giving <see cref="BatchReason"/>.</summary>
     public Task<(Guid BatchId, string Label)?> BatchPickerAsync(string itemNameAr, IReadOnlyList<CorrectableBatch> batches, string businessDate) =>
-        throw new NotSupportedException();
+        Open(nameof(BatchPickerAsync), Task.FromResult<(Guid, string)?>((batches.Single(b => b.BatchNo == BatchNo).ItemBatchId, BatchReason)));
 
     public Task<long?> LineDiscountAsync(PosBasketLine line, long lineAmountMinor, int ceilingPercent) =>
         Open(nameof(LineDiscountAsync), Task.FromResult(LineDiscount));
@@ -48,7 +55,16 @@ internal sealed class TillDialogs : ISaleDialogs
     public Task<long?> InvoiceDiscountAsync(long currentDiscountMinor, long invoiceAmountMinor, int ceilingPercent) =>
         throw new NotSupportedException();
 
-    public Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel) => throw new NotSupportedException();
+    /// <summary>Searches for <see cref="CustomerSearch"/> and chooses the first hit.</summary>
+    public async Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel)
+    {
+        Opened.Add(nameof(CustomerPickerAsync));
+        viewModel.SearchText = CustomerSearch;
+        await viewModel.SearchCommand.ExecuteAsync(null);
+        viewModel.SelectedHit = viewModel.Results[0];
+        viewModel.ChooseCommand.Execute(null);
+        return viewModel.Picked!;
+    }
 
     public Task<bool> ShortageAsync(ShortageDialogViewModel viewModel, Func<Task<(Guid UserId, string Reason)?>> approvalPrompt) =>
         Open(nameof(ShortageAsync), Shortage(viewModel, approvalPrompt));
