@@ -24,9 +24,13 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public long? Quantity { get; set; }
 
+    public long? InvoiceDiscount { get; set; }
+
     public string HoldLabel { get; set; } = string.Empty;
 
     public string CustomerSearch { get; set; } = string.Empty;
+
+    public string ItemSearch { get; set; } = string.Empty;
 
     public string BatchNo { get; set; } = string.Empty;
 
@@ -36,8 +40,13 @@ internal sealed class TillDialogs : ISaleDialogs
 
     public Task<string> HoldLabelAsync() => Open(nameof(HoldLabelAsync), Task.FromResult(HoldLabel));
 
-    public Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves) =>
-        throw new NotSupportedException();
+    /// <summary>Types <see cref="ItemSearch"/> and picks the first item ranked.</summary>
+    public async Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves)
+    {
+        Opened.Add(nameof(ItemSearchAsync));
+        ItemSearchOutcome outcome = await search(ItemSearch);
+        return outcome.Items.Count > 0 ? outcome.Items[0].Card.ItemId : null;
+    }
 
     /// <summary>Picks the batch numbered <see cref="BatchNo"/>, giving <see cref="BatchReason"/>.</summary>
     public Task<(Guid BatchId, string Label)?> BatchPickerAsync(string itemNameAr, IReadOnlyList<CorrectableBatch> batches, string businessDate) =>
@@ -53,7 +62,7 @@ internal sealed class TillDialogs : ISaleDialogs
         Open(nameof(HeldInvoicesAsync), Task.FromResult<Guid?>(rows.Count > 0 ? rows[0].Draft.DraftId : null));
 
     public Task<long?> InvoiceDiscountAsync(long currentDiscountMinor, long invoiceAmountMinor, int ceilingPercent) =>
-        throw new NotSupportedException();
+        Open(nameof(InvoiceDiscountAsync), Task.FromResult(InvoiceDiscount));
 
     /// <summary>Searches for <see cref="CustomerSearch"/> and chooses the first hit.</summary>
     public async Task<CustomerPick> CustomerPickerAsync(CustomerPickerViewModel viewModel)

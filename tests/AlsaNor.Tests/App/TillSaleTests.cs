@@ -95,6 +95,19 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_item_found_by_name_is_added_to_the_basket()
+    {
+        await _rig.StockItemAsync("بانادول", Barcode, 1_000 * Dinar, 10);
+        _rig.Dialogs.ItemSearch = "بانادول";
+
+        await _sale.SearchByNameAsync();
+
+        PosBasketLine line = Assert.Single(_sale.Lines);
+        Assert.Equal(("بانادول", 1L), (line.NameAr, line.QtyBase));
+        Assert.Equal(1_000 * Dinar, _sale.TotalMinor);
+    }
+
+    [Fact]
     public async Task A_batch_is_chosen_over_fefo_only_on_the_owners_pin_and_the_sale_takes_it()
     {
         await _rig.OpenShiftAsync();
@@ -157,13 +170,16 @@ public sealed class TillSaleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_held_invoice_is_resumed_with_its_basket()
+    public async Task A_held_invoice_is_resumed_with_its_basket_and_its_approved_invoice_discount()
     {
         await _rig.OpenShiftAsync();
         await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
         await _sale.HandleScanAsync(new ScannedCode(Barcode, null, null, null, null, null));
         await _sale.HandleScanAsync(new ScannedCode(Barcode, null, null, null, null, null));
 
+        _rig.Dialogs.InvoiceDiscount = 500 * Dinar;
+        await _sale.DiscountInvoiceAsync();
+        Assert.Equal(3_500 * Dinar, _sale.TotalMinor);
         _rig.Dialogs.HoldLabel = "طاولة ٣";
         await _sale.HoldInvoiceAsync();
         Assert.Empty(_sale.Lines);
@@ -173,11 +189,13 @@ public sealed class TillSaleTests : IAsyncLifetime
 
         PosBasketLine line = Assert.Single(_sale.Lines);
         Assert.Equal(("شراب", 2L), (line.NameAr, line.QtyBase));
+        Assert.Equal((500 * Dinar, 3_500 * Dinar), (_sale.InvoiceDiscountMinor, _sale.TotalMinor));
+        Assert.Equal(_rig.Cashier.AppUserId, _sale.InvoiceDiscountApprovedByUserId);
         Assert.Empty(await _sale.ListHeldAsync());
     }
 
     [Fact]
-    public async Task A_return_from_the_sale_history_is_refused_over_the_remaining_quantity_or_on_a_wrong_pin_and_taken_on_the_approval()
+    public async Task A_sale_in_the_history_is_reprinted_and_its_return_refused_over_the_remaining_quantity_or_on_a_wrong_pin_and_taken_on_the_approval()
     {
         Guid session = await _rig.OpenShiftAsync();
         Guid item = await _rig.StockItemAsync("شراب", Barcode, 2_000 * Dinar, 10);
@@ -197,6 +215,8 @@ public sealed class TillSaleTests : IAsyncLifetime
             screen.SelectedSale = Assert.Single(screen.Sales);
             for (int i = 0; i < 100 && screen.Lines.Count == 0; i++) await Task.Delay(20);
             Assert.Equal("2", Assert.Single(screen.Lines).RemainingAr);
+            await screen.ReprintReceiptCommand.ExecuteAsync(null);
+            Assert.Equal("أُرسلت نسخة الفاتورة إلى الطابعة.", screen.StatusMessageAr);
             screen.Lines[0].QtyToReturnText = "3";
             await screen.TakeReturnCommand.ExecuteAsync(null);
             Assert.Contains("المتبقّي للإرجاع 2", screen.ErrorMessageAr);
