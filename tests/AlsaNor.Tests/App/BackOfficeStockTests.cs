@@ -164,4 +164,77 @@ public sealed class BackOfficeStockTests
         Assert.Equal(InventoryViewModel.SupplierReturnsTabIndex, vm.SelectedIndex);
         Assert.Equal(("40", batchId), (Assert.Single(vm.SupplierReturns.Lines).QtyText, vm.SupplierReturns.Lines[0].Seed.ItemBatchId));
     }
+
+    [Fact]
+    public async Task A_lot_is_corrected_to_the_shelf_count_with_a_reason_and_an_unchanged_count_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IStockCorrectionGateway, StockCorrectionGateway>();
+            services.AddSingleton<StockCorrectionViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockCorrectionViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        vm.ItemQuery = "6291234567890";
+        await vm.FindItemCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && vm.Batches.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        vm.SelectedBatch = Assert.Single(vm.Batches);
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Miscount);
+
+        vm.CountedQtyText = "40";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal("الكمية المعدودة تساوي المسجَّلة — لا يوجد ما يُصحَّح.", vm.ErrorMessageAr);
+
+        vm.CountedQtyText = "42";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.NotEqual(string.Empty, vm.SummaryAr);
+        Assert.Equal(42, await rig.OnHandAsync(itemId));
+    }
+
+    [Fact]
+    public void Only_the_dashboard_and_the_reports_open_in_a_second_window()
+    {
+        Assert.All(SecondWindowPolicy.Readable, key => Assert.True(SecondWindowPolicy.MayOpen(key)));
+        Assert.False(SecondWindowPolicy.MayOpen(SecondWindowPolicy.SaleKey));
+        Assert.False(SecondWindowPolicy.MayOpen(null));
+        Assert.StartsWith("شاشة البيع تفتح في نافذة واحدة فقط", SecondWindowPolicy.RefusalAr(SecondWindowPolicy.SaleKey));
+    }
+
+    [Fact]
+    public async Task A_lot_in_stock_shows_in_the_stock_table_the_drug_locator_and_the_item_ledger()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IStockLookupGateway, StockLookupGateway>();
+            services.AddSingleton<StockLookupViewModel>();
+            services.AddSingleton<IDrugLocatorGateway, DrugLocatorGateway>();
+            services.AddSingleton<DrugLocatorViewModel>();
+            services.AddSingleton<IItemLedgerGateway, ItemLedgerGateway>();
+            services.AddSingleton<ItemLedgerViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var lookup = rig.Get<StockLookupViewModel>();
+        var locator = rig.Get<DrugLocatorViewModel>();
+        var ledger = rig.Get<ItemLedgerViewModel>();
+
+        await lookup.LoadCommand.ExecuteAsync(null);
+        Assert.Equal("أموكسيسيلين", Assert.Single(lookup.Lines).NameAr);
+
+        locator.Query = "أموكسيسيلين";
+        await locator.SearchCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && locator.Locations.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(("L1", 40L, true), (Assert.Single(locator.Locations).Location.BatchNo, locator.Locations[0].Location.QtyOnHandBase, locator.Locations[0].Location.IsNextOut));
+
+        await ledger.ShowAsync(new ItemLedgerRequest(itemId, "أموكسيسيلين"));
+        Assert.Equal((40L, 40L), (Assert.Single(ledger.Lines).Row.QtyDelta, ledger.Lines[0].Row.BalanceAfterBase));
+    }
 }
