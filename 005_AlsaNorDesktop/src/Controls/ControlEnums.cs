@@ -4,9 +4,9 @@ namespace AlsaNor.Desktop.Controls;
 public enum BadgeTone { Neutral, Info, Ok, Attention, Warn, Danger }
 
 /// <summary>
-/// Banner tone. Mirrors <see cref="BadgeTone"/> minus Neutral.
+/// Banner tone; the web banner's CSS class is its name in lower case (<c>tone-error</c>).
 /// </summary>
-public enum BannerTone { Info, Ok, Warn, Danger }
+public enum BannerTone { Info, Success, Warning, Error }
 
 /// <summary>
 /// Which kind of hold is being shown: nothing here, still loading, or a read that failed.

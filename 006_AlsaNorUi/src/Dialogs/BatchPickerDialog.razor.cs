@@ -317,7 +317,7 @@ public class BatchPickerDialog : ComponentBase
 
         public Desktop.Controls.BadgeTone StateTone =>
             IsExpired ? Desktop.Controls.BadgeTone.Danger
-            : OnHandBase > 0 ? Desktop.Controls.BadgeTone.Success
+            : OnHandBase > 0 ? Desktop.Controls.BadgeTone.Ok
             : Desktop.Controls.BadgeTone.Neutral;
 
         /// <summary>

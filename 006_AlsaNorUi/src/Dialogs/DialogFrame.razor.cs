@@ -95,7 +95,7 @@ public class DialogFrame : ComponentBase, IDisposable
     {
         // Pushed with alwaysActive so this dialog's route keeps receiving keys while it is open;
         // the handle is kept to release the route in Dispose.
-        _keys = Session.Get<KeyRouter>().Push(HandleAsync, alwaysActive: true);
+        _keys = Session.Get<KeyRouter>().Push(HandleAsync, modal: true);
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

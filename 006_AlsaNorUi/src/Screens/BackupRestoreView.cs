@@ -130,7 +130,7 @@ public class BackupRestoreView : VmView<BackupRestoreViewModel>
 
             builder.OpenComponent<CareBanner>(53);
             builder.AddComponentParameter(54, "Text", Vm.WarningAr);
-            builder.AddComponentParameter(55, "Tone", BannerTone.Danger);
+            builder.AddComponentParameter(55, "Tone", BannerTone.Error);
             builder.CloseComponent();
 
             // Restore, behind the typed confirmation phrase.

@@ -32,7 +32,7 @@ public class CareApp : ComponentBase, IDisposable
 
         // The composer is started before the first render of the shell, so the sale screen is
         // ready when the host shows it.
-        await Session.Get<PosSaleScreenComposer>().StartAsync();
+        await Session.Get<PosSaleScreenComposer>().StartAsync(CancellationToken.None);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
