@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components;
-using AlsaNor.App.Security;
 using AlsaNor.Desktop.Controls;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Ui.Components;
