@@ -654,6 +654,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
             var grant = await _permissions.RequireAsync(
                 actingUser,
                 PosPermission.ChangeSettings,
+                requireApprovalPin: false,
                 CancelledPrompt).ConfigureAwait(true);
             if (!grant.Granted)
             {
@@ -718,6 +719,7 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
             var grant = await _permissions.RequireAsync(
                 actingUser,
                 PosPermission.ManageStaff,
+                requireApprovalPin: false,
                 CancelledPrompt).ConfigureAwait(true);
             if (!grant.Granted)
             {
