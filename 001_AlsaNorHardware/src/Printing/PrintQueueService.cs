@@ -27,6 +27,7 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
 
     // Jobs enqueued and not yet printed or failed.
     private int _pending;
+    private int _disposed;
 
     public PrintQueueService(IReceiptPrinter printer, PrinterOptions options, IClock clock, ILogger<PrintQueueService> logger)
     {
@@ -104,12 +105,12 @@ public sealed class PrintQueueService : IPrintQueue, IHostedService, IDisposable
         }
     }
 
-    private int _disposed;
-
+    /// <summary>
+    /// The container disposes the one instance once per registration that hands it out (itself, IPrintQueue and the
+    /// hosted service), so only the first call does anything.
+    /// </summary>
     public void Dispose()
     {
-        // The one instance is handed out as itself, as IPrintQueue and as the hosted service, so the container
-        // disposes it once for each.
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
         {
             return;

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Data.Inventory;
+using AlsaNor.Desktop.Composition;
 using AlsaNor.Desktop.ViewModels;
 
 namespace AlsaNor.Tests.App;
@@ -62,5 +63,146 @@ public sealed class BackOfficeStockTests
         Assert.StartsWith("رُحِّل الجرد", vm.SummaryAr);
         Assert.Equal(38, await rig.OnHandAsync(itemId));
         Assert.Null(vm.SessionId);
+    }
+
+    [Fact]
+    public async Task Broken_stock_is_written_off_on_the_owners_pin_and_a_live_lot_cannot_be_called_expired()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IStockWriteOffGateway, StockWriteOffGateway>();
+            services.AddSingleton<StockWriteOffViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockWriteOffViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        vm.ItemQuery = "6291234567890";
+        await vm.FindItemCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && vm.Batches.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        vm.SelectedBatch = Assert.Single(vm.Batches);
+        vm.QuantityText = "5";
+
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Expiry);
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.NotEqual(string.Empty, vm.ErrorMessageAr);
+        Assert.Equal(40, await rig.OnHandAsync(itemId));
+
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Damage);
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("أُتلفت 5 وحدة من الدفعة L1 (غير منتهية!)", vm.SummaryAr);
+        Assert.Equal(35, await rig.OnHandAsync(itemId));
+        Assert.True(await rig.PrintedAsync());
+    }
+
+    [Fact]
+    public async Task A_lot_marked_on_the_expiry_dashboard_is_handed_to_the_write_off_and_the_supplier_return_tabs()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IReceivingGateway, ReceivingGateway>();
+            services.AddSingleton<ReceivingViewModel>();
+            services.AddSingleton<IExpiryGateway, ExpiryGateway>();
+            services.AddSingleton<IStockLookupGateway, StockLookupGateway>();
+            services.AddSingleton<StockLookupViewModel>();
+            services.AddSingleton<IDrugLocatorGateway, DrugLocatorGateway>();
+            services.AddSingleton<DrugLocatorViewModel>();
+            services.AddSingleton<ISearchSynonymsGateway, SearchSynonymsGateway>();
+            services.AddSingleton<SearchSynonymsViewModel>();
+            services.AddSingleton<IShelfRegisterGateway, ShelfRegisterGateway>();
+            services.AddSingleton<ShelfRegisterViewModel>();
+            services.AddSingleton<ISectionRegisterGateway, SectionRegisterGateway>();
+            services.AddSingleton<SectionRegisterViewModel>();
+            services.AddSingleton<IIngredientRegisterGateway, IngredientRegisterGateway>();
+            services.AddSingleton<IngredientRegisterViewModel>();
+            services.AddSingleton<ITherapeuticGroupGateway, TherapeuticGroupGateway>();
+            services.AddSingleton<TherapeuticGroupViewModel>();
+            services.AddSingleton<ExpiryDashboardViewModel>();
+            services.AddSingleton<IForecastGateway, ForecastGateway>();
+            services.AddSingleton<ForecastViewModel>();
+            services.AddSingleton<IItemLedgerGateway, ItemLedgerGateway>();
+            services.AddSingleton<ItemLedgerViewModel>();
+            services.AddSingleton<ISupplierAccountGateway, SupplierAccountGateway>();
+            services.AddSingleton<SupplierAccountViewModel>();
+            services.AddSingleton<ISupplierReturnGateway, SupplierReturnGateway>();
+            services.AddSingleton<SupplierReturnViewModel>();
+            services.AddSingleton<IStockCorrectionGateway, StockCorrectionGateway>();
+            services.AddSingleton<StockCorrectionViewModel>();
+            services.AddSingleton<IStockCountGateway, StockCountGateway>();
+            services.AddSingleton<StockCountViewModel>();
+            services.AddSingleton<IItemCardGateway, ItemCardGateway>();
+            services.AddSingleton<ItemCardViewModel>();
+            services.AddSingleton<ISupplierCardGateway, SupplierCardGateway>();
+            services.AddSingleton<SupplierCardViewModel>();
+            services.AddSingleton<IStockWriteOffGateway, StockWriteOffGateway>();
+            services.AddSingleton<StockWriteOffViewModel>();
+            services.AddSingleton<InventoryViewModel>();
+        });
+        var soon = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        var (_, batchId) = await rig.StockedItemAsync(expiry: soon);
+        var vm = rig.Get<InventoryViewModel>();
+
+        await vm.Expiry.RefreshCommand.ExecuteAsync(null);
+        vm.Expiry.WriteOffCommand.Execute(null);
+        Assert.Equal("حدّد الدفعة التي ستُتلَف أولًا.", vm.Expiry.ErrorMessageAr);
+        Assert.Single(vm.Expiry.Within30.Rows).IsSelected = true;
+
+        vm.Expiry.WriteOffCommand.Execute(null);
+        Assert.Equal(InventoryViewModel.StockWriteOffTabIndex, vm.SelectedIndex);
+        for (var i = 0; i < 250 && vm.StockWriteOff.SelectedBatch is null; i++)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(batchId, vm.StockWriteOff.SelectedBatch!.ItemBatchId);
+
+        vm.Expiry.ReturnToSupplierCommand.Execute(null);
+        Assert.Equal(InventoryViewModel.SupplierReturnsTabIndex, vm.SelectedIndex);
+        Assert.Equal(("40", batchId), (Assert.Single(vm.SupplierReturns.Lines).QtyText, vm.SupplierReturns.Lines[0].Seed.ItemBatchId));
+    }
+
+    [Fact]
+    public async Task A_lot_is_corrected_to_the_shelf_count_with_a_reason_and_an_unchanged_count_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IPosCatalogue, ItemStoreCatalogue>();
+            services.AddSingleton<IStockCorrectionGateway, StockCorrectionGateway>();
+            services.AddSingleton<StockCorrectionViewModel>();
+        });
+        var (itemId, _) = await rig.StockedItemAsync();
+        var vm = rig.Get<StockCorrectionViewModel>();
+        vm.ApprovalPrompt = rig.OwnerApproves;
+        vm.ItemQuery = "6291234567890";
+        await vm.FindItemCommand.ExecuteAsync(null);
+        for (var i = 0; i < 250 && vm.Batches.Count == 0; i++)
+        {
+            await Task.Delay(20);
+        }
+        vm.SelectedBatch = Assert.Single(vm.Batches);
+        vm.SelectedReason = vm.Reasons.Single(r => r.Code == StockCorrectionReasons.Miscount);
+
+        vm.CountedQtyText = "40";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal("الكمية المعدودة تساوي المسجَّلة — لا يوجد ما يُصحَّح.", vm.ErrorMessageAr);
+
+        vm.CountedQtyText = "42";
+        await vm.PostCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.NotEqual(string.Empty, vm.SummaryAr);
+        Assert.Equal(42, await rig.OnHandAsync(itemId));
+    }
+
+    [Fact]
+    public void Only_the_dashboard_and_the_reports_open_in_a_second_window()
+    {
+        Assert.All(SecondWindowPolicy.Readable, key => Assert.True(SecondWindowPolicy.MayOpen(key)));
+        Assert.False(SecondWindowPolicy.MayOpen(SecondWindowPolicy.SaleKey));
+        Assert.False(SecondWindowPolicy.MayOpen(null));
+        Assert.StartsWith("شاشة البيع تفتح في نافذة واحدة فقط", SecondWindowPolicy.RefusalAr(SecondWindowPolicy.SaleKey));
     }
 }
