@@ -1,0 +1,91 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Data.Identity;
+using AlsaNor.Data.Sync;
+using AlsaNor.Desktop.Composition;
+using AlsaNor.Tests.Data;
+using AlsaNor.Ui.Infrastructure;
+using AlsaNor.Ui.Shell;
+using AlsaNor.Ui.Web;
+
+namespace AlsaNor.Tests.Ui;
+
+/// <summary>
+/// The browser shell as the web host composes it: the host's registration lines (009_AlsaNorWeb/src/Program.cs)
+/// on a temp data root, one circuit's scope, and CareApp rendered with a session built the way WebRoot builds it.
+/// </summary>
+internal sealed class ShellRig : IAsyncDisposable
+{
+    private readonly MainDatabaseHost _host;
+    private readonly AsyncServiceScope _scope;
+
+    private ShellRig(MainDatabaseHost host)
+    {
+        _host = host;
+        _scope = host.Services.CreateAsyncScope();
+        Context.JSInterop.Mode = JSRuntimeMode.Loose;
+        Context.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        Shell = Context.Render<CareApp>(p => p.Add(x => x.Session, new CareSession(_scope.ServiceProvider)));
+    }
+
+    public BunitContext Context { get; } = new();
+
+    public IRenderedComponent<CareApp> Shell { get; }
+
+    /// <param name="withOwner">Provision the pharmacy and its owner (PIN 1234) before the page opens.</param>
+    public static async Task<ShellRig> StartAsync(bool withOwner)
+    {
+        var dataRoot = Path.Combine(Path.GetTempPath(), "alsanor-web-" + Guid.NewGuid().ToString("N"));
+        var host = await MainDatabaseHost.StartAsync(dataRoot, services =>
+        {
+            services.AddSingleton<IEnrolmentClient, EnrolmentClient>();
+            services.AddSyncClient(new SyncClientOptions());
+            services.AddTillServices();
+            services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
+            services.AddAlsaNorWebScreens(dataRoot, Path.Combine(dataRoot, "logs"));
+        });
+        if (withOwner)
+            await host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"));
+        return new ShellRig(host);
+    }
+
+    /// <summary>Presses a button of the page by its text, as a user would.</summary>
+    public void Click(string text, string scope = "button") =>
+        Shell.WaitForAssertion(() => Shell.FindAll(scope).First(b => b.TextContent.Trim() == text).Click());
+
+    /// <summary>The owner signs in on the sign-in screen with the PIN pad.</summary>
+    public void SignIn()
+    {
+        Click("المالك", ".user-tile");
+        foreach (var digit in "1234") Click(digit.ToString());
+        Click("دخول");
+        Shell.WaitForElement(".rail");
+    }
+
+    /// <summary>Returns to a locked till: the PIN typed on the keyboard, then Enter.</summary>
+    public void Unlock()
+    {
+        Click("المالك", ".lock-veil .user-tile");
+        Shell.Find(".lock-veil .pin-box").Input("1234");
+        Shell.Find(".lock-veil .pin-box").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
+    }
+
+    /// <summary>
+    /// Opens a rail entry, the «المزيد» drawer first when the entry sits in it; answers the key of the screen the
+    /// shell then shows.
+    /// </summary>
+    public string? Open(string railText)
+    {
+        if (!Shell.FindAll(".rail .btn-rail").Any(b => b.TextContent.Trim() == railText)) Click("المزيد", ".rail .btn-rail");
+        Click(railText, ".rail .btn-rail");
+        return _scope.ServiceProvider.GetRequiredService<ShellNavigator>().CurrentScreen?.Key;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Context.DisposeAsync();
+        await _scope.DisposeAsync();
+        await _host.DisposeAsync();
+    }
+}
