@@ -29,10 +29,12 @@ public sealed class ShellJobsTests
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
         rig.SignIn();
-        // Reports asks for a PIN approval first and is not drawn yet (issue 17); attendance is the desktop's kiosk.
-        foreach (var entry in ShellNavigator.Destinations.Where(d => d.Key is not ("Reports" or "Attendance")))
+        // Attendance is the desktop's kiosk window; the web rail leaves it out.
+        foreach (var entry in ShellNavigator.Destinations.Where(d => d.Key != "Attendance"))
         {
-            Assert.Equal(entry.Key, rig.Open(entry.LabelAr));
+            rig.Open(entry.LabelAr);
+            if (entry.Key == "Reports") rig.Approve();
+            rig.Shell.WaitForAssertion(() => Assert.Equal(entry.Key, rig.CurrentScreenKey));
             Assert.Empty(rig.Shell.FindAll(".not-built"));
         }
     }

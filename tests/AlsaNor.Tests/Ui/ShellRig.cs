@@ -71,16 +71,22 @@ internal sealed class ShellRig : IAsyncDisposable
         Shell.Find(".lock-veil .pin-box").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
     }
 
-    /// <summary>
-    /// Opens a rail entry, the «المزيد» drawer first when the entry sits in it; answers the key of the screen the
-    /// shell then shows.
-    /// </summary>
-    public string? Open(string railText)
+    /// <summary>Opens a rail entry, the «المزيد» drawer first when the entry sits in it.</summary>
+    public void Open(string railText)
     {
         if (!Shell.FindAll(".rail .btn-rail").Any(b => b.TextContent.Trim() == railText)) Click("المزيد", ".rail .btn-rail");
         Click(railText, ".rail .btn-rail");
-        return _scope.ServiceProvider.GetRequiredService<ShellNavigator>().CurrentScreen?.Key;
     }
+
+    /// <summary>The owner approves the open «موافقة صيدلاني» dialog with the PIN.</summary>
+    public void Approve()
+    {
+        Shell.WaitForElement(".dialog input[type=password]").Input("1234");
+        Click("موافقة", ".dialog button");
+    }
+
+    /// <summary>The key of the screen the shell shows.</summary>
+    public string? CurrentScreenKey => _scope.ServiceProvider.GetRequiredService<ShellNavigator>().CurrentScreen?.Key;
 
     public async ValueTask DisposeAsync()
     {
