@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components;
-using AlsaNor.App.Security;
 using AlsaNor.Desktop.Controls;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Ui.Components;
@@ -130,7 +129,7 @@ public class BackupRestoreView : VmView<BackupRestoreViewModel>
 
             builder.OpenComponent<CareBanner>(53);
             builder.AddComponentParameter(54, "Text", Vm.WarningAr);
-            builder.AddComponentParameter(55, "Tone", BannerTone.Danger);
+            builder.AddComponentParameter(55, "Tone", BannerTone.Error);
             builder.CloseComponent();
 
             // Restore, behind the typed confirmation phrase.
