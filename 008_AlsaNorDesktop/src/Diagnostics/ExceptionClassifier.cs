@@ -3,6 +3,7 @@ using System.Windows.Data;
 using System.Windows.Markup;
 using AlsaNor.Core.Inventory;
 using AlsaNor.Core.Pricing;
+using AlsaNor.Core;
 
 namespace AlsaNor.Desktop.Diagnostics;
 
