@@ -1,11 +1,21 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Attendance;
+using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Attendance.Devices;
+using AlsaNor.Attendance.Employees;
+using AlsaNor.Attendance.Hosting;
 using AlsaNor.Core.Security;
 using AlsaNor.Data.Backup;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Inventory;
 using AlsaNor.Data.MainDatabase;
+using AlsaNor.Data.Feedback;
+using AlsaNor.Data.Hr;
+using AlsaNor.Data.Support;
+using AlsaNor.Desktop;
 using AlsaNor.Desktop.Composition;
+using AlsaNor.Desktop.Services;
 using AlsaNor.Desktop.Session;
 using AlsaNor.Desktop.ViewModels;
 using AlsaNor.Tests.Data;
@@ -56,13 +66,7 @@ public sealed class BackOfficeAdminTests
 
         await vm.TestPrintCommand.ExecuteAsync(null);
         Assert.Equal("أُرسل الاختبار إلى الطابعة.", vm.PrinterMessageAr);
-        var bytes = rig.Printer.ReceivedBytes();
-        for (var i = 0; i < 250 && !bytes.AsSpan().EndsWith(new byte[] { 0x1D, 0x56, 0x01 }); i++)
-        {
-            await Task.Delay(20);
-            bytes = rig.Printer.ReceivedBytes();
-        }
-        Assert.Equal([0x1B, 0x40], bytes[..2]);
+        Assert.True(await rig.PrintedAsync());
 
         var cashierId = await rig.Get<AppUserStore>().CreateAsync("ali", "علي", PosRole.Cashier, "5678", rig.Owner.AppUserId);
         rig.Get<PosSession>().SignIn(new SignedInUser(cashierId, "ali", "علي", PosRole.Cashier));
@@ -103,5 +107,99 @@ public sealed class BackOfficeAdminTests
         await rig.Host.DisposeAsync();
         await using var restarted = await MainDatabaseHost.StartAsync(rig.Host.DataRoot);
         Assert.Null(await restarted.Get<ItemStore>().ReadAsync(itemId));
+    }
+
+    [Fact]
+    public async Task A_support_ticket_is_raised_and_closed_and_a_feedback_note_is_kept()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton(provider => new InternalFeedbackService(
+                provider.GetRequiredService<IMainDbWriteGate>(), provider.GetRequiredService<IMainDbConnectionSource>(),
+                provider.GetRequiredService<AlsaNor.Core.Time.IClock>(), AppVersion.Display));
+            services.AddSingleton(provider => new SupportTicketService(
+                provider.GetRequiredService<IMainDbWriteGate>(), provider.GetRequiredService<IMainDbConnectionSource>(),
+                provider.GetRequiredService<AlsaNor.Core.Time.IClock>(), AppVersion.Display));
+            services.AddSingleton<IFeedbackGateway, FeedbackGateway>();
+            services.AddSingleton<FeedbackViewModel>();
+            services.AddSingleton<ISupportGateway, SupportGateway>();
+            services.AddSingleton<SupportViewModel>();
+        });
+        var vm = rig.Get<SupportViewModel>();
+
+        vm.SubjectText = "الطابعة لا تقطع الورق";
+        await vm.RaiseCommand.ExecuteAsync(null);
+        Assert.Equal("اكتب الموضوع والشرح أولًا.", vm.ErrorMessageAr);
+        vm.BodyText = "بعد كل فاتورة يبقى الورق متصلًا.";
+        await vm.RaiseCommand.ExecuteAsync(null);
+        vm.SelectedLine = Assert.Single(vm.Lines);
+        Assert.True(vm.SelectedLine.Ticket.IsLive);
+        await vm.CloseSelectedCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.False(Assert.Single(vm.Lines).Ticket.IsLive);
+
+        vm.Feedback.BodyText = "زر البحث صغير.";
+        await vm.Feedback.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("زر البحث صغير.", Assert.Single(vm.Feedback.Lines).Body);
+    }
+
+    [Fact]
+    public async Task A_payslip_is_issued_with_a_bonus_and_printed_and_an_advance_deduction_without_an_advance_is_refused()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddAttendanceLan(new AttendanceLanOptions
+            {
+                DataDirectory = Path.Combine(Path.GetTempPath(), "alsanor-att-" + Guid.NewGuid().ToString("N")),
+            });
+            services.Remove(services.Single(d => d.ImplementationType == typeof(AttendanceLanHostedService)));
+            services.AddSingleton<IStaffGateway, StaffGateway>();
+            services.AddSingleton<StaffViewModel>();
+        });
+        await rig.Get<EmployeeStore>().EnsureSchemaAsync();
+        await rig.Get<AttendanceEventStore>().EnsureSchemaAsync();
+        await rig.Get<EmployeeDeviceStore>().EnsureSchemaAsync();
+        await rig.Get<EmployeeFileStore>().CreateAsync(
+            string.Empty, "سارة كاظم", "صيدلانية", "الصيدلية", string.Empty, 600_000, WageTypes.Monthly, rig.Owner.AppUserId);
+        var vm = rig.Get<StaffViewModel>();
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal("سارة كاظم", vm.SelectedEmployee!.NameAr);
+        (vm.PeriodStart, vm.PeriodEnd, vm.AdvanceDeductionText) = ("2026-11-01", "2026-11-30", "5");
+
+        await vm.IssuePayslipCommand.ExecuteAsync(null);
+        Assert.Equal("خصم السلفة أكبر من الرصيد الجاري.", vm.ErrorMessageAr);
+
+        (vm.AdvanceDeductionText, vm.BonusText) = (string.Empty, "10");
+        await vm.IssuePayslipCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.StartsWith("الكشف مُسجَّل", vm.PayslipStatusAr);
+        Assert.Contains(vm.PayslipLines, l => l.Line.NoteAr == "مكافأة" && l.Line.AmountMinor == 10_000);
+        await vm.PrintPayslipCommand.ExecuteAsync(null);
+        Assert.True(await rig.PrintedAsync());
+    }
+
+    [Fact]
+    public async Task The_alert_inbox_lists_a_recorded_alert_beside_the_shelf_alerts_and_dismisses_it()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IAlertGateway, AlertGateway>();
+            services.AddSingleton<IAlertInboxGateway, AlertInboxGateway>();
+            services.AddSingleton<AlertsCenterViewModel>();
+        });
+        await rig.StockedItemAsync(expiry: DateTime.Today.AddDays(10).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        await rig.Get<AlsaNor.Data.Sync.SyncGateWriter>().RaiseSyncAlertAsync("SyncStalled", "warning", "المزامنة متوقّفة", "لم يُرفع شيء منذ ساعة.");
+        var vm = rig.Get<AlertsCenterViewModel>();
+
+        await vm.DismissCommand.ExecuteAsync(null);
+        Assert.Equal("اختر تنبيهًا مسجَّلًا أوّلًا.", vm.ErrorMessageAr);
+
+        await vm.LoadCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        vm.SelectedRecorded = Assert.Single(vm.Recorded);
+        Assert.NotEmpty(vm.Computed);
+        await vm.DismissCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.Empty(vm.Recorded);
     }
 }

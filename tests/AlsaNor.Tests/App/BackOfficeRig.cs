@@ -38,7 +38,10 @@ internal sealed class BackOfficeRig : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Host.Get<T>();
 
-    public static async Task<BackOfficeRig> StartAsync(Action<IServiceCollection> register)
+    /// <param name="register">The screen's own registration lines.</param>
+    /// <param name="provision">Makes the first owner (the first-run provisioning unless given).</param>
+    public static async Task<BackOfficeRig> StartAsync(
+        Action<IServiceCollection> register, Func<MainDatabaseHost, Task<SignedInUser>>? provision = null)
     {
         var printer = EscPosPrinterStandIn.Start(0, Directory.CreateTempSubdirectory("alsanor-escpos-").FullName);
         var host = await MainDatabaseHost.StartAsync(configure: services =>
@@ -52,7 +55,9 @@ internal sealed class BackOfficeRig : IAsyncDisposable
             services.AddSingleton<IPosUserDirectory, AppUserDirectory>();
             register(services);
         });
-        var owner = await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy);
+        var owner = provision is null
+            ? await host.Get<FirstRunProvisioner>().ProvisionAsync(Pharmacy)
+            : await provision(host);
         host.Get<PosSession>().SignIn(owner);
         return new BackOfficeRig(host, printer, owner);
     }
@@ -61,15 +66,15 @@ internal sealed class BackOfficeRig : IAsyncDisposable
     public Func<Task<(Guid AppUserId, string Pin)?>> OwnerApproves =>
         () => Task.FromResult<(Guid, string)?>((Owner.AppUserId, Pharmacy.Pin));
 
-    /// <summary>An item with one lot in stock: 40 capsules of L1 at 100 dinars each, expiring in 2030.</summary>
-    public async Task<(Guid ItemId, Guid BatchId)> StockedItemAsync(string barcode = "6291234567890")
+    /// <summary>An item with one lot in stock: 40 capsules of L1 at 100 dinars each, expiring in 2030 unless given.</summary>
+    public async Task<(Guid ItemId, Guid BatchId)> StockedItemAsync(string barcode = "6291234567890", string expiry = "2030-01-31")
     {
         Guid itemId = await Get<ItemStore>().CreateAsync(InventoryJobsTests.Amoxicillin(barcode), Owner.AppUserId);
         await using var connection = Get<IMainDbConnectionSource>().OpenRead();
         var (context, businessDate, _) = await ItemStore.ReadWriteContextAsync(
             connection, Guid.NewGuid(), Get<IClock>().UnixMillisecondsUtc(), CancellationToken.None);
         Guid batchId = await Get<ItemBatchStore>().ReceiveAsync(
-            new NewBatch(itemId, "L1", "2030-01-31", 40, 100_000, 250_000, 5_000_000, 20), context, Owner.AppUserId, businessDate);
+            new NewBatch(itemId, "L1", expiry, 40, 100_000, 250_000, 5_000_000, 20), context, Owner.AppUserId, businessDate);
         return (itemId, batchId);
     }
 
@@ -81,6 +86,22 @@ internal sealed class BackOfficeRig : IAsyncDisposable
         command.CommandText = "SELECT COALESCE(SUM(qty_on_hand_base), 0) FROM item_batches WHERE item_id = @item";
         command.Parameters.Add(new SqliteParameter("@item", GuidBigEndian.ToBytes(itemId)));
         return (long)(await command.ExecuteScalarAsync())!;
+    }
+
+    /// <summary>Whether a whole document (ending with the paper cut) reached the stand-in printer within five seconds.</summary>
+    public async Task<bool> PrintedAsync()
+    {
+        for (var i = 0; i < 250; i++)
+        {
+            if (Printer.ReceivedBytes().AsSpan().EndsWith(new byte[] { 0x1D, 0x56, 0x01 }))
+            {
+                return true;
+            }
+
+            await Task.Delay(20);
+        }
+
+        return false;
     }
 
     public async ValueTask DisposeAsync()
