@@ -1,9 +1,9 @@
 using System.Reflection;
 using System.Windows.Data;
 using System.Windows.Markup;
+using AlsaNor.Core;
 using AlsaNor.Core.Inventory;
 using AlsaNor.Core.Pricing;
-using AlsaNor.Core;
 
 namespace AlsaNor.Desktop.Diagnostics;
 
