@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows.Data;
 using System.Windows.Markup;
+using AlsaNor.Core;
 using AlsaNor.Core.Inventory;
 using AlsaNor.Core.Pricing;
 
