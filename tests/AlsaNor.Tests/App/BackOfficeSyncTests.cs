@@ -15,6 +15,7 @@ public sealed class BackOfficeSyncTests
     /// <summary>The sync client as the hosts add it, without its two background loops, and the sync screens.</summary>
     private static Task<BackOfficeRig> StartAsync() => BackOfficeRig.StartAsync(services =>
     {
+        services.AddSingleton<IDeviceFacts, SyncTill.TestDeviceFacts>();
         services.AddSyncClient(new SyncClientOptions());
         foreach (var loop in services.Where(d => d.ServiceType == typeof(IHostedService)
             && (d.ImplementationType == typeof(OutboxFlushService) || d.ImplementationType == typeof(SyncWatchdogService))).ToArray())
@@ -27,7 +28,27 @@ public sealed class BackOfficeSyncTests
         services.AddSingleton<SyncStatusViewModel>();
         services.AddSingleton<ISyncReviewGateway, SyncReviewGateway>();
         services.AddSingleton<SyncReviewViewModel>();
+        services.AddSingleton<IEnrolmentClient, EnrolmentClient>();
+        services.AddSingleton<EnrolmentViewModel>();
     });
+
+    [Fact]
+    public async Task The_enrolment_screen_links_the_till_to_the_server_typed_in_it()
+    {
+        await using var server = await AlsaNor.Stubs.SyncServer.SyncServerStandIn.StartAsync(0);
+        server.AddTenant("pharmacy", "secret", "صيدلية الشفاء");
+        await using var rig = await StartAsync();
+        var vm = rig.Get<EnrolmentViewModel>();
+        (vm.TenantUsername, vm.DeviceName, vm.ServerAddress) = ("pharmacy", "الكاشير 1", server.BaseAddress.ToString());
+
+        await vm.LinkCommand.ExecuteAsync(null);
+        Assert.False(vm.IsEnrolled);
+        vm.Password = "secret";
+        await vm.LinkCommand.ExecuteAsync(null);
+
+        Assert.True(vm.IsEnrolled, vm.MessageAr);
+        Assert.Equal(server.BaseAddress, rig.Get<ICloudCredentialStore>().Current.BaseAddress);
+    }
 
     [Fact]
     public async Task A_change_not_yet_sent_waits_in_the_review_queue_and_the_widget_counts_it()

@@ -398,7 +398,7 @@ internal sealed class SyncTill : IAsyncDisposable
     }
 
     /// <summary>The facts a till reports at enrolment; each test till is its own installation.</summary>
-    private sealed class TestDeviceFacts : IDeviceFacts
+    internal sealed class TestDeviceFacts : IDeviceFacts
     {
         private readonly string _id = Guid.NewGuid().ToString("N");
 
