@@ -551,8 +551,9 @@ public class ReceivingView : VmView<ReceivingViewModel>
     {
         // Memory is optional. When it is absent, FirstTime yields null and "!= false" is true, so
         // the list loads on every first render. When present, it loads only the first time this
-        // tab shows receiving, so returning to the tab keeps the invoice in progress.
-        if (firstRender && Memory?.FirstTime("Receiving.Load") != false)
+        // tab shows receiving, so returning to the tab keeps the invoice in progress; an empty supplier list is
+        // read again, so a supplier added on the suppliers tab can be chosen.
+        if (firstRender && (Memory?.FirstTime("Receiving.Load") != false || Vm.Suppliers.Count == 0))
         {
             try
             {
