@@ -96,12 +96,11 @@ internal static class ScreenParts
         builder.AddAttribute(3, "class", "care-table");
         builder.AddMarkupContent(4, headMarkup);
         builder.OpenElement(5, "tbody");
-        // Each row carries sequences 6 to 14 repeatedly; SetKey on the row object lets the diff
-        // match rows by identity when the list reorders or shrinks, instead of by position.
+        // Each row carries sequences 6 to 14 repeatedly. The rows are not keyed: two queued
+        // operations can read alike (same time, kind and state), and a record key would then repeat.
         foreach (var row in rows)
         {
             builder.OpenElement(6, "tr");
-            builder.SetKey(row);
             Cell(builder, 7, null, row.WhenAr);
             Cell(builder, 8, null, row.WhatAr);
             Cell(builder, 9, null, row.DetailAr);

@@ -37,4 +37,26 @@ public sealed class ScreensJobsTests
         rig.Click("حفظ العتبات");
         rig.Shell.WaitForAssertion(() => Assert.Contains("حُفظت العتبات", rig.Shell.Markup));
     }
+
+    [Fact]
+    public async Task Sync_lists_two_queued_operations_that_read_alike()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        rig.SignIn();
+        rig.Open("المخزون");
+        rig.Click("المورّدون");
+        foreach (var name in new[] { "مذخر الرافدين", "مذخر دجلة" })
+        {
+            rig.Shell.WaitForElement("#sc-name").Input(name);
+            rig.Click("إضافة المورّد");
+            rig.Approve();
+            rig.Shell.WaitForAssertion(() => Assert.Contains(name, rig.Shell.Find(".screen-host").TextContent));
+        }
+
+        rig.Open("المزامنة");
+        rig.Shell.WaitForAssertion(() => Assert.True(rig.Shell.FindAll(".syr-list tbody tr").Count >= 2));
+        // A refresh diffs the list against the one shown: alike rows must not break the page.
+        rig.Click("تحديث");
+        rig.Shell.WaitForAssertion(() => Assert.Equal(2, rig.Shell.FindAll(".syr-list tbody tr").Count(r => r.TextContent.Contains("Supplier"))));
+    }
 }
