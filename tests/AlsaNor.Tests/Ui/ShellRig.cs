@@ -1,7 +1,12 @@
 using Bunit;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Data;
 using AlsaNor.Data.Identity;
+using AlsaNor.Data.Inventory;
+using AlsaNor.Data.MainDatabase;
+using AlsaNor.Data.Sales;
 using AlsaNor.Data.Sync;
 using AlsaNor.Desktop.Composition;
 using AlsaNor.Tests.Data;
@@ -20,9 +25,10 @@ internal sealed class ShellRig : IAsyncDisposable
     private readonly MainDatabaseHost _host;
     private readonly AsyncServiceScope _scope;
 
-    private ShellRig(MainDatabaseHost host)
+    private ShellRig(MainDatabaseHost host, SignedInUser? owner)
     {
         _host = host;
+        Owner = owner;
         _scope = host.Services.CreateAsyncScope();
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
         Context.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
@@ -32,6 +38,11 @@ internal sealed class ShellRig : IAsyncDisposable
     public BunitContext Context { get; } = new();
 
     public IRenderedComponent<CareApp> Shell { get; }
+
+    /// <summary>The provisioned owner, when the rig was started with one.</summary>
+    public SignedInUser? Owner { get; }
+
+    public T Get<T>() where T : notnull => _host.Get<T>();
 
     /// <param name="withOwner">Provision the pharmacy and its owner (PIN 1234) before the page opens.</param>
     public static async Task<ShellRig> StartAsync(bool withOwner)
@@ -45,9 +56,22 @@ internal sealed class ShellRig : IAsyncDisposable
             services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
             services.AddAlsaNorWebScreens(dataRoot, Path.Combine(dataRoot, "logs"));
         });
-        if (withOwner)
-            await host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"));
-        return new ShellRig(host);
+        SignedInUser? owner = withOwner
+            ? await host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"))
+            : null;
+        return new ShellRig(host, owner);
+    }
+
+    /// <summary>Seeds an item sold by the piece at <paramref name="price"/> (minor units) with a barcode, and one batch of <paramref name="qty"/> on the shelf.</summary>
+    public async Task<Guid> StockItemAsync(string nameAr, string barcode, long price, long qty)
+    {
+        Guid item = await Get<ItemStore>().CreateAsync(
+            new NewItem(nameAr, string.Empty, string.Empty, "tablet", 1, null, "Pack", price, price, Barcode: barcode), Owner!.AppUserId);
+        await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
+        var (deviceId, branchId, _, dbInstanceId, wireId) = await SaleContextReader.ReadDeviceIdentityAsync(connection, default);
+        var context = new OutboxContext(deviceId, wireId, branchId, dbInstanceId, Guid.NewGuid(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        await Get<ItemBatchStore>().ReceiveAsync(new NewBatch(item, "B1", "2031-01-31", qty, price / 2, 0, 0, 1), context, Owner.AppUserId, "2030-01-01");
+        return item;
     }
 
     /// <summary>Presses a button of the page by its text, as a user would.</summary>
