@@ -1322,6 +1322,8 @@ public sealed partial class PosSaleViewModel : ObservableObject, IDisposable
         var payload = SaleDraftPayload.FromJson(stored.PayloadJson);
 
         CancelPendingDraftSave();
+        // The notice of the hold (or of any earlier step) no longer describes the basket shown.
+        StatusMessageAr = string.Empty;
         Lines.Clear();
         SelectedLine = null;
         foreach (var line in payload.Lines)
