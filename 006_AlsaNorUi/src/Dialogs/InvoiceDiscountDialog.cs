@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using AlsaNor.Core;
 using AlsaNor.Core.Pricing;
 using AlsaNor.Desktop.Controls;
+using AlsaNor.Printing.Receipts;
 using AlsaNor.Ui.Components;
 using AlsaNor.Ui.Infrastructure;
 
@@ -122,6 +123,10 @@ public class InvoiceDiscountDialog : ComponentBase
         if (text.Length == 0) return Say("أدخل مبلغ الخصم، أو صفرًا لإلغائه.");
         if (!MoneyEntry.TryParseWholeDinars(text, out long discount))
             return Say("المبلغ يُكتب بالدنانير الصحيحة فقط، بلا فلوس.");
+        // The pricing engine refuses a discount above what the lines leave, and that refusal would
+        // disable the basket; the dialog says so instead, as the line discount's does.
+        if (discount > InvoiceAmountMinor)
+            return Say("الخصم أكبر من إجمالي الفاتورة. أكبر خصم ممكن هو " + MoneyText.FormatWholeDinars(Money.FromMilli(InvoiceAmountMinor)) + ".");
 
         // Closes with the parsed discount as returned by TryParseWholeDinars; zero passes through
         // to clear the discount.

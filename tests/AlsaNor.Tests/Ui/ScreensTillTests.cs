@@ -86,6 +86,20 @@ public sealed class ScreensTillTests
         Assert.Equal("Breakage", await ScalarAsync(rig, "SELECT reason_code FROM stock_movements WHERE movement_type = 'AdjustmentIn'"));
     }
 
+    [Fact]
+    public async Task Invoice_discount_above_the_invoice_is_refused_in_its_dialog_and_the_basket_stays_usable()
+    {
+        await using var rig = await StartSellingAsync();
+        Scan(rig, "6281000000035");
+
+        rig.Click("خصم الفاتورة (F5)");
+        rig.Shell.WaitForElement(".dialog input").Input("9000");
+        rig.Click("تطبيق", ".dialog button");
+
+        rig.Shell.WaitForAssertion(() => Assert.Contains("أكبر من إجمالي الفاتورة", rig.Shell.Find(".dialog").TextContent));
+        Assert.DoesNotContain("معطّلة", rig.Shell.Find(".sale-totals").TextContent);
+    }
+
     /// <summary>The owner signs in, opens a shift and comes to the sale screen with one item on the shelf.</summary>
     private static async Task<ShellRig> StartSellingAsync(long onShelf = 10)
     {
