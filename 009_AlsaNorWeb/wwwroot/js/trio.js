@@ -49,10 +49,10 @@
                 if (isModifierOnly(e) || e.trioScan) return;
                 var chord = chordOf(e);
                 if (/^F([1-9]|1[0-2])$/.test(e.key) || suppressed.indexOf(chord) >= 0) e.preventDefault();
-                // In the sale screen's scan box, + and - change the selected line's quantity only while
+                // In the sale screen's scan box, + and - (and Delete) act on the selected line only while
                 // the box is empty, and are then not typed into it; within a code (a lot "L-12") they
-                // are its characters.
-                if ((chord === '+' || chord === '-') && e.target.dataset && e.target.dataset.scanBox) {
+                // are its characters, or edit it.
+                if ((chord === '+' || chord === '-' || chord === 'Delete') && e.target.dataset && e.target.dataset.scanBox) {
                     if (e.target.value) return;
                     e.preventDefault();
                 }
