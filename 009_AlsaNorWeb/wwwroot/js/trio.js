@@ -3,9 +3,9 @@
 (function () {
     'use strict';
 
-    // Chords whose browser default (help, reload, find, bookmarks...) must not run. The decision is
+    // Chords whose browser default (help, reload, find, bookmarks, save...) must not run. The decision is
     // taken at once, before the shell has answered, so it is a fixed list.
-    var suppressed = ['Ctrl+L', 'Ctrl+D', 'Ctrl+Enter', 'Ctrl+Shift+A', 'Ctrl+Shift+N', 'Ctrl+Shift+B',
+    var suppressed = ['Ctrl+L', 'Ctrl+D', 'Ctrl+S', 'Ctrl+Enter', 'Ctrl+Shift+A', 'Ctrl+Shift+N', 'Ctrl+Shift+B',
         'Alt+Enter', 'Alt+1', 'Alt+2', 'Alt+6'];
 
     // A scanner types a whole code far faster than a hand; gaps longer than this end the burst.
