@@ -15,9 +15,9 @@ public sealed class SaleDialogs(DialogService dialogs) : ISaleDialogs
     public Task SaleHistoryAsync(SaleHistoryViewModel viewModel)
         => dialogs.ShowAsync<object>(typeof(SaleHistoryDialog), new Dictionary<string, object?> { ["Model"] = viewModel });
 
-    public async Task<string> HoldLabelAsync()
-        => await dialogs.ShowAsync<string>(typeof(HoldLabelDialog), new Dictionary<string, object?>()).ConfigureAwait(true)
-           ?? string.Empty;
+    /// <summary>An empty label holds the invoice unnamed; a dismissed dialog answers null and holds nothing.</summary>
+    public Task<string?> HoldLabelAsync()
+        => dialogs.ShowAsync<string>(typeof(HoldLabelDialog), new Dictionary<string, object?>());
 
     public Task<Guid?> ItemSearchAsync(Func<string, Task<ItemSearchOutcome>> search, Func<Guid, Task<IReadOnlyList<string>>> shelves)
         => dialogs.ShowAsync<Guid?>(typeof(ItemSearchDialog),

@@ -70,6 +70,19 @@ public sealed class ScreensTillTests
     }
 
     [Fact]
+    public async Task Cancelling_the_hold_label_leaves_the_invoice_on_the_screen()
+    {
+        await using var rig = await StartSellingAsync();
+        Scan(rig, "6281000000035");
+        rig.Click("تعليق (F7)");
+        rig.Click("إلغاء", ".dialog button");
+
+        rig.Shell.WaitForAssertion(() => Assert.Empty(rig.Shell.FindAll(".dialog")));
+        Assert.Single(rig.Shell.FindAll(".sale-lines tbody tr"));
+        Assert.DoesNotContain("عُلّقت الفاتورة", rig.Shell.Find(".sale-totals").TextContent);
+    }
+
+    [Fact]
     public async Task Selling_more_than_the_shelf_holds_records_the_shortage_and_completes_the_sale()
     {
         await using var rig = await StartSellingAsync(onShelf: 1);
