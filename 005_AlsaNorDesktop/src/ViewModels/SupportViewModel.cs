@@ -22,7 +22,7 @@ namespace AlsaNor.Desktop.ViewModels
         /// <summary>Closes a ticket that has not been closed before. There is no way back.</summary>
         Task CloseAsync(Guid ticketId, Guid actingAppUserId, CancellationToken cancellationToken = default);
 
-        /// <summary>Every ticket this branch raised still not closed, newest first, with how many were closed.</summary>
+        /// <summary>Every ticket this branch raised, newest first, with how many of them are closed.</summary>
         Task<(IReadOnlyList<SupportTicket> Tickets, int ClosedTicketCount)> ListAsync(CancellationToken cancellationToken = default);
     }
 
@@ -59,11 +59,12 @@ namespace AlsaNor.Desktop.ViewModels
         }
 
         /// <inheritdoc />
-        public Task<(IReadOnlyList<SupportTicket> Tickets, int ClosedTicketCount)> ListAsync(CancellationToken cancellationToken = default)
+        public async Task<(IReadOnlyList<SupportTicket> Tickets, int ClosedTicketCount)> ListAsync(CancellationToken cancellationToken = default)
         {
-            // Listing is limited to this branch inside the service. The gateway passes the call
-            // through without filtering.
-            return _service.ListThisBranchAsync(cancellationToken);
+            // Listing is limited to this branch inside the service. The service counts the tickets
+            // still live; the screen's count is of the listed ones that are closed.
+            var (tickets, _) = await _service.ListThisBranchAsync(cancellationToken).ConfigureAwait(false);
+            return (tickets, tickets.Count(t => !t.IsLive));
         }
     }
 
@@ -205,10 +206,9 @@ namespace AlsaNor.Desktop.ViewModels
                 {
                     Lines.Add(new SupportTicketLine(ticket));
                 }
-                // The count shown is the lines loaded, which are only unclosed tickets. Closed
-                // ones come only as the service's count. For example, 3 unclosed and 5 closed give
-                // "3 تذكرة · مغلقة: 5". With no unclosed tickets the empty notice replaces the
-                // line, even when some are closed.
+                // The count shown is the lines loaded, closed ones among them. For example, 8
+                // tickets of which 5 are closed give "8 تذكرة · مغلقة: 5". With no tickets the
+                // empty notice replaces the line.
                 SummaryAr = Lines.Count == 0
                     ? NothingYetAr
                     : FormattableString.Invariant($"{Lines.Count} تذكرة · مغلقة: {closedCount}");
