@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
+using AlsaNor.Data.Hr;
 
 namespace AlsaNor.Tests.Ui.Screens;
 
@@ -101,5 +102,33 @@ public sealed class ScreensAdminTests
         rig.Click("فرع جديد");
         rig.Shell.WaitForAssertion(() => Assert.Contains(rig.Shell.FindAll(".screen-host tbody tr"),
             r => r.TextContent.Contains("BR2") && r.TextContent.Contains("بانتظار الموافقة")));
+    }
+
+    [Fact]
+    public async Task Staff_a_payslip_issued_for_an_employee_shows_its_net()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        await rig.Get<EmployeeFileStore>().CreateAsync("EMP-0001", "علي حسن", "صيدلاني", "", "", 600_000_000, "Monthly", rig.Owner!.AppUserId);
+        rig.SignIn();
+        rig.Open("الموظفون");
+        rig.Shell.WaitForElements(".screen-host tbody tr").Single(r => r.TextContent.Contains("علي حسن")).Click();
+        rig.Click("كشف الراتب");
+        rig.Shell.WaitForElement("#st-pstart").Input("2026-12-01");
+        rig.Shell.Find("#st-pend").Input("2026-12-31");
+        rig.Shell.Find("#st-bonus").Input("20000");
+        rig.Click("إصدار الكشف");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("الصافي 620,000", rig.Shell.Find(".screen-host").TextContent));
+    }
+
+    [Fact]
+    public async Task Support_an_internal_note_is_saved_and_listed()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        rig.SignIn();
+        rig.Open("الدعم");
+        rig.Click("ملاحظة داخلية");
+        rig.Shell.WaitForElement(".screen-host textarea").Input("الطابعة بطيئة عند الزحمة");
+        rig.Click("حفظ");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("الطابعة بطيئة عند الزحمة", rig.Shell.Find(".screen-host tbody").TextContent));
     }
 }
