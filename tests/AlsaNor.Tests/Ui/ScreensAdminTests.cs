@@ -43,13 +43,14 @@ public sealed class ScreensAdminTests
 
         rig.Open("التقارير");
         rig.Approve();
-        rig.Approve();
+        rig.Shell.WaitForAssertion(() => Assert.Equal("Reports", rig.CurrentScreenKey));
+        rig.Approve(); // the reports' own load asks the owner again
         rig.Click("الأكثر مبيعًا", ".screen-host .tab");
         rig.Shell.WaitForAssertion(() =>
         {
             var row = rig.Shell.FindAll(".screen-host tbody tr").Single(r => r.TextContent.Contains("فيتامين سي"));
             Assert.Contains("2,000", row.TextContent);
-        });
+        }, TimeSpan.FromSeconds(5));
     }
 
     [Fact]
