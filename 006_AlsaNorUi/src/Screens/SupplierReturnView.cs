@@ -266,13 +266,14 @@ public class SupplierReturnView : VmView<SupplierReturnViewModel>
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Loads only on the first render, and only if this view model has not loaded before.
+        // Loads only on the first render, and only if this view model has not loaded before, or
+        // its supplier list is still empty (a supplier added on the suppliers tab since).
         // Returning to the screen keeps unsaved lines.
-        if (firstRender && !_loaded.TryGetValue(Vm, out _))
+        if (firstRender && (!_loaded.TryGetValue(Vm, out _) || Vm.Suppliers.Count == 0))
         {
             // Marked before the await so that a second render during the load cannot start another
             // load.
-            _loaded.Add(Vm, new object());
+            _loaded.AddOrUpdate(Vm, new object());
             await Run(Vm.LoadCommand, null);
         }
     }
