@@ -77,6 +77,45 @@ public sealed class ScreensInventoryTests
     }
 
     [Fact]
+    public async Task Item_card_opens_an_item_found_by_name_and_saves_its_new_price()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        await rig.StockItemAsync("باراسيتامول 500", "6221000000011", 6_000_000, 10);
+        rig.SignIn();
+        rig.Open("المخزون");
+        rig.Click("بطاقة الصنف");
+
+        rig.Shell.WaitForElement(".ic-side input").Input("باراسيتامول");
+        rig.Click("بحث");
+        rig.Shell.WaitForElement(".ic-result").Click();
+        rig.Click("فتح المحدَّد");
+        rig.Shell.WaitForAssertion(() => Assert.Equal("6000", rig.Shell.Find("#ic-packprice").GetAttribute("value")));
+        rig.Shell.Find("#ic-packprice").Input("6500");
+        rig.Click("حفظ بطاقة الصنف");
+        rig.Approve();
+        rig.Shell.WaitForAssertion(() => Assert.Contains("حُفظ التعديل على IT-", rig.Shell.Markup));
+    }
+
+    [Fact]
+    public async Task Supplier_account_records_a_transfer_to_the_supplier_in_its_ledger()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        await rig.Get<SupplierStore>().CreateAsync(new NewSupplier("مذخر الرافدين"), rig.Owner!.AppUserId);
+        rig.SignIn();
+        rig.Open("المخزون");
+        rig.Click("حسابات المورّدين");
+
+        rig.Shell.WaitForElement("#sa-supplier option[value='0']");
+        rig.Shell.Find("#sa-supplier").Change("0");
+        rig.Shell.Find("#sa-amount").Input("10");
+        rig.Shell.Find("#sa-method").Change("Transfer");
+        rig.Click("تسجيل التسديد");
+        rig.Approve();
+        rig.Shell.WaitForAssertion(() => Assert.Contains("سُجّل التسديد", rig.Shell.Markup));
+        rig.Shell.WaitForAssertion(() => Assert.Contains(rig.Shell.FindAll(".screen-host tbody tr"), r => r.TextContent.Contains("Transfer")));
+    }
+
+    [Fact]
     public async Task Write_off_takes_units_off_the_chosen_batch()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
