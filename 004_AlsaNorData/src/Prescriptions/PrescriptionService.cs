@@ -170,10 +170,8 @@ public sealed class PrescriptionService
                     // The name is trimmed both here and in the outbox payload so the two stay
                     // identical.
                     command.Parameters.Add(new SqliteParameter("@patient", patientNameAr.Trim()));
-                    // A blank or whitespace date is stored as NULL rather than as an empty string.
-                    command.Parameters.Add(string.IsNullOrWhiteSpace(prescriptionDate)
-                        ? new SqliteParameter("@date", System.DBNull.Value)
-                        : new SqliteParameter("@date", prescriptionDate));
+                    // A blank or whitespace date is stored as the column's empty default (it is NOT NULL).
+                    command.Parameters.Add(new SqliteParameter("@date", string.IsNullOrWhiteSpace(prescriptionDate) ? string.Empty : prescriptionDate));
                     command.Parameters.Add(new SqliteParameter("@now", nowUtcMs));
                     command.Parameters.Add(Blob("@user", actingAppUserId));
                     command.Parameters.Add(Blob("@device", context.DeviceId));

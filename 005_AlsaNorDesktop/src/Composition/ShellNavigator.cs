@@ -487,7 +487,8 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
         }
 
         EnterScreen(sensitive: true);
-
+        // The signed-in cashier's shift still open in the database is taken up again (a sign-in starts with none).
+        _shiftViewModel.RefreshCommand.Execute(null);
         IsPosMode = false;
         CurrentScreen = _shiftScreen;
     }

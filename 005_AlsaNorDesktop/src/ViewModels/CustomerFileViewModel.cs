@@ -407,9 +407,10 @@ public sealed partial class CustomerFileViewModel : ObservableObject
         var actingUser = _session.User ?? throw new InvalidOperationException(
             "No user is signed in; a pricing change attributed to nobody is not permitted.");
         // Asked afresh for the same reason as the allergy save: CanChangePricing dates from the
-        // last file open, not from this click.
+        // last file open, not from this click. It is decided on the signed-in user's own role: this
+        // screen has no PIN pad, and the matrix would otherwise ask one even of the owner.
         var decision = await _permissions
-            .RequireAsync(actingUser, PosPermission.ChangeCustomerPricing, NoPinPad, cancellationToken)
+            .RequireAsync(actingUser, PosPermission.ChangeCustomerPricing, requireApprovalPin: false, NoPinPad, cancellationToken)
             .ConfigureAwait(true);
         if (!decision.Granted)
         {
@@ -465,7 +466,7 @@ public sealed partial class CustomerFileViewModel : ObservableObject
         }
 
         var decision = await _permissions
-            .RequireAsync(user, PosPermission.ChangeCustomerPricing, NoPinPad, cancellationToken)
+            .RequireAsync(user, PosPermission.ChangeCustomerPricing, requireApprovalPin: false, NoPinPad, cancellationToken)
             .ConfigureAwait(true);
         return decision.Granted;
     }
