@@ -157,6 +157,27 @@ public sealed class ScreensCashTests
         rig.Shell.WaitForAssertion(() => Assert.Equal(2, rig.Shell.FindAll(".alc-grid tbody tr").Count(r => r.TextContent.Contains("باراسيتامول"))));
     }
 
+    [Fact]
+    public async Task Inventory_a_write_off_names_its_movement_in_arabic()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        await rig.StockItemAsync("باراسيتامول", "6291041500213", 1_000 * Dinar, 20);
+        rig.SignIn();
+        rig.Open("المخزون");
+        rig.Click("الإتلاف");
+        rig.Shell.WaitForElement("#wo-query").Input("باراسيتامول");
+        rig.Click("بحث");
+        rig.Shell.WaitForAssertion(() => Assert.Equal(2, rig.Shell.FindAll("#wo-matches option").Count));
+        rig.Shell.Find("#wo-matches").Change(rig.Shell.FindAll("#wo-matches option")[1].GetAttribute("value"));
+        rig.Shell.WaitForAssertion(() => rig.Shell.FindAll(".stk-fill tbody tr").Single().Click());
+        rig.Shell.Find("#wo-qty").Input("2");
+        rig.Shell.Find("#wo-reason").Change(rig.Shell.FindAll("#wo-reason option")[1].GetAttribute("value"));
+
+        rig.Click("تسجيل الإتلاف");
+        rig.Approve();
+        rig.Shell.WaitForAssertion(() => Assert.Contains("— إتلاف (تلف) —", rig.Shell.Markup));
+    }
+
     /// <summary>A shift of the owner's, and a credit sale of 3,000 to a new customer in it.</summary>
     private static async Task SeedCreditSaleAsync(ShellRig rig, string customerName)
     {
