@@ -53,7 +53,7 @@ public sealed class ScreensCashTests
     }
 
     [Fact]
-    public async Task Debts_collects_part_of_a_credit_sale_in_cash_on_the_shift_left_open_before_sign_in()
+    public async Task Debts_collects_part_of_a_credit_sale_in_cash_on_the_shift_left_open_before_sign_in_and_the_cash_book_words_it()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
         await SeedCreditSaleAsync(rig, "أبو علي");
@@ -64,6 +64,10 @@ public sealed class ScreensCashTests
         rig.Shell.WaitForElement("#debt-amount").Input("2000");
         rig.Click("استلام الدفعة");
         rig.Shell.WaitForAssertion(() => Assert.Contains("الرصيد بعده 1,000 د.ع.", rig.Shell.Markup));
+
+        // The cash book words the collection in Arabic, as it does a supplier settlement.
+        rig.Open("الخزينة");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("تحصيل دين ", rig.Shell.Find(".cash-book").TextContent));
     }
 
     [Fact]
