@@ -33,10 +33,10 @@ public sealed record DebtorListRow(DebtorRow Debtor)
 /// <summary>One line of the customer's statement — a sale raised the debt, or a collection cut it.</summary>
 public sealed record StatementLineRow(StatementRow Line)
 {
-    /// <summary>«بيع بالأجل» for a sale, «تحصيل» for a collection.</summary>
+    /// <summary>«بيع بالأجل» for a sale, «إلغاء تحصيل» for a reversed collection, «تحصيل» for a collection.</summary>
     public string KindAr => string.Equals(Line.Kind, "Sale", StringComparison.Ordinal)
         ? "بيع بالأجل"
-        : "تحصيل";
+        : string.Equals(Line.Kind, "PaymentReversal", StringComparison.Ordinal) ? "إلغاء تحصيل" : "تحصيل";
     public string BusinessDate => Line.BusinessDate;
     public string Reference => Line.Reference;
     public string AmountText => MoneyText.FormatWholeDinars(Money.FromMilli(Line.AmountMinor));

@@ -71,6 +71,25 @@ public sealed class ScreensCashTests
     }
 
     [Fact]
+    public async Task Debts_a_collection_is_reversed_on_the_owners_pin_and_the_statement_names_the_reversal()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        await SeedCreditSaleAsync(rig, "أبو علي");
+        rig.SignIn();
+        rig.Open("الديون");
+        rig.Shell.WaitForAssertion(() => rig.Shell.FindAll(".screen-host tbody tr").First(r => r.TextContent.Contains("أبو علي")).Click());
+        rig.Shell.WaitForElement("#debt-amount").Input("2000");
+        rig.Click("استلام الدفعة");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("سُجّل التحصيل", rig.Shell.Markup));
+
+        rig.Shell.Find("#debt-reversal").Input("مبلغ خاطئ");
+        rig.Click("إلغاء التحصيل");
+        rig.Approve();
+        rig.Shell.WaitForAssertion(() => Assert.Contains("الرصيد بعده 3,000 د.ع.", rig.Shell.Markup));
+        rig.Shell.WaitForAssertion(() => Assert.Contains(rig.Shell.FindAll(".screen-host tbody tr"), r => r.TextContent.Contains("إلغاء تحصيل")));
+    }
+
+    [Fact]
     public async Task Debts_the_customer_file_of_the_owner_switches_a_customer_to_wholesale()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
