@@ -9,7 +9,7 @@ using AlsaNor.Data.Sync;
 
 namespace AlsaNor.Tests.Ui.Screens;
 
-/// <summary>Jobs of the shift, cashbox, debts, prescriptions, dashboard and alerts screens, through CareApp as the web host serves it.</summary>
+/// <summary>Jobs of the shift, cashbox, debts, prescriptions, dashboard and alerts screens (and a write-off's wording), through CareApp as the web host serves it.</summary>
 public sealed class ScreensCashTests
 {
     private const long Dinar = 1000;
