@@ -146,7 +146,7 @@ public sealed class CustomerDebtCollectionService
             // The movement id is derived from the payment id rather than newly generated, which
             // ties it to its payment.
             cashMovementId = SaleContextReader.DerivedId(paymentId, nowUtcMs, "cash");
-            drawerReason = string.Create(CultureInfo.InvariantCulture, $"تحصيل دين {paymentNumber}");
+            drawerReason = string.Create(CultureInfo.InvariantCulture, $"Debt collection {paymentNumber}");
             await InsertCashMovementAsync(
                 connection, cashMovementId.Value, branchId, cashSessionId!.Value, paymentId, request.AmountMinor,
                 request.AppUserId, deviceId, nowUtcMs, drawerReason, ct).ConfigureAwait(false);
@@ -236,7 +236,7 @@ public sealed class CustomerDebtCollectionService
             cashMovementId = SaleContextReader.DerivedId(reversalId, nowUtcMs, "cash");
             // The drawer text names the original receipt and the reason, so a session report shows
             // what was undone.
-            drawerReason = string.Create(CultureInfo.InvariantCulture, $"إلغاء التحصيل {original.PaymentNumber}: {reason}");
+            drawerReason = string.Create(CultureInfo.InvariantCulture, $"Reversal of {original.PaymentNumber}: {reason}");
             // Cash originals always carry a session, because ResolveSessionAsync refuses cash
             // without one, so this Value holds for any row written by CollectAsync.
             await InsertCashMovementAsync(

@@ -448,7 +448,7 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
         // The loss is shown through Math.Abs, so it reads as a positive amount whatever sign the
         // recorded movement carries. The invariant culture keeps the interpolated numbers in ASCII
         // digits.
-        SummaryAr = string.Create(CultureInfo.InvariantCulture, $"أُتلفت {recorded.QtyBase} وحدة من الدفعة {batch.BatchNo} {(recorded.WasExpired ? "(منتهية)" : "(غير منتهية!)")} — {(recorded.MovementType == "ExpiryOut" ? "إتلاف (منتهية)" : "إتلاف (تلف)")} — الخسارة {MoneyText.FormatWholeDinars(Money.FromMilli(Math.Abs(recorded.LossMinor)))}، بموافقة مسجَّلة.");
+        SummaryAr = string.Create(CultureInfo.InvariantCulture, $"أُتلفت {recorded.QtyBase} وحدة من الدفعة {batch.BatchNo} {(recorded.WasExpired ? "(منتهية)" : "(غير منتهية!)")} — {recorded.MovementType} — الخسارة {MoneyText.FormatWholeDinars(Money.FromMilli(Math.Abs(recorded.LossMinor)))}، بموافقة مسجَّلة.");
         // Clearing the quantity means another post needs a fresh quantity typed in, because an
         // empty box fails the parse.
         QuantityText = string.Empty;

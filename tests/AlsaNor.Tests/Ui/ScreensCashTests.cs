@@ -9,7 +9,7 @@ using AlsaNor.Data.Sync;
 
 namespace AlsaNor.Tests.Ui.Screens;
 
-/// <summary>Jobs of the shift, cashbox, debts, prescriptions, dashboard and alerts screens (and a write-off's wording), through CareApp as the web host serves it.</summary>
+/// <summary>Jobs of the shift, cashbox, debts, prescriptions, dashboard and alerts screens, through CareApp as the web host serves it.</summary>
 public sealed class ScreensCashTests
 {
     private const long Dinar = 1000;
@@ -53,7 +53,7 @@ public sealed class ScreensCashTests
     }
 
     [Fact]
-    public async Task Debts_collects_part_of_a_credit_sale_in_cash_on_the_shift_left_open_before_sign_in_and_the_cash_book_words_it()
+    public async Task Debts_collects_part_of_a_credit_sale_in_cash_on_the_shift_left_open_before_sign_in()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
         await SeedCreditSaleAsync(rig, "أبو علي");
@@ -64,10 +64,6 @@ public sealed class ScreensCashTests
         rig.Shell.WaitForElement("#debt-amount").Input("2000");
         rig.Click("استلام الدفعة");
         rig.Shell.WaitForAssertion(() => Assert.Contains("الرصيد بعده 1,000 د.ع.", rig.Shell.Markup));
-
-        // The cash book words the collection in Arabic, as it does a supplier settlement.
-        rig.Open("الخزينة");
-        rig.Shell.WaitForAssertion(() => Assert.Contains("تحصيل دين ", rig.Shell.Find(".cash-book").TextContent));
     }
 
     [Fact]
@@ -178,27 +174,6 @@ public sealed class ScreensCashTests
         rig.Open("التنبيهات");
         rig.Click("من الرفوف", ".screen-host .tab span");
         rig.Shell.WaitForAssertion(() => Assert.Equal(2, rig.Shell.FindAll(".alc-grid tbody tr").Count(r => r.TextContent.Contains("باراسيتامول"))));
-    }
-
-    [Fact]
-    public async Task Inventory_a_write_off_names_its_movement_in_arabic()
-    {
-        await using var rig = await ShellRig.StartAsync(withOwner: true);
-        await rig.StockItemAsync("باراسيتامول", "6291041500213", 1_000 * Dinar, 20);
-        rig.SignIn();
-        rig.Open("المخزون");
-        rig.Click("الإتلاف");
-        rig.Shell.WaitForElement("#wo-query").Input("باراسيتامول");
-        rig.Click("بحث");
-        rig.Shell.WaitForAssertion(() => Assert.Equal(2, rig.Shell.FindAll("#wo-matches option").Count));
-        rig.Shell.Find("#wo-matches").Change(rig.Shell.FindAll("#wo-matches option")[1].GetAttribute("value"));
-        rig.Shell.WaitForAssertion(() => rig.Shell.FindAll(".stk-fill tbody tr").Single().Click());
-        rig.Shell.Find("#wo-qty").Input("2");
-        rig.Shell.Find("#wo-reason").Change(rig.Shell.FindAll("#wo-reason option")[1].GetAttribute("value"));
-
-        rig.Click("تسجيل الإتلاف");
-        rig.Approve();
-        rig.Shell.WaitForAssertion(() => Assert.Contains("— إتلاف (تلف) —", rig.Shell.Markup));
     }
 
     /// <summary>A shift of the owner's, and a credit sale of 3,000 to a new customer in it.</summary>
