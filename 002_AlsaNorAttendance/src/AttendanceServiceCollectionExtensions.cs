@@ -70,6 +70,7 @@ public static class AttendanceServiceCollectionExtensions
         services.AddSingleton<AttendanceCheckInService>();
         services.AddSingleton<QrTokenIssuer>();
 
+        // Registered by implementation type: the web host removes it by that type.
         services.AddHostedService<AttendanceLanHostedService>();
         return services;
     }

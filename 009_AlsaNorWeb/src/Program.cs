@@ -1,4 +1,7 @@
 using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Attendance.Devices;
+using AlsaNor.Attendance.Employees;
+using AlsaNor.Attendance.Redemption;
 using AlsaNor.Core.Time;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Sync;
@@ -35,6 +38,13 @@ builder.Services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
 builder.Services.AddAlsaNorWebScreens(dataRoot, logDirectory);
 
 var app = builder.Build();
+
+// AddAlsaNorWebScreens leaves out the attendance LAN service, whose start makes the attendance tables
+// on the desktop; the staff and reports screens read them here too, so the host makes them.
+await app.Services.GetRequiredService<AttendanceRedemptionStore>().EnsureSchemaAsync();
+await app.Services.GetRequiredService<EmployeeStore>().EnsureSchemaAsync();
+await app.Services.GetRequiredService<AttendanceEventStore>().EnsureSchemaAsync();
+await app.Services.GetRequiredService<EmployeeDeviceStore>().EnsureSchemaAsync();
 
 app.UseAntiforgery();
 // The shell's «خروج من الصيدلية» link: leaving the page ends its circuit, and with it the signed-in

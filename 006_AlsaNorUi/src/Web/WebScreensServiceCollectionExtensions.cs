@@ -9,7 +9,7 @@ namespace AlsaNor.Ui.Web;
 /// test app is built exactly like production).
 ///
 /// <para>
-/// It registers the attendance LAN services with their hosted service, the enrollment client, the
+/// It registers the attendance LAN services without their hosted service, the enrollment client, the
 /// printer options and renderer, the app and UI orchestration (scoped per circuit), and the browser
 /// substitutes for file downloads, export destination, grid printer and import source, plus
 /// <see cref="BrowserReceiptPrinter"/> and <see cref="BrowserPrintQueue"/> as the print ports.
@@ -25,13 +25,21 @@ public static class WebScreensServiceCollectionExtensions
         // is registered.
         ArgumentException.ThrowIfNullOrWhiteSpace(dataRoot);
 
-        // With its hosted service, as on the desktop: its start makes the attendance tables the staff
-        // and reports screens read.
+        // The LAN attendance hosted service never runs in this host.
         AlsaNor.Attendance.AttendanceServiceCollectionExtensions.AddAttendanceLan(services,
             new AlsaNor.Attendance.Hosting.AttendanceLanOptions
             {
                 DataDirectory = Path.Combine(dataRoot, "data"),
             });
+        // Removes only the attendance LAN hosted service, leaving the rest of the attendance
+        // registrations in place. The loop walks backwards so each RemoveAt leaves the indexes
+        // still to be visited unchanged.
+        for (var i = services.Count - 1; i >= 0; i--)
+        {
+            if (services[i].ServiceType == typeof(Microsoft.Extensions.Hosting.IHostedService)
+                && services[i].ImplementationType == typeof(AlsaNor.Attendance.Hosting.AttendanceLanHostedService))
+                services.RemoveAt(i);
+        }
         // TryAdd keeps any enrolment client, printer options or renderer registered before this
         // call, so a test can substitute its own first.
         services.TryAddSingleton<AlsaNor.Data.Sync.IEnrolmentClient,

@@ -2,6 +2,9 @@ using Bunit;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Attendance.CheckIn;
+using AlsaNor.Attendance.Devices;
+using AlsaNor.Attendance.Employees;
+using AlsaNor.Attendance.Redemption;
 using AlsaNor.Data;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.Inventory;
@@ -56,6 +59,11 @@ internal sealed class ShellRig : IAsyncDisposable
             services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
             services.AddAlsaNorWebScreens(dataRoot, Path.Combine(dataRoot, "logs"));
         });
+        // As the web host does after its build: the attendance tables the staff and reports screens read.
+        await host.Get<AttendanceRedemptionStore>().EnsureSchemaAsync();
+        await host.Get<EmployeeStore>().EnsureSchemaAsync();
+        await host.Get<AttendanceEventStore>().EnsureSchemaAsync();
+        await host.Get<EmployeeDeviceStore>().EnsureSchemaAsync();
         SignedInUser? owner = withOwner
             ? await host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"))
             : null;
