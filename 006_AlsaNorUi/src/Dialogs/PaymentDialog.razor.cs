@@ -130,6 +130,7 @@ public sealed class PaymentDialog : VmView<PaymentDialogViewModel>
             {
                 Vm.CardAmountText = Text(e);
             }));
+            body.SetUpdatesAttributeName("value");
             body.CloseElement();
             body.AddMarkupContent(40, "<span>بالأجل</span>\n");
             body.OpenElement(41, "input");
@@ -140,6 +141,7 @@ public sealed class PaymentDialog : VmView<PaymentDialogViewModel>
             {
                 Vm.CreditAmountText = Text(e);
             }));
+            body.SetUpdatesAttributeName("value");
             body.CloseElement();
             body.CloseElement();
         }
@@ -159,6 +161,9 @@ public sealed class PaymentDialog : VmView<PaymentDialogViewModel>
             {
                 Vm.TenderedText = Text(e);
             }));
+            // The browser's text goes into the tree before the handler runs, so on the web a render
+            // answering an earlier keystroke does not send back the older text over the newer one.
+            body.SetUpdatesAttributeName("value");
             // The reference is captured only while the cash field exists; when HasCash is false it
             // keeps its old or default value, so the focus call below is guarded by HasCash.
             body.AddElementReferenceCapture(54, reference => _tendered = reference);
