@@ -7,7 +7,7 @@ using AlsaNor.Ui.Dialogs;
 namespace AlsaNor.Tests.Ui.Screens;
 
 /// <summary>The payment dialog of the sale screen, through CareApp as the web host serves it.</summary>
-public sealed class ScreensPrescriptionSaleTests
+public sealed class ScreensPaymentTests
 {
     /// <summary>
     /// On the web a keystroke reaches the server while the browser already holds the next one; a field whose
