@@ -13,6 +13,23 @@ namespace AlsaNor.Tests.Ui.Screens;
 public sealed class ScreensInventoryTests
 {
     [Fact]
+    public async Task Receiving_a_new_item_made_on_the_delivery_line_is_inactive_until_the_owner_activates_it()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        rig.SignIn();
+        rig.Open("المخزون");
+        rig.Shell.WaitForElement("#rcv-query").Input("أموكسيسيلين 250");
+        rig.Click("صنف جديد");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("أُنشئ الصنف «أموكسيسيلين 250» بلا سعر", rig.Shell.Markup));
+
+        await using SqliteConnection connection = rig.Get<IMainDbConnectionSource>().OpenRead();
+        await using SqliteCommand command = connection.CreateCommand();
+        command.CommandText = "SELECT is_active FROM items WHERE name_ar = @name";
+        command.Parameters.AddWithValue("@name", "أموكسيسيلين 250");
+        Assert.Equal(0L, await command.ExecuteScalarAsync());
+    }
+
+    [Fact]
     public async Task Receiving_posts_a_delivery_and_the_items_tab_shows_the_stock_risen()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
