@@ -45,6 +45,8 @@ public class PosSaleView : VmView<PosSaleViewModel>
         builder.AddAttribute(9, "autocomplete", "off");
         builder.AddAttribute(10, "value", Vm.ScanText);
         builder.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnScanInput));
+        // The browser's text is taken first, so a late render does not undo a scanner's fast typing.
+        builder.SetUpdatesAttributeName("value");
         builder.AddAttribute(12, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnScanKey));
         builder.AddElementReferenceCapture(13, element => _scanBox = element);
         builder.CloseElement();

@@ -182,6 +182,8 @@ public class ReceivingView : VmView<ReceivingViewModel>
         builder.AddAttribute(70, "id", "rcv-query");
         builder.AddAttribute(71, "value", Vm.ItemQuery);
         builder.AddAttribute(72, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => Vm.ItemQuery = Text(e)));
+        // The browser's text is taken first, so a late render does not undo a scanner's fast typing.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(73, "\r\n                ");
 

@@ -33,6 +33,8 @@ public class StockCorrectionView : VmView<StockCorrectionViewModel>
         // this box.
         builder.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this,
             e => Vm.ItemQuery = e.Value?.ToString() ?? string.Empty));
+        // The browser's text is taken first, so a late render does not undo a scanner's fast typing.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(11, "\r\n        ");
         builder.OpenComponent<Btn>(12);

@@ -30,6 +30,8 @@ public class StockWriteOffView : VmView<StockWriteOffViewModel>
         // The query is pushed on every keystroke. A null event value becomes the empty string, so
         // ItemQuery is never set to null from here.
         __builder.AddAttribute<ChangeEventArgs>(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => Vm.ItemQuery = e.Value?.ToString() ?? string.Empty));
+        // The browser's text is taken first, so a late render does not undo a scanner's fast typing.
+        __builder.SetUpdatesAttributeName("value");
         __builder.CloseElement();
         __builder.AddMarkupContent(11, "\r\n        ");
         __builder.OpenComponent<Btn>(12);
