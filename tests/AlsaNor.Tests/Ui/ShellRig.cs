@@ -33,6 +33,8 @@ internal sealed class ShellRig : IAsyncDisposable
         _host = host;
         Owner = owner;
         _scope = host.Services.CreateAsyncScope();
+        // The circuit's work reaches a real database: a loaded machine may take longer than bUnit's one second.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
         Context.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
         Shell = Context.Render<CareApp>(p => p.Add(x => x.Session, new CareSession(_scope.ServiceProvider)));
