@@ -1,7 +1,4 @@
 using AlsaNor.Attendance.CheckIn;
-using AlsaNor.Attendance.Devices;
-using AlsaNor.Attendance.Employees;
-using AlsaNor.Attendance.Redemption;
 using AlsaNor.Core.Time;
 using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Sync;
@@ -39,12 +36,8 @@ builder.Services.AddAlsaNorWebScreens(dataRoot, logDirectory);
 
 var app = builder.Build();
 
-// AddAlsaNorWebScreens leaves out the attendance LAN service, whose start makes the attendance tables
-// on the desktop; the staff and reports screens read them here too, so the host makes them.
-await app.Services.GetRequiredService<AttendanceRedemptionStore>().EnsureSchemaAsync();
-await app.Services.GetRequiredService<EmployeeStore>().EnsureSchemaAsync();
-await app.Services.GetRequiredService<AttendanceEventStore>().EnsureSchemaAsync();
-await app.Services.GetRequiredService<EmployeeDeviceStore>().EnsureSchemaAsync();
+// AddAlsaNorWebScreens leaves out the attendance LAN service, whose start makes the attendance tables.
+await app.Services.EnsureAttendanceTablesAsync();
 
 app.UseAntiforgery();
 // The shell's «خروج من الصيدلية» link: leaving the page ends its circuit, and with it the signed-in

@@ -70,4 +70,16 @@ public static class WebScreensServiceCollectionExtensions
         services.AddScoped<AlsaNor.Hardware.Printing.IPrintQueue, BrowserPrintQueue>();
         return services;
     }
+
+    /// <summary>
+    /// Makes the attendance tables the staff and reports screens read: on the desktop the attendance LAN
+    /// service's start makes them, and <see cref="AddAlsaNorWebScreens"/> leaves that service out.
+    /// </summary>
+    public static async Task EnsureAttendanceTablesAsync(this IServiceProvider services)
+    {
+        await services.GetRequiredService<AlsaNor.Attendance.Redemption.AttendanceRedemptionStore>().EnsureSchemaAsync().ConfigureAwait(false);
+        await services.GetRequiredService<AlsaNor.Attendance.Employees.EmployeeStore>().EnsureSchemaAsync().ConfigureAwait(false);
+        await services.GetRequiredService<AlsaNor.Attendance.CheckIn.AttendanceEventStore>().EnsureSchemaAsync().ConfigureAwait(false);
+        await services.GetRequiredService<AlsaNor.Attendance.Devices.EmployeeDeviceStore>().EnsureSchemaAsync().ConfigureAwait(false);
+    }
 }
