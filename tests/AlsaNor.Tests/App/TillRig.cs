@@ -129,23 +129,31 @@ internal sealed class TillRig : IAsyncDisposable
     }
 
     /// <summary>An item sold by the piece at <paramref name="price"/> with a barcode, and one batch of it on the shelf.</summary>
-    public async Task<Guid> StockItemAsync(string nameAr, string barcode, long price, long qty)
+    public Task<Guid> StockItemAsync(string nameAr, string barcode, long price, long qty) =>
+        StockItemAsync(Host, Owner.AppUserId, nameAr, barcode, price, qty);
+
+    /// <summary>A batch of the item received at the given cost; its id.</summary>
+    public Task<Guid> ReceiveAsync(Guid item, string batchNo, string expiry, long qty, long cost) =>
+        ReceiveAsync(Host, Owner.AppUserId, item, batchNo, expiry, qty, cost);
+
+    /// <summary>As <see cref="StockItemAsync(string, string, long, long)"/>, on any host, made by <paramref name="ownerId"/>.</summary>
+    public static async Task<Guid> StockItemAsync(MainDatabaseHost host, Guid ownerId, string nameAr, string barcode, long price, long qty)
     {
-        Guid item = await Get<ItemStore>().CreateAsync(
+        Guid item = await host.Get<ItemStore>().CreateAsync(
             new NewItem(nameAr, string.Empty, string.Empty, "tablet", 1, null, "Pack", price, price, Barcode: barcode),
-            Owner.AppUserId);
-        await ReceiveAsync(item, "B1", "2031-01-31", qty, price / 2);
+            ownerId);
+        await ReceiveAsync(host, ownerId, item, "B1", "2031-01-31", qty, price / 2);
         return item;
     }
 
-    /// <summary>A batch of the item received at the given cost; its id.</summary>
-    public async Task<Guid> ReceiveAsync(Guid item, string batchNo, string expiry, long qty, long cost)
+    /// <summary>As <see cref="ReceiveAsync(Guid, string, string, long, long)"/>, on any host, received by <paramref name="ownerId"/>.</summary>
+    public static async Task<Guid> ReceiveAsync(MainDatabaseHost host, Guid ownerId, Guid item, string batchNo, string expiry, long qty, long cost)
     {
-        await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
+        await using SqliteConnection connection = host.Get<IMainDbConnectionSource>().OpenRead();
         var (deviceId, branchId, _, dbInstanceId, wireId) = await SaleContextReader.ReadDeviceIdentityAsync(connection, default);
         var context = new OutboxContext(deviceId, wireId, branchId, dbInstanceId, Guid.NewGuid(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        return await Get<ItemBatchStore>().ReceiveAsync(
-            new NewBatch(item, batchNo, expiry, qty, cost, 0, 0, 1), context, Owner.AppUserId, "2030-01-01");
+        return await host.Get<ItemBatchStore>().ReceiveAsync(
+            new NewBatch(item, batchNo, expiry, qty, cost, 0, 0, 1), context, ownerId, "2030-01-01");
     }
 
     public async Task<long> ScalarAsync(string sql, params (string Name, object Value)[] parameters)

@@ -1,17 +1,10 @@
 using Bunit;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Attendance.CheckIn;
-using AlsaNor.Attendance.Devices;
-using AlsaNor.Attendance.Employees;
-using AlsaNor.Attendance.Redemption;
-using AlsaNor.Data;
 using AlsaNor.Data.Identity;
-using AlsaNor.Data.Inventory;
-using AlsaNor.Data.MainDatabase;
-using AlsaNor.Data.Sales;
 using AlsaNor.Data.Sync;
 using AlsaNor.Desktop.Composition;
+using AlsaNor.Tests.App;
 using AlsaNor.Tests.Data;
 using AlsaNor.Ui.Infrastructure;
 using AlsaNor.Ui.Shell;
@@ -61,11 +54,8 @@ internal sealed class ShellRig : IAsyncDisposable
             services.AddSingleton<IEmployeeRotaSource, EmployeeFileRotaSource>();
             services.AddAlsaNorWebScreens(dataRoot, Path.Combine(dataRoot, "logs"));
         });
-        // As the web host does after its build: the attendance tables the staff and reports screens read.
-        await host.Get<AttendanceRedemptionStore>().EnsureSchemaAsync();
-        await host.Get<EmployeeStore>().EnsureSchemaAsync();
-        await host.Get<AttendanceEventStore>().EnsureSchemaAsync();
-        await host.Get<EmployeeDeviceStore>().EnsureSchemaAsync();
+        // As the web host does after its build.
+        await host.Services.EnsureAttendanceTablesAsync();
         SignedInUser? owner = withOwner
             ? await host.Get<FirstRunProvisioner>().ProvisionAsync(new FirstRunDetails("صيدلية الشفاء", "07700000000", "بغداد", "1234"))
             : null;
@@ -73,16 +63,8 @@ internal sealed class ShellRig : IAsyncDisposable
     }
 
     /// <summary>Seeds an item sold by the piece at <paramref name="price"/> (minor units) with a barcode, and one batch of <paramref name="qty"/> on the shelf.</summary>
-    public async Task<Guid> StockItemAsync(string nameAr, string barcode, long price, long qty)
-    {
-        Guid item = await Get<ItemStore>().CreateAsync(
-            new NewItem(nameAr, string.Empty, string.Empty, "tablet", 1, null, "Pack", price, price, Barcode: barcode), Owner!.AppUserId);
-        await using SqliteConnection connection = Get<IMainDbConnectionSource>().OpenRead();
-        var (deviceId, branchId, _, dbInstanceId, wireId) = await SaleContextReader.ReadDeviceIdentityAsync(connection, default);
-        var context = new OutboxContext(deviceId, wireId, branchId, dbInstanceId, Guid.NewGuid(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        await Get<ItemBatchStore>().ReceiveAsync(new NewBatch(item, "B1", "2031-01-31", qty, price / 2, 0, 0, 1), context, Owner.AppUserId, "2030-01-01");
-        return item;
-    }
+    public Task<Guid> StockItemAsync(string nameAr, string barcode, long price, long qty) =>
+        TillRig.StockItemAsync(_host, Owner!.AppUserId, nameAr, barcode, price, qty);
 
     /// <summary>Presses a button of the page by its text, as a user would.</summary>
     public void Click(string text, string scope = "button") =>
