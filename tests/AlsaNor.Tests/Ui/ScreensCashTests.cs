@@ -53,21 +53,7 @@ public sealed class ScreensCashTests
     }
 
     [Fact]
-    public async Task Debts_collects_part_of_a_credit_sale_in_cash_on_the_shift_left_open_before_sign_in()
-    {
-        await using var rig = await ShellRig.StartAsync(withOwner: true);
-        await SeedCreditSaleAsync(rig, "أبو علي");
-        rig.SignIn();
-        rig.Open("الديون");
-        rig.Shell.WaitForAssertion(() => rig.Shell.FindAll(".screen-host tbody tr").First(r => r.TextContent.Contains("أبو علي")).Click());
-
-        rig.Shell.WaitForElement("#debt-amount").Input("2000");
-        rig.Click("استلام الدفعة");
-        rig.Shell.WaitForAssertion(() => Assert.Contains("الرصيد بعده 1,000 د.ع.", rig.Shell.Markup));
-    }
-
-    [Fact]
-    public async Task Debts_a_collection_is_reversed_on_the_owners_pin_and_the_statement_names_the_reversal()
+    public async Task Debts_a_collection_on_the_shift_left_open_before_sign_in_is_reversed_on_the_owners_pin_and_the_statement_names_the_reversal()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
         await SeedCreditSaleAsync(rig, "أبو علي");
@@ -77,6 +63,7 @@ public sealed class ScreensCashTests
         rig.Shell.WaitForElement("#debt-amount").Input("2000");
         rig.Click("استلام الدفعة");
         rig.Shell.WaitForAssertion(() => Assert.Contains("سُجّل التحصيل", rig.Shell.Markup));
+        rig.Shell.WaitForAssertion(() => Assert.Contains("الرصيد بعده 1,000 د.ع.", rig.Shell.Markup));
 
         rig.Shell.Find("#debt-reversal").Input("مبلغ خاطئ");
         rig.Click("إلغاء التحصيل");
