@@ -419,6 +419,9 @@ public sealed partial class ShellNavigator : ObservableObject, IDisposable
     /// <summary>The D-38 alert-center badge and dropdown (C-96, R-14.32).</summary>
     public AlertCenterViewModel Alerts { get; }
 
+    /// <summary>The sign-in form the shell listens to; the lock screen unlocks through it.</summary>
+    public LoginViewModel Login => _loginViewModel;
+
     /// <summary>Exports the grid screen on screen right now .</summary>
     [RelayCommand(CanExecute = nameof(CanExportCurrent))]
     public async Task ExportCurrentAsync()

@@ -267,10 +267,11 @@ public class AppShell : VmView<ShellNavigator> {
             __builder.AddComponentParameter(120, "Class", "compact wide");
             __builder.CloseComponent();
             // Logout is a plain link because signing out of the web host is a server round trip,
-            // not a view-model action.
+            // not a view-model action; it opts out of enhanced navigation so the page reloads and
+            // its circuit ends.
             if (Session.IsWeb)
             {
-                __builder.AddMarkupContent(121, "<a class=\"btn btn-link\" href=\"/logout\">خروج من الصيدلية</a>");
+                __builder.AddMarkupContent(121, "<a class=\"btn btn-link\" href=\"/logout\" data-enhance-nav=\"false\">خروج من الصيدلية</a>");
             }
 
             __builder.OpenElement(122, "div");

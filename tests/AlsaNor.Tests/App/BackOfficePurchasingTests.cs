@@ -84,6 +84,38 @@ public sealed class BackOfficePurchasingTests
     }
 
     [Fact]
+    public async Task The_shipped_drug_list_loads_is_found_by_its_Arabic_and_English_names_and_fills_the_therapeutic_tree()
+    {
+        await using var rig = await BackOfficeRig.StartAsync(services =>
+        {
+            services.AddSingleton<IImportFileSource>(new PickedFile(""));
+            services.AddSingleton<ISettingsGateway, SettingsGateway>();
+            services.AddSingleton<IDrugCatalogueGateway, DrugCatalogueGateway>();
+            services.AddSingleton<IPriceImportGateway, PriceImportGateway>();
+            services.AddSingleton<IBundledCatalogueSource, ShippedCatalogueFiles>();
+            services.AddSingleton<PriceImportViewModel>();
+            services.AddSingleton<ITherapeuticGroupGateway, TherapeuticGroupGateway>();
+            services.AddSingleton<TherapeuticGroupViewModel>();
+        });
+        var vm = rig.Get<PriceImportViewModel>();
+
+        // The list the build copied beside the program (Catalogue/*.csv), every row named and coded apart.
+        await vm.LoadBundledCatalogueCommand.ExecuteAsync(null);
+        Assert.Equal((string.Empty, "46 دواءً جديدًا · 0 حُدِّثت · 0 صفًّا بلا اسم لم يُقرأ"), (vm.ErrorMessageAr, vm.PullResultAr));
+        foreach (var query in new[] { "بانادول", "panadol" })
+        {
+            vm.CatalogueQuery = query;
+            await vm.SearchCatalogueCommand.ExecuteAsync(null);
+            Assert.Equal("باراسيتامول", vm.CatalogueResults[0].ScientificAr);
+        }
+
+        var tree = rig.Get<TherapeuticGroupViewModel>();
+        await tree.LoadCommand.ExecuteAsync(null);
+        Assert.Equal(10, tree.Systems.Single(s => s.Path == "القلب والأوعية الدموية").Node.DrugCount);
+        Assert.Equal(8, tree.Systems.Count);
+    }
+
+    [Fact]
     public async Task A_supplier_return_takes_the_lots_out_of_stock_and_prints_its_note_and_a_zero_quantity_is_refused()
     {
         await using var rig = await BackOfficeRig.StartAsync(services =>

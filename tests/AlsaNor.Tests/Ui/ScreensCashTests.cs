@@ -116,6 +116,23 @@ public sealed class ScreensCashTests
     }
 
     [Fact]
+    public async Task Prescriptions_an_insurer_registered_on_its_tab_is_listed_again_after_reopening()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        rig.SignIn();
+        rig.Open("الوصفات");
+        rig.Click("شركات التأمين", ".screen-host .tab");
+        rig.Shell.WaitForElement("#ins-name").Input("الشركة الوطنية للتأمين");
+        rig.Click("سجّل");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("سُجِّلت الشركة «الشركة الوطنية للتأمين»", rig.Shell.Markup));
+
+        rig.Open("البيع");
+        rig.Open("الوصفات");
+        rig.Click("شركات التأمين", ".screen-host .tab");
+        rig.Shell.WaitForAssertion(() => Assert.Contains("الشركة الوطنية للتأمين", rig.Shell.Find(".screen-host tbody").TextContent));
+    }
+
+    [Fact]
     public async Task Dashboard_shows_the_days_sales()
     {
         await using var rig = await ShellRig.StartAsync(withOwner: true);
@@ -142,6 +159,20 @@ public sealed class ScreensCashTests
 
         rig.Click("أغلق التنبيه");
         rig.Shell.WaitForAssertion(() => Assert.Empty(rig.Shell.FindAll(".alc-row")));
+    }
+
+    [Fact]
+    public async Task Alerts_unlocking_the_till_refreshes_the_bell_as_a_sign_in_does()
+    {
+        await using var rig = await ShellRig.StartAsync(withOwner: true);
+        Guid item = await rig.StockItemAsync("باراسيتامول", "6291041500213", 1_000 * Dinar, 20);
+        rig.SignIn();
+        int before = int.Parse(rig.Shell.WaitForElement(".alert-bell .bell-badge").TextContent);
+        rig.Shell.Find(".rail-foot button").Click();
+        await ReceiveAsync(rig, item, "B2", DateTime.UtcNow.AddDays(10).ToString("yyyy-MM-dd"));
+
+        rig.Unlock();
+        rig.Shell.WaitForAssertion(() => Assert.Equal($"{before + 1}", rig.Shell.Find(".alert-bell .bell-badge").TextContent));
     }
 
     [Fact]
