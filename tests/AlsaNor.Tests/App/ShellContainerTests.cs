@@ -33,7 +33,8 @@ public sealed class ShellContainerTests
             }
         }
 
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        MainDatabasePaths.ClearPooledHandlesFor(dataRoot);
+        Attendance.AttendanceRig.ClearPool(Path.Combine(dataRoot, "data"));
         Directory.Delete(dataRoot, recursive: true);
     }
 }

@@ -104,7 +104,7 @@ internal sealed class ShellHost : IAsyncDisposable
     {
         var dataRoot = _host.DataRoot;
         await _host.DisposeAsync();
-        SqliteConnection.ClearAllPools();
+        Attendance.AttendanceRig.ClearPool(Path.Combine(dataRoot, "data"));
         MainDatabaseHost.Delete(dataRoot);
     }
 

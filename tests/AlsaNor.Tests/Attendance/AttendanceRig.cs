@@ -83,7 +83,13 @@ internal sealed class AttendanceRig : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        ClearPool(Path.Combine(_root, "data"));
         Directory.Delete(_root, recursive: true);
     }
+
+    /// <summary>Closes the pooled handles of this attendance.db only: clearing every pool in the process closes those
+    /// of the tests running beside it.</summary>
+    public static void ClearPool(string dataDirectory) =>
+        Microsoft.Data.Sqlite.SqliteConnection.ClearPool(new Microsoft.Data.Sqlite.SqliteConnection(
+            new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = Path.Combine(dataDirectory, AttendanceServiceCollectionExtensions.DatabaseFileName) }.ToString()));
 }
