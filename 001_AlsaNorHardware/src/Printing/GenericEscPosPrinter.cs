@@ -32,7 +32,7 @@ public sealed class GenericEscPosPrinter : IReceiptPrinter
     // exception instead of a write to a closed transport.
     private int _disposed;
 
-    // Distinct from the job semaphore, which the drawer and status calls do not take: this gate
+    // Distinct from the job semaphore, which the real-time drawer and status calls do not take: this gate
     // makes the transport open once.
     private readonly SemaphoreSlim _connectGate = new(1, 1);
 
@@ -153,12 +153,20 @@ public sealed class GenericEscPosPrinter : IReceiptPrinter
     public async Task OpenCashDrawerAsync(DrawerPin pin = DrawerPin.Pin2,
         CancellationToken cancellationToken = default)
     {
-        // The drawer kick does not take the job semaphore, so it can reach the transport while a
+        // The drawer kick takes the job semaphore, so it never reaches the transport while a
         // print job is still writing.
-        await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
-        // t1=50, t2=100: the pulse on and off times of ESC p.
-        await _transport.WriteAsync(EscPCashDrawer.Build(ToConnectorPin(pin), 50, 100),
-            cancellationToken).ConfigureAwait(false);
+        await _oneJobAtATime.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
+            // t1=50, t2=100: the pulse on and off times of ESC p.
+            await _transport.WriteAsync(EscPCashDrawer.Build(ToConnectorPin(pin), 50, 100),
+                cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _oneJobAtATime.Release();
+        }
     }
 
     /// <summary>
