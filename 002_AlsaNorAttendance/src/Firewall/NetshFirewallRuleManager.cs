@@ -67,7 +67,7 @@ public sealed class NetshFirewallRuleManager
         // traversal blocked.
         string arguments = string.Create(
             CultureInfo.InvariantCulture,
-            $"advfirewall firewall add rule name=\"{FirewallPaths.RuleName}\" dir=in action=allow program=\"{StripQuotes(exePath)}\" protocol=TCP localport={localPort} profile=private,domain remoteip=localsubnet edge=block");
+            $"advfirewall firewall add rule name=\"{FirewallPaths.RuleName}\" dir=in action=allow program=\"{StripQuotes(exePath)}\" protocol=TCP localport={localPort} profile=private,domain remoteip=localsubnet edge=no");
 
         return RunNetshAsync(arguments, cancellationToken);
     }
