@@ -196,6 +196,8 @@ public static class XlsxSheetReader
         using var reader = XmlReader.Create(stream, new XmlReaderSettings { IgnoreWhitespace = true, DtdProcessing = DtdProcessing.Prohibit });
         var current = new StringBuilder();
         var open = false;
+        // Inside a phonetic run the `t` text is a reading aid, not part of the string.
+        var phonetic = false;
         while (reader.Read())
         {
             if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "si")
@@ -214,10 +216,24 @@ public static class XlsxSheetReader
                 strings.Add(current.ToString());
                 open = false;
             }
+            else if (open && reader.NodeType == XmlNodeType.Element && reader.LocalName == "rPh")
+            {
+                phonetic = !reader.IsEmptyElement;
+            }
+            else if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "rPh")
+            {
+                phonetic = false;
+            }
             // A plain string's `t` and each rich run's `t` together make up what this string says.
-            else if (open && reader.NodeType == XmlNodeType.Element && reader.LocalName == "t")
+            else if (open && !phonetic && reader.NodeType == XmlNodeType.Element && reader.LocalName == "t")
             {
                 current.Append(reader.ReadElementContentAsString());
+                // Reading the content can leave the reader on a phonetic run, which the loop's
+                // next Read would step into.
+                if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "rPh" && !reader.IsEmptyElement)
+                {
+                    phonetic = true;
+                }
                 // Reading the content can leave the reader on the closing si, which the loop's
                 // next Read would step past, so the entry is closed here.
                 if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "si")
