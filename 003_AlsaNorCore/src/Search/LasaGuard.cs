@@ -83,11 +83,11 @@ public static class LasaGuard
                 continue;
             }
 
-            // The scan stops at the first different item outside the top's band. Later rivals are
-            // not examined, even if they would be in band.
+            // A different item outside the top's band is skipped. Later rivals are still
+            // examined, since they may be in band.
             if (!InTheSameBand(top, rival))
             {
-                break;
+                continue;
             }
 
             // Only the first confusable in-band rival is named. The banner always pairs it with

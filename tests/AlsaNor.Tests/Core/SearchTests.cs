@@ -57,6 +57,15 @@ public class SearchTests
         Assert.Empty(verdict.DidYouMean);
     }
 
+    [Fact]
+    public void A_look_alike_ranked_behind_an_unrelated_prefix_match_still_raises_the_banner()
+    {
+        var ranked = ItemSearchEngine.Rank("بنادول",
+            [Item("بنادولين", rank: 3), Item("بنادول اكسترا فورت", rank: 2), Item("بنادولاس", rank: 1)]);
+
+        Assert.Equal(LasaGuard.AmbiguityAr("بنادولين", "بنادولاس"), LasaGuard.Evaluate(ranked).Ambiguity);
+    }
+
     [Theory]
     [InlineData("abcd", "abdc", 1, 1)]       // a swapped pair is one edit
     [InlineData("kitten", "sitting", 3, 3)]
