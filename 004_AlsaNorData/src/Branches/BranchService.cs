@@ -563,14 +563,19 @@ public sealed class BranchService
                 // unchanged even while a cash session is open. It runs before any write, so a
                 // refusal leaves the devices row untouched.
                 await RefuseWhileDrawerOpenAsync(connection, ct).ConfigureAwait(false);
-                // Nothing here checks that the default branch is itself visible and approved.
-                // Repair can therefore land the device on a default that is hidden or still
-                // pending.
+                // The default branch must itself be visible and approved. A default that is
+                // hidden or still pending is refused rather than used.
                 var fallback = await ReadDefaultAsync(connection, ct).ConfigureAwait(false)
                     ?? throw new InvalidOperationException(
                         "No branch carries is_default = 1, so there is nothing to fall back to. " +
                         "seed-once.sql creates exactly one and nothing in this product clears it; " +
                         "a database in this state cannot be repaired without a human choosing a branch.");
+                if (fallback is not { IsActive: true, ApprovalState: "Approved" })
+                {
+                    throw new InvalidOperationException(
+                        "The default branch is hidden or not approved, so there is nothing usable to fall back to; " +
+                        "a human must choose a branch.");
+                }
 
                 await SetDeviceBranchAsync(connection, fallback.Id, nowUtcMs, actingAppUserId, context.DeviceId, ct)
                     .ConfigureAwait(false);
