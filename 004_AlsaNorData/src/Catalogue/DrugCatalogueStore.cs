@@ -37,7 +37,10 @@ public sealed class DrugCatalogueStore
                    UNION
                    SELECT id FROM drug_catalogue
                     WHERE is_deleted = 0 AND sound_key = @sound AND sound_key <> '')
-         ORDER BY trade_name_ar, trade_name_en, catalogue_code
+         ORDER BY CASE WHEN search_normalized GLOB @prefix THEN 0
+                       WHEN search_normalized GLOB @contains THEN 1
+                       ELSE 2 END,
+                  length(search_normalized), trade_name_ar, trade_name_en, catalogue_code
          LIMIT @limit;
         """;
 
@@ -97,9 +100,9 @@ public sealed class DrugCatalogueStore
             // The SQL drops an empty sound key itself (sound_key <> ''), so a query whose key
             // comes out empty reaches candidates only through the prefix and substring arms.
             command.Parameters.AddWithValue("@sound", ArabicSoundMap.SoundKey(normalised));
-            // The SQL LIMIT applies after sorting by name, before ranking. The pool is the first
-            // `limit` candidates in name order, not the best `limit` matches, and Rank only
-            // reorders and trims within that pool.
+            // The SQL LIMIT applies before ranking, after sorting prefix matches first, then
+            // substring matches, then sound matches, shorter normalised text first within each.
+            // Rank then reorders and trims within that pool.
             command.Parameters.AddWithValue("@limit", limit);
             await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken)
                 .ConfigureAwait(false);
