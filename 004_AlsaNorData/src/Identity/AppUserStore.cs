@@ -480,12 +480,12 @@ public sealed class AppUserStore : IPinAuthenticator
         Microsoft.Data.Sqlite.SqliteConnection connection, Guid appUserId, CancellationToken ct)
     {
         await using var count = WriteGate.CreateCommand(connection);
-        // Counts other active Owners, soft-deleted ones included since is_deleted is not filtered.
+        // Counts other active, non-deleted Owners.
         // The current user's own state does not matter; the question is whether anyone else would
         // remain.
         count.CommandText = """
             SELECT COUNT(*) FROM app_users
-             WHERE role = 'Owner' AND is_active = 1 AND id <> @id;
+             WHERE role = 'Owner' AND is_active = 1 AND is_deleted = 0 AND id <> @id;
             """;
         count.Parameters.Add(new SqliteParameter("@id", GuidBigEndian.ToBytes(appUserId)));
         var others = Convert.ToInt64(await count.ExecuteScalarAsync(ct).ConfigureAwait(false),
