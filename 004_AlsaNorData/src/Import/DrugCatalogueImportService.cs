@@ -209,7 +209,10 @@ public sealed class DrugCatalogueImportService
 
         return new CatalogueRow(
             SourceName    : Cell(raw, map.SourceName) is { Length: > 0 } sn ? sn : sourceName,
-            CatalogueCode : Cell(raw, map.Code),
+            // Rows are keyed by (source_name, catalogue_code), so a row without a code of its own is
+            // keyed by its name and strength rather than all such rows sharing the empty code.
+            CatalogueCode : Cell(raw, map.Code) is { Length: > 0 } code ? code
+                          : $"{displayName} {Cell(raw, map.StrengthText)}".TrimEnd(),
             TradeAr       : tradeAr,
             TradeEn       : tradeEn,
             ScientificAr  : sciAr,

@@ -84,6 +84,11 @@ public sealed class ImportJobsTests
             "IQ-001,بنادول,Panadol,Paracetamol,جلاكسو سميث كلاين,أقراص\n" +
             "IQ-002,بروفين,Brufen,Ibuprofen,أبوت,أقراص\n");
         await host.Get<DrugCatalogueImportService>().LoadAsync(sheet, CatalogueColumnMap.For(sheet.Header), "وزارة الصحة", owner);
+        // A list with no code column keeps its drugs apart instead of loading them all onto one row.
+        ImportSheet uncoded = DelimitedSheetReader.Read("trade_name_ar,strength\nأموكسيل,250\nأموكسيل,500\nفنتولين,\n");
+        CatalogueLoadOutcome loaded = await host.Get<DrugCatalogueImportService>().LoadAsync(
+            uncoded, CatalogueColumnMap.For(uncoded.Header), "قائمة بلا رموز", owner);
+        Assert.Equal((3, 0), (loaded.Inserted, loaded.Replaced));
 
         var catalogue = host.Get<DrugCatalogueStore>();
         CatalogueEntry entry = Assert.Single(await catalogue.SearchAsync("بنادول"));
