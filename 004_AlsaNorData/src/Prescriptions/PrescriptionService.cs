@@ -774,7 +774,9 @@ public sealed class PrescriptionService
                 reader.GetString(1),
                 reader.IsDBNull(2) ? null : GuidBigEndian.FromBytes((byte[])reader[2]),
                 reader.GetInt64(3),
-                reader.IsDBNull(4) ? 0L : reader.GetInt64(4)));
+                reader.IsDBNull(4)
+                    ? (reader.IsDBNull(2) ? 0L : throw new PrescriptionLineUnmatchedException(prescriptionId, reader.GetString(1)))
+                    : reader.GetInt64(4)));
         }
 
         return rows;

@@ -51,6 +51,9 @@ public sealed class BranchesAndPrescriptionsJobsTests
         Guid id = await prescriptions.CreateAsync("علي حسن", "2026-12-01", rig.OwnerId);
         Guid line = await prescriptions.AddLineAsync(id, "بنادول شريط", null, 10);
         await Assert.ThrowsAsync<PrescriptionLineUnmatchedException>(() => prescriptions.ReviewAsync(id, rig.OwnerId));
+        // An item with no stock in this branch has no price to fix, so it is refused too rather than priced at 0.
+        await prescriptions.MatchLineAsync(line, await rig.AddItemAsync("أموكسيل 250"));
+        await Assert.ThrowsAsync<PrescriptionLineUnmatchedException>(() => prescriptions.ReviewAsync(id, rig.OwnerId));
 
         await prescriptions.MatchLineAsync(line, itemId);
         // Priced from the batch's sale price at review: 10 x 1500 milli.

@@ -47,7 +47,7 @@ internal sealed class PurchasingRig : IAsyncDisposable
         await using var command = connection.CreateCommand();
         command.CommandText = "INSERT INTO items (id, sku, name_ar, created_at_utc, updated_at_utc) VALUES (@id, @sku, @name, 1, 1);";
         command.Parameters.Add(new SqliteParameter("@id", GuidBigEndian.ToBytes(id)));
-        command.Parameters.Add(new SqliteParameter("@sku", "T-" + id.ToString("N")[..8]));
+        command.Parameters.Add(new SqliteParameter("@sku", "T-" + id.ToString("N")[^8..]));
         command.Parameters.Add(new SqliteParameter("@name", nameAr));
         await command.ExecuteNonQueryAsync();
         return id;
