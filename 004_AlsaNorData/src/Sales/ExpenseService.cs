@@ -205,7 +205,7 @@ public sealed class ExpenseService
         await OutboxWriter.AppendAsync(
             connection,
             outbox,
-            new OutboxRow(movementId, "CashMovement", movementId, OutboxOperation.Update, "money", "CashSession", request.CashSessionId, payload, Array.Empty<Guid>(), 100),
+            new OutboxRow(movementId, "CashMovement", movementId, OutboxOperation.Insert, "money", "CashSession", request.CashSessionId, payload, Array.Empty<Guid>(), 100),
             ct).ConfigureAwait(false);
 
         // The audit id is derived from the expense id and timestamp rather than drawn fresh, so it
