@@ -1006,6 +1006,7 @@ VALUES
             .Add("line_discount_amount", totals.LineDiscountsMinor)
             .Add("invoice_discount_amount", totals.InvoiceDiscountMinor)
             .Add("taxable_base_amount", totals.TaxableBaseMinor)
+            .Add("tax_amount", totals.TaxMinor)
             .Add("rounding_adjustment_amount", totals.RoundingAdjustmentMinor)
             .Add("total_amount", totals.TotalMinor)
             .Add("paid_amount", paidAmount)
