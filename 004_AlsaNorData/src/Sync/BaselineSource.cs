@@ -46,7 +46,7 @@ public sealed class BaselineSource : IBaselineSource
         new BaselineStreamSpec("prescriptions", IsMaster: true, ForbiddenColumns: []),
         new BaselineStreamSpec("prescription_lines", IsMaster: true, ForbiddenColumns: []),
 
-        new BaselineStreamSpec("insurance_companies", IsMaster: false, ForbiddenColumns: []),
+        new BaselineStreamSpec("insurance_companies", IsMaster: true, ForbiddenColumns: []),
 
         new BaselineStreamSpec("item_barcodes", IsMaster: false, ForbiddenColumns: []),
         new BaselineStreamSpec("item_ingredients", IsMaster: false, ForbiddenColumns: []),
