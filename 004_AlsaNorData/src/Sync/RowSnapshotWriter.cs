@@ -103,7 +103,8 @@ public static class RowSnapshotWriter
 
     /// <summary>
     /// Re-reads each recorded row NOW and appends its snapshot to the outbox. A row deleted
-    /// between queueing and flushing is skipped silently. The queue is cleared afterwards.
+    /// between queueing and flushing is skipped silently. The queue is cleared afterwards,
+    /// except for rows whose read or append failed, which stay queued for the next flush.
     /// </summary>
     public static async Task FlushAsync(SqliteConnection connection, CancellationToken cancellationToken)
     {
@@ -114,6 +115,7 @@ public static class RowSnapshotWriter
         }
 
         pending.Flushing = true;
+        var failed = new List<(string Table, Guid Id, OutboxContext Context)>();
 
         try
         {
@@ -149,8 +151,8 @@ public static class RowSnapshotWriter
                 }
                 catch (SqliteException)
                 {
-                    // A failed read or append loses this snapshot; the next edit of the row
-                    // queues a new one.
+                    // A failed read or append keeps the row queued for the next flush.
+                    failed.Add((table, id, context));
                 }
                 catch (JsonException)
                 {
@@ -160,8 +162,10 @@ public static class RowSnapshotWriter
         finally
         {
             // The queue is cleared even when the flush is cancelled or throws, so rows left
-            // unflushed are lost until they are edited again.
+            // unflushed are lost until they are edited again; rows whose read or append
+            // failed are queued again.
             pending.Rows.Clear();
+            pending.Rows.AddRange(failed);
             pending.Flushing = false;
         }
     }
