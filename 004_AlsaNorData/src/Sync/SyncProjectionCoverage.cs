@@ -24,7 +24,7 @@ public static class SyncProjectionCoverage
     /// <summary>Entity <c>$type</c>s the projection writes (see
     /// <c>SyncRestoreApplicationSource</c>). Anything else is unprojected.</summary>
     public static readonly string[] ProjectedEntityTypes =
-        ["CashMovement", "CashSession", "Customer", "CustomerPayment", "ExpenseCategory", "Item", "ItemBatch", "Payment", "Sale", "SaleLine", "SaleReturn", "SaleReturnLine", "StockMovement"];
+        ["CashMovement", "CashSession", "Customer", "CustomerPayment", "Expense", "ExpenseCategory", "Item", "ItemBatch", "Payment", "Sale", "SaleLine", "SaleReturn", "SaleReturnLine", "StockMovement"];
 
     /// <summary>Synced areas NOT projected, named in Arabic for the restore
     /// warning. Empty since v1.4.5 ({Customer, CustomerPayment} since v1.4.4,
