@@ -97,7 +97,15 @@ public sealed class SaleCompletionService
         {
             // The drawer policy is read only when cash was taken. A card-only sale never opens the
             // drawer.
-            wantsDrawer = await DrawerAllowedAsync(cancellationToken).ConfigureAwait(true);
+            try
+            {
+                wantsDrawer = await DrawerAllowedAsync(cancellationToken).ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                // The sale is committed; keep the default and open the drawer.
+                wantsDrawer = true;
+            }
         }
 
         // A null receipt or a queue failure surfaces here as false instead of an exception.
