@@ -115,8 +115,8 @@ public sealed partial class BackupRestoreViewModel : ObservableObject
             return;
         }
 
-        // The preview runs without being awaited, so a slow answer for an earlier row can land
-        // after the user has picked another row and overwrite its details and warning.
+        // The preview runs without being awaited; DescribeAsync drops an answer that lands
+        // after the user has picked another row.
         _ = DescribeAsync(value);
     }
 
@@ -140,6 +140,11 @@ public sealed partial class BackupRestoreViewModel : ObservableObject
         try
         {
             var preview = await _gateway.PreviewAsync(row.Entry).ConfigureAwait(true);
+            if (!ReferenceEquals(Selected, row))
+            {
+                return;
+            }
+
             if (!preview.CanRestore)
             {
                 DetailsAr = preview.RefusalAr;
@@ -165,6 +170,11 @@ public sealed partial class BackupRestoreViewModel : ObservableObject
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "«النسخ والاسترجاع» could not read the selected backup");
+            if (!ReferenceEquals(Selected, row))
+            {
+                return;
+            }
+
             DetailsAr = "تعذّر قراءة هذه النسخة.";
             WarningAr = string.Empty;
         }
