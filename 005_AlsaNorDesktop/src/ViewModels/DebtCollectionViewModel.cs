@@ -49,6 +49,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
     private readonly ILogger<DebtCollectionViewModel> _logger;
     private Guid? _collectedPaymentId;
     private int _collectGate;
+    private int _statementVersion;
 
     public DebtCollectionViewModel(
         IDebtCollectionGateway gateway,
@@ -142,6 +143,7 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshStatementAsync()
     {
+        int version = ++_statementVersion;
         Statement.Clear();
 
         DebtorListRow? debtor = SelectedDebtor;
@@ -155,6 +157,11 @@ public sealed partial class DebtCollectionViewModel : ObservableObject
             IReadOnlyList<StatementRow> rows = await _gateway
                 .ReadStatementAsync(debtor.CustomerId)
                 .ConfigureAwait(true);
+
+            if (version != _statementVersion)
+            {
+                return;
+            }
 
             foreach (StatementRow row in rows)
             {
