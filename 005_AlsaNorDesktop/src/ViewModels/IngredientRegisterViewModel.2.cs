@@ -26,6 +26,9 @@ public sealed partial class IngredientRegisterViewModel : ObservableObject
     private readonly PosSession _session;
     private readonly ILogger<IngredientRegisterViewModel> _logger;
 
+    // Raised by each composition read; a read that finishes after a newer one began drops its rows.
+    private int _compositionReadVersion;
+
     [ObservableProperty]
     private string _ingredientSearch = string.Empty;
 
@@ -357,6 +360,7 @@ public sealed partial class IngredientRegisterViewModel : ObservableObject
         // Cleared before the null check, so deselecting the item empties the composition.
         // ErrorMessageAr is not reset here, which keeps an earlier error from the calling command.
         Composition.Clear();
+        var version = ++_compositionReadVersion;
         var item = SelectedItem;
         if (item is null)
         {
@@ -366,6 +370,10 @@ public sealed partial class IngredientRegisterViewModel : ObservableObject
         try
         {
             var rows = await _gateway.ReadCompositionAsync(item.ItemId, cancellationToken).ConfigureAwait(true);
+            if (version != _compositionReadVersion)
+            {
+                return;
+            }
             foreach (var row in rows)
             {
                 Composition.Add(new CompositionLine(row));
