@@ -640,13 +640,18 @@ public sealed partial class PosSaleViewModel : ObservableObject, IDisposable
         // here instead.
         if (draft.Lines.Count == 0)
         {
+            _lastPreview = null;
             TotalMinor = 0;
+            OnPropertyChanged(nameof(TotalText));
+            OnPropertyChanged(nameof(PreRoundingText));
+            OnPropertyChanged(nameof(RoundingText));
+            OnPropertyChanged(nameof(RoundingStepText));
+            OnPropertyChanged(nameof(HasRounding));
             CashDueMinor = 0;
             HasShortage = false;
             ReceiptWarningAr = null;
             BelowCostWarningAr = string.Empty;
             ClinicalCoverageAr = string.Empty;
-            _lastPreview = null;
             return;
         }
 
