@@ -54,14 +54,14 @@ public sealed class PrescriptionScanGateway : IPrescriptionScanGateway
                 // missing or locked file counts as that reader failing, and the scan comes back
                 // null rather than throwing.
                 await using var image = File.OpenRead(imagePath);
-                // Cancellation is the one exception let through, so cancelling stops the whole
+                // The caller's cancellation is the one exception let through, so cancelling stops the whole
                 // scan instead of only skipping to the next reader.
                 var words = await reader.ReadAsync(image, cancellationToken).ConfigureAwait(false);
                 // A reading with no words is dropped here, so an empty reader can never win the
                 // tie-break against a real one.
                 if (words.Count > 0) readings.Add(new PrescriptionReading(reader.NameAr, reader.LeavesTheBuilding, IntoLines(words)));
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // One reader failing must not stop the next reader from being asked.
             }
