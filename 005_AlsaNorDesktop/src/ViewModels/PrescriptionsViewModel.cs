@@ -83,6 +83,7 @@ public sealed partial class PrescriptionsViewModel : ObservableObject
 
     private Guid? _openPrescriptionId;
     private string _openStatus = string.Empty;
+    private int _openRequest;
 
     [ObservableProperty]
     private string _scanSourceAr = string.Empty;
@@ -386,7 +387,7 @@ public sealed partial class PrescriptionsViewModel : ObservableObject
     {
         ErrorMessageAr = string.Empty;
         var queueItem = SelectedQueueItem;
-        if (queueItem is null)
+        if (queueItem is null || queueItem.Id != _openPrescriptionId)
         {
             ErrorMessageAr = "اختر وصفةً من الطابور أوّلًا.";
             return;
@@ -503,7 +504,10 @@ public sealed partial class PrescriptionsViewModel : ObservableObject
     {
         try
         {
+            var request = ++_openRequest;
             var detail = await _gateway.ReadAsync(prescriptionId, cancellationToken).ConfigureAwait(true);
+            if (request != _openRequest)
+                return;
             // When the prescription is not found, every field keeps showing the previously opened
             // prescription.
             if (detail is null)
