@@ -646,6 +646,7 @@ public sealed partial class ReceivingViewModel : ObservableObject
 
     private void ClearLineEntry()
     {
+        _lineAwaitingItsCard = null;
         BatchNo = string.Empty;
         ExpiryText = string.Empty;
         QtyText = string.Empty;
