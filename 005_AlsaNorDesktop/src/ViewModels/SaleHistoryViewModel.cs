@@ -190,6 +190,10 @@ public sealed partial class SaleHistoryViewModel : ObservableObject, IExportable
             IReadOnlyList<ReturnableSaleLine> rows = await _gateway
                 .ReadReturnableLinesAsync(sale.SaleId)
                 .ConfigureAwait(true);
+            if (!ReferenceEquals(SelectedSale, sale))
+            {
+                return;
+            }
             foreach (ReturnableSaleLine row in rows)
             {
                 Lines.Add(new ReturnLineEntry(row));
