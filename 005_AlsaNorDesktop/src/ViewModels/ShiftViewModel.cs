@@ -135,6 +135,11 @@ public sealed partial class ShiftViewModel : ObservableObject
         // resolved from the open session itself.
         var appUserId = _session.RequireActingAppUserId();
         var open = await _sessions.FindOpenAsync(appUserId).ConfigureAwait(true);
+        // A locked count belongs to the shift it was submitted on; a different shift starts unlocked.
+        if (open != _session.CashSessionId)
+        {
+            ReleaseCount();
+        }
         // A null result clears any shift this device was holding, which also enables printing the
         // last report.
         _session.CashSessionId = open;
