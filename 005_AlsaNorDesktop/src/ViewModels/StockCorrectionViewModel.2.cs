@@ -30,6 +30,10 @@ public sealed partial class StockCorrectionViewModel : ObservableObject
     // twice. Checked synchronously before any await.
     private int _postGate;
 
+    // Incremented on every batch reload; a reload whose read returns after a newer one started
+    // discards its result.
+    private int _batchLoadVersion;
+
     public StockCorrectionViewModel(
         IStockCorrectionGateway gateway,
         IPosCatalogue catalogue,
@@ -211,6 +215,7 @@ public sealed partial class StockCorrectionViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadBatchesAsync()
     {
+        int version = ++_batchLoadVersion;
         Batches.Clear();
         SelectedBatch = null;
         ItemCard? item = SelectedItem;
@@ -219,7 +224,13 @@ public sealed partial class StockCorrectionViewModel : ObservableObject
             return;
         }
 
-        foreach (CorrectableBatch batch in await _gateway.ReadBatchesAsync(item.ItemId).ConfigureAwait(true))
+        var batches = await _gateway.ReadBatchesAsync(item.ItemId).ConfigureAwait(true);
+        if (version != _batchLoadVersion)
+        {
+            return;
+        }
+
+        foreach (CorrectableBatch batch in batches)
         {
             Batches.Add(new CorrectableBatchRow(batch));
         }
