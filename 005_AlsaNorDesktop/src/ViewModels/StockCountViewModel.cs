@@ -356,22 +356,15 @@ public sealed partial class StockCountViewModel : ObservableObject
             return;
         }
 
-        // A batch whose rows sit on different shelves is refused as a single number. Each shelf
-        // has to be counted on its own line, because one total cannot be split by shelf.
-        if (line.LotRowCount > 1 && line.LotSpansShelves)
-        {
-            ErrorMessageAr = LotOnTwoShelvesAr;
-            return;
-        }
-
         // This throws if nobody is signed in. Unlike opening a session, it is not turned into a
         // message here.
         var actingUserId = _session.RequireActingAppUserId();
 
         try
         {
-            // For a split lot, one number covers all its rows and the gateway spreads it across
-            // them. The summary reports how many rows it touched.
+            // For a split lot on one shelf, one number covers all its rows and the gateway spreads
+            // it across them. The summary reports how many rows it touched. A batch on several
+            // shelves is counted row by row, since one total cannot be split by shelf.
             if (line.IsSplitLot)
             {
                 var rows = await _gateway.RecordLotCountAsync(

@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using AlsaNor.Core.Time;
 using AlsaNor.Data.Inventory;
+using AlsaNor.Data.MainDatabase;
 using AlsaNor.Desktop.Composition;
 using AlsaNor.Desktop.ViewModels;
 
@@ -63,6 +65,22 @@ public sealed class BackOfficeStockTests
         Assert.StartsWith("رُحِّل الجرد", vm.SummaryAr);
         Assert.Equal(38, await rig.OnHandAsync(itemId));
         Assert.Null(vm.SessionId);
+
+        // The same lot number on a second shelf is counted on that shelf's own line.
+        await using (var connection = rig.Get<IMainDbConnectionSource>().OpenRead())
+        {
+            var (context, businessDate, _) = await ItemStore.ReadWriteContextAsync(
+                connection, Guid.NewGuid(), rig.Get<IClock>().UnixMillisecondsUtc(), CancellationToken.None);
+            Guid secondShelf = await rig.Get<ItemBatchStore>().ReceiveAsync(
+                new NewBatch(itemId, "L1", "2031-01-31", 40, 100_000, 250_000, 5_000_000, 20), context, rig.Owner.AppUserId, businessDate);
+            await rig.Get<ItemBatchStore>().SetLocationAsync(secondShelf, "B2", rig.Owner.AppUserId);
+        }
+        await vm.OpenSessionCommand.ExecuteAsync(null);
+        vm.SelectedLine = vm.Lines.Single(line => line.LocationCode == "B2");
+        vm.CountedQtyText = "40";
+        await vm.RecordCountCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ErrorMessageAr);
+        Assert.True(vm.Lines.Single(line => line.LocationCode == "B2").IsCounted);
     }
 
     [Fact]
