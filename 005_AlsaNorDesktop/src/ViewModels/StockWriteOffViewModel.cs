@@ -251,9 +251,12 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
 
         ItemQuery = card.NameAr;
         SelectedItem = card;
-        // Setting SelectedItem has already started a batch load that nobody awaits. This awaited
-        // load makes sure the rows are in place before the batch is looked up by id below.
-        await LoadBatchesAsync().ConfigureAwait(true);
+        // Setting SelectedItem has already started a batch load through the command. Awaiting that
+        // same load makes sure the rows are in place before the batch is looked up by id below.
+        if (LoadBatchesCommand.ExecutionTask is { } loading)
+        {
+            await loading.ConfigureAwait(true);
+        }
 
         // The handed-over batch may no longer be in the list the gateway returns. In that case
         // nothing is selected and the clerk is told.
