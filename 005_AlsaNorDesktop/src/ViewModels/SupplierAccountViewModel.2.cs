@@ -130,12 +130,17 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
         TargetPurchaseId = null;
         try
         {
-            // The supplier list is added to without clearing it first, so each load (including the
-            // reload after a recording) appends the active suppliers again.
-            foreach (SupplierChoice supplier in await _gateway.ListSuppliersAsync().ConfigureAwait(true))
+            // The supplier list is refilled on each load (including the reload after a recording),
+            // keeping the supplier that was chosen.
+            var suppliers = await _gateway.ListSuppliersAsync().ConfigureAwait(true);
+            Guid? chosenBefore = ChosenSupplierId;
+            Suppliers.Clear();
+            foreach (SupplierChoice supplier in suppliers)
             {
                 Suppliers.Add(supplier);
             }
+
+            ChosenSupplierId = chosenBefore;
 
             // With no supplier chosen, only the chooser is filled; the account rows stay empty and
             // the message asks for a choice.
