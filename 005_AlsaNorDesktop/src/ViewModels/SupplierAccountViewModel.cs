@@ -33,6 +33,9 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
     private readonly PermissionChecker _permissions;
     private readonly ILogger<SupplierAccountViewModel> _logger;
 
+    // Counts statement loads; only the most recent one may write to the screen.
+    private int _accountLoadVersion;
+
     public SupplierAccountViewModel(
         ISupplierAccountGateway suppliers,
         PosSession session,
@@ -160,12 +163,17 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
             return;
         }
 
+        var version = ++_accountLoadVersion;
         IsBusy = true;
         ErrorMessageAr = string.Empty;
         try
         {
             var account = await _suppliers.ReadAccountAsync(supplier.SupplierId, cancellationToken)
                 .ConfigureAwait(true);
+            if (version != _accountLoadVersion)
+            {
+                return;
+            }
 
             // Same here: a failed statement read leaves the previous ledger in place.
             Ledger.Clear();
@@ -206,11 +214,17 @@ public sealed partial class SupplierAccountViewModel : ObservableObject
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "supplier.account_failed: the supplier statement did not load.");
-            ErrorMessageAr = "تعذّرت قراءة كشف الحساب.";
+            if (version == _accountLoadVersion)
+            {
+                ErrorMessageAr = "تعذّرت قراءة كشف الحساب.";
+            }
         }
         finally
         {
-            IsBusy = false;
+            if (version == _accountLoadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
