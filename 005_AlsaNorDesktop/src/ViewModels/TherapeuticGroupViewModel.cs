@@ -47,6 +47,10 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
     private readonly ITherapeuticGroupGateway _gateway;
     private readonly ILogger<TherapeuticGroupViewModel> _logger;
 
+    // Raised by each read, so a read that a newer one has overtaken leaves the lists alone.
+    private int _pathsGeneration;
+    private int _drugsGeneration;
+
     /// <summary>The systems the bundled nomenclature holds.</summary>
     public ObservableCollection<TherapeuticNodeLine> Systems { get; } =
         new ObservableCollection<TherapeuticNodeLine>();
@@ -139,7 +143,7 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
 
     /// <summary>
     /// Like the system handler, this starts the read without awaiting it. When selections change
-    /// quickly, two reads can overlap, and both add to the same collection.
+    /// quickly, two reads can overlap, and only the latest adds to the collection.
     /// </summary>
     partial void OnSelectedPathChanged(TherapeuticNodeLine? value) =>
         _ = RefreshDrugsAsync();
@@ -149,6 +153,8 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
     {
         // Drugs is cleared as well, because the drugs shown belong to a branch of the system that
         // was just replaced.
+        int generation = ++_pathsGeneration;
+        _drugsGeneration++;
         Paths.Clear();
         Drugs.Clear();
 
@@ -164,6 +170,10 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
         {
             var paths =
                 await _gateway.ReadPathsAsync(system.Path, cancellationToken).ConfigureAwait(true);
+            if (generation != _pathsGeneration)
+            {
+                return;
+            }
 
             foreach (TherapeuticNode path in paths)
             {
@@ -180,6 +190,7 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
     [RelayCommand]
     public async Task RefreshDrugsAsync(CancellationToken cancellationToken = default)
     {
+        int generation = ++_drugsGeneration;
         Drugs.Clear();
         // Clears an earlier truncation notice, so it never sits beside a smaller branch. It also
         // clears the empty-list notice set by LoadAsync.
@@ -195,6 +206,10 @@ public sealed partial class TherapeuticGroupViewModel : ObservableObject
         {
             var drugs =
                 await _gateway.ReadDrugsAsync(path.Path, cancellationToken).ConfigureAwait(true);
+            if (generation != _drugsGeneration)
+            {
+                return;
+            }
 
             foreach (ClassifiedDrug drug in drugs)
             {
