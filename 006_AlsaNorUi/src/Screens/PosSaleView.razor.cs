@@ -320,6 +320,8 @@ public class PosSaleView : VmView<PosSaleViewModel>
 
     protected override void OnViewModelSet()
     {
+        if (_router is not null) _router.Scanned -= OnScannedAsync;
+        if (_session is not null) _session.CashierSwapped -= OnCashierSwapped;
         _session = Session.Get<PosSession>();
         _router = Session.Get<KeyRouter>();
         // ??= makes sure the key handler is pushed onto the router only once, however many times
