@@ -97,9 +97,9 @@ public class SupplierCardView : VmView<SupplierCardViewModel>
         __builder.AddComponentParameter(55, "Text", "إضافة المورّد");
         __builder.AddComponentParameter(56, "Command", Vm.SaveCommand);
         __builder.AddComponentParameter(57, "Class", "d-end d-w200 mt-16");
-        // tabindex -1 removes the add button from keyboard tab order. Adding therefore needs a
-        // click or another route the view-model provides.
-        __builder.AddComponentParameter(58, "tabindex", "-1");
+        // tabindex 0 keeps the add button in keyboard tab order, so adding works by keyboard
+        // as well as by click.
+        __builder.AddComponentParameter(58, "tabindex", "0");
         __builder.CloseComponent();
         __builder.AddMarkupContent(59, "\r\n        ");
         __builder.OpenComponent<CareBanner>(60);
