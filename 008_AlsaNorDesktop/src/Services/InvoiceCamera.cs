@@ -268,6 +268,7 @@ public sealed class InvoiceCamera : IAsyncDisposable
         encoder.SetSoftwareBitmap(converted);
 
         await encoder.FlushAsync();
+        stream.Seek(0);
 
         var image = new BitmapImage();
         image.BeginInit();
