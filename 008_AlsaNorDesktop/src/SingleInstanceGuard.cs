@@ -92,6 +92,10 @@ public sealed class SingleInstanceGuard : IDisposable
         {
             return SingleInstanceOutcome.AlreadyRunning;
         }
+        catch (IOException)
+        {
+            return SingleInstanceOutcome.DataRootUnusable;
+        }
         catch (UnauthorizedAccessException)
         {
             return SingleInstanceOutcome.DataRootUnusable;
