@@ -102,7 +102,7 @@ public static class ColumnFit
             // skipped, so repeated refits with the same size leave Width untouched.
             next = Math.Round(Math.Max(next, floor), 2);
 
-            if (Math.Abs(column.Width - next) > 0.01)
+            if (double.IsNaN(column.Width) || Math.Abs(column.Width - next) > 0.01)
                 column.Width = next;
         }
     }
