@@ -1,199 +1,229 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using AlsaNor.Core;
+using AlsaNor.Core.Time;
 using AlsaNor.Data.Reports;
-using AlsaNor.Printing.Receipts;
 
 namespace AlsaNor.Desktop.ViewModels;
 
-/// <summary>Supplies the Live Insights — net-of-returns sales for a business-date window,
-/// read at the calling station's own branch. A seam, so the screen is testable.</summary>
-public interface ILiveAnalyticsGateway
+/// <summary>
+/// Drives the live analytics board: reads one date window and fills its hourly, section,
+/// fast-mover and branch tables.
+/// </summary>
+public sealed partial class LiveAnalyticsViewModel : ObservableObject
 {
-    /// <summary>Reads the report for the given business dates (inclusive).</summary>
-    Task<LiveAnalyticsReport> ReadAsync(
-        string fromBusinessDate,
-        string toBusinessDate,
-        CancellationToken cancellationToken = default);
-}
+    /// <summary>The window a fresh board covers, ending on today's business date.</summary>
+    public const int DefaultWindowDays = 28;
 
-/// <summary>Real <see cref="ILiveAnalyticsGateway"/> — the Data reader, this device's branch
-/// only, the top ten slow movers. The screen never names a branch.</summary>
-public sealed class LiveAnalyticsGateway : ILiveAnalyticsGateway
-{
-    private readonly LiveAnalyticsReader _reader;
+    /// <summary>Nothing read yet — just waiting for a refresh.</summary>
+    public const string NothingReadYetAr = "اضغط «تحديث» لقراءة المدة.";
 
-    /// <summary>Creates a gateway over the Data-owned reader.</summary>
-    public LiveAnalyticsGateway(LiveAnalyticsReader reader)
+    /// <summary>A window with no sale in it — one line, not a refusal.</summary>
+    public const string NoTradeAr = "لا مبيعات في هذه المدة.";
+
+    /// <summary>The caveat that hour and section figures are before returns are deducted.</summary>
+    public const string GrossNoteAr = "أرقام الساعات والأقسام قبل خصم المرتجعات — المرتجع مستند بيومه المحاسبي. لوحة الفروع وحدها تطرح المرتجعات.";
+
+    /// <summary>The branch block's own caveat.</summary>
+    public const string BranchScopeAr = "مقارنة الفروع: إجماليات فقط — لا فواتير ولا زبائن ولا أصناف ولا موظفين من فرع آخر.";
+
+    /// <summary>The fast-mover block's own caveat.</summary>
+    public const string FastMoversScopeAr = "الأسرع حركةً = عدد الأيام التي بيع فيها الصنف، لا عدد الوحدات. سلة جملة واحدة لا تجعل الصنف سريعًا.";
+
+    private const string BusinessDateFormat = "yyyy-MM-dd";
+
+    /// <summary>
+    /// Windows longer than this are refused before any read, so the gateway never sees more than 92
+    /// days.
+    /// </summary>
+    private const int HOURLY_HORIZON_HARD_CAP_DAYS = 92;
+
+    private readonly ILiveAnalyticsGateway _gateway;
+    private readonly ILogger<LiveAnalyticsViewModel> _logger;
+
+    [ObservableProperty]
+    private bool _isBusy;
+
+    [ObservableProperty]
+    private string _fromDate;
+
+    [ObservableProperty]
+    private string _toDate;
+
+    [ObservableProperty]
+    private string _errorMessageAr = string.Empty;
+
+    [ObservableProperty]
+    private string _headlineAr = NothingReadYetAr;
+
+    [ObservableProperty]
+    private string _peakHourAr = string.Empty;
+
+    public ObservableCollection<HourlyLine> Hourly { get; } = [];
+
+    public ObservableCollection<SectionLine> Sections { get; } = [];
+
+    public ObservableCollection<FastMoverLine> FastMovers { get; } = [];
+
+    public ObservableCollection<BranchLine> Branches { get; } = [];
+
+    public LiveAnalyticsViewModel(
+        ILiveAnalyticsGateway gateway,
+        BusinessCalendar calendar,
+        ILogger<LiveAnalyticsViewModel> logger)
     {
-        ArgumentNullException.ThrowIfNull(reader);
-        _reader = reader;
+        ArgumentNullException.ThrowIfNull(gateway);
+        ArgumentNullException.ThrowIfNull(calendar);
+        ArgumentNullException.ThrowIfNull(logger);
+        _gateway = gateway;
+        _logger = logger;
+        var today = calendar.BusinessDate();
+        _toDate = today;
+        // The default window counts today as its first day: 28 days ending today starts 27 days
+        // back, e.g. 2026-08-28 gives 2026-08-01.
+        _fromDate = DateOnly.ParseExact(today, BusinessDateFormat, CultureInfo.InvariantCulture)
+            .AddDays(1 - DefaultWindowDays)
+            .ToString(BusinessDateFormat, CultureInfo.InvariantCulture);
     }
 
-    /// <inheritdoc />
-    public Task<LiveAnalyticsReport> ReadAsync(
-        string fromBusinessDate, string toBusinessDate, CancellationToken cancellationToken = default)
-        => _reader.ReadAsync(fromBusinessDate, toBusinessDate,
-            10, cancellationToken);
-}
-
-/// <summary>One hour-of-day bucket ready for a bar — the hours with no sales are dropped.</summary>
-public sealed class HourlyLine
-{
-    /// <summary>The full width of a busiest-hour bar, in device-independent units.</summary>
-    public const double BarMaxWidth = 220d;
-
-    /// <summary>Creates a bucket row.</summary>
-    public HourlyLine(HourlySalesBucket bucket, int busiestSaleCount, bool isPeak)
+    /// <summary>One headline line for the peak-hour decision, whatever its answer.</summary>
+    public static string FormatPeakHour(PeakHourFinding finding)
     {
-        ArgumentNullException.ThrowIfNull(bucket);
-        Bucket = bucket;
-        IsPeak = isPeak;
-        // Width scales linearly with the busiest hour, e.g. 30 sales against a busiest hour of 120
-        // gives 220 × 30 / 120 = 55. A busiest count of zero would divide by zero, so it gives a
-        // zero width instead.
-        BarWidth = busiestSaleCount > 0
-            ? Math.Round(BarMaxWidth * bucket.SaleCount / busiestSaleCount, MidpointRounding.AwayFromZero)
-            : 0d;
+        ArgumentNullException.ThrowIfNull(finding);
+        var observed = string.Create(
+            CultureInfo.InvariantCulture,
+            $"{finding.ObservedDays} أيام من {finding.RequiredDays} · {finding.SaleCount} فاتورة من {finding.RequiredSaleCount}");
+        // A decided finding with no hour still falls through to the undecided line rather than
+        // printing a blank hour.
+        if (finding is { IsDecided: true, Hour: { } hour })
+        {
+            return string.Create(
+                CultureInfo.InvariantCulture, $"ساعة الذروة: {hour:00}:00 — قيست على {observed}");
+        }
+
+        return string.Create(
+            CultureInfo.InvariantCulture, $"لا ذروة بعد — تاريخ غير كافٍ ({observed})");
     }
 
-    /// <summary>The raw bucket.</summary>
-    public HourlySalesBucket Bucket { get; }
-
-    /// <summary>True for the busiest hour — highlighted on the screen.</summary>
-    public bool IsPeak { get; }
-
-    /// <summary>How wide the bar is — relative to the busiest hour.</summary>
-    public double BarWidth { get; }
-
-    /// <summary>The hour, as a 24-hour Arabic/Latin string — e.g. "09:00".</summary>
-    public string HourAr
-        => string.Create(CultureInfo.InvariantCulture, $"{Bucket.Hour:00}:00");
-
-    /// <summary>How many sale documents this hour produced.</summary>
-    public string SaleCountText => Bucket.SaleCount.ToString("N0", CultureInfo.InvariantCulture);
-
-    /// <summary>Net sales, net of returns, as whole dinars.</summary>
-    public string SalesText
-        => MoneyText.FormatWholeDinars(Money.FromMilli(Bucket.NetSalesMilli));
-
-    /// <summary>Base units sold this hour, net of returns.</summary>
-    public string QtyText => Bucket.QtySoldBase.ToString("N0", CultureInfo.InvariantCulture);
-}
-
-/// <summary>One section row ready for the grid — formatted once here, so the View binds and
-/// does no culture arithmetic. "Unsectioned" is already folded together with the
-/// "Store default" pool by the Data reader, so no catalog name leaks past this row.</summary>
-public sealed class SectionLine
-{
-    /// <summary>Creates a section row.</summary>
-    /// <param name="row">The aggregate row.</param>
-    /// <param name="windowQtyBase">Total base units sold across the whole window — the
-    /// denominator for the share bar. Empty text when the window sold nothing.</param>
-    public SectionLine(SectionSalesRow row, long windowQtyBase)
+    [RelayCommand]
+    public async Task RefreshAsync(CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(row);
-        Row = row;
-        // The share is of base units, not money, rounded away from zero, e.g. 37 of 80 units gives
-        // 46.25, shown as "46%". A window total of zero or less leaves the text empty rather than
-        // dividing by it.
-        ShareText = windowQtyBase <= 0
-            ? string.Empty
-            : string.Create(CultureInfo.InvariantCulture,
-                $"{Math.Round(100d * row.QtySoldBase / windowQtyBase, MidpointRounding.AwayFromZero):0}%");
+        // Set before validation so a refused window still toggles busy off in the finally block.
+        IsBusy = true;
+        ErrorMessageAr = string.Empty;
+        try
+        {
+            var refusal = WindowRefusalAr();
+            if (refusal.Length > 0)
+            {
+                ErrorMessageAr = refusal;
+                return;
+            }
+
+            // ConfigureAwait(true) keeps Fill on the captured context, which the bound collections
+            // and properties need.
+            var report = await _gateway.ReadAsync(FromDate, ToDate, cancellationToken).ConfigureAwait(true);
+            Fill(report);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "analytics.read_failed: the live analytics board did not load.");
+            ErrorMessageAr = "تعذّر تحميل التحليلات. حاول مرة أخرى.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
-    /// <summary>The raw row.</summary>
-    public SectionSalesRow Row { get; }
-
-    /// <summary>The section's Arabic name — or the folded Unsectioned fallback label.</summary>
-    public string SectionNameAr => Row.SectionNameAr;
-
-    /// <summary>Base units sold in this section across the window.</summary>
-    public string QtyText => Row.QtySoldBase.ToString("N0", CultureInfo.InvariantCulture);
-
-    /// <summary>Net sales, net of returns, as whole dinars.</summary>
-    public string SalesText
-        => MoneyText.FormatWholeDinars(Money.FromMilli(Row.NetSalesMilli));
-
-    /// <summary>How many sale documents the section appears on — same scale as the branch
-    /// comparison's Sale Count column (a sale-headline roll-up).</summary>
-    public string SaleCountText => Row.SaleCount.ToString("N0", CultureInfo.InvariantCulture);
-
-    /// <summary>This section's share of the window's total base units, whole percent — empty
-    /// when the window sold nothing at all.</summary>
-    public string ShareText { get; }
-}
-
-/// <summary>One fast-moving item row ready for the grid — formatted once here, so the View
-/// binds and does no culture arithmetic.</summary>
-public sealed class FastMoverLine
-{
-    /// <summary>Creates a fast-moving item row.</summary>
-    public FastMoverLine(FastMovingItemRow row)
+    /// <summary>Empty when the window's own format and range are fine.</summary>
+    private string WindowRefusalAr()
     {
-        ArgumentNullException.ThrowIfNull(row);
-        Row = row;
+        if (!DateOnly.TryParseExact(FromDate, BusinessDateFormat,
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var from) ||
+            !DateOnly.TryParseExact(ToDate, BusinessDateFormat,
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var to))
+        {
+            return "التاريخ يُكتب هكذا: 2026-08-12.";
+        }
+
+        // Both ends are inclusive: 2026-08-01 to 2026-08-01 is one day, 2026-08-01 to 2026-11-01
+        // is 93 days and refused.
+        var days = to.DayNumber - from.DayNumber + 1;
+        if (days < 1)
+        {
+            return "تاريخ النهاية قبل تاريخ البداية.";
+        }
+
+        return days > HOURLY_HORIZON_HARD_CAP_DAYS
+            ? string.Create(
+                CultureInfo.InvariantCulture,
+                $"المدة {days} يومًا — التوزيع بالساعة يُحسب على {HOURLY_HORIZON_HARD_CAP_DAYS} يومًا كحد أقصى.")
+            : string.Empty;
     }
 
-    /// <summary>The raw row.</summary>
-    public FastMovingItemRow Row { get; }
-
-    /// <summary>The item's Arabic name.</summary>
-    public string ItemNameAr => Row.ItemNameAr;
-
-    /// <summary>The item's SKU.</summary>
-    public string Sku => Row.Sku;
-
-    /// <summary>How many distinct days in the window this item sold on, as text — e.g. "14
-    /// من 30".</summary>
-    public string DaysSoldText => string.Create(
-        CultureInfo.InvariantCulture, $"{Row.DaysSold} من {Row.WindowDays}");
-
-    /// <summary>Base units sold across the whole window, net of returns.</summary>
-    public string QtyText => Row.QtySoldBase.ToString("N0", CultureInfo.InvariantCulture);
-}
-
-/// <summary>One branch's aggregate row ready for the grid — formatted once here, so the View
-/// binds and does no culture arithmetic.</summary>
-public sealed class BranchLine
-{
-    /// <summary>Creates a branch row.</summary>
-    public BranchLine(BranchComparisonRow row)
+    /// <summary>Replaces every table with one report's rows; shares are of that report's own totals.</summary>
+    private void Fill(LiveAnalyticsReport report)
     {
-        ArgumentNullException.ThrowIfNull(row);
-        Row = row;
+        Hourly.Clear();
+        Sections.Clear();
+        FastMovers.Clear();
+        Branches.Clear();
+
+        // The busiest bucket's count is each hourly line's scale, so the peak bucket renders at
+        // full width; zero when there are no buckets.
+        var peakCount = 0;
+        var saleCount = 0;
+        foreach (var bucket in report.Hourly)
+        {
+            peakCount = Math.Max(peakCount, bucket.SaleCount);
+            // Checked so an overflowing sum throws into RefreshAsync's catch instead of wrapping
+            // to a wrong headline count.
+            saleCount = checked(saleCount + bucket.SaleCount);
+        }
+
+        foreach (var bucket in report.Hourly)
+        {
+            // The highlighted hour comes from the report's peak decision, not from peakCount, so
+            // nothing is marked while the peak is undecided even if one bucket is largest.
+            Hourly.Add(new HourlyLine(bucket, peakCount, report.PeakHour.Hour is { } peak && peak == bucket.Hour));
+        }
+
+        // Section shares are of this window's total quantity; a zero total is passed through as is
+        // to each line.
+        long qtyTotal = 0;
+        foreach (var row in report.Sections)
+        {
+            qtyTotal = checked(qtyTotal + row.QtySoldBase);
+        }
+
+        foreach (var row in report.Sections)
+        {
+            Sections.Add(new SectionLine(row, qtyTotal));
+        }
+
+        foreach (var row in report.FastMovers)
+        {
+            FastMovers.Add(new FastMoverLine(row));
+        }
+
+        foreach (var row in report.Branches)
+        {
+            Branches.Add(new BranchLine(row));
+        }
+
+        PeakHourAr = FormatPeakHour(report.PeakHour);
+        // The empty-window line depends only on the hourly sale count, even if other tables have
+        // rows.
+        HeadlineAr = saleCount == 0
+            ? NoTradeAr
+            : string.Create(
+                CultureInfo.InvariantCulture,
+                $"من {Slashed(report.FromBusinessDate)} إلى {Slashed(report.ToBusinessDate)} · {report.WindowDays} يومًا · {saleCount} فاتورة · {report.Sections.Count} قسم");
     }
 
-    /// <summary>The raw row.</summary>
-    public BranchComparisonRow Row { get; }
-
-    /// <summary>The branch's own Arabic name.</summary>
-    public string NameAr => Row.NameAr;
-
-    /// <summary>The permanent ASCII branch code — the stable identity for anything a human is
-    /// asked to recognise; a rename never changes it.</summary>
-    public string BranchCode => Row.BranchCode;
-
-    /// <summary>"هذا الفرع" for the device's own branch, empty for every other row.</summary>
-    public string ThisDeviceAr => Row.IsThisDevice ? "هذا الفرع" : string.Empty;
-
-    /// <summary>"مخفي" for a deactivated branch, empty for an active branch.</summary>
-    public string HiddenAr => Row.IsActive ? string.Empty : "مخفي";
-
-    /// <summary>How many sale documents this branch finished in the window, as text.</summary>
-    public string SaleCountText => Row.SaleCount.ToString("N0", CultureInfo.InvariantCulture);
-
-    /// <summary>Gross sales, before returns, as whole dinars.</summary>
-    public string GrossText
-        => MoneyText.FormatWholeDinars(Money.FromMilli(Row.GrossSalesMilli));
-
-    /// <summary>Returns, as whole dinars.</summary>
-    public string RefundsText
-        => MoneyText.FormatWholeDinars(Money.FromMilli(Row.RefundsMilli));
-
-    /// <summary>Net of returns, as whole dinars.</summary>
-    public string NetText
-        => MoneyText.FormatWholeDinars(Money.FromMilli(Row.NetOfRefundsMilli));
+    /// <summary>The board shows dates the way every other screen does — 2026/08/12.</summary>
+    private static string Slashed(string businessDate) => businessDate.Replace('-', '/');
 }
