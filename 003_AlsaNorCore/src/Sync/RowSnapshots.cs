@@ -3,7 +3,7 @@ using System.Collections.Frozen;
 namespace AlsaNor.Core.Sync;
 
 /// <summary>
-/// Which tables' rows may travel in a snapshot, and which of their columns — ARCH_Client §17 #032/#033.
+/// Which tables' rows may travel in a snapshot, and which of their columns.
 ///
 /// <see cref="Travels"/> answers for a column of a table, <see cref="IsSnapshotOf"/> for a table.
 /// </summary>
@@ -46,7 +46,7 @@ public static class RowSnapshots
         }.ToFrozenSet(StringComparer.Ordinal),
     }.ToFrozenDictionary(StringComparer.Ordinal);
 
-    /// <summary>May this column travel in a snapshot of this table? QA/review #010.</summary>
+    /// <summary>May this column travel in a snapshot of this table?</summary>
     public static bool Travels(string table, string column) =>
         !LocalOnlyColumns.Contains(column)
         && (!OnlyColumns.TryGetValue(table, out var only) || only.Contains(column));

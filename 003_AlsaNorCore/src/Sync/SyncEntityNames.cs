@@ -1,4 +1,4 @@
-// The shared spelling of the entity vocabulary (entity_id_led.md §1, ARCH_Client §17 #026): the wire
+// The shared spelling of the entity vocabulary (entity_id_led.md §1, ARCH_Client §17): the wire
 // type a changelog row carries is not its table name. Producers originate by wire type; delivery
 // needs the table — one rule, three former copies.
 
@@ -9,8 +9,7 @@ namespace AlsaNor.Core.Sync;
 /// <summary>
 /// The live wire-to-table vocabulary. Only the bootstrapped types the current server slice carries
 /// are named here — the full vocabulary arrives with each layer's migration, and an unmapped type
-/// stays quarantined with its entity_type named (STORAGE_LOCALDB §24.1), never guessed (#026,
-/// JOURNAL Jul 17 at 22:00).
+/// stays quarantined with its entity_type named (STORAGE_LOCALDB §24.1), never guessed.
 /// </summary>
 public static class SyncEntityNames
 {
@@ -63,7 +62,7 @@ public static class SyncEntityNames
     /// expenses and employee_advances out of the BASELINE only — no changelog row ever originates
     /// them (STORAGE_SERVER:729; JOURNAL Jul 22 at 17:00). A native-replay path is therefore
     /// legitimate for exactly these, while any other table absent from TableOfWireType's value set
-    /// is a quarantine or #026 fork (#039, JOURNAL Jul 19 at 03:00 / DESIGN_CONTROL_PLANE §12).
+    /// is a quarantine or fork (DESIGN_CONTROL_PLANE §12).
     /// </summary>
     public static readonly FrozenSet<string> BaselineOnlyProjectedTables = new[] { "expenses", "employee_advances" }.ToFrozenSet(StringComparer.Ordinal);
 
@@ -74,7 +73,7 @@ public static class SyncEntityNames
     /// The table a delivered row lands in. A wire type in <see cref="TableOfWireType"/> uses its
     /// mapped name; a wire type the server carries with no client table is non-native by design
     /// (Expense, STORAGE_SERVER:729) and returns null; any other returns null too — the caller
-    /// quarantines it with the type named, never coining the name from it (#026).
+    /// quarantines it with the type named, never coining the name from it.
     /// </summary>
     public static string? TableFor(string entityType)
     {

@@ -7,7 +7,7 @@ using AlsaNor.Data.Sales;
 namespace AlsaNor.Data.Reports;
 
 /// <summary>
-/// The one stock-warning surface of the phase (Phase 12 item 14) — for the requested branch
+/// The one stock-warning surface — for the requested branch
 /// (TP-22: never the app-device branch), every ACTIVE batch (non-deleted, on-hand &gt; 0)
 /// on that branch whose <c>expiry_date</c> is on/before today+horizon, bucketed by proximity:
 /// already-expired / ≤30 / ≤60 / beyond 60 up to the horizon — all from one query. Each
@@ -18,7 +18,7 @@ namespace AlsaNor.Data.Reports;
 /// TP-14/TP-17): milli-fils exact, overflow-checked.
 /// <para>
 /// The horizon is driven by <c>app_settings['alerts.expiry_days_ahead']</c>
-/// (Phase 12 / B-12 — the value PARSED as a number, floored at <see cref="MidDays"/>):
+/// (the value PARSED as a number, floored at <see cref="MidDays"/>):
 /// the in-app value IS the authority when present and parseable. When the key is absent
 /// (or the value is non-numeric) the set default <see cref="HorizonDays"/> applies. The
 /// value is resolved ONCE per read and used for both the SQL cutoff and the bucketing.
@@ -62,7 +62,7 @@ public sealed class ExpiryHorizonReader
     private readonly IClock _clock;
 
     /// <summary>
-    /// Phase 12 / B-12: resolve the effective near-expiry horizon from the
+    /// Resolves the effective near-expiry horizon from the
     /// <c>alerts.expiry_days_ahead</c> setting row. The value PARSED as a number IS the
     /// effective horizon, floored at <see cref="MidDays"/> (the near buckets at ≤30/≤60 must
     /// stay inside the window). <c>null</c> or non-numeric → the default <see cref="HorizonDays"/>.

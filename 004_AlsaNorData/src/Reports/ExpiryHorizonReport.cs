@@ -5,7 +5,7 @@ namespace AlsaNor.Data.Reports;
 /// whose <c>expiry_date</c> is on/before today+<see cref="ExpiryHorizonReader.HorizonDays"/>.
 /// <paramref name="DaysUntilExpiry"/> is negative for an already-expired batch (distinctly
 /// displayed); <paramref name="ValueAtCostMilli"/> = on-hand × its frozen per-unit cost
-/// (milli-fils, overflow-checked). PAYLOAD §Phase 12 item 14, TP-19 — exactly the two
+/// (milli-fils, overflow-checked): exactly the two
 /// quantities a responsible pharmacist acts on, and UNIT-CORRECT: <paramref name="QtyOnHandBase"/>
 /// is base units.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed record ExpiringBatchRow(
     long ValueAtCostMilli);
 
 /// <summary>
-/// The one stock-warning report of the phase (Phase 12 item 14) — ACTIVE STOCK that is
+/// The one stock-warning report — ACTIVE STOCK that is
 /// expired or expiring soon, <b>by branch only</b> (stock has NO cashier dimension, TP-22 —
 /// the user never enters this reader). Four buckets: already expired /
 /// expires ≤30 / expires ≤60 / <paramref name="Within90"/> (beyond 60 up to the effective

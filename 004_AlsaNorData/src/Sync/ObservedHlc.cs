@@ -269,7 +269,7 @@ public sealed class ObservedHlc : ISyncHlc
 
     /// <summary>
     /// Parse a stamp of the canonical shape <c>ms.counter.guid</c>. Structural
-    /// only — the ordering algorithm in <c>Lww.cs</c> (Phase 4) deliberately
+    /// only — the ordering algorithm in <c>Lww.cs</c> deliberately
     /// does not validate shape or parse the GUID, and neither does this.
     /// </summary>
     internal static bool TryRead(string stamp, out long ms, out int counter)

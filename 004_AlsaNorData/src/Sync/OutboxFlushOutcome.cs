@@ -14,7 +14,7 @@ public sealed record OutboxFlushOutcome(
     SyncFailure? Failure,
     IReadOnlyList<ChainResult> ChainBreaks,
     bool PullRecommended,
-    // Full-sync-health phase 3: mutations THIS flush's server call set
+    // Mutations THIS flush's server call set
     // aside as poison (APPLY/MZ_REVOKED - re-sending would only fail
     // identically forever), with a bounded operator-facing detail sample
     // for the health reporter. Distinct from NotUploaded (which counts

@@ -21,7 +21,7 @@ public static class AckRules
     /// FilterAckableResults and HandlePush:840 each do `if AckSeq <= 0 then Continue`.
     ///
     /// Named, not inlined, so that every call site applies the one rule. A null result throws
-    /// rather than being read as <c>0</c> (#031).
+    /// rather than being read as <c>0</c>.
     /// </summary>
     public static bool MayAck(EventResult result)
     {

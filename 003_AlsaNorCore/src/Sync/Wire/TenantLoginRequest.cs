@@ -1,5 +1,5 @@
 // The tenant-login request body. Moved here unchanged from DevicesDto when the temporary tenant
-// endpoint lost its owning DTO (§17 #043).
+// endpoint lost its owning DTO.
 namespace AlsaNor.Core.Sync.Wire;
 
 /// <summary>
