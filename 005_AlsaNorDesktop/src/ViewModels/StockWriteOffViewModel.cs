@@ -56,6 +56,10 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
     // Guards against a second write-off starting while one is still being posted.
     private int _postGate;
 
+    // Incremented on every batch reload; a reload whose read returns after a newer one started
+    // discards its result.
+    private int _batchLoadVersion;
+
     public StockWriteOffViewModel(
         IStockWriteOffGateway gateway,
         IPosCatalogue catalogue,
@@ -270,6 +274,7 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadBatchesAsync()
     {
+        int version = ++_batchLoadVersion;
         Batches.Clear();
         // Dropping the batch selection also blanks both previews, since they are notified when
         // SelectedBatch changes.
@@ -284,6 +289,11 @@ public sealed partial class StockWriteOffViewModel : ObservableObject
         try
         {
             var batches = await _gateway.ReadBatchesAsync(card.ItemId).ConfigureAwait(true);
+            if (version != _batchLoadVersion)
+            {
+                return;
+            }
+
             foreach (var batch in batches)
             {
                 Batches.Add(new CorrectableBatchRow(batch));
