@@ -161,6 +161,9 @@ public sealed partial class SearchSynonymsViewModel : ObservableObject
             // Errors are caught and shown here instead of thrown, since OnSelectedItemChanged
             // discards the returned task.
             var terms = await _gateway.ReadTermsAsync(itemId, default).ConfigureAwait(true);
+            // A read for an item no longer selected leaves the newer item's list alone.
+            if (SelectedItem?.ItemId != itemId)
+                return;
             Terms.Clear();
             foreach (var term in terms)
                 Terms.Add(new SearchSynonymLine(term));
