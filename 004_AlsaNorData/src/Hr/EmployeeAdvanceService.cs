@@ -94,7 +94,7 @@ public sealed class EmployeeAdvanceService
             {
                 // Permission is checked inside the write gate, before anything is read or written,
                 // so a refused actor leaves no rows behind.
-                await ActorAuthority.RequireAsync(connection, actingAppUserId, PosPermission.SellAndChargeCustomers, ct).ConfigureAwait(false);
+                await ActorAuthority.RequireAsync(connection, actingAppUserId, PosPermission.ManageStaff, ct).ConfigureAwait(false);
                 var settings = await SaleContextReader.ReadTenantAsync(connection, ct).ConfigureAwait(false);
                 var (deviceId, branchId, _, dbInstanceId, deviceWireId) =
                     await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);

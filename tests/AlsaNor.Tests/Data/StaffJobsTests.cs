@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Core.Hr;
 using AlsaNor.Core.Ids;
+using AlsaNor.Core.Security;
 using AlsaNor.Data.Hr;
 using AlsaNor.Data.Identity;
 using AlsaNor.Data.MainDatabase;
@@ -72,6 +73,9 @@ public sealed class StaffJobsTests
         try
         {
             Guid session = await PurchasingRig.OpenCashSessionAsync(host, owner);
+            Guid cashier = await host.Get<AppUserStore>().CreateAsync("sara", "سارة", PosRole.Cashier, "5678", owner);
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(
+                () => host.Get<EmployeeAdvanceService>().GrantAsync(employeeId, session, 50_000, "سلفة", cashier));
             GrantedAdvance advance = await host.Get<EmployeeAdvanceService>().GrantAsync(employeeId, session, 50_000, "سلفة", owner);
             var payroll = host.Get<PayrollService>();
             Assert.Equal(50_000, await payroll.ReadAdvanceBalanceAsync(employeeId));
