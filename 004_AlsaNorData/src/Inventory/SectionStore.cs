@@ -194,7 +194,7 @@ public sealed class SectionStore
     /// <summary>
     /// Updates a register row. A rename does <b>not</b> relabel batches: the
     /// shelf a batch is on is the <i>code</i>, which never changes, so the
-    /// ledger is untouched and no outbox row is owed for it. An operator
+    /// ledger is untouched and no outbox row is owed for the batches. An operator
     /// correcting Arabic with a typo is changing this label, not which shelf a
     /// box is standing on.
     /// </summary>
@@ -216,11 +216,13 @@ public sealed class SectionStore
         }
 
         var nowUtcMs = _clock.UnixMillisecondsUtc();
+        var messageId = Ids.NewId();
+        var txnId = TxnId.New();
 
-        // Unlike CreateAsync this writes no outbox row, so renames, kind changes and reorders stay
-        // on this workstation.
+        // The changed row is shipped like CreateAsync's, so renames, kind changes and reorders
+        // reach the other workstations too.
         return _gate.ExecuteAsync(
-            WriteIntent.On("sections"),
+            WriteIntent.On("sections", "outbox_messages", "sync_gate"),
             async (connection, ct) =>
             {
                 await ActorAuthority.RequireAsync(
@@ -242,9 +244,13 @@ public sealed class SectionStore
                 command.Parameters.Add(new SqliteParameter("@sortOrder", sortOrder));
                 command.Parameters.Add(new SqliteParameter("@notes", notes.Trim()));
                 command.Parameters.Add(new SqliteParameter("@now", nowUtcMs));
-                await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
-                // A missing or already retired id updates nothing, and that outcome is not
-                // reported to the caller.
+                // A missing or already retired id updates nothing and ships nothing, and that
+                // outcome is not reported to the caller.
+                if (await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false) == 1)
+                {
+                    await AppendUpdateAsync(connection, sectionId, messageId, txnId, nowUtcMs, actingAppUserId, ct).ConfigureAwait(false);
+                }
+
                 return true;
             },
             cancellationToken);
@@ -262,11 +268,12 @@ public sealed class SectionStore
         CancellationToken cancellationToken = default)
     {
         var nowUtcMs = _clock.UnixMillisecondsUtc();
+        var messageId = Ids.NewId();
+        var txnId = TxnId.New();
 
-        // Retiring writes no outbox row, so the retirement is not shipped to other workstations by
-        // this path.
+        // The retired row is shipped like CreateAsync's, so other workstations retire it too.
         return _gate.ExecuteAsync(
-            WriteIntent.On("sections"),
+            WriteIntent.On("sections", "outbox_messages", "sync_gate"),
             async (connection, ct) =>
             {
                 await ActorAuthority.RequireAsync(
@@ -282,11 +289,57 @@ public sealed class SectionStore
                 command.Parameters.Add(Blob("@id", sectionId));
                 command.Parameters.Add(new SqliteParameter("@now", nowUtcMs));
                 var changed = await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                if (changed == 1)
+                {
+                    await AppendUpdateAsync(connection, sectionId, messageId, txnId, nowUtcMs, actingAppUserId, ct).ConfigureAwait(false);
+                }
+
                 // False means the id was unknown or already retired; exactly one row changes on
                 // success.
                 return changed == 1;
             },
             cancellationToken);
+    }
+
+    // The row as it now stands, in CreateAsync's payload shape, as an Update in the same transaction.
+    private static async Task AppendUpdateAsync(
+        SqliteConnection connection,
+        Guid sectionId,
+        Guid messageId,
+        Guid txnId,
+        long nowUtcMs,
+        Guid actingAppUserId,
+        CancellationToken ct)
+    {
+        var (deviceId, branchId, _, dbInstanceId, deviceWireId) =
+            await SaleContextReader.ReadDeviceIdentityAsync(connection, ct).ConfigureAwait(false);
+        var canonicalJson = new CanonicalJsonBuilder().AddId("section_id", sectionId);
+        await using (var command = WriteGate.CreateCommand(connection))
+        {
+            command.CommandText = """
+                SELECT branch_id, code, name_ar, kind, sort_order, is_deleted FROM sections WHERE id = @id;
+                """;
+            command.Parameters.Add(Blob("@id", sectionId));
+            await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            await reader.ReadAsync(ct).ConfigureAwait(false);
+            canonicalJson
+                .AddId("branch_id", GuidBigEndian.FromBytes((byte[])reader[0]))
+                .Add("code", reader.GetString(1))
+                .Add("name_ar", reader.GetString(2))
+                .Add("kind", reader.GetString(3))
+                .Add("sort_order", reader.GetInt64(4))
+                .Add("is_deleted", reader.GetInt64(5) != 0);
+        }
+
+        var context = new OutboxContext(
+            deviceId, deviceWireId, branchId, dbInstanceId, txnId, nowUtcMs, actingAppUserId);
+        await OutboxWriter.AppendAsync(
+            connection,
+            context,
+            new OutboxRow(
+                messageId, "Section", sectionId, OutboxOperation.Update, "master", "Section", sectionId,
+                canonicalJson.Build(), [], 100),
+            ct).ConfigureAwait(false);
     }
 
     private static async Task<bool> CodeIsTakenAsync(

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using AlsaNor.Data.Inventory;
+using AlsaNor.Data.MainDatabase;
 using AlsaNor.Data.Purchasing;
 using AlsaNor.Data.Search;
 using AlsaNor.Desktop.ViewModels;
@@ -109,6 +110,18 @@ public sealed class BackOfficeRegistersTests
         vm.NewCode = "a-01";
         await vm.RegisterCommand.ExecuteAsync(null);
         Assert.Equal("الرمز «A-01» مسجَّلٌ في هذا الفرع.", vm.ErrorMessageAr);
+
+        // A rename and a retirement are shipped to the other workstations, as the register itself was.
+        await rig.Get<ISectionRegisterGateway>().RenameAsync(vm.Sections[0].SectionId, "رفّ الأدوية", "Fridge", 20, string.Empty, rig.Owner.AppUserId);
+        await vm.LoadCommand.ExecuteAsync(null);
+        vm.SelectedSection = vm.Sections[0];
+        await vm.RetireCommand.ExecuteAsync(null);
+        await using var connection = rig.Get<IMainDbConnectionSource>().OpenRead();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT group_concat(payload, ' ') FROM outbox_messages WHERE entity_type = 'Section' AND operation = 'Update';";
+        var shipped = (string)(await command.ExecuteScalarAsync())!;
+        Assert.Contains("\"kind\":\"Fridge\"", shipped);
+        Assert.Contains("\"is_deleted\":true", shipped);
     }
 
     [Fact]
